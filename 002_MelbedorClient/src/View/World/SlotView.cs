@@ -1,0 +1,34 @@
+using Melbedor.Shared.Protocol;
+
+namespace Melbedor.Client.View.World {
+    /// <summary>
+    /// Một ô túi đồ đã giải xong, dùng chung cho mọi nơi vẽ ô.
+    /// </summary>
+    public struct SlotView {
+        /// <summary>Loại món (§9.6.d).</summary>
+        public ItemKind Kind;
+
+        /// <summary>Id món; 0 là ô trống (§9.6.d).</summary>
+        public ushort Id;
+        /// <summary>Số lượng (§9.6.d).</summary>
+        public ushort Quantity;
+
+        /// <summary>Độ bền (§9.6.d).</summary>
+        public ushort Durability;
+
+        /// <summary>Số hốc ngọc (§9.6.d).</summary>
+        public ushort Gems;
+
+        /// <summary>
+        /// Only Id decides emptiness; the other fields are ignored. IsEquipment and LooksBroken
+        /// also need a non-zero Id, so an empty slot never looks broken.
+        /// </summary>
+        public bool IsEmpty { get { return Id == 0; } }
+
+        /// <summary>Giáp hoặc vũ khí.</summary>
+        public bool IsEquipment { get { return Id != 0 && (Kind == ItemKind.Armor || Kind == ItemKind.Weapon); } }
+
+        /// <summary>Trang bị đã hết độ bền (§9.6.i).</summary>
+        public bool LooksBroken { get { return IsEquipment && Durability == 0; } }
+    }
+}
