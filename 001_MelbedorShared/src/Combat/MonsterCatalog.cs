@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Melbedor.Shared.Config;
-using Melbedor.Shared.Formulas;
 using Melbedor.Shared.Json;
 
 namespace Melbedor.Shared.Combat

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Melbedor.Shared.Config;
 using Melbedor.Shared.Npcs;
-using Melbedor.Shared.Scripting;
 
 namespace Melbedor.Shared.Maps
 {
@@ -14,7 +13,7 @@ namespace Melbedor.Shared.Maps
         /// </summary>
         public static bool IsTown(MapDefinition map, NpcCatalog npcs, string factionKey)
         {
-            if (map == null || map.Instanced || map.PkRule != PkRule.Safe || map.Contested) return false;
+            if (map == null || map.Instanced || map.PkRule != PkRule.Peace || map.Contested) return false;
             // A positive monster level means the map has monsters; zero means none.
             if (map.MonsterMaxLevel > 0) return false;
             if (string.IsNullOrEmpty(map.Faction) || map.Faction != factionKey) return false;

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
-using Melbedor.Shared.Classes;
-using Melbedor.Shared.Content;
 using Melbedor.Shared.Localization;
 using Melbedor.Shared.Protocol;
 

@@ -15,7 +15,7 @@ namespace Melbedor.Shared.Protocol
         {
             // The type byte goes first. Read starts after it, so the code that dispatches on the
             // type must consume that byte before calling Read.
-            w.WriteByte((byte)ClientPacket.BagLock);
+            w.WriteByte((byte)ClientOpcode.BagLock);
             w.WriteByte((byte)Action);
             // Null passwords are sent as empty strings, so the receiver cannot tell null from
             // empty.
@@ -52,7 +52,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)ServerPacket.BagLock);
+            w.WriteByte((byte)ServerOpcode.BagLockState);
             w.WriteByte((byte)Result);
             w.WriteByte((byte)Action);
             // Bit 0 is HasPassword and bit 1 is Unlocked. Read decodes the same bits.

@@ -15,7 +15,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)ClientPacket.Blacksmith);
+            w.WriteByte((byte)ClientOpcode.Blacksmith);
             w.WriteByte((byte)Action);
             w.WriteByte(Slot);
             // Equipped is sent as one byte, and Read treats any nonzero value as true.
@@ -88,7 +88,7 @@ namespace Melbedor.Shared.Protocol
         /// </summary>
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)ServerPacket.BlacksmithQuote);
+            w.WriteByte((byte)ServerOpcode.BlacksmithQuote);
             w.WriteByte(Slot);
             w.WriteByte((byte)(Equipped ? 1 : 0));
             w.WriteByte((byte)(Found ? 1 : 0));
@@ -196,7 +196,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)ServerPacket.BlacksmithResult);
+            w.WriteByte((byte)ServerOpcode.BlacksmithResult);
             w.WriteByte((byte)Action);
             w.WriteByte((byte)Reason);
             // -1 goes out as 0xFF and reads back as -1.

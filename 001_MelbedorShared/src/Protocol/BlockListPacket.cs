@@ -13,7 +13,7 @@ public struct BlockListPacket
 
     public void WriteHeader(ref PacketWriter w)
     {
-        w.WriteByte((byte)ServerPacket.BlockList);
+        w.WriteByte((byte)ServerOpcode.BlockList);
         w.WriteByte(Page);
         w.WriteByte(PageCount);
         w.WriteByte(Count);

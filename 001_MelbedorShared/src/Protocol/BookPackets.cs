@@ -11,7 +11,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)ClientPacket.BookEquip);
+            w.WriteByte((byte)ClientOpcode.BookEquip);
             w.WriteByte(Slot);
             w.WriteByte(BagSlot);
         }
@@ -41,7 +41,7 @@ namespace Melbedor.Shared.Protocol
         /// </summary>
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)ServerPacket.BookSlots);
+            w.WriteByte((byte)ServerOpcode.BookSlots);
             w.WriteByte((byte)Result);
             // There are always exactly five rows. A shorter or null array is padded with 0, and
             // extra entries are dropped.

@@ -14,7 +14,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)ClientPacket.ChaosIntent);
+            w.WriteByte((byte)ClientOpcode.ChaosIntent);
             w.WriteByte((byte)Action);
             // Names beyond MaxNames are not sent, and null names go out as empty strings.
             int count = Names == null ? 0 : Math.Min(Names.Length, MaxNames);
@@ -71,7 +71,7 @@ namespace Melbedor.Shared.Protocol
         /// </summary>
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)ServerPacket.ChaosState);
+            w.WriteByte((byte)ServerOpcode.ChaosState);
             w.WriteByte((byte)Rejection);
             w.WriteByte(TurnsLeft);
             w.WriteByte(TurnsTotal);

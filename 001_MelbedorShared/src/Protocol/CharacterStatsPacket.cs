@@ -3,7 +3,7 @@ using System;
 namespace Melbedor.Shared.Protocol
 {
     /// <summary>
-    /// The player's own derived combat numbers (<c>ServerMessage.CharacterStats</c>) — SRD
+    /// The player's own derived combat numbers (<c>ServerOpcode.CharacterStats</c>) — SRD
     /// §6.2. The server computes these from the character's level + stats, so a UI just
     /// displays them.
     /// </summary>
@@ -37,12 +37,12 @@ namespace Melbedor.Shared.Protocol
         public const int Size = 105;  // tag + 25 ints + range + interval
 
         /// <summary>
-        /// <c>ServerMessage.CharacterStats</c> (SRD §10.9, server→client). Range and interval
+        /// <c>ServerOpcode.CharacterStats</c> (SRD §10.9, server→client). Range and interval
         /// travel as ×100 fixed-point values.
         /// </summary>
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)ServerMessage.CharacterStats);
+            w.WriteByte((byte)ServerOpcode.CharacterStats);
             WriteBody(ref w);
         }
 

@@ -3,8 +3,8 @@ using Melbedor.Shared.Localization;
 namespace Melbedor.Shared.Protocol
 {
     /// <summary>
-    /// Sends one chat message (<c>ClientMessage.ChatMessage</c>, SRD §10.5a). <see cref="Target"/>
-    /// is the addressee name for <see cref="ChatChannel.Private"/> and empty otherwise.
+    /// Sends one chat message (<c>ClientOpcode.ChatMessage</c>, SRD §10.5a). <see cref="Target"/>
+    /// is the addressee name for <see cref="ChatChannel.Whisper"/> and empty otherwise.
     /// </summary>
     public struct ChatMessagePacket
     {
@@ -25,7 +25,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)ClientMessage.ChatMessage);
+            w.WriteByte((byte)ClientOpcode.ChatMessage);
             w.WriteByte((byte)Channel);
             // Null strings go out as empty, so the reader always gets non-null Target and Text.
             w.WriteString(Target ?? "");
@@ -47,7 +47,7 @@ namespace Melbedor.Shared.Protocol
     }
 
     /// <summary>
-    /// One chat message to display (<c>ServerMessage.ChatBroadcast</c>, SRD §10.5a). For the ring
+    /// One chat message to display (<c>ServerOpcode.Chat</c>, SRD §10.5a). For the ring
     /// <see cref="Sender"/> is the speaker's display name; for system notices it's empty and
     /// <see cref="Channel"/> is System.
     /// </summary>
@@ -68,7 +68,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)ServerMessage.ChatBroadcast);
+            w.WriteByte((byte)ServerOpcode.Chat);
             w.WriteByte((byte)Channel);
             w.WriteString(Sender ?? "");
             w.WriteString(Target ?? "");
@@ -102,7 +102,7 @@ namespace Melbedor.Shared.Protocol
     }
 
     /// <summary>
-    /// The server dropped a send (<c>ServerMessage.ChatRejected</c>, SRD §10.5a) with a reason.
+    /// The server dropped a send (<c>ServerOpcode.ChatRejected</c>, SRD §10.5a) with a reason.
     /// </summary>
     public struct ChatRejectedPacket
     {
@@ -111,7 +111,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)ServerMessage.ChatRejected);
+            w.WriteByte((byte)ServerOpcode.ChatRejected);
             w.WriteByte((byte)Reason);
             w.WriteByte((byte)Channel);
         }

@@ -4,7 +4,7 @@ namespace Melbedor.Shared.Protocol
 {
     /// <summary>
     /// Client asks to advance to the role in <see cref="Role"/> via the class master
-    /// (<c>ClientMessage.ClassAdvanceIntent</c>, SRD §7.1). The server re-validates and
+    /// (<c>ClientOpcode.ClassAdvanceIntent</c>, SRD §7.1). The server re-validates and
     /// answers with <see cref="ClassAdvanceRejectedPacket"/> on failure.
     /// </summary>
     public struct ClassAdvanceIntentPacket
@@ -13,7 +13,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)ClientMessage.ClassAdvanceIntent);
+            w.WriteByte((byte)ClientOpcode.ClassAdvanceIntent);
             // RoleId goes out as two bytes, and Read rebuilds it from the same ushort.
             w.WriteUShort(Role.Value);
         }
@@ -25,7 +25,7 @@ namespace Melbedor.Shared.Protocol
     }
 
     /// <summary>
-    /// Server refused a class-advancement request (<c>ServerMessage.ClassAdvanceRejected</c>,
+    /// Server refused a class-advancement request (<c>ServerOpcode.ClassAdvanceRejected</c>,
     /// SRD §7.1), with the reason.
     /// </summary>
     public struct ClassAdvanceRejectedPacket
@@ -34,7 +34,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)ServerMessage.ClassAdvanceRejected);
+            w.WriteByte((byte)ServerOpcode.ClassAdvanceRejected);
             // The reason is one byte, so ClassAdvanceRejection values must fit in 0–255.
             w.WriteByte((byte)Reason);
         }
@@ -47,7 +47,7 @@ namespace Melbedor.Shared.Protocol
 
     /// <summary>
     /// Asks the server for a player's full appearance/inspect profile
-    /// (<c>ClientMessage.RequestPlayerInfo</c>, SRD §10.9). The target is given by entity id +
+    /// (<c>ClientOpcode.RequestPlayerInfo</c>, SRD §10.9). The target is given by entity id +
     /// name, answered by <see cref="PlayerInfoPacket"/> or <see cref="PlayerInfoMissingPacket"/>.
     /// </summary>
     public struct RequestPlayerInfoPacket
@@ -57,7 +57,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)ClientMessage.RequestPlayerInfo);
+            w.WriteByte((byte)ClientOpcode.RequestPlayerInfo);
             w.WriteInt(EntityId);
             // A null name goes out as empty. Read takes EntityId before Name, matching this order.
             w.WriteString(Name ?? "");
@@ -71,7 +71,7 @@ namespace Melbedor.Shared.Protocol
     }
 
     /// <summary>
-    /// Reply to a stale <see cref="RequestPlayerInfoPacket"/> (<c>ServerMessage.PlayerInfoMissing</c>,
+    /// Reply to a stale <see cref="RequestPlayerInfoPacket"/> (<c>ServerOpcode.PlayerInfoMissing</c>,
     /// SRD §10.9): the requested name no longer matches any player known to the server. The
     /// client tells the player instead of opening anything.
     /// </summary>
@@ -81,7 +81,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)ServerMessage.PlayerInfoMissing);
+            w.WriteByte((byte)ServerOpcode.PlayerInfoMissing);
             w.WriteString(Name ?? "");
         }
 
@@ -92,7 +92,7 @@ namespace Melbedor.Shared.Protocol
     }
 
     /// <summary>
-    /// A player's inspectable appearance profile (<c>ServerMessage.PlayerInfo</c>, SRD §10.9):
+    /// A player's inspectable appearance profile (<c>ServerOpcode.PlayerInfo</c>, SRD §10.9):
     /// who they are (name, level, faction, base class + current role, sex), their combat bars
     /// and derived stats, and what they're wearing.
     ///
@@ -128,7 +128,7 @@ namespace Melbedor.Shared.Protocol
         {
             // Despite the name, this writes the ServerMessage tag too. ReadHeader does not read it
             // back, because the caller has already taken it.
-            w.WriteByte((byte)ServerMessage.PlayerInfo);
+            w.WriteByte((byte)ServerOpcode.PlayerInfo);
             w.WriteInt(EntityId);
             w.WriteString(Name ?? "");
             w.WriteInt(Level);
@@ -191,7 +191,7 @@ namespace Melbedor.Shared.Protocol
 
     /// <summary>
     /// Client asks to change to a master's offered role
-    /// (<c>ClientMessage.ClassChangeIntent</c>, SRD §7.1/§9.9). Re-validated server-side;
+    /// (<c>ClientOpcode.ClassChangeIntent</c>, SRD §7.1/§9.9). Re-validated server-side;
     /// failure answers with <see cref="ClassChangeResultPacket"/>.
     /// </summary>
     public struct ClassChangeIntentPacket
@@ -200,7 +200,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)ClientMessage.ClassChangeIntent);
+            w.WriteByte((byte)ClientOpcode.ClassChangeIntent);
             // Same two-byte RoleId encoding as ClassAdvanceIntentPacket.
             w.WriteUShort(Role.Value);
         }
@@ -212,7 +212,7 @@ namespace Melbedor.Shared.Protocol
     }
 
     /// <summary>
-    /// Server's verdict on a class change (<c>ServerMessage.ClassChangeResult</c>, SRD §7.1):
+    /// Server's verdict on a class change (<c>ServerOpcode.ClassChangeResult</c>, SRD §7.1):
     /// the result, the requested role, and for <see cref="ClassChangeResult.Missing"/> the name
     /// of the item the player lacks (localised on read).
     /// </summary>
@@ -224,7 +224,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)ServerMessage.ClassChangeResult);
+            w.WriteByte((byte)ServerOpcode.ClassChangeResult);
             w.WriteByte((byte)Result);
             w.WriteUShort(Role.Value);
             // Always written, empty for results other than Missing, so the layout never varies.

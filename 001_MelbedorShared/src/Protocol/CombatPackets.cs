@@ -3,7 +3,7 @@ using Melbedor.Shared.Ids;
 namespace Melbedor.Shared.Protocol
 {
     /// <summary>
-    /// A single primary attack (<c>ClientMessage.AttackIntent</c>, SRD §11.5/§11.6) on a target.
+    /// A single primary attack (<c>ClientOpcode.AttackIntent</c>, SRD §11.5/§11.6) on a target.
     /// The server requires a valid target.
     /// </summary>
     public struct AttackIntentPacket
@@ -18,7 +18,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)ClientMessage.AttackIntent);
+            w.WriteByte((byte)ClientOpcode.AttackIntent);
             w.WriteUInt(Tick);
             w.WriteInt(TargetEntityId);
             // One byte, so the wire can name at most 256 combo steps.
@@ -33,7 +33,7 @@ namespace Melbedor.Shared.Protocol
         };
     }
 
-    /// <summary>Outcome of an attack for one target (<c>ServerMessage.AttackResult</c>).</summary>
+    /// <summary>Outcome of an attack for one target (<c>ServerOpcode.AttackResult</c>).</summary>
     public struct AttackResultPacket
     {
         public int AttackerEntityId;  // low 32 bits of the attacker's EntityId
@@ -47,7 +47,7 @@ namespace Melbedor.Shared.Protocol
         public bool Killed    => (Flags & AttackFlags.Killed)   != 0;
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)ServerMessage.AttackResult);
+            w.WriteByte((byte)ServerOpcode.AttackResult);
             w.WriteInt(AttackerEntityId);
             w.WriteInt(TargetEntityId);
             w.WriteInt(Damage);
@@ -68,7 +68,7 @@ namespace Melbedor.Shared.Protocol
     }
 
     /// <summary>
-    /// An entity's level / HP / MP changed (<c>ServerMessage.StatChanged</c>, SRD §10.8/§11.9) — the HP-bar
+    /// An entity's level / HP / MP changed (<c>ServerOpcode.StatChanged</c>, SRD §10.8/§11.9) — the HP-bar
     /// overlay and (for players) the stats panel key on this. Server-authoritative; the client never derives it.
     /// </summary>
     public struct StatChangedPacket
@@ -80,7 +80,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)ServerMessage.StatChanged);
+            w.WriteByte((byte)ServerOpcode.StatChanged);
             WriteBody(ref w);
         }
 
@@ -129,7 +129,7 @@ namespace Melbedor.Shared.Protocol
         /// </summary>
         public static void WriteHeader(ref PacketWriter w, byte count)
         {
-            w.WriteByte((byte)ServerMessage.StatChangedBatch);
+            w.WriteByte((byte)ServerOpcode.StatChangedBatch);
             w.WriteByte(count);
         }
 
@@ -144,7 +144,7 @@ namespace Melbedor.Shared.Protocol
     }
 
     /// <summary>
-    /// The server denied an attack intent (<c>ServerMessage.AttackRejected</c>, SRD §11.5), with the reason.
+    /// The server denied an attack intent (<c>ServerOpcode.AttackRejected</c>, SRD §11.5), with the reason.
     /// </summary>
     public struct AttackRejectedPacket
     {
@@ -152,7 +152,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)ServerMessage.AttackRejected);
+            w.WriteByte((byte)ServerOpcode.AttackRejected);
             // The reason is one byte, so PkRejection values must fit in 0–255.
             w.WriteByte((byte)Reason);
         }

@@ -1,7 +1,7 @@
 namespace Melbedor.Shared.Protocol
 {
     /// <summary>
-    /// A daily reward intent (<c>ClientMessage.DailyGiftIntent</c>; SRD §13.8): the player
+    /// A daily reward intent (<c>ClientOpcode.DailyGiftIntent</c>; SRD §13.8): the player
     /// claims the attendance or online reward.
     /// </summary>
     public struct DailyGiftIntentPacket
@@ -10,7 +10,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)ClientMessage.DailyGiftIntent);
+            w.WriteByte((byte)ClientOpcode.DailyGiftIntent);
             // Kind is a single byte, so DailyGiftKind values must stay within 0–255.
             w.WriteByte((byte)Kind);
         }
@@ -22,7 +22,7 @@ namespace Melbedor.Shared.Protocol
     }
 
     /// <summary>
-    /// Window state (<c>ServerMessage.DailyGiftState</c>; SRD §13.8): per-slot READY flag —
+    /// Window state (<c>ServerOpcode.DailyGiftState</c>; SRD §13.8): per-slot READY flag —
     /// server-computed, so the client never derives elapsed days/minutes.
     /// </summary>
     public struct DailyGiftStatePacket
@@ -34,7 +34,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)ServerMessage.DailyGiftState);
+            w.WriteByte((byte)ServerOpcode.DailyGiftState);
             // Readiness comes as server-computed flags. AttendanceDay and OnlineMinutes are only
             // shown, never used to decide a claim.
             w.WriteBool(AttendanceReady);

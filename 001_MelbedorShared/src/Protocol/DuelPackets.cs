@@ -1,7 +1,7 @@
 namespace Melbedor.Shared.Protocol
 {
     /// <summary>
-    /// Client → server (<c>ClientMessage.DuelIntent</c>; SRD §13.7): invite, accept, or
+    /// Client → server (<c>ClientOpcode.DuelIntent</c>; SRD §13.7): invite, accept, or
     /// decline. The peer is named.
     /// </summary>
     public struct DuelIntentPacket
@@ -11,7 +11,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)ClientMessage.DuelIntent);
+            w.WriteByte((byte)ClientOpcode.DuelIntent);
             w.WriteByte((byte)Action);
             // A null name goes out as empty, so Read always returns a non-null string.
             w.WriteString(TargetName ?? "");
@@ -24,7 +24,7 @@ namespace Melbedor.Shared.Protocol
     }
 
     /// <summary>
-    /// Server → target (<c>ServerMessage.DuelInvite</c>): someone challenged them.
+    /// Server → target (<c>ServerOpcode.DuelInvite</c>): someone challenged them.
     /// </summary>
     public struct DuelInvitePacket
     {
@@ -32,7 +32,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)ServerMessage.DuelInvite);
+            w.WriteByte((byte)ServerOpcode.DuelInvite);
             w.WriteString(FromName ?? "");
         }
 
@@ -43,7 +43,7 @@ namespace Melbedor.Shared.Protocol
     }
 
     /// <summary>
-    /// Server → both (<c>ServerMessage.DuelStarted</c>): the duel is on. <c>Seconds</c> is the
+    /// Server → both (<c>ServerOpcode.DuelStarted</c>): the duel is on. <c>Seconds</c> is the
     /// duel's time allowance.
     /// </summary>
     public struct DuelStartedPacket
@@ -54,7 +54,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)ServerMessage.DuelStarted);
+            w.WriteByte((byte)ServerOpcode.DuelStarted);
             w.WriteInt(OpponentEntityId);
             w.WriteString(OpponentName ?? "");
             // Two bytes, so the allowance tops out at 65535 seconds.
@@ -68,7 +68,7 @@ namespace Melbedor.Shared.Protocol
     }
 
     /// <summary>
-    /// Server → both (<c>ServerMessage.DuelEnded</c>): the duel is over; the client clears its
+    /// Server → both (<c>ServerOpcode.DuelEnded</c>): the duel is over; the client clears its
     /// duel state and shows the matching result banner.
     /// </summary>
     public struct DuelEndedPacket
@@ -83,7 +83,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)ServerMessage.DuelEnded);
+            w.WriteByte((byte)ServerOpcode.DuelEnded);
             w.WriteByte((byte)Result);
             w.WriteByte((byte)Reason);
             w.WriteString(OpponentName ?? "");
@@ -99,7 +99,7 @@ namespace Melbedor.Shared.Protocol
     }
 
     /// <summary>
-    /// Server → requester (<c>ServerMessage.DuelRejected</c>): a duel request the server
+    /// Server → requester (<c>ServerOpcode.DuelRejected</c>): a duel request the server
     /// refused, with the reason.
     /// </summary>
     public struct DuelRejectedPacket
@@ -109,7 +109,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)ServerMessage.DuelRejected);
+            w.WriteByte((byte)ServerOpcode.DuelRejected);
             w.WriteByte((byte)Reason);
             // A null subject goes out as empty, so the toast text is never null.
             w.WriteString(Subject ?? "");

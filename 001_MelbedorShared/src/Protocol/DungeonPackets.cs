@@ -1,7 +1,7 @@
 namespace Melbedor.Shared.Protocol
 {
     /// <summary>
-    /// Client → server (<c>ClientMessage.DungeonIntent</c>; SRD §13.5/§13.6): the dungeon to
+    /// Client → server (<c>ClientOpcode.DungeonIntent</c>; SRD §13.5/§13.6): the dungeon to
     /// enter and whether in hard mode.
     /// </summary>
     public struct DungeonIntentPacket
@@ -11,7 +11,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)ClientMessage.DungeonIntent);
+            w.WriteByte((byte)ClientOpcode.DungeonIntent);
             w.WriteUShort(DungeonId);
             // Hard goes out as 1 or 0, and Read treats any nonzero byte as true.
             w.WriteByte((byte)(Hard ? 1 : 0));
@@ -24,7 +24,7 @@ namespace Melbedor.Shared.Protocol
     }
 
     /// <summary>
-    /// Server → affected party (<c>ServerMessage.DungeonNotice</c>): a dungeon notice by id,
+    /// Server → affected party (<c>ServerOpcode.DungeonNotice</c>): a dungeon notice by id,
     /// which the client localises.
     /// </summary>
     public struct DungeonNoticePacket
@@ -35,7 +35,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)ServerMessage.DungeonNotice);
+            w.WriteByte((byte)ServerOpcode.DungeonNotice);
             w.WriteUShort(DungeonId);
             w.WriteByte((byte)Notice);
             // Two bytes, so at most 65535 seconds can be shown. The value is 0 for notice kinds

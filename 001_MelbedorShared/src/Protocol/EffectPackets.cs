@@ -5,7 +5,7 @@ using Melbedor.Shared.Ids;
 namespace Melbedor.Shared.Protocol
 {
     /// <summary>
-    /// The player's own effect state (<c>ServerMessage.EffectList</c>): state flags, movement
+    /// The player's own effect state (<c>ServerOpcode.EffectChanged</c>): state flags, movement
     /// speed factor (×100 on the wire) and the active effect entries.
     /// </summary>
     public struct EffectListPacket
@@ -22,7 +22,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)ServerMessage.EffectList);
+            w.WriteByte((byte)ServerOpcode.EffectChanged);
             w.WriteByte((byte)Flags);
             // ×100 fixed-point, so a 0.75 slow goes out as 75 and 1.2 as 120. Anything finer than
             // 0.01 is lost.
@@ -78,7 +78,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)ClientMessage.WatchEffectsIntent);
+            w.WriteByte((byte)ClientOpcode.WatchEffectsIntent);
             w.WriteInt(EntityId);
         }
 
@@ -102,7 +102,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)ServerMessage.TargetEffects);
+            w.WriteByte((byte)ServerOpcode.TargetEffects);
             w.WriteInt(EntityId);
             // Same cap and null handling as EffectListPacket.Write.
             int n = Entries == null ? 0 : Math.Min(Entries.Count, EffectListPacket.MaxEntries);
@@ -123,7 +123,7 @@ namespace Melbedor.Shared.Protocol
     }
 
     /// <summary>
-    /// Per-tick effect damage by a source on a target (<c>ServerMessage.EffectDamage</c>,
+    /// Per-tick effect damage by a source on a target (<c>ServerOpcode.EffectDamage</c>,
     /// SRD §11.6), with the target's HP afterwards.
     /// </summary>
     public struct EffectDamagePacket
@@ -137,7 +137,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)ServerMessage.EffectDamage);
+            w.WriteByte((byte)ServerOpcode.EffectDamage);
             w.WriteInt(SourceEntityId);
             w.WriteInt(TargetEntityId);
             // Damage and the HP afterwards are full 4-byte ints, read back in this order.
@@ -155,7 +155,7 @@ namespace Melbedor.Shared.Protocol
     }
 
     /// <summary>
-    /// Client movement input (<c>ClientMessage.MoveInput</c>).
+    /// Client movement input (<c>ClientOpcode.MoveInput</c>).
     /// </summary>
     public struct MoveInputPacket
     {
@@ -175,7 +175,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)ClientMessage.MoveInput);
+            w.WriteByte((byte)ClientOpcode.MoveInput);
             w.WriteUShort(Sequence);
             w.WriteUInt(Tick);
             // ×100 fixed-point, so 12.34 goes out as 1234. Sub-0.01 positions are lost, and
@@ -196,7 +196,7 @@ namespace Melbedor.Shared.Protocol
     }
 
     /// <summary>
-    /// Authoritative entity snapshot (<c>ServerMessage.EntityState</c>); receivers interpolate.
+    /// Authoritative entity snapshot (<c>ServerOpcode.EntityState</c>); receivers interpolate.
     /// </summary>
     public struct EntityStatePacket
     {
@@ -208,7 +208,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)ServerMessage.EntityState);
+            w.WriteByte((byte)ServerOpcode.EntityState);
             w.WriteInt(EntityId);
             w.WriteUInt(Tick);
             // Same ×100 position encoding as MoveInputPacket, so snapshots and inputs agree to

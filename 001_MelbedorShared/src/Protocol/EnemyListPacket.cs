@@ -11,7 +11,7 @@ public struct EnemyListPacket
 
     public void WriteHeader(ref PacketWriter w)
     {
-        w.WriteByte((byte)ServerPacket.EnemyList);
+        w.WriteByte((byte)ServerOpcode.EnemyList);
         w.WriteByte(Page);
         w.WriteByte(PageCount);
         w.WriteByte(Count);

@@ -9,7 +9,7 @@ public struct EntityMountPacket
 
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)Opcode.EntityMount);
+        w.WriteByte((byte)ServerOpcode.EntityMount);
         // Fields follow the opcode in the order Read takes them: the int entity id, then the
         // ushort mount.
         w.WriteInt(EntityId);

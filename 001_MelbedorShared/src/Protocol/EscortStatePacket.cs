@@ -13,7 +13,7 @@ public struct EscortStatePacket
 
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)Opcode.EscortState);
+        w.WriteByte((byte)ServerOpcode.EscortState);
         w.WriteUShort(QuestId);
         w.WriteInt(NpcEntityId);
         // SecondsLeft is a ushort, so one frame can carry at most 65535 seconds.

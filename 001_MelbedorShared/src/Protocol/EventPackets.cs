@@ -13,7 +13,7 @@ public struct EventIntentPacket
 
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)ClientPacket.EventIntent);
+        w.WriteByte((byte)ClientOpcode.EventIntent);
         w.WriteByte((byte)Action);
         w.WriteLong(EventId);
         w.WriteUShort(GoodsId);
@@ -42,7 +42,7 @@ public struct EventResultPacket
 
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)ServerPacket.EventResult);
+        w.WriteByte((byte)ServerOpcode.EventResult);
         w.WriteByte((byte)Action);
         w.WriteByte((byte)Rejection);
         w.WriteLong(EventId);
@@ -65,7 +65,7 @@ public struct EventRankingIntentPacket
 
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)ClientPacket.EventRankingIntent);
+        w.WriteByte((byte)ClientOpcode.EventRankingIntent);
         w.WriteLong(EventId);
         w.WriteByte(Page);
     }
@@ -88,7 +88,7 @@ public struct EventRankingPacket
 
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)ServerPacket.EventRanking);
+        w.WriteByte((byte)ServerOpcode.EventRanking);
         w.WriteLong(EventId);
         w.WriteByte(Page);
         w.WriteByte(PageCount);
@@ -151,7 +151,7 @@ public struct EventDetailPacket
 
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)ServerPacket.EventDetail);
+        w.WriteByte((byte)ServerOpcode.EventDetail);
         w.WriteLong(Id);
         // The notice is clipped to 160 before sending.
         w.WriteString(MailRules.Clip(Notice ?? "", 160));
@@ -280,7 +280,7 @@ public struct LootGainedPacket
 
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)ServerPacket.LootGained);
+        w.WriteByte((byte)ServerOpcode.LootGained);
         w.WriteByte((byte)Source);
         w.WriteFixed16(X);
         w.WriteFixed16(Y);
@@ -322,7 +322,7 @@ public struct ExchangeIntentPacket
 
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)ClientPacket.ExchangeIntent);
+        w.WriteByte((byte)ClientOpcode.ExchangeIntent);
         w.WriteInt(Gems);
     }
 
@@ -340,7 +340,7 @@ public struct ExchangeResultPacket
 
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)ServerPacket.ExchangeResult);
+        w.WriteByte((byte)ServerOpcode.ExchangeResult);
         w.WriteByte((byte)Result);
         w.WriteInt(Gems);
         w.WriteLong(Gold);

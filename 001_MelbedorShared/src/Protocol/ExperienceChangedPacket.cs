@@ -22,7 +22,7 @@ namespace Melbedor.Shared.Protocol
         /// </summary>
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)ServerPacket.ExperienceChanged);
+            w.WriteByte((byte)ServerOpcode.ExperienceChanged);
             w.WriteInt(EntityId);
             w.WriteInt(Level);
             w.WriteLong(Experience);

@@ -10,7 +10,7 @@ public struct FriendIntentPacket
 
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)ClientPacket.FriendIntent);
+        w.WriteByte((byte)ClientOpcode.FriendIntent);
         w.WriteByte((byte)Action);
         w.WriteString(Target ?? "");
     }
@@ -34,7 +34,7 @@ public struct FriendListPacket
 
     public void WriteHeader(ref PacketWriter w)
     {
-        w.WriteByte((byte)ServerPacket.FriendList);
+        w.WriteByte((byte)ServerOpcode.FriendList);
         w.WriteByte(Page);
         w.WriteByte(PageCount);
         w.WriteByte(Count);
@@ -77,7 +77,7 @@ public struct FriendRequestsPacket
 
     public void WriteHeader(ref PacketWriter w)
     {
-        w.WriteByte((byte)ServerPacket.FriendRequests);
+        w.WriteByte((byte)ServerOpcode.FriendRequests);
         w.WriteByte(Page);
         w.WriteByte(PageCount);
         w.WriteByte(Count);
@@ -113,7 +113,7 @@ public struct FriendRejectedPacket
 
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)ServerPacket.FriendRejected);
+        w.WriteByte((byte)ServerOpcode.FriendRejected);
         w.WriteByte((byte)Reason);
     }
 

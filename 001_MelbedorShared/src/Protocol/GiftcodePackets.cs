@@ -48,7 +48,7 @@ public struct GiftcodeIntentPacket
 
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)ClientPacket.GiftcodeIntent);
+        w.WriteByte((byte)ClientOpcode.GiftcodeIntent);
         // The code is normalized on write and again on read, so the server matches it the same way
         // whatever the client sent.
         w.WriteString(GiftcodeRules.Normalize(Code));
@@ -73,7 +73,7 @@ public struct GiftcodeResultPacket
 
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)ServerPacket.GiftcodeResult);
+        w.WriteByte((byte)ServerOpcode.GiftcodeResult);
         w.WriteByte((byte)Result);
         w.WriteBool(Preview);
         w.WriteLong(Gold);

@@ -10,7 +10,7 @@ public struct GuildIntentPacket
 
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)ClientPacket.GuildIntent);
+        w.WriteByte((byte)ClientOpcode.GuildIntent);
         w.WriteByte((byte)Action);
         // A null target goes out as empty.
         w.WriteString(Target ?? "");
@@ -30,7 +30,7 @@ public struct GuildInvitePacket
 
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)ServerPacket.Invite);
+        w.WriteByte((byte)ServerOpcode.GuildInvite);
         w.WriteString(FromName ?? "");
         w.WriteString(GuildName ?? "");
     }
@@ -48,7 +48,7 @@ public struct GuildRejectedPacket
 
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)ServerPacket.GuildRejected);
+        w.WriteByte((byte)ServerOpcode.GuildRejected);
         w.WriteByte((byte)Reason);
     }
 
@@ -77,7 +77,7 @@ public struct GuildStatePacket
     /// </summary>
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)ServerPacket.GuildState);
+        w.WriteByte((byte)ServerOpcode.GuildState);
         w.WriteLong(GuildId);
         w.WriteString(GuildName ?? "");
         w.WriteByte(GuildLevel);
@@ -120,7 +120,7 @@ public struct GuildListPacket
 
     public void WriteHeader(ref PacketWriter w)
     {
-        w.WriteByte((byte)ServerPacket.GuildList);
+        w.WriteByte((byte)ServerOpcode.GuildList);
         w.WriteByte(Page);
         w.WriteByte(PageCount);
         w.WriteByte(Count);
@@ -183,7 +183,7 @@ public struct GuildApplicationPacket
 
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)ServerPacket.GuildApplication);
+        w.WriteByte((byte)ServerOpcode.GuildApplication);
         w.WriteString(FromName ?? "");
         w.WriteInt(FromLevel);
     }
@@ -205,7 +205,7 @@ public struct GuildApplicationsPacket
 
     public void WriteHeader(ref PacketWriter w)
     {
-        w.WriteByte((byte)ServerPacket.GuildApplications);
+        w.WriteByte((byte)ServerOpcode.GuildApplications);
         w.WriteByte(Page);
         w.WriteByte(PageCount);
         w.WriteByte(Count);
@@ -259,7 +259,7 @@ public struct GuildProfilePacket
     /// </summary>
     public void WriteHeader(ref PacketWriter w)
     {
-        w.WriteByte((byte)ServerPacket.GuildProfile);
+        w.WriteByte((byte)ServerOpcode.GuildProfile);
         w.WriteString(GuildName ?? "");
         w.WriteByte(GuildLevel);
         w.WriteUShort(MemberCount);

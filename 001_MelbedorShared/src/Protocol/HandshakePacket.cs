@@ -15,7 +15,7 @@ public struct HandshakePacket
     /// </summary>
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)Opcode.Handshake);
+        w.WriteByte((byte)ClientOpcode.Handshake);
         w.WriteUShort(ProtocolVersion);
         w.WriteString(Ticket);
         w.WriteString(ServerId);

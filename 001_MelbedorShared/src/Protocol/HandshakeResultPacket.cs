@@ -34,7 +34,7 @@ namespace Melbedor.Shared.Protocol
         /// </summary>
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)Wire.HandshakeResult);
+            w.WriteByte((byte)ServerOpcode.HandshakeResult);
             w.WriteBool(Accepted);
 
             // A refusal ends after the reason byte. The character fields below are never sent, and

@@ -11,4 +11,7 @@ public enum ItemKind : byte
     Armor = 0,
     Weapon = 1,
     Goods = 2,
+
+    /// <summary>No single catalog: a request about all of them, such as a whole shop's stock.</summary>
+    Everything = 3,
 }

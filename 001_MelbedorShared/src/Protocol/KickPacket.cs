@@ -9,7 +9,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)Wire.Kick);
+            w.WriteByte((byte)ServerOpcode.Kick);
             // The reason travels as one byte, so DisconnectReason values must stay within 0–255.
             w.WriteByte((byte)Reason);
         }

@@ -25,4 +25,7 @@ public enum LeaderboardBoard : byte
 
     /// <summary>Global World Boss kills.</summary>
     WorldBossKills = 6,
+
+    /// <summary>Global dungeon boss kills.</summary>
+    DungeonBosses = 7,
 }

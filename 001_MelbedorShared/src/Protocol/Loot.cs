@@ -97,19 +97,6 @@ namespace Melbedor.Shared.Protocol
         };
     }
 
-    /// <summary>
-    /// Why a pickup did not happen.
-    /// </summary>
-    public enum PickupRejection : byte
-    {
-        TooFar = 1,           // the pile is not within reach
-        PileGone = 2,         // already taken or timed out
-        BagFull = 3,          // no room for the pile's contents
-        NotYourLoot = 4,      // another player's loot
-        OwnerBagOpen = 5,
-        ItemLocked = 6
-    }
-
     public struct PickupRejectedPacket
     {
         public PickupRejection Reason;
@@ -182,7 +169,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)ServerOpcode.PickupFilterState);
+            w.WriteByte((byte)ServerOpcode.LootFilterState);
             LootFilterPacket.WriteBody(ref w, Filter);
         }
 

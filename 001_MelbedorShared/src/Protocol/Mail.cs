@@ -9,26 +9,6 @@ namespace Melbedor.Shared.Protocol
     /// MailResultPacket down). One action per packet: the client names a mail and asks
     /// the server to settle it.
     /// </summary>
-    public enum MailAction : byte
-    {
-        Open = 0,        // marks the mail read
-        Claim = 1,       // detail + claim
-        AutoClaim = 2,   // settle every claimable mail at once
-        Delete = 3,
-    }
-
-    public enum MailResult : byte
-    {
-        Done = 0,
-        NotFound = 1,
-        AlreadyClaimed = 2,
-        SettledNothing = 3,  // auto-claim touched nothing
-        BagFull = 4,
-        Unreadable = 5,
-        NotYours = 6,
-        Protected = 7,
-    }
-
     public static class MailRules
     {
         public const int InboxLimit = 100;
@@ -59,7 +39,7 @@ namespace Melbedor.Shared.Protocol
     public struct MailIntentPacket
     {
         public MailAction Action;
-        public long MailId; // 0 for Action = AutoClaim
+        public long MailId; // 0 for Action = ClaimAll
 
         public void Write(ref PacketWriter w)
         {

@@ -1,5 +1,4 @@
 using Melbedor.Shared.Combat;
-using Melbedor.Shared.Delivery;
 using Melbedor.Shared.Ids;
 using Melbedor.Shared.Items;
 using Melbedor.Shared.Localization;
@@ -15,7 +14,7 @@ public struct MailBadgePacket
 
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)Opcode.MailBadge);
+        w.WriteByte((byte)ServerOpcode.MailBadge);
         // Each count is a ushort on the wire, so it ranges 0..65535. Read takes them in the same
         // order: Unread, Unclaimed, ExpiringSoon.
         w.WriteUShort(Unread);

@@ -19,7 +19,7 @@ public struct MountIntentPacket
 
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)Opcode.MountIntent);
+        w.WriteByte((byte)ClientOpcode.MountIntent);
         // Action goes out as one byte, so MountAction values must fit in 0..255.
         w.WriteByte((byte)Action);
         w.WriteUShort(Mount);

@@ -22,7 +22,7 @@ public struct MountStatePacket
 
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)Opcode.MountState);
+        w.WriteByte((byte)ServerOpcode.MountState);
         w.WriteUShort(Active);
         w.WriteUShort(Riding);
         w.WriteByte((byte)Rejection);

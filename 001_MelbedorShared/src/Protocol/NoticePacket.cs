@@ -11,7 +11,7 @@ public struct NoticePacket
 
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)Opcode.Notice);
+        w.WriteByte((byte)ServerOpcode.Notice);
         w.WriteByte((byte)Kind);
         // A null Subject goes out as an empty key.
         w.WriteString(Subject ?? "");

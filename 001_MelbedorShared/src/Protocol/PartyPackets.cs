@@ -11,7 +11,7 @@ public struct PartyIntentPacket
 
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)Opcode.PartyIntent);
+        w.WriteByte((byte)ClientOpcode.PartyIntent);
         w.WriteByte((byte)Action);
         // A null Target goes out as an empty name, for actions that name nobody.
         w.WriteString(Target ?? "");
@@ -31,7 +31,7 @@ public struct PartyInvitePacket
 
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)Opcode.PartyInvite);
+        w.WriteByte((byte)ServerOpcode.PartyInvite);
         w.WriteString(FromName ?? "");
     }
 
@@ -48,7 +48,7 @@ public struct PartyRejectedPacket
 
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)Opcode.PartyRejected);
+        w.WriteByte((byte)ServerOpcode.PartyRejected);
         w.WriteByte((byte)Reason);
     }
 
@@ -103,7 +103,7 @@ public struct PartyStatePacket
     /// </summary>
     public void WriteHeader(ref PacketWriter w)
     {
-        w.WriteByte((byte)Opcode.PartyState);
+        w.WriteByte((byte)ServerOpcode.PartyState);
         w.WriteInt(PartyId);
         w.WriteByte(MemberCount);
     }
@@ -175,7 +175,7 @@ public struct PartyApplicationsPacket
 
     public void WriteHeader(ref PacketWriter w)
     {
-        w.WriteByte((byte)Opcode.PartyApplications);
+        w.WriteByte((byte)ServerOpcode.PartyApplications);
         // Count must equal the number of WriteApplication rows that follow.
         w.WriteByte(Count);
     }

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Melbedor.Shared.Chat;
 using Melbedor.Shared.Combat;
 using Melbedor.Shared.Ids;
 using Melbedor.Shared.Pets;
@@ -19,7 +18,7 @@ public struct PetIntentPacket
 
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)Opcode.PetIntent);
+        w.WriteByte((byte)ClientOpcode.PetIntent);
         w.WriteByte((byte)Action);
         w.WriteUInt(PetId);
         w.WriteByte(Arg);
@@ -54,7 +53,7 @@ public struct PetStatePacket
 
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)Opcode.PetState);
+        w.WriteByte((byte)ServerOpcode.PetState);
         w.WriteByte((byte)Rejection);
         w.WriteByte((byte)Notice);
         w.WriteUInt(NoticePet);
@@ -171,7 +170,7 @@ public struct EntityPetPacket
 
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)Opcode.EntityPet);
+        w.WriteByte((byte)ServerOpcode.EntityPet);
         w.WriteInt(EntityId);
         w.WriteUShort(Sprite);
         // A null Name goes out as an empty string.
@@ -202,7 +201,7 @@ public struct PetStrikePacket
 
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)Opcode.PetStrike);
+        w.WriteByte((byte)ServerOpcode.PetStrike);
         w.WriteInt(Owner);
         w.WriteInt(Target);
         w.WriteByte((byte)Kind);

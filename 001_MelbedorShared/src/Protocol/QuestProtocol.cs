@@ -14,7 +14,7 @@ public struct QuestIntentPacket
 
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)Opcode.QuestIntent);
+        w.WriteByte((byte)ClientOpcode.QuestIntent);
         w.WriteByte((byte)Action);
         w.WriteUShort(QuestId);
         w.WriteByte(Choice);
@@ -45,7 +45,7 @@ public struct QuestStatePacket
         const int maxIdsPerPage = 300;
         const int maxActivePerPage = 10;
         const int maxRepeats = 60;
-        w.WriteByte((byte)Opcode.QuestState);
+        w.WriteByte((byte)ServerOpcode.QuestState);
         w.WriteByte(Page);
         w.WriteByte(PageCount);
         // At most 10 active entries go on a page, and the rest are dropped.
@@ -171,7 +171,7 @@ public struct QuestRejectedPacket
 
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)Opcode.QuestRejected);
+        w.WriteByte((byte)ServerOpcode.QuestRejected);
         w.WriteByte((byte)Action);
         w.WriteByte((byte)Reason);
         w.WriteUShort(QuestId);

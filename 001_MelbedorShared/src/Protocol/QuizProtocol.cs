@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Melbedor.Shared.Delivery;
 using Melbedor.Shared.Localization;
 
 namespace Melbedor.Shared.Protocol;
@@ -31,7 +30,7 @@ public struct QuizIntentPacket
 
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)Opcode.QuizIntent);
+        w.WriteByte((byte)ClientOpcode.QuizIntent);
         w.WriteByte((byte)Action);
         w.WriteString(NpcKey ?? "");
         w.WriteByte(Choice);
@@ -67,7 +66,7 @@ public struct QuizStatePacket
 
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)Opcode.QuizState);
+        w.WriteByte((byte)ServerOpcode.QuizState);
         w.WriteByte((byte)Phase);
         w.WriteByte((byte)Reason);
         w.WriteUShort(OpenMinute);

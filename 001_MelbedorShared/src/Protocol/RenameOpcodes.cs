@@ -9,7 +9,7 @@ public struct RenameIntentPacket
 
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)Opcode.RenameIntent);
+        w.WriteByte((byte)ClientOpcode.RenameIntent);
         // A null Name goes out as an empty string.
         w.WriteString(Name ?? "");
     }
@@ -28,7 +28,7 @@ public struct RenameResultPacket
 
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)Opcode.RenameResult);
+        w.WriteByte((byte)ServerOpcode.RenameResult);
         // The outcome goes out as one byte, ahead of the name.
         w.WriteByte((byte)Result);
         w.WriteString(Name ?? "");

@@ -7,7 +7,7 @@ public struct ReviveIntentPacket
 
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)Opcode.ReviveIntent);
+        w.WriteByte((byte)ClientOpcode.ReviveIntent);
         // The choice goes out as a single byte, so ReviveChoice values must fit in 0..255.
         w.WriteByte((byte)Choice);
     }
@@ -27,7 +27,7 @@ public struct ReviveResultPacket
 
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)Opcode.ReviveResult);
+        w.WriteByte((byte)ServerOpcode.ReviveResult);
         // The choice is carried back alongside the outcome, so the receiver can tell which option
         // the result applies to.
         w.WriteByte((byte)Choice);

@@ -16,7 +16,7 @@ public struct ScriptureIntentPacket
 
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)Opcode.ScriptureIntent);
+        w.WriteByte((byte)ClientOpcode.ScriptureIntent);
         w.WriteByte((byte)Action);
         w.WriteByte(Meridian);
     }
@@ -42,7 +42,7 @@ public struct ScriptureStatePacket
 
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)Opcode.ScriptureState);
+        w.WriteByte((byte)ServerOpcode.ScriptureState);
         w.WriteByte((byte)Result);
         // A null Opened is sent as an empty table.
         var opened = Opened ?? new ushort[0];

@@ -242,7 +242,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)Wire.ShopIntent);
+            w.WriteByte((byte)ClientOpcode.ShopIntent);
             w.WriteByte((byte)Action);
             w.WriteByte((byte)Kind);
             w.WriteUShort(ItemId);
@@ -316,7 +316,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)Wire.ShopContents);
+            w.WriteByte((byte)ServerOpcode.ShopContents);
             w.WriteString(NpcKey ?? "");
             w.WriteByte(Page);
             w.WriteByte(PageCount);
@@ -424,7 +424,7 @@ namespace Melbedor.Shared.Protocol
         /// <summary>At most 20 entries, under the usual byte-count guard.</summary>
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)Wire.BuybackList);
+            w.WriteByte((byte)ServerOpcode.BuybackList);
             // At most 20 entries, since the count is one byte.
             int count = Entries == null ? 0 : Math.Min(Entries.Count, 20);
             w.WriteByte((byte)count);
@@ -474,7 +474,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)Wire.ShopRejected);
+            w.WriteByte((byte)ServerOpcode.ShopRejected);
             w.WriteByte((byte)Action);
             w.WriteByte((byte)Reason);
         }

@@ -13,7 +13,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)Wire.SkillCast);
+            w.WriteByte((byte)ServerOpcode.SkillCast);
             w.WriteInt(CasterEntityId);
             w.WriteInt(SkillId);
             w.WriteByte((byte)Phase);
@@ -50,7 +50,7 @@ namespace Melbedor.Shared.Protocol
             // The header and the pairs are written separately so the caller can stream skills.
             // count must equal the number of WriteSkill calls that follow, and at most
             // MaxSkillsPerPacket (200).
-            w.WriteByte((byte)Wire.SkillList);
+            w.WriteByte((byte)ServerOpcode.SkillList);
             w.WriteInt(SkillPoints);
             w.WriteByte(count);
         }
@@ -83,7 +83,7 @@ namespace Melbedor.Shared.Protocol
     {
         public int SkillId;
 
-        public void Write(ref PacketWriter w) { w.WriteByte((byte)Wire.LearnSkillIntent); w.WriteInt(SkillId); }
+        public void Write(ref PacketWriter w) { w.WriteByte((byte)ClientOpcode.LearnSkillIntent); w.WriteInt(SkillId); }
         public static LearnSkillIntentPacket Read(ref PacketReader r) => new() { SkillId = r.ReadInt() };
     }
 
@@ -97,7 +97,7 @@ namespace Melbedor.Shared.Protocol
 
         public static void Write(ref PacketWriter w, int[] skillIds)
         {
-            w.WriteByte((byte)Wire.SkillBar);
+            w.WriteByte((byte)ServerOpcode.SkillBar);
             // A null bar still writes all 10 slots as 0, so the frame length never changes. A
             // longer array is cut at 10, and a shorter one is padded with 0.
             bool hasBar = skillIds != null;
@@ -126,7 +126,7 @@ namespace Melbedor.Shared.Protocol
         public static void Write(ref PacketWriter w, int[] skillIds)
         {
             // skillIds must be non-null. Slots beyond its length are sent as 0.
-            w.WriteByte((byte)Wire.SkillBarIntent);
+            w.WriteByte((byte)ClientOpcode.SkillBarIntent);
             for (int i = 0; i < SkillBarPacket.Slots; i++)
                 w.WriteInt(i < skillIds.Length ? skillIds[i] : 0);
         }
@@ -148,7 +148,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)Wire.UseSkillIntent);
+            w.WriteByte((byte)ClientOpcode.UseSkillIntent);
             w.WriteInt(SkillId);
             w.WriteInt(TargetEntityId);
         }
@@ -170,7 +170,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)Wire.SkillRejected);
+            w.WriteByte((byte)ServerOpcode.SkillRejected);
             w.WriteByte((byte)Reason);
             w.WriteInt(SkillId);
         }
@@ -200,9 +200,9 @@ namespace Melbedor.Shared.Protocol
 
         public void WriteHeader(ref PacketWriter w)
         {
-            // The tag is Wire.Skill. TargetCount must equal the WriteTarget calls that follow, at
+            // The tag is ServerOpcode.SkillResult. TargetCount must equal the WriteTarget calls that follow, at
             // most MaxTargetsPerPacket (32).
-            w.WriteByte((byte)Wire.Skill);
+            w.WriteByte((byte)ServerOpcode.SkillResult);
             w.WriteInt(CasterEntityId);
             w.WriteInt(SkillId);
             w.WriteByte(SkillLevel);

@@ -401,6 +401,10 @@ namespace Melbedor.Shared.Protocol
         StrengthTooLow = 4,
         AgilityTooLow = 5,
         BagNotFound = 6,
+        BagFull = 7,
+        NotEnoughGems = 8,
+        ClassRefused = 9,
+        VaultLocked = 10,
     }
 
     /// <summary>
@@ -414,7 +418,7 @@ namespace Melbedor.Shared.Protocol
         public void Write(ref PacketWriter w)
         {
             // Accepted and refusals share this opcode, and Reason = Accepted is the success case.
-            w.WriteByte((byte)ServerOpcode.EquipResult);
+            w.WriteByte((byte)ServerOpcode.EquipRejected);
             w.WriteByte((byte)Reason);
             w.WriteByte(Slot);
         }
@@ -441,7 +445,7 @@ namespace Melbedor.Shared.Protocol
         public static void WriteHeader(ref PacketWriter w, byte bagCapacity, byte bagCount,
             long gold, long gems)
         {
-            w.WriteByte((byte)ServerOpcode.Inventory);
+            w.WriteByte((byte)ServerOpcode.InventorySnapshot);
             w.WriteByte(bagCapacity);
             w.WriteByte(bagCount);
             w.WriteLong(gold);
@@ -721,7 +725,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)ServerOpcode.LeaderboardResult);
+            w.WriteByte((byte)ServerOpcode.Leaderboard);
             w.WriteByte((byte)Board);
             w.WriteByte(Page);
             w.WriteByte(PageCount);

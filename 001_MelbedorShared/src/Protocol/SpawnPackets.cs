@@ -49,7 +49,7 @@ public struct EntitySpawnPacket
     /// </summary>
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)ServerPacket.EntitySpawn);
+        w.WriteByte((byte)ServerOpcode.EntitySpawn);
         w.WriteInt(EntityId);
         w.WriteByte((byte)Kind);
         w.WriteUShort(ArchetypeId);
@@ -129,7 +129,7 @@ public struct EntityDespawnPacket
     public int EntityId;
     public DespawnReason Reason;
 
-    public void Write(ref PacketWriter w) { w.WriteByte((byte)ServerPacket.EntityDespawn); w.WriteInt(EntityId); w.WriteByte((byte)Reason); }
+    public void Write(ref PacketWriter w) { w.WriteByte((byte)ServerOpcode.EntityDespawn); w.WriteInt(EntityId); w.WriteByte((byte)Reason); }
 
     public static EntityDespawnPacket Read(ref PacketReader r) => new()
     {
@@ -157,7 +157,7 @@ public struct EntityStateBatchPacket
     /// </summary>
     public static void WriteHeader(ref PacketWriter w, uint tick, byte count)
     {
-        w.WriteByte((byte)ServerPacket.EntityStateBatch);
+        w.WriteByte((byte)ServerOpcode.EntityStateBatch);
         w.WriteUInt(tick);
         w.WriteByte(count);
     }

@@ -34,7 +34,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)Wire.StorageIntent);
+            w.WriteByte((byte)ClientOpcode.StorageIntent);
             w.WriteByte((byte)Action);
             w.WriteByte(Slot);
             w.WriteUShort(Quantity);
@@ -59,7 +59,7 @@ namespace Melbedor.Shared.Protocol
     {
         public static void WriteHeader(ref PacketWriter w, StorageRejection result, byte capacity, byte count)
         {
-            w.WriteByte((byte)Wire.StorageSnapshot);
+            w.WriteByte((byte)ServerOpcode.StorageSnapshot);
             // A refusal rides in the snapshot header, alongside the current capacity and item
             // count.
             w.WriteByte((byte)result);

@@ -1,7 +1,7 @@
 namespace Melbedor.Shared.Protocol
 {
     /// <summary>
-    /// Swaps a carried bag for the equipped one (<c>ClientMessage.SwapBagIntent</c>, SRD §10.5).
+    /// Swaps a carried bag for the equipped one (<c>ClientOpcode.SwapBagIntent</c>, SRD §10.5).
     /// <c>From</c> is the carried entry's slot; <c>To</c> the bag slot to trade with. The server
     /// validates both and does the exchange.
     /// </summary>
@@ -16,7 +16,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)ClientMessage.SwapBagIntent);
+            w.WriteByte((byte)ClientOpcode.SwapBagIntent);
             w.WriteByte(From);
             w.WriteByte(To);
         }

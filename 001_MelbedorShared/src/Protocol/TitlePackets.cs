@@ -11,7 +11,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)Wire.TitleIntent);
+            w.WriteByte((byte)ClientOpcode.TitleIntent);
             w.WriteByte((byte)Action);
             w.WriteUShort(Title);
             // Always exactly three pick bytes. Null or short arrays are padded with 0, and extras
@@ -50,7 +50,7 @@ namespace Melbedor.Shared.Protocol
         /// <summary>At most 32 titles are written.</summary>
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)Wire.TitleState);
+            w.WriteByte((byte)ServerOpcode.TitleState);
             w.WriteUShort(Active);
             w.WriteByte((byte)Rejection);
             // At most 32 titles, since the count is one byte.
@@ -101,7 +101,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)Wire.EntityTitle);
+            w.WriteByte((byte)ServerOpcode.EntityTitle);
             w.WriteInt(EntityId);
             w.WriteUShort(Title);
         }

@@ -67,7 +67,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)Wire.TradeIntent);
+            w.WriteByte((byte)ClientOpcode.TradeIntent);
             w.WriteByte((byte)Action);
             w.WriteString(TargetName ?? "");
             w.WriteLong(Gold);
@@ -122,7 +122,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)Wire.TradeInvite);
+            w.WriteByte((byte)ServerOpcode.TradeInvite);
             w.WriteString(FromName ?? "");
         }
 
@@ -147,7 +147,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)Wire.TradeState);
+            w.WriteByte((byte)ServerOpcode.TradeState);
             w.WriteString(PartnerName ?? "");
             w.WriteByte((byte)Flags);
             w.WriteLong(MyGold);
@@ -253,7 +253,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)Wire.TradeClosed);
+            w.WriteByte((byte)ServerOpcode.TradeClosed);
             w.WriteByte((byte)Reason);
             w.WriteByte((byte)Detail);
             // A null partner name is sent as empty.
@@ -276,7 +276,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)Wire.TradeRejected);
+            w.WriteByte((byte)ServerOpcode.TradeRejected);
             w.WriteByte((byte)Reason);
             // A null subject is sent as empty.
             w.WriteString(Subject ?? "");

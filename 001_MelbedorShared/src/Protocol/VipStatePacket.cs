@@ -18,7 +18,7 @@ namespace Melbedor.Shared.Protocol
 
         public void Write(ref PacketWriter w)
         {
-            w.WriteByte((byte)Wire.VipState);
+            w.WriteByte((byte)ServerOpcode.VipState);
             w.WriteByte(Level);
             w.WriteUShort(FreeTeleportsLeft);
             w.WriteByte(RevivesLeft);
@@ -38,7 +38,7 @@ namespace Melbedor.Shared.Protocol
         /// <summary>
         /// The frame is just the Wire tag, and Read consumes nothing.
         /// </summary>
-        public void Write(ref PacketWriter w) => w.WriteByte((byte)Wire.RequestZoneList);
+        public void Write(ref PacketWriter w) => w.WriteByte((byte)ClientOpcode.RequestZoneList);
 
         public static RequestZoneListPacket Read(ref PacketReader r) => new();
     }

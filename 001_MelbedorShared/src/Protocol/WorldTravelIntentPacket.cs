@@ -17,7 +17,7 @@ public struct WorldTravelIntentPacket
 
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)ClientMessage.WorldTravelIntent);
+        w.WriteByte((byte)ClientOpcode.WorldTravelIntent);
         w.WriteByte(Realm);
         w.WriteUShort(Node);
         // A null key is sent as an empty string, so the reader gets "" rather than null when the

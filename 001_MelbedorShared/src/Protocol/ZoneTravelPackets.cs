@@ -16,7 +16,7 @@ public struct ZoneListPacket
     public static void WriteHeader(ref PacketWriter w, string mapKey, string mapDisplayName,
         ushort currentIndex, byte count)
     {
-        w.WriteByte((byte)ServerMessage.ZoneList);
+        w.WriteByte((byte)ServerOpcode.ZoneList);
         // Map keys are content references, so the client must resolve the same map even if its
         // display name is translated differently on that machine.
         w.WriteString(mapKey);
@@ -60,7 +60,7 @@ public struct ChangeZoneIntentPacket
 
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)ClientMessage.ChangeZone);
+        w.WriteByte((byte)ClientOpcode.ChangeZone);
         w.WriteUShort(ZoneIndex);
     }
 
@@ -80,7 +80,7 @@ public struct ZoneChangedPacket
 
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)ServerMessage.ZoneChanged);
+        w.WriteByte((byte)ServerOpcode.ZoneChanged);
         w.WriteString(MapKey);
         w.WriteString(MapDisplayName);
         w.WriteUShort(ZoneIndex);
@@ -110,7 +110,7 @@ public struct TravelRejectedPacket
 
     public void Write(ref PacketWriter w)
     {
-        w.WriteByte((byte)ServerMessage.TravelRejected);
+        w.WriteByte((byte)ServerOpcode.TravelRejected);
         w.WriteByte((byte)Reason);
         w.WriteUShort(ZoneIndex);
     }

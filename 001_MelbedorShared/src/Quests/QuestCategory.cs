@@ -17,4 +17,6 @@ public enum QuestCategory : byte
     Daily = 2,
 
     Event = 3,
+
+    LeagueHunt = 4,
 }

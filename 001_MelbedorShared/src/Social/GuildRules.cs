@@ -126,10 +126,10 @@ namespace Melbedor.Shared.Social
 
         public static bool CanRegisterWar(GuildRank rank) => rank == GuildRank.President;
         /// <summary>
-        /// Relies on GuildRank order: every rank above ViceOfficer also passes.
+        /// Relies on GuildRank order: every rank above Officer also passes.
         /// </summary>
-        public static bool CanInvite(GuildRank rank) => rank >= GuildRank.ViceOfficer;
-        public static bool CanKick(GuildRank rank) => rank >= GuildRank.ViceOfficer;
+        public static bool CanInvite(GuildRank rank) => rank >= GuildRank.Officer;
+        public static bool CanKick(GuildRank rank) => rank >= GuildRank.Officer;
         public static bool CanDisband(GuildRank rank) => rank == GuildRank.President;
         public static bool CanPromote(GuildRank rank) => rank == GuildRank.President;
     }

@@ -403,7 +403,7 @@ public sealed partial class MelbedorClient : MonoBehaviour
         _zoneBoard.Forget();
         _floating.Clear();
         _social.BeginParty(0);
-        _social.SetGuild(0, "", 0, Melbedor.Shared.Social.GuildRank.Recruit, 0, "");
+        _social.SetGuild(0, "", 0, Melbedor.Shared.Social.GuildRank.Member, 0, "");
         _social.ClearPartyInvite();
         _social.ClearGuildInvite();
         _duelOpponentId = 0;

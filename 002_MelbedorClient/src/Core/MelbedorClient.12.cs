@@ -329,7 +329,7 @@ namespace Melbedor.Client.Core
             // The spot is marked picked locally before the intent is sent, without waiting for any
             // reply.
             _questSpots.MarkPicked(questId, spot, respawn);
-            SendQuestIntent(QuestAction.GatherSpot, questId, spot);
+            SendQuestIntent(QuestAction.Gather, questId, spot);
             // true tells the caller that a gather intent was sent for this position.
             return true;
         }

@@ -307,9 +307,9 @@ namespace Melbedor.Client.Core
         {
             switch (reason)
             {
-                case PkRejection.NonPkZone: return Loc.T("Ở đây không đánh người chơi được.");
+                case PkRejection.ForbiddenHere: return Loc.T("Ở đây không đánh người chơi được.");
                 case PkRejection.SameFaction: return Loc.T("Không đánh được người cùng phe.");
-                case PkRejection.EscortProtected: return Loc.T("Không đánh người mình đang hộ tống.");
+                case PkRejection.OwnEscort: return Loc.T("Không đánh người mình đang hộ tống.");
                 case PkRejection.SameGuild: return Loc.T("Không đánh được người cùng bang.");
                 default: return Loc.T("Server từ chối đòn đánh.");
             }
@@ -319,12 +319,12 @@ namespace Melbedor.Client.Core
         {
             switch (reason)
             {
-                case EquipRejection.SlotEmpty: return Loc.T("Ô đó không có gì.");
+                case EquipRejection.EmptySlot: return Loc.T("Ô đó không có gì.");
                 case EquipRejection.LevelTooLow: return Loc.T("Chưa đủ cấp để mặc món này.");
                 case EquipRejection.BagFull: return Loc.T("Túi đầy — không có chỗ cho món vừa cởi.");
                 case EquipRejection.NotEnoughGems: return Loc.T("Không đủ ngọc để mở thêm ô túi.");
                 case EquipRejection.ClassRefused: return Loc.T("Nghề của bạn không cầm được loại vũ khí này.");
-                case EquipRejection.ArmorClassRefused: return Loc.T("Nghề của bạn không mặc được loại giáp này.");
+                case EquipRejection.NotWayGear: return Loc.T("Nghề của bạn không mặc được loại giáp này.");
                 case EquipRejection.VaultLocked: return Loc.T("Rương đang khoá — nhập mật khẩu rương để bỏ đồ.");
                 default: return Loc.T("Server từ chối.");
             }

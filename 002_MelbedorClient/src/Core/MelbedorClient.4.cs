@@ -51,7 +51,7 @@ namespace Melbedor.Client.Core
                 return;
             }
             // A current revenge target, a dodged hit or a held focus all keep the present target.
-            if (_autoFight.AvengeId != 0 || (flags & AttackFlags.Dodged) != 0 || FocusHolds)
+            if (_autoFight.AvengeId != 0 || (flags & AttackFlags.Missed) != 0 || FocusHolds)
             {
                 return; // đang trả đũa / né được / giữ mục tiêu — không cướp mục tiêu
             }
@@ -222,7 +222,7 @@ namespace Melbedor.Client.Core
                 : null;
             // Self-targeted cast skills aim at our own id. An unknown skill gives a null level, so
             // it aims at the current target.
-            int aim = level is { Target: SkillTarget.Self, Reach: SkillReach.Cast }
+            int aim = level is { Target: SkillTarget.Self, Reach: SkillReach.Single }
                 ? _myEntityId : _targetEntityId;
             SendUseSkill(pick.SkillId, aim);
             _autoFight.NoteCast(pick.SkillId, now);
@@ -590,7 +590,7 @@ namespace Melbedor.Client.Core
             long offerGems;
             if (_trade.TakeOffer(out offerSlots, out offerWares, out offerGems))
             {
-                SendTradeIntent(TradeAction.Offer, "", offerSlots, offerGems, offerWares);
+                SendTradeIntent(TradeAction.SetOffer, "", offerSlots, offerGems, offerWares);
             }
             TradeAction send = _trade.TakeAction();
             if (send != TradeAction.None)
@@ -743,33 +743,33 @@ namespace Melbedor.Client.Core
                 case NpcFunction.ClassAdvance:
                     if (me != null) _classAdvance.Open(me.Faction, me.BaseClass, me.Level);
                     break;
-                case NpcFunction.ShopExchange:
+                case NpcFunction.Shop:
                     _npcAtPanels = talked;
                     _npcRemote = false;
                     if (_npcDialog.PickedStorage)
                     {
                         _storageAsked = true;
-                        SendStorageIntent(StorageAction.List);
+                        SendStorageIntent(StorageAction.Open);
                     }
                     else
-                        SendShopIntent(_npcDialog.PickedExchange ? ShopAction.ListExchange : ShopAction.ListBuy);
+                        SendShopIntent(_npcDialog.PickedExchange ? ShopAction.OpenExchange : ShopAction.Open);
                     break;
-                case NpcFunction.BlacksmithRepair:
+                case NpcFunction.Blacksmith:
                     _npcAtPanels = talked;
                     _npcRemote = false;
                     _smith.ShowTabs = true; // gặp thợ: hiện các tab
                     _smith.Open(_npcDialog.PickedRepair);
                     break;
-                case NpcFunction.RequestDungeon:
+                case NpcFunction.Dungeon:
                     SendDungeonIntent(_npcDialog.PickedQuestId, _npcDialog.PickedHard);
                     break;
-                case NpcFunction.TestYourWisdom:
+                case NpcFunction.Quiz:
                     SendQuizIntent(QuizAction.Start, talked != null ? talked.Key : "", 0, 0);
                     break;
                 case NpcFunction.Event:
                     OpenEventPanel(_npcDialog.PickedEventId, talked);
                     break;
-                case NpcFunction.QuestAccept:
+                case NpcFunction.Quest:
                     if (me != null && QuestCatalog.IsLoaded && QuestCatalog.Current.TryGetById(_npcDialog.PickedQuestId, out QuestDefinition quest))
                     {
                         _npcAtPanels = talked;
@@ -799,16 +799,16 @@ namespace Melbedor.Client.Core
                 // Slots are sent as bytes, so slot indices must fit 0–255.
                 if (_storage.TakeDeposit(out int depositBagSlot)) SendStorageIntent(StorageAction.Deposit, (byte)depositBagSlot);
                 if (_storage.TakeWithdraw(out int withdrawStorageSlot)) SendStorageIntent(StorageAction.Withdraw, (byte)withdrawStorageSlot);
-                if (_storage.TakeBuySlot()) SendStorageIntent(StorageAction.PurchaseSlot);
+                if (_storage.TakeBuySlot()) SendStorageIntent(StorageAction.BuySlot);
                 if (_storage.TakeSort()) SendStorageIntent(StorageAction.Sort);
             }
 
             if (_shop.TakeBuy(out ShopEntry entry, out int amount))
             {
-                if (entry.Currency == ShopCurrency.SkillPoint)
+                if (entry.Currency == ShopCurrency.Material)
                 {
                     // Đổi bằng điểm, không phải hàng bán.
-                    SendShopIntent(ShopAction.Redeem, kind: entry.Kind, itemId: entry.ItemId);
+                    SendShopIntent(ShopAction.Exchange, kind: entry.Kind, itemId: entry.ItemId);
                 }
                 else
                     SendShopIntent(ShopAction.Buy, kind: entry.Kind, itemId: entry.ItemId, amount: amount, currency: entry.Currency);

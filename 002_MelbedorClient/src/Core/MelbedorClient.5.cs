@@ -235,7 +235,7 @@ namespace Melbedor.Client.Core
             // not docked is used up here and never sent.
             int give = _sheet.TakeBagDeposit();
             if (docked && give >= 0)
-                SendStorageIntent(StorageAction.DepositItem, (byte)give);
+                SendStorageIntent(StorageAction.Deposit, (byte)give);
         }
 
         /// <summary>
@@ -535,7 +535,7 @@ namespace Melbedor.Client.Core
                     SendRequestPlayerInfoByName(who);
                     break;
                 case 11: _chatPanel.BeginWhisper(_chatLog, who); break;
-                case 12: SendPartyIntent(PartyAction.TransferLeader, who); break;
+                case 12: SendPartyIntent(PartyAction.SetLeader, who); break;
                 case 13: SendPartyIntent(PartyAction.Kick, who); break;
             }
         }

@@ -11,7 +11,6 @@ using Melbedor.Client.View.World;
 using Melbedor.Shared.Combat;
 using Melbedor.Shared.Items;
 using Melbedor.Shared.Protocol;
-using Melbedor.Shared.Protocol.Wire;
 using Melbedor.Shared.Skills;
 using Melbedor.Shared.Mounts;
 namespace Melbedor.Client.Core
@@ -55,7 +54,7 @@ namespace Melbedor.Client.Core
                 case PlayerAction.PartyTogether: SendPartyIntent((PartyAction)MenuMateLeader, who); ShowNotice(Melbedor.Shared.Localization.Loc.T("Đã ngỏ lời đi chung đội với ") + who + "."); break;
                 case PlayerAction.InviteParty: SendPartyIntent(PartyAction.Invite, who); ShowNotice(Melbedor.Shared.Localization.Loc.T("Đã gửi lời mời tổ đội tới ") + who + "."); break;
                 case PlayerAction.InviteGuild: SendGuildIntent(GuildAction.Invite, who); break;
-                case PlayerAction.ApplyParty: SendPartyIntent(PartyAction.InvitePlayer, who); ShowNotice(Melbedor.Shared.Localization.Loc.T("Đã gửi lời xin vào đội của ") + who + "."); break;
+                case PlayerAction.ApplyParty: SendPartyIntent(PartyAction.Apply, who); ShowNotice(Melbedor.Shared.Localization.Loc.T("Đã gửi lời xin vào đội của ") + who + "."); break;
                 case PlayerAction.Trade: SendTradeIntent(TradeAction.Invite, who); ShowNotice(Melbedor.Shared.Localization.Loc.T("Đã gửi lời mời giao dịch tới ") + who + "."); break;
                 case PlayerAction.Duel: SendDuelIntent(DuelAction.Invite, who); ShowNotice(Melbedor.Shared.Localization.Loc.T("Đã gửi lời khiêu chiến tới ") + who + "."); break;
                 case PlayerAction.Befriend: SendFriendIntent(FriendAction.Invite, who); ShowNotice(Melbedor.Shared.Localization.Loc.T("Đã gửi lời mời kết bạn tới ") + who + "."); break;
@@ -79,18 +78,18 @@ namespace Melbedor.Client.Core
             NoticeBoard.Action noticeAction; bool accepted; string noticeWho;
             if (_notices.TakeAnswer(out noticeAction, out accepted, out noticeWho))
             {
-                if (noticeAction == NoticeBoard.Action.DuelInvite) SendDuelIntent(accepted ? DuelAction.Accept : DuelAction.Refuse, noticeWho);
-                if (noticeAction == NoticeBoard.Action.TradeInvite) SendTradeIntent(accepted ? TradeAction.Accept : TradeAction.Refuse, noticeWho);
+                if (noticeAction == NoticeBoard.Action.DuelInvite) SendDuelIntent(accepted ? DuelAction.Accept : DuelAction.Decline, noticeWho);
+                if (noticeAction == NoticeBoard.Action.TradeInvite) SendTradeIntent(accepted ? TradeAction.Accept : TradeAction.Decline, noticeWho);
                 if (noticeAction == NoticeBoard.Action.PartyInvite)
                 {
                     // The answer carries no name; the pending invite is then cleared locally so it
                     // is not answered twice.
-                    SendPartyIntent(accepted ? PartyAction.Accept : PartyAction.Refuse, "");
+                    SendPartyIntent(accepted ? PartyAction.Accept : PartyAction.Decline, "");
                     _social.ClearPartyInvite();
                 }
                 else if (noticeAction == NoticeBoard.Action.GuildInvite)
                 {
-                    SendGuildIntent(accepted ? GuildAction.Accept : GuildAction.Refuse, "");
+                    SendGuildIntent(accepted ? GuildAction.Accept : GuildAction.Decline, "");
                     _social.ClearGuildInvite();
                 }
             }
@@ -309,16 +308,16 @@ namespace Melbedor.Client.Core
             switch (rejection)
             {
                 case MountRejection.NoMount: return Melbedor.Shared.Localization.Loc.T("Bạn chưa có toạ kỵ nào còn hạn — mua thẻ ở Thần Y hoặc Tiệm Tạp Hóa.");
-                case MountRejection.TooWeakened: return Melbedor.Shared.Localization.Loc.T("Đang nằm gục thì không lên thú được.");
-                case MountRejection.InCombat: return Melbedor.Shared.Localization.Loc.T("Vừa ra đòn — chờ một lát mới lên thú được.");
-                case MountRejection.Expired: return Melbedor.Shared.Localization.Loc.T("Con thú này đã hết hạn.");
-                case MountRejection.NoFragments: return Melbedor.Shared.Localization.Loc.T("Chưa đủ Mảnh Toạ Kỵ để ghép con này.");
-                case MountRejection.NotReforgeable: return Melbedor.Shared.Localization.Loc.T("Con này không ghép được bằng mảnh.");
+                case MountRejection.Dead: return Melbedor.Shared.Localization.Loc.T("Đang nằm gục thì không lên thú được.");
+                case MountRejection.JustAttacked: return Melbedor.Shared.Localization.Loc.T("Vừa ra đòn — chờ một lát mới lên thú được.");
+                case MountRejection.NotOwned: return Melbedor.Shared.Localization.Loc.T("Con thú này đã hết hạn.");
+                case MountRejection.NotEnoughFragments: return Melbedor.Shared.Localization.Loc.T("Chưa đủ Mảnh Toạ Kỵ để ghép con này.");
+                case MountRejection.CannotForge: return Melbedor.Shared.Localization.Loc.T("Con này không ghép được bằng mảnh.");
                 case MountRejection.BookFull: return Melbedor.Shared.Localization.Loc.T("Sổ toạ kỵ đã đầy — không nhận thêm con mới được (mảnh vẫn còn nguyên).");
-                case MountRejection.NoGold: return Melbedor.Shared.Localization.Loc.T("Không đủ vàng để tẩy luyện.");
-                case MountRejection.NoGems: return Melbedor.Shared.Localization.Loc.T("Không đủ ngọc.");
-                case MountRejection.LockCap: return Melbedor.Shared.Localization.Loc.T("Khoá quá số dòng cho phép — phải chừa ít nhất một dòng để luyện.");
-                case MountRejection.AllOpen: return Melbedor.Shared.Localization.Loc.T("Con này đã mở đủ dòng tẩy luyện.");
+                case MountRejection.NotEnoughGold: return Melbedor.Shared.Localization.Loc.T("Không đủ vàng để tẩy luyện.");
+                case MountRejection.NotEnoughGems: return Melbedor.Shared.Localization.Loc.T("Không đủ ngọc.");
+                case MountRejection.BadLocks: return Melbedor.Shared.Localization.Loc.T("Khoá quá số dòng cho phép — phải chừa ít nhất một dòng để luyện.");
+                case MountRejection.LinesFull: return Melbedor.Shared.Localization.Loc.T("Con này đã mở đủ dòng tẩy luyện.");
             }
             return "";
         }
@@ -335,7 +334,7 @@ namespace Melbedor.Client.Core
         /// <summary>
         /// Mount and Dismount send mount 0, leaving the server to use the active mount.
         /// </summary>
-        void ToggleMount() => SendMountIntent(_mountRiding != 0 ? MountAction.Dismount : MountAction.Mount, 0);
+        void ToggleMount() => SendMountIntent(_mountRiding != 0 ? MountAction.Dismount : MountAction.Ride, 0);
 
         void TickMount()   // K mounts, or brings you down from one
         {
@@ -420,22 +419,22 @@ namespace Melbedor.Client.Core
             MountAction action; ushort mount, option;
             if (!_mountPanel.TakeRequest(out action, out mount, out option)) return;
             if (action == MountAction.Dismount) { SendMountIntent(MountAction.Dismount, 0); return; }
-            if (action == MountAction.Have)
-            { SendMountIntent(MountAction.Have, 0); return; }
-            if (action == MountAction.Refine || action == MountAction.LockOn
-                || action == MountAction.Unlock || action == MountAction.Reforge)
+            if (action == MountAction.Unselect)
+            { SendMountIntent(MountAction.Unselect, 0); return; }
+            if (action == MountAction.Refine || action == MountAction.SetLocks
+                || action == MountAction.Unlock || action == MountAction.Forge)
             { SendMountIntent(action, mount, option); return; }
             // Picking another mount activates it first, then mounts if not already riding; both
             // intents go out in that order.
-            if (mount != _mountActive) SendMountIntent(MountAction.Activate, mount);
-            if (_mountRiding == 0) SendMountIntent(MountAction.Mount, 0);
+            if (mount != _mountActive) SendMountIntent(MountAction.Select, mount);
+            if (_mountRiding == 0) SendMountIntent(MountAction.Ride, 0);
         }
 
         void SendHandshake(string ticket, long characterId)
         {
             var w = new PacketWriter(_sendBuffer);
             // ViewRadius is clamped into the ushort range the packet field holds.
-            new HandshakePacket { ProtocolVersion = WireVersion.Current, Ticket = ticket, ServerId = ServerId, CharacterId = characterId, ViewRadius = (ushort)Mathf.Clamp(ViewRadius, 0, ushort.MaxValue) }.Write(ref w);
+            new HandshakePacket { ProtocolVersion = ProtocolInfo.Version, Ticket = ticket, ServerId = ServerId, CharacterId = characterId, ViewRadius = (ushort)Mathf.Clamp(ViewRadius, 0, ushort.MaxValue) }.Write(ref w);
             _transport.AcceptPlaintext = true;
             _transport.SendHandshake(w.Written());
         }
@@ -446,7 +445,7 @@ namespace Melbedor.Client.Core
             // At most one ping per second.
             _nextPingTime = Time.time + 1f;
             var w = new PacketWriter(_sendBuffer);
-            w.WriteByte((byte)MessageType.Ping);
+            w.WriteByte((byte)ClientOpcode.Ping);
             // The payload carries wall-clock milliseconds, while the local stamp below uses
             // realtime since startup.
             w.WriteLong(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());

@@ -13,12 +13,12 @@ using Melbedor.Shared.Localization;
 using Melbedor.Client.Config;
 using Melbedor.Shared.Ids;
 using Melbedor.Client.Net;
-using Melbedor.Shared.Progression;
 using Melbedor.Client.Settings;
 using Melbedor.Client.View.Canvas;
 using Melbedor.Client.View.Social;
 using Melbedor.Client.View.World;
 using Melbedor.Shared.Protocol;
+using DisconnectReason = Melbedor.Shared.Protocol.DisconnectReason;
 using Melbedor.Shared.Skills;
 
 namespace Melbedor.Client.Core
@@ -213,7 +213,7 @@ namespace Melbedor.Client.Core
                 else if (failure != null && failure.Is("invalid_token"))
                 {
                     // Token đã hết giá trị: thả nhanh về đăng nhập, không giữ người chơi treo tới hết ân hạn.
-                    RejectReconnect(DisconnectReason.InvalidTicket);
+                    RejectReconnect(DisconnectReason.BadTicket);
                 }
                 yield break;
             }
@@ -430,7 +430,7 @@ namespace Melbedor.Client.Core
             try
             {
                 var writer = new PacketWriter(_sendBuffer);
-                writer.WriteByte((byte)C2S.Leave);
+                writer.WriteByte((byte)ClientOpcode.Leave);
                 _transport.SendReliable(writer.Written());
                 _transport.Flush();
             }
@@ -456,8 +456,8 @@ namespace Melbedor.Client.Core
             return reason switch
             {
                 PickupRejection.BagFull => Melbedor.Shared.Localization.Loc.T("Túi đầy — đồ đã rơi xuống đất. Bỏ bớt một món rồi nhặt lại."),
-                PickupRejection.OutOfRange => Melbedor.Shared.Localization.Loc.T("Đứng gần hơn mới nhặt được."),
-                PickupRejection.TooFarAway => Melbedor.Shared.Localization.Loc.T("Không còn gì ở đó nữa."),
+                PickupRejection.TooFar => Melbedor.Shared.Localization.Loc.T("Đứng gần hơn mới nhặt được."),
+                PickupRejection.Gone => Melbedor.Shared.Localization.Loc.T("Không còn gì ở đó nữa."),
                 _ => Melbedor.Shared.Localization.Loc.T("Không nhặt được.")
             };
         }
@@ -466,8 +466,8 @@ namespace Melbedor.Client.Core
         /// Gửi yêu cầu mua/bán tới shop đang mở. Server tự đối chiếu dòng shop đó có đúng thứ ấy không.
         /// </summary>
         private void SendShopIntent(ShopAction action,
-            ItemKind kind = ItemKind.Item, ushort itemId = 0, byte bagSlot = 0,
-            int quantity = 1, ShopCurrency payWith = ShopCurrency.Coin)
+            ItemKind kind = ItemKind.Goods, ushort itemId = 0, byte bagSlot = 0,
+            int quantity = 1, ShopCurrency payWith = ShopCurrency.Gold)
         {
             if (_myEntityId == 0)
             {
@@ -635,7 +635,7 @@ namespace Melbedor.Client.Core
                 return;
             }
             // Vừa gửi lệnh trả nhiệm vụ: chờ phần thưởng trong 3 giây tới
-            if (action == QuestAction.Complete)
+            if (action == QuestAction.Submit)
             {
                 // The window is opened before the packet is sent, so a reward that arrives quickly
                 // still falls inside it.
@@ -715,16 +715,16 @@ namespace Melbedor.Client.Core
                 FriendRejection.Self => Melbedor.Shared.Localization.Loc.T("Không tự kết bạn với chính mình được."),
                 FriendRejection.AlreadyFriends => Melbedor.Shared.Localization.Loc.T("Hai người đã là bạn rồi."),
                 FriendRejection.AlreadyInvited => Melbedor.Shared.Localization.Loc.T("Đã mời người này rồi, đang chờ họ trả lời."),
-                FriendRejection.NoInvitation => Melbedor.Shared.Localization.Loc.T("Không còn lời mời nào với người này."),
-                FriendRejection.YourListFull => Melbedor.Shared.Localization.Loc.T("Danh sách bạn đã đầy (") + 50 + Melbedor.Shared.Localization.Loc.T("). Xoá bớt rồi thử lại."),
-                FriendRejection.TheirListFull => Melbedor.Shared.Localization.Loc.T("Danh sách bạn của người kia đã đầy."),
-                FriendRejection.TooManyInvitations => Melbedor.Shared.Localization.Loc.T("Đang có quá nhiều lời mời chờ trả lời (") + 20 + ").",
-                FriendRejection.InvalidName => Melbedor.Shared.Localization.Loc.T("Tên không hợp lệ."),
+                FriendRejection.NoRequest => Melbedor.Shared.Localization.Loc.T("Không còn lời mời nào với người này."),
+                FriendRejection.ListFull => Melbedor.Shared.Localization.Loc.T("Danh sách bạn đã đầy (") + 50 + Melbedor.Shared.Localization.Loc.T("). Xoá bớt rồi thử lại."),
+                FriendRejection.TargetListFull => Melbedor.Shared.Localization.Loc.T("Danh sách bạn của người kia đã đầy."),
+                FriendRejection.TooManyPending => Melbedor.Shared.Localization.Loc.T("Đang có quá nhiều lời mời chờ trả lời (") + 20 + ").",
+                FriendRejection.NameInvalid => Melbedor.Shared.Localization.Loc.T("Tên không hợp lệ."),
                 FriendRejection.AlreadyBlocked => Melbedor.Shared.Localization.Loc.T("Đã chặn người này rồi."),
                 FriendRejection.NotBlocked => Melbedor.Shared.Localization.Loc.T("Người này không có trong sổ chặn."),
-                FriendRejection.YourBlockListFull => Melbedor.Shared.Localization.Loc.T("Sổ chặn đã đầy (") + 50 + Melbedor.Shared.Localization.Loc.T("). Bỏ chặn bớt rồi thử lại."),
-                FriendRejection.NotPartyInvitation => Melbedor.Shared.Localization.Loc.T("Người này không nhận lời mời của bạn."),
-                FriendRejection.OppositeFaction => Melbedor.Shared.Localization.Loc.T("Không thể kết bạn với người khác phe."),
+                FriendRejection.BlockListFull => Melbedor.Shared.Localization.Loc.T("Sổ chặn đã đầy (") + 50 + Melbedor.Shared.Localization.Loc.T("). Bỏ chặn bớt rồi thử lại."),
+                FriendRejection.Blocked => Melbedor.Shared.Localization.Loc.T("Người này không nhận lời mời của bạn."),
+                FriendRejection.OtherFaction => Melbedor.Shared.Localization.Loc.T("Không thể kết bạn với người khác phe."),
                 _ => Melbedor.Shared.Localization.Loc.T("Không làm được.")
             };
         }
@@ -737,7 +737,7 @@ namespace Melbedor.Client.Core
                 return;
             }
             var writer = new PacketWriter(_sendBuffer);
-            writer.WriteByte((byte)C2S.SortBag);
+            writer.WriteByte((byte)ClientOpcode.SortBag);
             _transport.SendReliable(writer.Written());
         }
 
@@ -775,7 +775,7 @@ namespace Melbedor.Client.Core
                 return;
             }
             var writer = new PacketWriter(_sendBuffer);
-            writer.WriteByte((byte)C2S.BuyBagSlot);
+            writer.WriteByte((byte)ClientOpcode.BuyBagSlot);
             _transport.SendReliable(writer.Written());
         }
 
@@ -783,15 +783,15 @@ namespace Melbedor.Client.Core
         {
             switch (kind)
             {
-                case NoticeKind.GuildLeft:
-                case NoticeKind.GuildKicked:
+                case NoticeKind.GuildDisbanded:
+                case NoticeKind.KickedFromGuild:
                     _notices.Add(Melbedor.Shared.Localization.Loc.T("Thông báo"), Melbedor.Shared.Localization.Loc.T("Bạn đã rời khỏi bang ") + subject + ".");
                     break;
-                case NoticeKind.PartyLeft:
-                case NoticeKind.PartyKicked:
+                case NoticeKind.PartyDisbanded:
+                case NoticeKind.KickedFromParty:
                     _notices.Add(Melbedor.Shared.Localization.Loc.T("Thông báo"), Melbedor.Shared.Localization.Loc.T("Bạn đã rời khỏi tổ đội."));
                     break;
-                case NoticeKind.ZoneLocked:
+                case NoticeKind.GuildEventLocked:
                     // If subject does not parse, ch is 0 and the notice is still added. NoticeKind
                     // values not listed here add nothing.
                     int.TryParse(subject, out int ch);
@@ -821,10 +821,10 @@ namespace Melbedor.Client.Core
             // from stacking exactly.
             float jitterX = UnityEngine.Random.Range(-22f, 22f);
 
-            bool crit = (flags & AttackFlags.Crit) != 0;
+            bool crit = (flags & AttackFlags.Critical) != 0;
             // Miss is checked before damage, so a miss shows "Trượt" whatever damage value came
             // with it. Crit is dropped for misses and heals.
-            if ((flags & AttackFlags.Miss) != 0)
+            if ((flags & AttackFlags.Missed) != 0)
             {
                 _floating.Add(head, Loc.T("Trượt"), HitMissed, Time.time, crit: false, jitterX);
                 return;

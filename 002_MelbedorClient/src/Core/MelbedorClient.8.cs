@@ -433,7 +433,7 @@ namespace Melbedor.Client.Core
         {
             switch (result)
             {
-                case RenameResult.NotOwned: return Loc.T("Bạn không còn Thẻ Đổi Tên.");
+                case RenameResult.NoCard: return Loc.T("Bạn không còn Thẻ Đổi Tên.");
                 case RenameResult.InvalidName: return Loc.T("Tên dài ") + 5 + "–" + 24 + Loc.T(" ký tự, chỉ gồm chữ, số và dấu cách đơn.");
                 case RenameResult.SameName: return Loc.T("Tên mới trùng tên hiện tại.");
                 case RenameResult.NameTaken: return Loc.T("Tên này đã có người dùng.");
@@ -455,7 +455,7 @@ namespace Melbedor.Client.Core
             }
             if (_reviveAsked) return;
             _reviveAsked = true;          // "let the server decide" once per death — the reply opens the dialog
-            SendReviveIntent(ReviveChoice.Ask);
+            SendReviveIntent(ReviveChoice.Wait);
         }
 
         void SendReviveIntent(ReviveChoice choice)
@@ -474,14 +474,14 @@ namespace Melbedor.Client.Core
             _reviveBusyUntil = 0f;
             switch (result.Outcome)
             {
-                case ReviveOutcome.DialogOpened:
+                case ReviveOutcome.Waiting:
                     _reviveOpen = true;
                     return;
                 case ReviveOutcome.NotEnoughGems:
                     _reviveOpen = true;
                     ShowNotice(Loc.T("Không đủ ngọc để hồi sinh tại chỗ (cần ") + _reviveGemCost + Loc.T(" ngọc)."));
                     return;
-                case ReviveOutcome.TooCloseToHome:
+                case ReviveOutcome.Failed:
                     _reviveOpen = true;
                     ShowNotice(Loc.T("Chưa về thành được — thử lại."));
                     return;
@@ -535,7 +535,7 @@ namespace Melbedor.Client.Core
             if (UiButton.Draw(new Rect(footer.center.x + 8f, rowY, 180f, 34f), Loc.T("Về thành")))
             {
                 _reviveBusyUntil = Time.time + 4f;
-                SendReviveIntent(ReviveChoice.Runestone);
+                SendReviveIntent(ReviveChoice.Town);
             }
             GUI.enabled = was;
         }
@@ -563,7 +563,7 @@ namespace Melbedor.Client.Core
         {
             // A class changeover is the ONLY trigger for the hand-rebuild: an idle snapshot and a
             // first paint must not wipe the player's arrangement.
-            if (packet.Result == ScriptureResult.Switched && !_scriptureActiveRole.IsNone
+            if (packet.Result == ScriptureResult.Ok && !_scriptureActiveRole.IsNone
                 && packet.ActiveRole != _scriptureActiveRole)
             {
                 _skillBarClassSwitch = true;
@@ -576,7 +576,7 @@ namespace Melbedor.Client.Core
             _scriptureSwitchReadyAt = Time.time + packet.SwitchCooldownSeconds;
             // An idle snapshot refreshes the state but leaves the panel's waiting flag, message
             // and skill board alone.
-            if (packet.Result == ScriptureResult.None) return;
+            if (packet.Result == ScriptureResult.State) return;
             _scripturePanel.Waiting = false;
             string name = "";
             SkillDefinition skill;
@@ -586,10 +586,10 @@ namespace Melbedor.Client.Core
                 name = skill.DisplayName;
             }
             string message = ScriptureBoard.Describe(packet.Result, name);
-            _scripturePanel.MessageGood = packet.Result == ScriptureResult.Switched;
+            _scripturePanel.MessageGood = packet.Result == ScriptureResult.Ok;
             _scripturePanel.Message = message;
             // Switched repeats the board's own line: one toast per action.
-            if (packet.Result != ScriptureResult.Switched || packet.NewSkillId != 0) ShowNotice(message);
+            if (packet.Result != ScriptureResult.Ok || packet.NewSkillId != 0) ShowNotice(message);
             // Rebuilt after the role fields are assigned, so it reads the new class.
             RebuildSkillBoard();
         }

@@ -136,8 +136,8 @@ namespace Melbedor.Client.Core
         {
             switch (rejection)
             {
-                case TitleRejection.Expired: return Loc.T("Danh hiệu này đã hết hạn.");
-                case TitleRejection.InvalidPicks: return Loc.T("Phải chọn đúng 3 chỉ số khác nhau.");
+                case TitleRejection.NotOwned: return Loc.T("Danh hiệu này đã hết hạn.");
+                case TitleRejection.BadPicks: return Loc.T("Phải chọn đúng 3 chỉ số khác nhau.");
                 default: return "";
             }
         }
@@ -511,7 +511,7 @@ namespace Melbedor.Client.Core
                 {
                     // Presses inside the busy window, measured on unscaled time, are ignored.
                     if (Time.unscaledTime < _dailyGiftBusyUntil) return;
-                    SendDailyGift(index == 0 ? DailyGiftKind.Free : DailyGiftKind.Vip);
+                    SendDailyGift(index == 0 ? DailyGiftKind.Attendance : DailyGiftKind.Online);
                 });
             _mobileBar = new Melbedor.Client.View.Ugui.Hud.MobileActionBar(hud,
                 position =>

@@ -123,7 +123,7 @@ namespace Melbedor.Client.Core
         {
             // An end packet carries no duration that is used; it goes straight to EndCast and
             // leaves the cast clocks alone.
-            if (packet.Phase == SkillCastPhase.Ended)
+            if (packet.Phase == SkillCastPhase.Cancel)
             {
                 EndCast(packet.CasterEntityId);
                 return;
@@ -245,7 +245,7 @@ namespace Melbedor.Client.Core
             _chaosGlow = false;
             // The friend list is asked for only on the way to opening, so the invite field gets
             // names. Closing sends nothing.
-            if (!_chaosPanel.Visible) SendFriendIntent(FriendAction.List, "");
+            if (!_chaosPanel.Visible) SendFriendIntent(FriendAction.RequestList, "");
             _chaosPanel.Toggle();
         }
 

@@ -75,7 +75,7 @@ namespace Melbedor.Client.Core
             // A null or empty list shows nothing, not even the gold of a market tidy.
             if (packet.Items == null || packet.Items.Count == 0) return;
 
-            if (packet.Source == LootSource.MarketTidy)
+            if (packet.Source == LootSource.AutoSold)
             {
                 int total = 0;
                 var names = new System.Text.StringBuilder();
@@ -323,8 +323,8 @@ namespace Melbedor.Client.Core
                     if (_warScore.Ended)
                     {
                         // Any result other than Win or Loss reads as a draw.
-                        string verdict = _warScore.Result == GuildWarResult.Win ? Loc.T("THẮNG")
-                            : _warScore.Result == GuildWarResult.Loss ? Loc.T("THUA") : Loc.T("HOÀ");
+                        string verdict = _warScore.Result == GuildWarResult.Won ? Loc.T("THẮNG")
+                            : _warScore.Result == GuildWarResult.Lost ? Loc.T("THUA") : Loc.T("HOÀ");
                         ShowNotice(Loc.T("Bang chiến kết thúc: ") + _warScore.MyGuild + " " + verdict + "!");
                     }
                     break;
@@ -385,7 +385,7 @@ namespace Melbedor.Client.Core
         }
 
         /// <summary>True on the map both guilds fight on.</summary>
-        bool OnGuildWarMap => CurrentMapRule == PkRule.GuildWarArena0;
+        bool OnGuildWarMap => CurrentMapRule == PkRule.Open;
 
         /// <summary>True on the map whose factions fight one another.</summary>
         bool CurrentMapFactionsFight => MapCatalog.IsLoaded && MapCatalog.Current.TryGet(_mapKey, out MapDefinition map)
@@ -393,6 +393,6 @@ namespace Melbedor.Client.Core
 
         /// <summary>The current map's PkRule, or Peaceful while the maps aren't served yet.</summary>
         PkRule CurrentMapRule => MapCatalog.IsLoaded && !string.IsNullOrEmpty(_mapKey)
-            && MapCatalog.Current.TryGet(_mapKey, out MapDefinition map) ? map.PkRule : PkRule.Peaceful;
+            && MapCatalog.Current.TryGet(_mapKey, out MapDefinition map) ? map.PkRule : PkRule.Peace;
     }
 }

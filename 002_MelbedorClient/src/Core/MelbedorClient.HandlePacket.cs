@@ -94,12 +94,12 @@ namespace Melbedor.Client.Core
                     break;
                 }
 
-                case ServerOpcode.ChatBroadcast:
+                case ServerOpcode.Chat:
                 {
                     var msg = ChatBroadcastPacket.Read(ref r);
                     _chatLog.Add(msg.Channel, msg.Sender, msg.Target, msg.Text, msg.Seen,
                         msg.HasItem, msg.Item, msg.SenderVip);
-                    if (msg.Channel == ChatChannel.Nearby) QueueSpeaker(msg.Sender, msg.Text);
+                    if (msg.Channel == ChatChannel.Speaker) QueueSpeaker(msg.Sender, msg.Text);
                     // A notice longer than 60 characters stays 7 seconds, otherwise 4. Null text
                     // counts as short.
                     if (msg.Channel == ChatChannel.Notice) ShowNotice(msg.Text, msg.Text != null && msg.Text.Length > 60 ? 7f : 4f);
@@ -167,8 +167,8 @@ namespace Melbedor.Client.Core
                         _autoFight.NoteRejected(rejected.SkillId, Time.time);   // searches the next rung instead of shouting
                         // For these four reasons the auto hunt stays silent and tries something
                         // else. Any other reason still reaches the notice below.
-                        if (rejected.Reason == SkillRejection.NotLearned || rejected.Reason == SkillRejection.NoMp
-                            || rejected.Reason == SkillRejection.NotAttackSkill || rejected.Reason == SkillRejection.OutOfRange) break;
+                        if (rejected.Reason == SkillRejection.NotLearned || rejected.Reason == SkillRejection.NotEnoughMana
+                            || rejected.Reason == SkillRejection.WrongTarget || rejected.Reason == SkillRejection.OutOfRange) break;
                     }
                     ShowNotice(DescribeSkill(rejected.Reason));
                     break;
@@ -708,14 +708,14 @@ namespace Melbedor.Client.Core
                     }
                     // The rejection notice shows even when the snapshot is not applied to the
                     // panel.
-                    if (reason != StorageRejection.Ok) ShowNotice(StorageTexts.Of(reason));
+                    if (reason != StorageRejection.None) ShowNotice(StorageTexts.Of(reason));
                     // Only shown when the panel is open or we asked for it; an unsolicited snapshot
                     // must not pop the panel open.
                     bool viaPanels = _storage.Visible || _storageAsked;
                     _storageAsked = false;
                     // A Shared rejection closes the panel whether or not it was asked for, and
                     // before the visibility check.
-                    if (reason == StorageRejection.Shared) { _storage.Close(); break; }
+                    if (reason == StorageRejection.Busy) { _storage.Close(); break; }
                     if (!viaPanels) break;
                     _storage.Apply(items, _npcAtPanels != null ? _npcAtPanels.DisplayName : "");
                     break;
@@ -809,12 +809,12 @@ namespace Melbedor.Client.Core
                     var result = BlacksmithResultPacket.Read(ref r);
                     // A successful dismantle with a pending note shows that note instead of the generic line.
                     if (result.Action == BlacksmithAction.Dismantle
-                        && result.Reason == BlacksmithRejection.Ok && !string.IsNullOrEmpty(_dismantleNotice))
+                        && result.Reason == BlacksmithRejection.None && !string.IsNullOrEmpty(_dismantleNotice))
                     {
                         ShowNotice(_dismantleNotice);
                         _dismantleNotice = null;
                     }
-                    else ShowNotice(result.Reason != BlacksmithRejection.Ok
+                    else ShowNotice(result.Reason != BlacksmithRejection.None
                         ? Melbedor.Client.View.Panels.NpcFunctionText.BlacksmithRejected(result.Reason)
                         : Melbedor.Client.View.Panels.NpcFunctionText.BlacksmithDone(result.Action, result.GemLevel));
                     break;
@@ -824,7 +824,7 @@ namespace Melbedor.Client.Core
                     _leaderboard.Apply(LeaderboardPacket.Read(ref r));
                     break;
 
-                case ServerOpcode.EffectList:
+                case ServerOpcode.EffectChanged:
                     _effectBar.Apply(EffectListPacket.Read(ref r));
                     break;
 
@@ -896,7 +896,7 @@ namespace Melbedor.Client.Core
                 {
                     var quizState = QuizStatePacket.Read(ref r);
                     _quiz.Apply(quizState);
-                    if (quizState.Phase == QuizPhase.Resolving)
+                    if (quizState.Phase == QuizPhase.Rejected)
                         ShowNotice(Melbedor.Client.View.Panels.QuizPanel.Describe(quizState));
                     break;
                 }
@@ -1006,7 +1006,7 @@ namespace Melbedor.Client.Core
                     break;
                 }
 
-                case ServerOpcode.GuildApplicantList:
+                case ServerOpcode.GuildApplications:
                 {
                     var applications = GuildApplicationsPacket.ReadHeader(ref r);
                     _applicantPage.Clear();
@@ -1019,7 +1019,7 @@ namespace Melbedor.Client.Core
                     break;
                 }
 
-                case ServerOpcode.PartyApplicantList:
+                case ServerOpcode.PartyApplications:
                 {
                     int count = PartyApplicationsPacket.ReadCount(ref r);
                     // The applicant buffer is shared with the guild applicant list and cleared for

@@ -103,7 +103,7 @@ namespace Melbedor.Client.View.Framework
             // A hidden row takes no touches. The action button counts only while a mode is active,
             // and uses the round test, so the corners of its square fall through to the game.
             if (!RowHidden && RowRect.Contains(point)) return true;
-            return Wanted && _mode != ActionMode.None && RoundButton.Contains(ActionRect, point);
+            return Wanted && _mode != ActionMode.Hidden && RoundButton.Contains(ActionRect, point);
         }
 
         // Pips shown on the friends and guild buttons.

@@ -1,4 +1,3 @@
-using Melbedor.Client.Graphics;
 using Melbedor.Shared.Localization;
 using UnityEngine;
 
@@ -32,14 +31,14 @@ public static class UiFrame
         if (!_artLooked)
         {
             _artLooked = true;
-            var ear = Melbedor.Client.Graphics.ArtLibrary.Bundled("Ui/Common", "ear");
+            var ear = ArtLibrary.Bundled("Ui/Common", "ear");
             _ear = ear != null ? ear.texture : null;
         }
         return _ear != null;
     }
 
     /// <summary>Khung cửa sổ chuẩn: nền giấy viền nhiều lớp + đầu bảng từ ảnh.</summary>
-    public static void Paint(Rect box, string title, float footer = FooterMin)
+    public static void Paint(Rect box, string title = null, float footer = FooterMin)
     {
         if (!PaperArt()) { PaintDark(box, title, footer); return; }
         // Paper and header art draw only on Repaint, while the title label runs for every event.

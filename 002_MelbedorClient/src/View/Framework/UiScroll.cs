@@ -20,6 +20,49 @@ namespace Melbedor.Client.View.Framework
         static Texture2D _motif;
         static bool _looked;
 
+        /// <summary>
+        /// Draws the scroll around <paramref name="box"/>, with the title on the paper under the
+        /// top rod when one is given. True when the paper was drawn, so the caller uses the paper
+        /// skin and ink colours; false when the login art is missing and the dark frame stands in.
+        /// </summary>
+        public static bool Paint(Rect box, string title)
+        {
+            if (!Art())
+            {
+                UiFrame.PaintDark(box, title);
+                return false;
+            }
+            float trimWidth = Trim.width * TrimScale;
+            float topHeight = RodTop.height * RodScale;
+            float bottomHeight = RodBottom.height * RodScale;
+            if (Event.current.type == EventType.Repaint)
+            {
+                // Parchment inside a one-unit edge.
+                UiShape.Rounded(box, Edge, Vector4.zero);
+                var paper = new Rect(box.x + 1f, box.y + 1f, box.width - 2f, box.height - 2f);
+                UiShape.Rounded(paper, Paper, Vector4.zero);
+                // Trim down both sides, the right one mirrored.
+                GUI.DrawTextureWithTexCoords(new Rect(box.x, box.y, trimWidth, box.height), _parts, Coords(Trim, false));
+                GUI.DrawTextureWithTexCoords(new Rect(box.xMax - trimWidth, box.y, trimWidth, box.height), _parts, Coords(Trim, true));
+                DrawMotifs(paper, trimWidth);
+                // The rods reach RodOut past each side. The top one sits TopLift above the box;
+                // the bottom one starts BottomHang above its foot and ends BelowBox under it
+                // (28 - 12 = 16), where callers start the row below the scroll.
+                DrawRod(new Rect(box.x - RodOut, box.y - TopLift, box.width + RodOut * 2f, topHeight), RodTop);
+                DrawRod(new Rect(box.x - RodOut, box.yMax - BottomHang, box.width + RodOut * 2f, bottomHeight), RodBottom);
+            }
+            if (string.IsNullOrEmpty(title))
+                return true;
+            // The title sits on the paper between the top rod and the first row, which callers
+            // start 51 units down.
+            float top = box.y + topHeight - TopLift;
+            var prev = GUI.color;
+            GUI.color = new Color(Edge.r, Edge.g, Edge.b, prev.a);
+            GUI.Label(new Rect(box.x + trimWidth, top, box.width - trimWidth * 2f, 45f - (top - box.y)), title, TitleStyle());
+            GUI.color = prev;
+            return true;
+        }
+
         static bool Art()
         {
             // Looked up once only. If the art is missing, it is not looked for again.

@@ -721,7 +721,7 @@ namespace Melbedor.Client.View.Panels
                 if (_listMenuRect.Contains(Event.current.mousePosition)) return;
             }
 
-            ItemDetailPacket fullDetail;
+            ItemDetailPacket fullDetail = default(ItemDetailPacket);
             // Without a lookup result the tooltip still shows from the slot alone, with has set to
             // false.
             var hasDetail = _lookup != null && _lookup.Invoke((byte)index, worn, out fullDetail);
@@ -1171,7 +1171,7 @@ namespace Melbedor.Client.View.Panels
             // Check runs only when both catalogs are loaded; otherwise it stays NotLegendary and
             // says so.
             if (placedAt && loaded)
-                check = ThanBinhForge.Check(placed.Kind, placed.Id, WeaponCatalog.Current, ItemCatalog.Current, ref next, ref pieces);
+                check = ThanBinhForge.Check(placed.Kind, placed.Id, WeaponCatalog.Current, ItemCatalog.Current, out next, out pieces);
 
             var y = area.y + SectionGap;
             var width = area.width;
@@ -1217,14 +1217,14 @@ namespace Melbedor.Client.View.Panels
                 case ThanBinhCheck.NotLegendary:
                     _info.Add(Loc.T("Chỉ ghép được đồ Truyền Thuyết."));
                     break;
-                case ThanBinhCheck.TooLow:
+                case ThanBinhCheck.LevelTooLow:
                     _info.Add(Loc.T("Chỉ đồ Truyền Thuyết từ cấp ") + 75 + Loc.T(" mới ghép Thần Binh."));
                     _info.Add(Loc.T("Đồ cấp thấp hơn đổi bậc cao nhất ở quầy đổi đồ."));
                     break;
-                case ThanBinhCheck.Done:
+                case ThanBinhCheck.AlreadyMax:
                     _info.Add(Loc.T("Món này đã ở bậc chỉ số cao nhất."));
                     break;
-                case ThanBinhCheck.NotTop:
+                case ThanBinhCheck.NotNearMax:
                     _info.Add(Loc.T("Món phải ở bậc KỀ cao nhất mới ghép được."));
                     _info.Add(Loc.T("Đổi lại ở quầy đổi đồ cho tới khi ra bậc ấy."));
                     break;

@@ -139,7 +139,7 @@ public sealed class ChatPanel : ISessionScoped
     {
         _uRoot = UiPlace.Child(layer, "Chat");
 
-        _uFrame = UiControls.Panel(_uRoot, "Frame", UiSprites.Box, Color.white, bind: true);
+        _uFrame = UiControls.Panel(_uRoot, "Frame", UiSprites.Box, Color.white, blocksClicks: true);
         UiPlace.At(_uFrame.rectTransform, Rect.zero);
 
         BuildLog();
@@ -188,13 +188,13 @@ public sealed class ChatPanel : ISessionScoped
         // One wheel step scrolls about one row.
         _uScroll.scrollSensitivity = RowHeight;
 
-        Image track = UiControls.Panel(_uRoot, "Scrollbar", null, ScrollTrack, bind: true);
+        Image track = UiControls.Panel(_uRoot, "Scrollbar", null, ScrollTrack, blocksClicks: true);
         _uScrollbar = track.rectTransform;
         UiPlace.At(_uScrollbar, Rect.zero);
         var bar = track.gameObject.AddComponent<Scrollbar>();
         // Bottom-to-top matches the scroll position, where 0 is the newest line.
         bar.direction = Scrollbar.Direction.BottomToTop;
-        Image thumb = UiControls.Panel(UiPlace.Child(_uScrollbar, "Sliding Area"), "Handle", null, ScrollThumb, bind: true);
+        Image thumb = UiControls.Panel(UiPlace.Child(_uScrollbar, "Sliding Area"), "Handle", null, ScrollThumb, blocksClicks: true);
         bar.handleRect = thumb.rectTransform;
         bar.targetGraphic = thumb;
         bar.navigation = new Navigation { mode = Navigation.Mode.None };
@@ -211,7 +211,7 @@ public sealed class ChatPanel : ISessionScoped
         // Faces take no raycasts; clicks go to the separate hit areas, which are created later as
         // siblings and so sit above the faces.
         t.Face.raycastTarget = false;
-        t.Label = UiText.Make(tab, "Label", TabFont, TabText, TextAlignmentOptions.Center, bind: true);
+        t.Label = UiText.Make(tab, "Label", TabFont, TabText, TextAlignmentOptions.Center, bold: true);
         t.Hit = UiControls.HitArea(_uRoot, "TabHit" + index, () => OnTab(index));
         UiPlace.At((RectTransform)t.Hit.transform, Rect.zero);
         return t;
@@ -240,7 +240,7 @@ public sealed class ChatPanel : ISessionScoped
 
     void BuildInputRow()
     {
-        _uChannel = UiText.Make(_uRoot, "Channel", FieldFont, UiSkin.CreamText, TextAlignmentOptions.MidlineLeft, bind: true);
+        _uChannel = UiText.Make(_uRoot, "Channel", FieldFont, UiSkin.CreamText, TextAlignmentOptions.MidlineLeft, bold: true);
         UiPlace.At(_uChannel.rectTransform, Rect.zero);
 
         _uTarget = UiControls.Button(_uRoot, "Target", "", WhisperFont, OnTargetButton);
@@ -275,8 +275,8 @@ public sealed class ChatPanel : ISessionScoped
     {
         _uEmotePicker = UiPlace.Child(_uRoot, "EmotePicker");
         UiPlace.At(_uEmotePicker, Rect.zero);
-        UiControls.Panel(_uEmotePicker, "Back1", UiSprites.Box, Color.white, bind: true);
-        UiControls.Panel(_uEmotePicker, "Back2", UiSprites.Box, Color.white, bind: true);
+        UiControls.Panel(_uEmotePicker, "Back1", UiSprites.Box, Color.white, blocksClicks: true);
+        UiControls.Panel(_uEmotePicker, "Back2", UiSprites.Box, Color.white, blocksClicks: true);
 
         for (int i = 0; i < 16; i++)
         {
@@ -293,7 +293,7 @@ public sealed class ChatPanel : ISessionScoped
     {
         _uTargetList = UiPlace.Child(_uRoot, "TargetList");
         UiPlace.At(_uTargetList, Rect.zero);
-        UiControls.Panel(_uTargetList, "Back", UiSprites.Box, Color.white, bind: true);
+        UiControls.Panel(_uTargetList, "Back", UiSprites.Box, Color.white, blocksClicks: true);
         _uSearch = UiControls.Input(_uTargetList, "Search", FieldFont, 32, 10f * InputScale);
         UiPlace.At((RectTransform)_uSearch.transform, Rect.zero);
         _uSearch.onFocusSelectAll = false;
@@ -445,7 +445,7 @@ public sealed class ChatPanel : ISessionScoped
         // Rows are pooled and only grow. Spare rows are deactivated by SyncRows, never destroyed.
         while (_uRows.Count <= index)
         {
-            TextMeshProUGUI label = UiText.Make(_uContent, "Row" + _uRows.Count, 14f, Color.white, TextAlignmentOptions.TopLeft, bind: true);
+            TextMeshProUGUI label = UiText.Make(_uContent, "Row" + _uRows.Count, 14f, Color.white, TextAlignmentOptions.TopLeft, bold: true);
             label.textWrappingMode = TextWrappingModes.Normal;
             label.richText = true;
             label.spriteAsset = UiText.Emotes;
@@ -458,7 +458,7 @@ public sealed class ChatPanel : ISessionScoped
             click.Clicked = OnRow;
 
             // Huy hiệu VIP là nhãn con cỡ cố định 20px, ẩn cho tới khi dòng cần.
-            TextMeshProUGUI vip = UiText.Make(rt, "Vip", 14f, Color.white, TextAlignmentOptions.Center, bind: true);
+            TextMeshProUGUI vip = UiText.Make(rt, "Vip", 14f, Color.white, TextAlignmentOptions.Center, bold: true);
             vip.text = "V";
             vip.rectTransform.anchorMin = new Vector2(0f, 1f);
             vip.rectTransform.anchorMax = new Vector2(0f, 1f);

@@ -59,7 +59,7 @@ public sealed class ChoiceChestPanel : IPanel, ISessionScoped
     {
         // Any goods that is not a choice chest is ignored, and the window keeps whatever state it
         // had.
-        if (chest == null || chest.Use == null || chest.Use.Kind != GoodsUseKind.ChoiceChest) return;
+        if (chest == null || chest.Use == null || chest.Use.Kind != GoodsUseKind.Choice) return;
 
         _window.Visible = true;
         _window.Resize(Width, WindowHeight(chest));
@@ -314,8 +314,7 @@ public sealed class ChoiceChestPanel : IPanel, ISessionScoped
         // Rolled holes replace the card's own only for equipment, and only when the row has some.
         // Null or empty keeps the pristine holes.
         if (holes != null && holes.Length > 0 && slot.IsEquipment) detail.Holes = holes;
-        ItemInfoPopup.Show(anchorOnScreen, slot, inBag: true, detail,
-            raisable: false, pinned: true);
+        ItemInfoPopup.Show(anchorOnScreen, slot, hasDetail: true, detail);
     }
 
     // ---- GUI styles: every row of this window reads white. ----

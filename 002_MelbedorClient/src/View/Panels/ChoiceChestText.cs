@@ -38,7 +38,7 @@ public static class ChoiceChestText
     /// <summary>All the chest's row labels in one line, separated by " / ", with no prefix.</summary>
     public static string Summary(GoodsDefinition chest, System.Func<string, string> nameOf)
     {
-        if (chest == null || chest.Use == null || chest.Use.Kind != GoodsUseKind.ChoiceChest)
+        if (chest == null || chest.Use == null || chest.Use.Kind != GoodsUseKind.Choice)
             return "";
         var parts = new List<string>();
         for (int i = 0; i < chest.Use.Choices.Count; i++)
@@ -81,7 +81,7 @@ public static class ChoiceChestText
         }
         if (ItemCatalog.IsLoaded && ItemCatalog.Current.TryGet(key, out var item))
         {
-            slot.Kind = ItemKind.Item; slot.Id = item.Id;
+            slot.Kind = ItemKind.Goods; slot.Id = item.Id;
             slot.Durability = (ushort)System.Math.Max(0, System.Math.Min(65535, item.Durability));
             return true;
         }

@@ -167,7 +167,7 @@ namespace Melbedor.Client.View.Panels
             for (int i = 0; i < _events.Count; i++)
             {
                 var info = _events[i];
-                if (info.Type != LiveEventType.Npc) continue;
+                if (info.Type != LiveEventType.CollectExchange) continue;
                 if (!IsRunning(info, nowUnix)) continue;
                 EventDetailPacket detail;
                 // NPC events with no detail yet, or no NPC keys, are never marked.
@@ -280,13 +280,13 @@ namespace Melbedor.Client.View.Panels
                 // to the generic message.
                 case EventRejection.None: return "";
                 case EventRejection.NotRunning: return Loc.T("Sự kiện đã kết thúc hoặc chưa bắt đầu.");
-                case EventRejection.TooFar: return Loc.T("Hãy đứng gần NPC sự kiện.");
-                case EventRejection.NotEnoughGoods: return Loc.T("Chưa đủ nguyên liệu.");
+                case EventRejection.NotNearNpc: return Loc.T("Hãy đứng gần NPC sự kiện.");
+                case EventRejection.NotEnoughMaterials: return Loc.T("Chưa đủ nguyên liệu.");
                 case EventRejection.NotEnoughGems: return Loc.T("Không đủ ngọc.");
                 case EventRejection.BagFull: return Loc.T("Túi đầy — dọn túi rồi thử lại.");
-                case EventRejection.BadQuantity: return Loc.T("Số lượng không hợp lệ.");
+                case EventRejection.BadAmount: return Loc.T("Số lượng không hợp lệ.");
                 case EventRejection.Dead: return Loc.T("Không làm được khi đã gục.");
-                case EventRejection.NotInShop: return Loc.T("Món này không bán trong sự kiện.");
+                case EventRejection.NotSold: return Loc.T("Món này không bán trong sự kiện.");
                 case EventRejection.Busy: return Loc.T("Đang giao dịch — xong rồi quay lại.");
                 default: return Loc.T("Không thực hiện được.");
             }

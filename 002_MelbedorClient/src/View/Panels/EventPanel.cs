@@ -177,7 +177,7 @@ namespace Melbedor.Client.View.Panels
                                                      Count = (ushort)Mathf.Min(count, 9999), NpcKey = _npcKey });
         }
 
-        private string NameOf(ushort goodsId) => _itemName == null ? Loc.T("Vật phẩm") : _itemName(ItemKind.Item, goodsId);
+        private string NameOf(ushort goodsId) => _itemName == null ? Loc.T("Vật phẩm") : _itemName(ItemKind.Goods, goodsId);
         private int Have(ushort goodsId) => _have == null ? 0 : _have(goodsId);
 
         // ---- layout -----------------------------------------------------------------------------

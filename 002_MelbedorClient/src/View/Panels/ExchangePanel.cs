@@ -60,10 +60,10 @@ namespace Melbedor.Client.View.Panels
             switch (result.Result)
             {
                 case ExchangeResult.Ok: return Loc.T("Đã đổi ") + Money.Format(result.Gems) + Loc.T(" ngọc lấy ") + Money.Format(result.Gold) + Loc.T(" vàng.");
-                case ExchangeResult.NotEnough: return Loc.T("Không đủ ngọc.");
+                case ExchangeResult.NotEnoughGems: return Loc.T("Không đủ ngọc.");
                 // This limit matches the 100000 check on the exchange button.
                 case ExchangeResult.BadAmount: return Loc.T("Mỗi lần đổi từ 1 tới ") + Money.Format(100000L) + Loc.T(" ngọc.");
-                case ExchangeResult.Unavailable: return Loc.T("Không đổi được lúc đang gục.");
+                case ExchangeResult.Dead: return Loc.T("Không đổi được lúc đang gục.");
                 default: return Loc.T("Không đổi được.");
             }
         }

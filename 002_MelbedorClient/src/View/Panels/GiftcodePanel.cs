@@ -66,14 +66,14 @@ namespace Melbedor.Client.View.Panels
             _waiting = false;
             // An accepted or bag-full preview opens the reward list. Other preview results fall
             // through to the Done step with their message.
-            if (result.Preview && (result.Result == GiftcodeResult.Accepted || result.Result == GiftcodeResult.BagFull))
+            if (result.Preview && (result.Result == GiftcodeResult.Ok || result.Result == GiftcodeResult.BagFull))
             {
                 // A bag-full preview still lists the rewards; the claim button stays held back.
                 _preview = result;
                 _step = Step.Preview;
                 return;
             }
-            _messageGood = result.Result == GiftcodeResult.Accepted;
+            _messageGood = result.Result == GiftcodeResult.Ok;
             // Preview failures and failed claims use Describe. A successful claim gets the mail
             // notice.
             _message = result.Preview ? Describe(result) : _messageGood ? SentToMail : Describe(result);
@@ -89,15 +89,15 @@ namespace Melbedor.Client.View.Panels
         {
             switch (result.Result)
             {
-                case GiftcodeResult.Accepted: return result.Preview ? Loc.T("Mã hợp lệ.") : SentToMail;
+                case GiftcodeResult.Ok: return result.Preview ? Loc.T("Mã hợp lệ.") : SentToMail;
                 case GiftcodeResult.NotFound: return Loc.T("Mã không đúng.");
                 case GiftcodeResult.Expired: return Loc.T("Mã đã hết hạn.");
-                case GiftcodeResult.Exhausted: return Loc.T("Mã đã hết lượt dùng.");
-                case GiftcodeResult.AlreadyClaimed: return Loc.T("Nhân vật này đã dùng mã này rồi.");
+                case GiftcodeResult.UsedUp: return Loc.T("Mã đã hết lượt dùng.");
+                case GiftcodeResult.AlreadyRedeemed: return Loc.T("Nhân vật này đã dùng mã này rồi.");
                 case GiftcodeResult.BagFull: return Loc.T("Túi không đủ chỗ — dọn túi rồi nhập lại (mã chưa bị dùng).");
-                case GiftcodeResult.Busy: return Loc.T("Nhập chậm lại một chút rồi thử lại.");
+                case GiftcodeResult.TooFast: return Loc.T("Nhập chậm lại một chút rồi thử lại.");
                 case GiftcodeResult.Disabled: return Loc.T("Mã đang tạm khoá.");
-                case GiftcodeResult.LevelLocked: return Loc.T("Cần đạt cấp ") + 20 + Loc.T(" mới nhập được mã.");
+                case GiftcodeResult.LevelTooLow: return Loc.T("Cần đạt cấp ") + 20 + Loc.T(" mới nhập được mã.");
                 default: return Loc.T("Không dùng được mã.");
             }
         }

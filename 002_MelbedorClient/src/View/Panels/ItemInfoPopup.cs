@@ -696,8 +696,8 @@ namespace Melbedor.Client.View.Panels
 
         private static GUIStyle GemStyle(sbyte gem)
         {
-            if (gem == GemPack.Success) { return _success; }
-            if (gem == GemPack.Chipped) { return _chipped; }
+            if (gem == 2) { return _success; }
+            if (gem == 1) { return _chipped; }
             return _orange;
         }
 
@@ -798,9 +798,9 @@ namespace Melbedor.Client.View.Panels
             _orange = new GUIStyle(UiSkin.Get().label) { wordWrap = true };
             _orange.normal.textColor = Orange;
             _success = new GUIStyle(_orange);
-            _success.normal.textColor = Color.Lerp(GemDots.ColorOf(GemPack.Success), Color.white, 0.25f);
+            _success.normal.textColor = Color.Lerp(GemDots.ColorOf(2), Color.white, 0.25f);
             _chipped = new GUIStyle(_orange);
-            _chipped.normal.textColor = Color.Lerp(GemDots.ColorOf(GemPack.Chipped), Color.white, 0.25f);
+            _chipped.normal.textColor = Color.Lerp(GemDots.ColorOf(1), Color.white, 0.25f);
             _gain = new GUIStyle(UiSkin.Get().label) { wordWrap = true };
             _gain.normal.textColor = Gain;
             _loss = new GUIStyle(UiSkin.Get().label) { wordWrap = true };

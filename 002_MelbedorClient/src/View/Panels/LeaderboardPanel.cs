@@ -34,8 +34,8 @@ namespace Melbedor.Client.View.Panels
         /// </summary>
         private static readonly LeaderboardBoard[] TabBoards =
         {
-            LeaderboardBoard.Level, LeaderboardBoard.Power, LeaderboardBoard.EnhanceTotal, LeaderboardBoard.DungeonBosses,
-            LeaderboardBoard.BossKills, LeaderboardBoard.PvpKills, LeaderboardBoard.GuildLevel,
+            LeaderboardBoard.Level, LeaderboardBoard.CombatPower, LeaderboardBoard.Enhance, LeaderboardBoard.DungeonBosses,
+            LeaderboardBoard.BossKills, LeaderboardBoard.PvpWins, LeaderboardBoard.Guild,
         };
         private static readonly Color MineColor = UiInk.Gold;
         private static readonly Color TopColor = UiInk.Gold;
@@ -266,9 +266,9 @@ namespace Melbedor.Client.View.Panels
             float colRank = 44f, colValue = 150f, colExtra = 130f, colName = w - colRank - colValue - colExtra;
             GUI.Label(new Rect(x, y, colRank, Row), "#", _dimCell);
             GUI.Label(new Rect(x + colRank, y, colName, Row),
-                _board == LeaderboardBoard.GuildLevel ? Loc.T("Bang") : Loc.T("Nhân vật"), _dimCell);
+                _board == LeaderboardBoard.Guild ? Loc.T("Bang") : Loc.T("Nhân vật"), _dimCell);
             GUI.Label(new Rect(x + colRank + colName, y, colExtra, Row),
-                _board == LeaderboardBoard.GuildLevel ? Loc.T("Thành viên") : Loc.T("Nghề"), _dimCell);
+                _board == LeaderboardBoard.Guild ? Loc.T("Thành viên") : Loc.T("Nghề"), _dimCell);
             GUI.Label(new Rect(x + w - colValue, y, colValue, Row), ValueHeader(_board), _dimCell);
             y += Row;
             UiRule.Horizontal(x, y - 2f, w);
@@ -285,7 +285,7 @@ namespace Melbedor.Client.View.Panels
                     var style = row.Rank <= 3 ? _top : _cell;
 
                     // Trừ dòng bang: giống danh sách bạn bè, click tên để mở thực đơn lệnh nhân vật.
-                    if (_board != LeaderboardBoard.GuildLevel && GUI.Button(new Rect(x, ry, w, 25f), GUIContent.none, GUIStyle.none))
+                    if (_board != LeaderboardBoard.Guild && GUI.Button(new Rect(x, ry, w, 25f), GUIContent.none, GUIStyle.none))
                     {
                         BuildMenuItems(row.Name);
                         // The menu is 22 px per item plus 6. For example, 4 items give 94 px.
@@ -294,7 +294,7 @@ namespace Melbedor.Client.View.Panels
                         float my0 = Mathf.Min(ry + Row, box.yMax - Pad - mh);
                         _menu.Toggle(row.Name, new Rect(x + colRank, my0, 150f, mh));
                     }
-                    if (_board != LeaderboardBoard.GuildLevel && new Rect(x, ry, w, Row).Contains(Event.current.mousePosition))
+                    if (_board != LeaderboardBoard.Guild && new Rect(x, ry, w, Row).Contains(Event.current.mousePosition))
                     {
                         var c0 = GUI.color;
                         GUI.color = new Color(0.35f, 0.20f, 0.05f, 0.18f);
@@ -316,7 +316,7 @@ namespace Melbedor.Client.View.Panels
             // Dòng hạng của mình.
             string mine = _hasData && _data.MyRank > 0
                 ? Loc.T("Hạng của bạn: #") + _data.MyRank + "   ·   " + ValueText(_board, _data.MyValue)
-                : (_board == LeaderboardBoard.GuildLevel ? Loc.T("Bang của bạn chưa có hạng.") : Loc.T("Bạn chưa có hạng trên bảng này."));
+                : (_board == LeaderboardBoard.Guild ? Loc.T("Bang của bạn chưa có hạng.") : Loc.T("Bạn chưa có hạng trên bảng này."));
             GUI.Label(new Rect(x, y, w, Row), mine, _mine);
             y += Row;
 
@@ -338,11 +338,11 @@ namespace Melbedor.Client.View.Panels
             switch (board)
             {
                 case LeaderboardBoard.Level: return Loc.T("Cấp");
-                case LeaderboardBoard.Power: return Loc.T("Lực chiến");
-                case LeaderboardBoard.EnhanceTotal: return Loc.T("Tổng phụ ma");
+                case LeaderboardBoard.CombatPower: return Loc.T("Lực chiến");
+                case LeaderboardBoard.Enhance: return Loc.T("Tổng phụ ma");
                 case LeaderboardBoard.DungeonBosses: return Loc.T("Boss phó bản");
                 case LeaderboardBoard.BossKills: return Loc.T("Boss đã hạ");
-                case LeaderboardBoard.PvpKills: return Loc.T("Trận thắng");
+                case LeaderboardBoard.PvpWins: return Loc.T("Trận thắng");
                 default: return Loc.T("Cấp · quỹ");
             }
         }
@@ -355,17 +355,17 @@ namespace Melbedor.Client.View.Panels
                 // For guilds, the remainder 123_456 is the fund. For players, the remainder is not
                 // shown.
                 case LeaderboardBoard.Level: return Loc.T("Cấp ") + (value / 1000000000000L);
-                case LeaderboardBoard.GuildLevel: return Loc.T("Cấp ") + (value / 1000000000000L)
+                case LeaderboardBoard.Guild: return Loc.T("Cấp ") + (value / 1000000000000L)
                     + " · " + Money.Format(value % 1000000000000L);
                 // The value is clamped to 65535 before the ushort cast.
-                case LeaderboardBoard.EnhanceTotal: return "+" + EnhanceText.Percent((ushort)Math.Min(value, ushort.MaxValue));
+                case LeaderboardBoard.Enhance: return "+" + EnhanceText.Percent((ushort)Math.Min(value, ushort.MaxValue));
                 default: return Money.Format(value);
             }
         }
 
         private static string ExtraText(LeaderboardBoard board, ushort extra)
         {
-            if (board == LeaderboardBoard.GuildLevel) return extra + Loc.T(" người");
+            if (board == LeaderboardBoard.Guild) return extra + Loc.T(" người");
             // Guild rows show a member count. Otherwise an id of 0, an unloaded catalog or an
             // unknown id shows a dash.
             if (extra == 0 || !IdCatalog.IsLoaded) return "—";

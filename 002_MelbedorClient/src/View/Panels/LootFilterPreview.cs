@@ -18,7 +18,7 @@ namespace Melbedor.Client.View.Panels
             IdCatalog catalog = IdCatalog.IsLoaded ? IdCatalog.Current : null;
             switch (slot.Kind)
             {
-                case ItemKind.Equipment:
+                case ItemKind.Armor:
                     // Each kind needs its own catalog loaded and the id found. Otherwise the
                     // result is false.
                     return ItemCatalog.IsLoaded && ItemCatalog.Current.TryGetById(slot.Id, out var equipment)
@@ -41,7 +41,7 @@ namespace Melbedor.Client.View.Panels
             // An unloaded catalog, an unknown id or another kind yields 0.
             switch (slot.Kind)
             {
-                case ItemKind.Equipment:
+                case ItemKind.Armor:
                     return ItemCatalog.IsLoaded && ItemCatalog.Current.TryGetById(slot.Id, out var equipment)
                         ? ShopRules.SellPrice(equipment.Price, slot.Durability, equipment.Durability) : 0;
                 case ItemKind.Weapon:

@@ -61,7 +61,7 @@ namespace Melbedor.Client.View.Panels
         /// <summary>
         /// Each open clears the last message and asks for a fresh listing.
         /// </summary>
-        public void Open() { _visible = true; _message = ""; Send(MailAction.Headers, 0); }
+        public void Open() { _visible = true; _message = ""; Send(MailAction.List, 0); }
         public void Toggle() { if (_visible) Close(); else Open(); }
         public void Close() => _visible = false;
 
@@ -85,13 +85,31 @@ namespace Melbedor.Client.View.Panels
             if (IsChange(action)) _waiting = true;
         }
 
-        static bool IsChange(MailAction action) => action != MailAction.Headers && action != MailAction.Detail;
+        static bool IsChange(MailAction action) => action != MailAction.List && action != MailAction.Open;
+
+        /// <summary>
+        /// Hands out the queued requests one at a time, oldest first; false once the queue is
+        /// empty, so the caller drains it in a loop.
+        /// </summary>
+        public bool TakeSend(out MailAction action, out long mailId)
+        {
+            if (_outbox.Count == 0)
+            {
+                action = default;
+                mailId = 0;
+                return false;
+            }
+            var intent = _outbox.Dequeue();
+            action = intent.Action;
+            mailId = intent.MailId;
+            return true;
+        }
 
         public void ApplyBadge(MailBadgePacket badge)
         {
             // New mail while the window is open refreshes the list.
             if (_visible && badge.Unread > Badge.Unread)
-                Send(MailAction.Headers, 0);
+                Send(MailAction.List, 0);
             Badge = badge;
         }
 
@@ -129,12 +147,12 @@ namespace Melbedor.Client.View.Panels
             _message = Describe(result);
 
             // Any Detail result that names the open mail closes it, whatever its Result.
-            if (result.Action == MailAction.Detail && result.MailId == _selected)
+            if (result.Action == MailAction.Open && result.MailId == _selected)
             {
                 _selected = 0;
                 _detail = null;
             }
-            if (result.Action == MailAction.Delete && result.Result == MailResult.OK && result.MailId == _selected)
+            if (result.Action == MailAction.Delete && result.Result == MailResult.Ok && result.MailId == _selected)
             {
                 _selected = 0;
                 _detail = null;
@@ -144,10 +162,21 @@ namespace Melbedor.Client.View.Panels
 
             // Every result re-lists while the window is open, so flags like Read and Claimed
             // refresh from the server. Nothing is re-fetched while the window is closed.
-            Send(MailAction.Headers, 0);
+            Send(MailAction.List, 0);
             // A claimed mail's detail is fetched again so it shows as claimed.
             if (_selected != 0 && result.Action == MailAction.Claim && result.MailId == _selected)
-                Send(MailAction.Detail, _selected);
+                Send(MailAction.Open, _selected);
+        }
+
+        /// <summary>
+        /// Only the detail of the mail still open is kept; one that arrives after the player
+        /// picked another row is dropped.
+        /// </summary>
+        public void ApplyDetail(MailDetailPacket detail)
+        {
+            if (detail.MailId != _selected)
+                return;
+            _detail = detail;
         }
 
         /// <summary>The footer line for a server result.</summary>
@@ -155,7 +184,7 @@ namespace Melbedor.Client.View.Panels
         {
             switch (result.Result)
             {
-                case MailResult.OK:
+                case MailResult.Ok:
                     if (result.Action == MailAction.ClaimAll)
                         return Loc.T("Đã nhận quà của ") + result.Claimed + Loc.T(" thư.");
                     if (result.Action == MailAction.DeleteRead)
@@ -163,15 +192,15 @@ namespace Melbedor.Client.View.Panels
                     if (result.Action == MailAction.Claim)
                         return Loc.T("Đã nhận quà.");
                     return result.Action == MailAction.Delete ? Loc.T("Đã xoá thư.") : "Xong.";
-                case MailResult.Partial:
+                case MailResult.PartlyClaimed:
                     return Loc.T("Đã nhận ") + result.Claimed + Loc.T(" thư — ") + result.Skipped + Loc.T(" thư còn lại không vừa túi.");
                 case MailResult.BagFull: return Loc.T("Túi không đủ chỗ — dọn túi rồi nhận lại (thư vẫn còn nguyên).");
                 case MailResult.AlreadyClaimed: return Loc.T("Thư này đã nhận quà rồi.");
                 case MailResult.Expired: return Loc.T("Thư đã hết hạn.");
-                case MailResult.NotDeletable: return Loc.T("Không xoá được: thư còn quà chưa nhận, hoặc là thư quan trọng.");
-                case MailResult.RateLimited: return Loc.T("Chậm lại một chút.");
-                case MailResult.Loading: return Loc.T("Thư đang tải — thử lại sau giây lát.");
-                case MailResult.DataCorruption: return Loc.T("Quà trong thư bị lỗi — hãy báo quản trị (thư vẫn còn nguyên).");
+                case MailResult.Locked: return Loc.T("Không xoá được: thư còn quà chưa nhận, hoặc là thư quan trọng.");
+                case MailResult.TooFast: return Loc.T("Chậm lại một chút.");
+                case MailResult.NotLoaded: return Loc.T("Thư đang tải — thử lại sau giây lát.");
+                case MailResult.Broken: return Loc.T("Quà trong thư bị lỗi — hãy báo quản trị (thư vẫn còn nguyên).");
                 case MailResult.NothingToDo: return Loc.T("Không có thư nào để làm.");
                 // Any result not listed above, including values added later, reads as "not found".
                 default: return Loc.T("Không tìm thấy thư.");
@@ -230,11 +259,11 @@ namespace Melbedor.Client.View.Panels
                 var open = _rows[index];
                 // The Delete button is enabled only for a listed, non-important mail that has no
                 // gift or whose gift is already claimed.
-                bool claimable = ((int)open.Flags & (int)MailHeaderFlags.HasAttachment) != 0;
-                bool unclaimed = ((int)open.Flags & (int)MailHeaderFlags.Claimed) == 0;
+                bool claimable = ((int)open.Flags & (int)MailFlags.HasAttachment) != 0;
+                bool unclaimed = ((int)open.Flags & (int)MailFlags.Claimed) == 0;
                 // The client mirrors the server rule for the greyed button only;
                 // the server still decides.
-                deletable = ((int)open.Flags & (int)MailHeaderFlags.Important) == 0 &&
+                deletable = ((int)open.Flags & (int)MailFlags.Important) == 0 &&
                     (!claimable || !unclaimed);
             }
             GUI.enabled = !_waiting && deletable;
@@ -268,9 +297,9 @@ namespace Melbedor.Client.View.Panels
             Color legible = GUI.color;
             foreach (var header in _rows)
             {
-                bool read = ((int)header.Flags & (int)MailHeaderFlags.Read) != 0;
-                bool attached = ((int)header.Flags & (int)MailHeaderFlags.HasAttachment) != 0 &&
-                    ((int)header.Flags & (int)MailHeaderFlags.Claimed) == 0;
+                bool read = ((int)header.Flags & (int)MailFlags.Read) != 0;
+                bool attached = ((int)header.Flags & (int)MailFlags.HasAttachment) != 0 &&
+                    ((int)header.Flags & (int)MailFlags.Claimed) == 0;
 
                 // One button carries the whole row: its tint reads as the state.
                 GUI.color = header.MailId == _selected ? Color.white : (read ? Muted : Unread);
@@ -281,7 +310,7 @@ namespace Melbedor.Client.View.Panels
                     // pane shows "..." until the new detail arrives.
                     _detailScroll = Vector2.zero;
                     _detail = null;
-                    Send(MailAction.Detail, header.MailId);
+                    Send(MailAction.Open, header.MailId);
                 }
                 // A row with an unclaimed gift says so.
                 GUI.Label(new Rect(8f, y + 2f, viewport.width - 16f, Line), (attached ? Loc.T("[Quà] ") : "") + header.Title, RowStyle());
@@ -333,9 +362,9 @@ namespace Melbedor.Client.View.Panels
                 return;
             }
             var detail = _detail.Value;
-            bool hasGifts = ((int)header.Flags & (int)MailHeaderFlags.HasAttachment) != 0;
+            bool hasGifts = ((int)header.Flags & (int)MailFlags.HasAttachment) != 0;
             // Both flags are read from the list header, not the detail packet.
-            bool claimed = ((int)header.Flags & (int)MailHeaderFlags.Claimed) != 0;
+            bool claimed = ((int)header.Flags & (int)MailFlags.Claimed) != 0;
 
             // One row each for gold, gems and every item.
             int giftRows = hasGifts ? (detail.Gold > 0 ? 1 : 0) + (detail.Gems > 0 ? 1 : 0) + (detail.Items?.Count ?? 0) : 0;

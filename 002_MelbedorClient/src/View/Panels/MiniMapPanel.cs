@@ -176,7 +176,7 @@ namespace Melbedor.Client.View.Panels
             double centreY = _viewY;
 
             // The greenish backdrop is used only on maps with no PK that are not contested.
-            inside.Fill(new Rect(0, 0, size, box.height), map.PkRule == PkRule.NONE && !map.Contested ? BackdropSafe : Backdrop);
+            inside.Fill(new Rect(0, 0, size, box.height), map.PkRule == PkRule.Peace && !map.Contested ? BackdropSafe : Backdrop);
             Vector2 centre = new Vector2(half, half);
 
             // Draw order sets stacking: ground first, then players, gates and NPCs, and the own
@@ -235,8 +235,8 @@ namespace Melbedor.Client.View.Panels
                 float sy = centre.y + p.Y - NpcMark * 0.5f;
                 band.Fill(new Rect(sx, sy, NpcMark, NpcMark), NpcColor);
                 // With no mark callback, NPCs get only the dot.
-                NpcQuestMark show = mark != null ? mark(npc) : NpcQuestMark.NONE;
-                if (show == NpcQuestMark.NONE)
+                NpcQuestMark show = mark != null ? mark(npc) : NpcQuestMark.None;
+                if (show == NpcQuestMark.None)
                 {
                     continue;
                 }
@@ -268,7 +268,7 @@ namespace Melbedor.Client.View.Panels
             {
                 // Skips self, non-players, and entities without a GameObject, whose position
                 // cannot be read.
-                if (entity == null || entity.EntityId == myEntityId || entity.Kind != EntityKind.PLAYER
+                if (entity == null || entity.EntityId == myEntityId || entity.Kind != EntityKind.Player
                     || entity.GameObject == null)
                 {
                     continue;

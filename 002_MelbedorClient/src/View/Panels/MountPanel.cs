@@ -263,8 +263,8 @@ namespace Melbedor.Client.View.Panels
                 bool owned = _mounts.Contains(mount);
                 // 68 is Cell plus CellGap.
                 Rect rect = new Rect(Pad + (i % perRow) * 68, topY + (i / perRow) * 68, Cell, Cell);
-                SlotView view = new SlotView { Kind = ItemKind.Mount, Id = CardOf(image), Quantity = 1 };
-                if (ItemView.DrawCell(rect, view, locked: true, selected: mount == _selected, tagText: image.ToString(), tint: owned ? 1f : 0.35f))
+                SlotView view = new SlotView { Kind = ItemKind.Goods, Id = CardOf(image), Quantity = 1 };
+                if (ItemView.DrawCell(rect, view, clickable: true, selected: mount == _selected, emptyLabel: image.ToString(), alpha: owned ? 1f : 0.35f))
                     _selected = mount;
                 bool forgeable = FragmentCost(image, out int cost);
                 // An owned mount that shares its picture with another owned one is numbered `#N`; an unowned one that
@@ -303,7 +303,7 @@ namespace Melbedor.Client.View.Panels
                     // mount.
                     bool wearing = _selected == _active || _selected == _riding;
                     if (UiButton.Draw(new Rect(buttonX, topY, 140, Row), wearing ? Loc.T("Tháo") : Loc.T("Lên")))
-                        Request(wearing ? MountAction.Unmount : MountAction.Mount, 0);
+                        Request(wearing ? MountAction.Dismount : MountAction.Ride, 0);
                     buttonX += 152;
                 }
                 if (forgeable) DrawForgeButton(new Rect(buttonX, topY, 140, Row), forgeCost);
@@ -349,7 +349,7 @@ namespace Melbedor.Client.View.Panels
                     GUI.enabled = enabled && (!trait.IsEmpty && (was || canLock));     // an empty slot has nothing to lock
                     bool now = GUI.Toggle(new Rect(row.x, row.y + 1, 64, row.height), was, Loc.T(" Khoá"));
                     GUI.enabled = enabled;
-                    if (now != was) { _locks ^= 1 << slot; Request(MountAction.Lock, (ushort)_locks); }   // toggling sends the new lock bits at once
+                    if (now != was) { _locks ^= 1 << slot; Request(MountAction.SetLocks, (ushort)_locks); }   // toggling sends the new lock bits at once
                     Rect label = new Rect(row.x + 70, row.y, row.width - 70, row.height);
                     if (trait.IsEmpty)
                         GUI.Label(label, Loc.T("Dòng ") + (slot + 1) + Loc.T(": chưa luyện"), _line);
@@ -385,9 +385,9 @@ namespace Melbedor.Client.View.Panels
             top += 6;
             float half = (area.width - 8) / 2;
             if (UiButton.Draw(new Rect(area.x, top, half, Row), Loc.T("Luyện · ") + Money.Format(MountRefine.GoldCost(lockedCount)) + Loc.T(" vàng")))
-                Request(MountAction.Roll, (ushort)_locks);
+                Request(MountAction.Refine, (ushort)_locks);
             if (UiButton.Draw(new Rect(area.x + half + 8, top, half, Row), Loc.T("Luyện · ") + Money.Format(MountRefine.GemCost(lockedCount)) + Loc.T(" ngọc")))
-                Request(MountAction.Roll, (ushort)(_locks | 256));
+                Request(MountAction.Refine, (ushort)(_locks | 256));
             // Under each button, its chance of rolling the top quality.
             top += 32;
             float note = (area.width - 8) / 2;
@@ -412,6 +412,15 @@ namespace Melbedor.Client.View.Panels
             // Only one request is held. A later press before the controller picks it up replaces
             // it. The mount is always the current selection.
             _hasRequest = true; _requestAction = action; _requestMount = _selected; _requestOption = option;
+        }
+
+        /// <summary>Hands the held request to the game controller once, then forgets it.</summary>
+        public bool TakeRequest(out MountAction action, out ushort mount, out ushort option)
+        {
+            action = _requestAction; mount = _requestMount; option = _requestOption;
+            bool had = _hasRequest;
+            _hasRequest = false;
+            return had;
         }
 
         /// <summary>The mount's rolled lines in slot order, joined. Empty for a mount not owned, or one with nothing
@@ -449,7 +458,7 @@ namespace Melbedor.Client.View.Panels
         static bool FragmentCost(ushort mount, out int cost)
         {
             cost = 0;
-            return GoodsCatalog.IsLoaded && GoodsCatalog.Current.TryGetMountFragments(mount, ref cost);
+            return GoodsCatalog.IsLoaded && GoodsCatalog.Current.TryGetMountFragments(mount, out cost);
         }
 
         /// <summary>The mount image one entry bakes — see <see cref="_images"/>. An id the grid doesn't own just falls
@@ -559,7 +568,7 @@ namespace Melbedor.Client.View.Panels
                 Cards.Clear();
                 foreach (GoodsDefinition g in _cardsOf.All())
                 {
-                    if (g.Use == null || g.Use.Kind != GoodsUseKind.Image) continue;
+                    if (g.Use == null || g.Use.Kind != GoodsUseKind.Mount) continue;
                     // The first card listed for a picture wins. Later ones are ignored.
                     if (Cards.ContainsKey(g.Use.MountSprite)) continue;
                     Cards[g.Use.MountSprite] = g.Id;

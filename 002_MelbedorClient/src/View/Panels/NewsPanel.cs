@@ -182,7 +182,7 @@ namespace Melbedor.Client.View.Panels
                     running ? Loc.T("Đang diễn ra") : Loc.T("Sắp tới"), OneLineStyle());
             }
             GUI.color = priorList;
-            TouchScroll.End(verticalOnly: true);
+            TouchScroll.End(claim: true);
 
             // Detail pane: plain sheet, title + status, wrapping lines, its own scroll.
             UiFrame.Inset(detailCol);
@@ -232,7 +232,7 @@ namespace Melbedor.Client.View.Panels
             // Restores the tint captured before the list, so later GUI drawing is not left
             // coloured.
             GUI.color = priorList;
-            TouchScroll.End(verticalOnly: true);
+            TouchScroll.End(claim: true);
         }
 
         private GUIStyle OneLineStyle()
@@ -275,7 +275,7 @@ namespace Melbedor.Client.View.Panels
                 AddRaceLines(d, text);
                 return;
             }
-            if (e.Type != LiveEventType.ItemCollect) return;
+            if (e.Type != LiveEventType.CollectExchange) return;
 
             // Server word when there is one.
             if (!string.IsNullOrEmpty(d.Notice)) text[1] = d.Notice;
@@ -287,8 +287,8 @@ namespace Melbedor.Client.View.Panels
             {
                 List<string> parts = new List<string>();
                 for (int c = 0; c < d.Cost.Count; c++)
-                    parts.Add(d.Cost[c].Count + " " + _itemName(ItemKind.Extra, d.Cost[c].GoodsId));
-                text.Add(Loc.T("Một ") + _itemName(ItemKind.Extra, d.BoxGoodsId) + " = " + string.Join(" + ", parts.ToArray()));
+                    parts.Add(d.Cost[c].Count + " " + _itemName(ItemKind.Goods, d.Cost[c].GoodsId));
+                text.Add(Loc.T("Một ") + _itemName(ItemKind.Goods, d.BoxGoodsId) + " = " + string.Join(" + ", parts.ToArray()));
             }
             if (d.NpcKeys != null && d.NpcKeys.Count > 0)
             {
@@ -348,9 +348,9 @@ namespace Melbedor.Client.View.Panels
             string mult = "x" + (e.MultiplierPercent / 100.0).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
             switch (e.Type)
             {
-                case LiveEventType.Exp:
+                case LiveEventType.ExperienceRate:
                     return mult + Loc.T(" kinh nghiệm khi hạ quái");
-                case LiveEventType.ItemCollect:
+                case LiveEventType.CollectExchange:
                     return Loc.T("Hạ quái nhặt nguyên liệu, tới NPC sự kiện chế hộp quà, đua top theo số hộp");
                 case LiveEventType.LevelRace:
                     // For race kinds the same field is printed as a plain count of ranked places,

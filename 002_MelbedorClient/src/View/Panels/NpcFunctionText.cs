@@ -17,21 +17,21 @@ namespace Melbedor.Client.View.Panels
             // fall to the general refusal.
             switch (reason)
             {
-                case ShopRejection.TooFar:                 return Loc.T("Phải đứng trước người bán hàng.");
-                case ShopRejection.NotStocked:             return Loc.T("Người này không bán món ấy.");
+                case ShopRejection.NotNearNpc:                 return Loc.T("Phải đứng trước người bán hàng.");
+                case ShopRejection.NotSold:             return Loc.T("Người này không bán món ấy.");
                 case ShopRejection.NotEnoughGold:          return Loc.T("Không đủ vàng.");
-                case ShopRejection.NotEnoughCoin:          return Loc.T("Không đủ ngọc — ngọc chỉ có khi nạp.");
+                case ShopRejection.NotEnoughGems:          return Loc.T("Không đủ ngọc — ngọc chỉ có khi nạp.");
                 case ShopRejection.BagFull:                return Loc.T("Túi không còn chỗ.");
-                case ShopRejection.NothingToSell:          return Loc.T("Ô ấy trống.");
+                case ShopRejection.NoItem:          return Loc.T("Ô ấy trống.");
                 case ShopRejection.BadQuantity:            return Loc.T("Số lượng không hợp lệ.");
                 case ShopRejection.Dead:                   return Loc.T("Đang nằm xuống thì không mua bán được.");
                 case ShopRejection.QuestItem:              return Loc.T("Vật phẩm nhiệm vụ không bán được.");
-                case ShopRejection.Stale:                   return Loc.T("Món ấy đã quá hạn mua lại.");
-                case ShopRejection.CantYetRecipe:           return Loc.T("Không đủ nguyên liệu để đổi món này.");
+                case ShopRejection.BuybackGone:                   return Loc.T("Món ấy đã quá hạn mua lại.");
+                case ShopRejection.NotEnoughMaterial:           return Loc.T("Không đủ nguyên liệu để đổi món này.");
                 // The daily count is a literal outside the translated text, in the same way as the
                 // quest journal limit.
-                case ShopRejection.BookCap:                 return Loc.T("Hôm nay đã mua đủ ") + 2 + Loc.T(" viên Linh Đan Dị Thú — mai quay lại nhé.");
-                case ShopRejection.ChestLocked:            return Loc.T("Rương đang khoá — nhập mật khẩu rương để bán / đổi đồ.");
+                case ShopRejection.DailyLimit:                 return Loc.T("Hôm nay đã mua đủ ") + 2 + Loc.T(" viên Linh Đan Dị Thú — mai quay lại nhé.");
+                case ShopRejection.BagLocked:            return Loc.T("Rương đang khoá — nhập mật khẩu rương để bán / đổi đồ.");
                 default:                                   return Loc.T("Không mua bán được.");
             }
         }
@@ -71,11 +71,11 @@ namespace Melbedor.Client.View.Panels
             {
                 case BlacksmithAction.Repair:   return Loc.T("Đã sửa xong.");
                 case BlacksmithAction.RepairAll:return Loc.T("Đã sửa hết đồ đang mặc.");
-                case BlacksmithAction.Drill:    return Loc.T("Đã đục thêm một lỗ.");
-                case BlacksmithAction.Enhance:  return Loc.T("Phụ ma xong: ngọc ") + GemName(gemLevel) + ".";
+                case BlacksmithAction.DrillHole:    return Loc.T("Đã đục thêm một lỗ.");
+                case BlacksmithAction.InlayGem:  return Loc.T("Phụ ma xong: ngọc ") + GemName(gemLevel) + ".";
                 case BlacksmithAction.RemoveGem:return Loc.T("Đã tháo ngọc.");
-                case BlacksmithAction.ForgeItem:   return Loc.T("Ghép Thần Binh xong: món đã lên bậc chỉ số cao nhất.");
-                case BlacksmithAction.SalvageRelic:return Loc.T("Phân giải xong, nhận Mảnh Vỡ Địa Cầu.");
+                case BlacksmithAction.ForgeThanBinh:   return Loc.T("Ghép Thần Binh xong: món đã lên bậc chỉ số cao nhất.");
+                case BlacksmithAction.Dismantle:return Loc.T("Phân giải xong, nhận Mảnh Vỡ Địa Cầu.");
                 default:                        return "Xong.";
             }
         }
@@ -103,35 +103,35 @@ namespace Melbedor.Client.View.Panels
             switch (reason)
             {
                 case QuestRejection.UnknownQuest:      return Loc.T("Không có nhiệm vụ ấy.");
-                case QuestRejection.WrongNpc:          return Loc.T("Phải đứng trước đúng người giao / nhận nhiệm vụ.");
-                case QuestRejection.TooLow:
+                case QuestRejection.NotNearNpc:          return Loc.T("Phải đứng trước đúng người giao / nhận nhiệm vụ.");
+                case QuestRejection.LevelTooLow:
                     // Each case that needs a quest field checks for null itself and has a wording
                     // that does not need the quest.
                     return quest == null ? Loc.T("Chưa đủ cấp.") : Loc.T("Cần đạt cấp ") + quest.NeedLevel + ".";
-                case QuestRejection.QuestTooLowForYou: return name + Loc.T(" đã quá thấp so với cấp của bạn.");
-                case QuestRejection.NeedsFirst:
+                case QuestRejection.Outgrown: return name + Loc.T(" đã quá thấp so với cấp của bạn.");
+                case QuestRejection.RequiresPrevious:
                     // Both the quest and its prerequisite may be missing; either one drops the
                     // line to the generic wording.
                     return quest == null || quest.Requires == null ? Loc.T("Phải xong nhiệm vụ trước đã.") : Loc.T("Phải xong \"") + quest.Requires.DisplayName + Loc.T("\" trước.");
                 case QuestRejection.AlreadyActive:     return name + Loc.T(" đang làm rồi.");
-                case QuestRejection.AlreadyDone:       return name + Loc.T(" đã xong rồi.");
-                case QuestRejection.NotGiven:          return Loc.T("Bạn chưa nhận ") + name + ".";
-                case QuestRejection.NotComplete:
+                case QuestRejection.AlreadyCompleted:       return name + Loc.T(" đã xong rồi.");
+                case QuestRejection.NotActive:          return Loc.T("Bạn chưa nhận ") + name + ".";
+                case QuestRejection.NotFinished:
                     return quest == null ? Loc.T("Chưa đủ số.") : Loc.T("Chưa đủ: cần ") + quest.TargetCount + " " + quest.TargetName + ".";
                 // The limit is a literal joined outside the translated pieces, so the translation
                 // text never holds the number. It is display text only and reads nothing the
                 // server enforces.
-                case QuestRejection.JournalFull:       return Loc.T("Đang làm quá nhiều nhiệm vụ (") + 10 + Loc.T("). Trả hoặc bỏ bớt.");
+                case QuestRejection.TooManyActive:       return Loc.T("Đang làm quá nhiều nhiệm vụ (") + 10 + Loc.T("). Trả hoặc bỏ bớt.");
                 case QuestRejection.Dead:              return Loc.T("Đang nằm xuống thì không nhận trả nhiệm vụ được.");
                 case QuestRejection.BagFull:           return Loc.T("Túi không đủ chỗ cho phần thưởng — dọn túi rồi trả lại.");
-                case QuestRejection.NotRunning:        return Loc.T("Sự kiện chưa mở hoặc đã kết thúc.");
-                case QuestRejection.DailyCapped:
+                case QuestRejection.NotOpen:        return Loc.T("Sự kiện chưa mở hoặc đã kết thúc.");
+                case QuestRejection.DailyLimit:
                     return quest == null ? Loc.T("Hôm nay đã làm đủ lượt.") : Loc.T("Hôm nay đã làm đủ ") + quest.RepeatPerDay + Loc.T(" lượt ") + name + ".";
                 case QuestRejection.EscortBusy:        return Loc.T("Đang hộ tống người khác — mỗi lúc chỉ hộ tống một người.");
-                case QuestRejection.NeedReward:        return Loc.T("Chọn một món thưởng trước đã.");
-                case QuestRejection.OtherFaction:      return Loc.T("Nhiệm vụ của phe khác.");
-                case QuestRejection.TooFarFromTarget:  return Loc.T("Đứng sát vật cần nhặt hơn.");
-                case QuestRejection.SpotEmptyNow:      return Loc.T("Chỗ này vừa nhặt — chờ một lát.");
+                case QuestRejection.ChoiceInvalid:        return Loc.T("Chọn một món thưởng trước đã.");
+                case QuestRejection.WrongFaction:      return Loc.T("Nhiệm vụ của phe khác.");
+                case QuestRejection.NotHere:  return Loc.T("Đứng sát vật cần nhặt hơn.");
+                case QuestRejection.SpotEmpty:      return Loc.T("Chỗ này vừa nhặt — chờ một lát.");
                 default:                               return Loc.T("Không làm được.");
             }
         }
@@ -144,7 +144,7 @@ namespace Melbedor.Client.View.Panels
                 case QuestCategory.Main:    return Loc.T("Chính tuyến");
                 case QuestCategory.Side:    return Loc.T("Nhánh");
                 case QuestCategory.Daily:   return Loc.T("Hằng ngày");
-                case QuestCategory.Special: return Loc.T("Sự kiện");
+                case QuestCategory.Event: return Loc.T("Sự kiện");
                 default:                    return "";
             }
         }
@@ -183,7 +183,7 @@ namespace Melbedor.Client.View.Panels
             // anything else from the general item catalogue.
             switch (reward.Kind)
             {
-                case ItemKind.Equipment:
+                case ItemKind.Armor:
                     if (WeaponCatalog.IsLoaded && WeaponCatalog.Current.TryGet(reward.Key, out var weapon))
                         name = weapon.DisplayName;
                     break;
@@ -207,22 +207,22 @@ namespace Melbedor.Client.View.Panels
             // Unlisted rejections fall to the general refusal line.
             switch (reason)
             {
-                case ItemUseRejection.NotHeld:         return Loc.T("Món ấy không còn ở chỗ cũ.");
+                case ItemUseRejection.SlotChanged:         return Loc.T("Món ấy không còn ở chỗ cũ.");
                 case ItemUseRejection.NotUsable:       return Loc.T("Món này không dùng được.");
-                case ItemUseRejection.TooLow:          return Loc.T("Chưa đủ cấp để dùng món này.");
+                case ItemUseRejection.LevelTooLow:          return Loc.T("Chưa đủ cấp để dùng món này.");
                 case ItemUseRejection.Dead:            return Loc.T("Đang nằm xuống thì không dùng được.");
                 // Ceiling keeps a fraction of a second from reading as zero. For example, 0.2
                 // seconds left shows 1 and 2.01 shows 3.
                 case ItemUseRejection.Cooldown:        return Loc.T("Còn ") + System.Math.Ceiling(secondsLeft) + Loc.T(" giây nữa mới dùng lại được.");
-                case ItemUseRejection.NothingToHeal:   return Loc.T("Máu và mana đang đầy.");
-                case ItemUseRejection.SoulMaxed:       return Loc.T("Đã đạt cấp tối đa — đan không cộng thêm được.");
-                case ItemUseRejection.ChestBagFull:    return Loc.T("Túi không đủ ô — dọn túi rồi mở lại (rương vẫn còn nguyên).");
-                case ItemUseRejection.NothingToPurge:  return Loc.T("Bạn chưa học chiêu nào — không có gì để tẩy.");
+                case ItemUseRejection.AlreadyFull:   return Loc.T("Máu và mana đang đầy.");
+                case ItemUseRejection.LevelCapped:       return Loc.T("Đã đạt cấp tối đa — đan không cộng thêm được.");
+                case ItemUseRejection.BagFull:    return Loc.T("Túi không đủ ô — dọn túi rồi mở lại (rương vẫn còn nguyên).");
+                case ItemUseRejection.NothingToReset:  return Loc.T("Bạn chưa học chiêu nào — không có gì để tẩy.");
                 case ItemUseRejection.Stunned:         return Loc.T("Đang bị choáng — không uống bình được.");
                 case ItemUseRejection.Silenced:        return Loc.T("Đang bị câm lặng — không uống bình được.");
-                case ItemUseRejection.PetsFull:        return Loc.T("Sổ Pet đã đầy — thả bớt một con rồi mở trứng (trứng vẫn còn nguyên).");
-                case ItemUseRejection.EventActive:     return Loc.T("Đang có sự kiện đua top cấp — tạm không dùng được Kinh Nghiệm Đan.");
-                case ItemUseRejection.MountsFull:      return Loc.T("Sổ toạ kỵ đã đầy — không nhận thêm con mới được (thẻ vẫn còn nguyên).");
+                case ItemUseRejection.PetRosterFull:        return Loc.T("Sổ Pet đã đầy — thả bớt một con rồi mở trứng (trứng vẫn còn nguyên).");
+                case ItemUseRejection.LevelRaceRunning:     return Loc.T("Đang có sự kiện đua top cấp — tạm không dùng được Kinh Nghiệm Đan.");
+                case ItemUseRejection.MountBookFull:      return Loc.T("Sổ toạ kỵ đã đầy — không nhận thêm con mới được (thẻ vẫn còn nguyên).");
                 default:                               return Loc.T("Không dùng được.");
             }
         }
@@ -289,7 +289,7 @@ namespace Melbedor.Client.View.Panels
             int shown = progress > quest.TargetCount ? quest.TargetCount : progress;
             switch (quest.Kind)
             {
-                case QuestKind.Gather:
+                case QuestKind.Collect:
                     return Loc.T("Nhặt ") + quest.TargetName + " " + shown + "/" + quest.TargetCount;
                 case QuestKind.Escort:
                     // For escort and reach-map quests, any progress of one or more means done. The
@@ -299,7 +299,7 @@ namespace Melbedor.Client.View.Panels
                         : Loc.T("Đã hộ tống ") + quest.TargetName + Loc.T(" tới nơi");
                 case QuestKind.Talk:
                     return Loc.T("Gặp ") + NpcName(quest.SubmitKey);
-                case QuestKind.ReachMap:
+                case QuestKind.Explore:
                     return shown < 1 ? Loc.T("Tới ") + quest.TargetName : Loc.T("Đã tới ") + quest.TargetName;
                 // Every kind not listed above, not only kills, reads as a kill count.
                 default:
@@ -331,7 +331,7 @@ namespace Melbedor.Client.View.Panels
                 return "";
             switch (quest.Kind)
             {
-                case QuestKind.Gather:
+                case QuestKind.Collect:
                     if (quest.Spots != null && quest.Spots.Count > 0)
                     {
                         var nodes = new System.Text.StringBuilder();
@@ -378,7 +378,7 @@ namespace Melbedor.Client.View.Panels
                         return "";
                     return Loc.T("Gặp ") + npc.DisplayName + Loc.T(" ở ") + At(npc.MapKey, npc.X, npc.Y);
                 }
-                case QuestKind.ReachMap:
+                case QuestKind.Explore:
                     return quest.HasHint ? Loc.T("Đi tới ") + At(quest.HintMap, quest.HintX, quest.HintY) : "";
                 default:
                     return quest.HasHint ? Loc.T("Bãi quái ở ") + At(quest.HintMap, quest.HintX, quest.HintY) : "";

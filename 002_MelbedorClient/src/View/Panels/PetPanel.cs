@@ -172,7 +172,7 @@ namespace Melbedor.Client.View.Panels
 	 /// Only one request is held. A second Send before TakeRequest overwrites the first, so at most
 	 /// the last click of a frame reaches the server.
 	 /// </summary>
-	 private void Send(PetAction action, uint petId, byte arg = 0, PetFood food = PetFood.Regular, string name = "")
+	 private void Send(PetAction action, uint petId, byte arg = 0, PetFood food = PetFood.Normal, string name = "")
 	 {
 		 _hasRequest = true;
 		 _request = new Request { Action = action, PetId = petId, Arg = arg, Food = food, Name = name };
@@ -324,7 +324,7 @@ namespace Melbedor.Client.View.Panels
 
 		 string plate = pet.IsEgg ? Loc.T("Trứng") :
 	 pet.Fainted ? Loc.T("Ngất") :
-	 pet.Stage == PetStage.Baby ? Loc.T("Con") : Loc.T("Cấp ") + pet.Level;
+	 pet.Stage == PetStage.Child ? Loc.T("Con") : Loc.T("Cấp ") + pet.Level;
  GUI.Label(new Rect(rect.x - 3f, rect.yMax, rect.width + 6f, CellLabel), plate, _cellText);
 
  if (pet.Carried)
@@ -607,7 +607,7 @@ namespace Melbedor.Client.View.Panels
 	 _nameDraft = GUI.TextField(new Rect(x, y, w - 150f, 24f), _nameDraft, 12);
 	 if (UiButton.Draw(new Rect(x + w - 144f, y, 70f, 24f), Loc.T("Lưu")))
 	 {
-		 Send(PetAction.Rename, pet.Id, 0, PetFood.Regular, _nameDraft);
+		 Send(PetAction.Rename, pet.Id, 0, PetFood.Normal, _nameDraft);
 		 _renaming = false;
 	 }
 	 if (UiButton.Draw(new Rect(x + w - 70f, y, 70f, 24f), Loc.T("Huỷ")))
@@ -660,7 +660,7 @@ namespace Melbedor.Client.View.Panels
 	 GUI.Label(new Rect(sx, ly + 15f, sw, Line), "No: " + pet.Feeding + "/" + rules.FeedMax + (pet.Fainted ? Loc.T(" — ngất") : HungerNote(pet, rules)), _text);
 	 ly += 38f;
 
-	 if (pet.Stage == PetStage.Baby)
+	 if (pet.Stage == PetStage.Child)
 	 {
 		 GUI.Label(new Rect(sx, ly, sw, Line), Loc.T("Tăng trưởng: ") + pet.GrowthPoints + "/" + rules.GrowthPointsToEvolve, _text);
 		 GUI.Label(new Rect(sx, ly + Line, sw, 44f), Loc.T("Cho ăn Thức Ăn Tăng Trưởng lúc no 151–200 để được 1 điểm. Đủ điểm thì Tiến hoá."), _small);
@@ -692,7 +692,7 @@ namespace Melbedor.Client.View.Panels
 		 GUI.enabled = PetLogic.FreePoints(pet, rules) > 0 && value < rules.AbilityMax;
 		 if (UiButton.Draw(new Rect(cx + w / 3f - 30f, y, 24f, Line), "+"))
 		 {
-			 Send(PetAction.SpendAbility, pet.Id, (byte)i);
+			 Send(PetAction.AddPoint, pet.Id, (byte)i);
 		 }
 		 GUI.enabled = true;
 	 }
@@ -703,7 +703,7 @@ namespace Melbedor.Client.View.Panels
 	 for (int slot = 0; slot < 4; slot++)
 	 {
 		 var cell = new Rect(x + slot * OwnedPitch, y, Cell, Cell);
-		 var view = new SlotView { Kind = ItemKind.Pet, Id = pet.Equip[slot], Quantity = (ushort)(pet.Equip[slot] != 0 ? 1 : 0) };
+		 var view = new SlotView { Kind = ItemKind.Goods, Id = pet.Equip[slot], Quantity = (ushort)(pet.Equip[slot] != 0 ? 1 : 0) };
 		 // A click only sends Unequip when the slot holds something.
 		 if (ItemView.DrawCell(cell, view, true, false, SlotNames[slot]) && pet.Equip[slot] != 0)
 		 {
@@ -765,19 +765,19 @@ namespace Melbedor.Client.View.Panels
  if (!pet.Fainted)
  {
 	 bool carried = pet.Carried;
-		 buttons.Add(new KeyValuePair<string, System.Action>(carried ? Loc.T("Thu về") : Loc.T("Mang theo"), () => Send(carried ? PetAction.Return : PetAction.Equip, pet.Id)));
+		 buttons.Add(new KeyValuePair<string, System.Action>(carried ? Loc.T("Thu về") : Loc.T("Mang theo"), () => Send(carried ? PetAction.Uncarry : PetAction.Carry, pet.Id)));
  }
 
  if (pet.Fainted)
  {
 		 buttons.Add(new KeyValuePair<string, System.Action>(Loc.T("Phục sinh (") + _revives + ")", () => Send(PetAction.Revive, pet.Id)));
  }
- else if (pet.Stage == PetStage.Baby)
+ else if (pet.Stage == PetStage.Child)
  {
 	 // Growth food gives the evolution points only; regular food keeps the
 	 // pet fed. Offer them in that priority — the wrong one is rejected.
 	 bool growth = pet.Feeding > rules.FeedMax / 2 || _normalFood == 0;
-	 PetFood food = growth ? PetFood.Growth : PetFood.Regular;
+	 PetFood food = growth ? PetFood.Growth : PetFood.Normal;
 	 buttons.Add(new KeyValuePair<string, System.Action>(Loc.T("Cho ăn (") + (growth ? _growthFood : _normalFood) + ")", () => Send(PetAction.Feed, pet.Id, 0, food)));
 
 	 if (PetLogic.CanEvolve(pet, rules))
@@ -788,11 +788,11 @@ namespace Melbedor.Client.View.Panels
  else if (pet.Stage == PetStage.Adult)
  {
 		 buttons.Add(new KeyValuePair<string, System.Action>(Loc.T("Cho ăn (") + _essence + ")", () => Send(PetAction.Feed, pet.Id, 0, PetFood.Essence)));
-		 buttons.Add(new KeyValuePair<string, System.Action>(Loc.T("Linh Đan (") + _expPills + ")", () => Send(PetAction.UseExpPill, pet.Id)));
-		 buttons.Add(new KeyValuePair<string, System.Action>(Loc.T("Học sách (") + _books + ")", () => Send(PetAction.Study, pet.Id)));
+		 buttons.Add(new KeyValuePair<string, System.Action>(Loc.T("Linh Đan (") + _expPills + ")", () => Send(PetAction.UseExp, pet.Id)));
+		 buttons.Add(new KeyValuePair<string, System.Action>(Loc.T("Học sách (") + _books + ")", () => Send(PetAction.LearnBook, pet.Id)));
 	 if (pet.AbilityTotal > 0)
 	 {
-			 buttons.Add(new KeyValuePair<string, System.Action>(Loc.T("Tẩy điểm (") + _resets + ")", () => Send(PetAction.Reset, pet.Id)));
+			 buttons.Add(new KeyValuePair<string, System.Action>(Loc.T("Tẩy điểm (") + _resets + ")", () => Send(PetAction.ResetPoints, pet.Id)));
 	 }
  }
 

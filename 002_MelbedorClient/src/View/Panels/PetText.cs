@@ -38,7 +38,7 @@ namespace Melbedor.Client.View.Panels
                 return Loc.T("Trứng");
             if (pet.Fainted)
                 return Loc.T("Ngất");
-            return pet.Stage == PetStage.Battle ? Loc.T("Pet chiến") : Loc.T("Pet con");
+            return pet.Stage == PetStage.Adult ? Loc.T("Pet chiến") : Loc.T("Pet con");
         }
 
         public static string Name(PetRecord pet)
@@ -56,7 +56,7 @@ namespace Melbedor.Client.View.Panels
         {
             switch (food)
             {
-                case PetFood.Regular: return Loc.T("Thức Ăn Thường");
+                case PetFood.Normal: return Loc.T("Thức Ăn Thường");
                 case PetFood.Growth: return Loc.T("Thức Ăn Tăng Trưởng");
                 // Any value other than the two listed, including unknown ones, gets the third
                 // food's name.
@@ -104,7 +104,7 @@ namespace Melbedor.Client.View.Panels
             string head = skill.Name + " " + skill.Level;
             switch (skill.Kind)
             {
-                case PetSkillKind.Button:
+                case PetSkillKind.Physical:
                     // The area part is shown only when Radius is positive, and the flat bonus only
                     // when Value is positive.
                     return head + Loc.T(": đòn") + (skill.Radius > 0
@@ -112,13 +112,13 @@ namespace Melbedor.Client.View.Panels
                         + " ×" + Fmt(skill.Multiply)
                         + (skill.Value > 0 ? " +" + skill.Value : "")
                         + Loc.T(" · hồi ") + Fmt(skill.CooldownSeconds) + "s";
-                case PetSkillKind.FadeSingle:
+                case PetSkillKind.Magic:
                     // Value is a percent bonus turned into a multiplier, for example Value 35
                     // shows "×1,35".
                     return head + Loc.T(": phép ") + Element(skill.Element)
                         + " ×" + Fmt(1.0 + skill.Value / 100.0)
                         + Loc.T(" · hồi ") + Fmt(skill.CooldownSeconds) + "s";
-                case PetSkillKind.FadeArea:
+                case PetSkillKind.MagicArea:
                     return head + Loc.T(": phép ") + Element(skill.Element)
                         + Loc.T(" vùng ") + Fmt(skill.Radius) + Loc.T(" ô ×")
                         + Fmt(1.0 + skill.Value / 100.0)
@@ -220,28 +220,28 @@ namespace Melbedor.Client.View.Panels
             {
                 // None yields an empty string, so there is no message to show.
                 case PetRejection.None: return "";
-                case PetRejection.NoEgg: return Loc.T("Không còn con pet dị thú.");
-                case PetRejection.Cap: return Loc.T("Sổ dị thú đã đầy.");
-                case PetRejection.CarrySlots: return Loc.T("Hai ô mang theo đã đầy — thu về một con (hay một trứng) trước.");
+                case PetRejection.NotFound: return Loc.T("Không còn con pet dị thú.");
+                case PetRejection.RosterFull: return Loc.T("Sổ dị thú đã đầy.");
+                case PetRejection.CarryFull: return Loc.T("Hai ô mang theo đã đầy — thu về một con (hay một trứng) trước.");
                 case PetRejection.Fainted: return Loc.T("dị thú đang ngất vì đói — dùng Cuộn Phục Sinh Dị Thú.");
-                case PetRejection.SatietyHigh: return Loc.T("dị thú đang no (trên 200) — chưa ăn được.");
-                case PetRejection.FoodMismatch: return Loc.T("dị thú con ăn Thức Ăn Thường / Tăng Trưởng; dị thú chiến chỉ ăn Đại Địa Tinh Hoa.");
-                case PetRejection.FoodStage: return Loc.T("dị thú con no 151–200 chỉ ăn Thức Ăn Tăng Trưởng.");
-                case PetRejection.NotEgg: return Loc.T("Trứng chưa nở.");
-                case PetRejection.NotBattle: return Loc.T("Chỉ dị thú chiến mới làm được việc này.");
-                case PetRejection.EvolveGrowth: return Loc.T("Chưa đủ 3 điểm tăng trưởng để tiến hoá.");
-                case PetRejection.EvolveAbility: return Loc.T("Hết điểm tiến hoá — cho dị thú ăn Đại Địa Tinh Hoa và giữ no để tích điểm chiến đấu.");
-                case PetRejection.BoardFull: return Loc.T("Ô năng lực này đã đầy.");
-                case PetRejection.BoardEmpty: return Loc.T("Chưa cộng điểm nào để tẩy.");
-                case PetRejection.NoSpellbook: return Loc.T("dị thú chưa có kỹ năng nào học được bằng sách lúc này (sách còn nguyên).");
-                case PetRejection.Level: return Loc.T("dị thú chưa đủ cấp mặc món này.");
-                case PetRejection.InventoryFull: return Loc.T("Túi đầy.");
-                case PetRejection.NotUsable: return Loc.T("Món ấy không dùng được cho việc này.");
-                case PetRejection.NameInvalid: return Loc.T("Tên dị thú 2–12 ký tự, chỉ chữ, số và dấu cách.");
-                case PetRejection.Equipped: return Loc.T("Tháo hết đồ của dị thútrước khi thả.");
+                case PetRejection.NotHungry: return Loc.T("dị thú đang no (trên 200) — chưa ăn được.");
+                case PetRejection.WrongFood: return Loc.T("dị thú con ăn Thức Ăn Thường / Tăng Trưởng; dị thú chiến chỉ ăn Đại Địa Tinh Hoa.");
+                case PetRejection.NeedGrowthFood: return Loc.T("dị thú con no 151–200 chỉ ăn Thức Ăn Tăng Trưởng.");
+                case PetRejection.Egg: return Loc.T("Trứng chưa nở.");
+                case PetRejection.NotAdult: return Loc.T("Chỉ dị thú chiến mới làm được việc này.");
+                case PetRejection.CannotEvolve: return Loc.T("Chưa đủ 3 điểm tăng trưởng để tiến hoá.");
+                case PetRejection.NoPoints: return Loc.T("Hết điểm tiến hoá — cho dị thú ăn Đại Địa Tinh Hoa và giữ no để tích điểm chiến đấu.");
+                case PetRejection.AbilityFull: return Loc.T("Ô năng lực này đã đầy.");
+                case PetRejection.NothingToReset: return Loc.T("Chưa cộng điểm nào để tẩy.");
+                case PetRejection.NoBookSkill: return Loc.T("dị thú chưa có kỹ năng nào học được bằng sách lúc này (sách còn nguyên).");
+                case PetRejection.LevelTooLow: return Loc.T("dị thú chưa đủ cấp mặc món này.");
+                case PetRejection.BagFull: return Loc.T("Túi đầy.");
+                case PetRejection.WrongItem: return Loc.T("Món ấy không dùng được cho việc này.");
+                case PetRejection.BadName: return Loc.T("Tên dị thú 2–12 ký tự, chỉ chữ, số và dấu cách.");
+                case PetRejection.HasEquipment: return Loc.T("Tháo hết đồ của dị thútrước khi thả.");
                 case PetRejection.NotFainted: return Loc.T("dị thú không ngất — chưa cần phục sinh.");
-                case PetRejection.Busy: return Loc.T("Đang nằm xuống thì không làm được.");
-                case PetRejection.LevelCap: return Loc.T("Dị thú đã bằng cấp của chủ — Linh Đan còn nguyên.");
+                case PetRejection.Dead: return Loc.T("Đang nằm xuống thì không làm được.");
+                case PetRejection.LevelCapped: return Loc.T("Dị thú đã bằng cấp của chủ — Linh Đan còn nguyên.");
                 // Any unlisted rejection gets a generic message.
                 default: return Loc.T("Không làm được.");
             }
@@ -254,14 +254,14 @@ namespace Melbedor.Client.View.Panels
             string name = pet == null ? Loc.T("Dị Thú") : Name(pet);
             switch (notice)
             {
-                case PetNotice.EggHatched: return Loc.T("Trứng đã nở: ") + name + "!";
+                case PetNotice.Hatched: return Loc.T("Trứng đã nở: ") + name + "!";
                 case PetNotice.Fainted: return name + Loc.T(" đói ngất và về sổ — dùng Cuộn Phục Sinh Dị Thú.");
                 case PetNotice.LevelUp: return name + Loc.T(" lên cấp ") + (pet == null ? 0 : pet.Level) + ".";
-                case PetNotice.SkillLearnt: return name + Loc.T(" vừa học kỹ năng mới.");
+                case PetNotice.Learned: return name + Loc.T(" vừa học kỹ năng mới.");
                 case PetNotice.Evolved: return name + Loc.T(" đã tiến hoá thành dị thú chiến!");
-                case PetNotice.EggGranted: return Loc.T("Đã thêm một trứng dị thú vào sổ — mở bảng Dị Thú (bảng nhân vật → Dị Thú).");
-                case PetNotice.VipAutoFed: return name + Loc.T(" đói nên tự ăn Đại Địa Tinh Hoa trong túi tới no (đặc quyền VIP).");
-                case PetNotice.PetStarving: return name + Loc.T(" đang đói mà túi hết Đại Địa Tinh Hoa — no về 0 sẽ ngất.");
+                case PetNotice.Obtained: return Loc.T("Đã thêm một trứng dị thú vào sổ — mở bảng Dị Thú (bảng nhân vật → Dị Thú).");
+                case PetNotice.AutoFed: return name + Loc.T(" đói nên tự ăn Đại Địa Tinh Hoa trong túi tới no (đặc quyền VIP).");
+                case PetNotice.OutOfFood: return name + Loc.T(" đang đói mà túi hết Đại Địa Tinh Hoa — no về 0 sẽ ngất.");
                 // Unlisted notices yield an empty string.
                 default: return "";
             }

@@ -84,7 +84,7 @@ namespace Melbedor.Client.View.Panels
         public bool Apply(QuestStatePacket packet)
         {
             // A PageCount of 0 counts as one page.
-            int pages = Math.Max(1, packet.PageCount);
+            int pages = Math.Max(1, (int)packet.PageCount);
             // Page 0 always restarts collection and drops any partial answer.
             if (packet.Page == 0)
             {

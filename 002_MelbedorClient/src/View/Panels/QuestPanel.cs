@@ -145,6 +145,17 @@ namespace Melbedor.Client.View.Panels
             _actionChoice = choice;
         }
 
+        /// <summary>Lấy thao tác vừa bấm (nếu có) rồi xoá nó; slot là phần thưởng đã chọn.</summary>
+        public bool TakeAction(out QuestAction action, out ushort questId, out byte slot)
+        {
+            action = _action;
+            questId = _actionQuest;
+            slot = _actionChoice;
+            bool had = _hasAction;
+            _hasAction = false;
+            return had;
+        }
+
         public Rect Bounds
         {
             get

@@ -50,7 +50,7 @@ namespace Melbedor.Client.View.Panels
         {
             // Closing the parchment is closing out today's round: a player who walks away with questions still
             // owed would otherwise come back and retry the day.
-            if (InRound) Send(QuizAction.Forfeit, 0, 0);
+            if (InRound) Send(QuizAction.Quit, 0, 0);
             // Hiding happens even when the forfeit was sent, so the forfeit's verdict arrives with
             // the parchment already closed.
             _visible = false;
@@ -76,13 +76,26 @@ namespace Melbedor.Client.View.Panels
             _waiting = true;
         }
 
+        /// <summary>
+        /// One-shot outbox: true once per Send, then cleared, so an action is never sent twice.
+        /// </summary>
+        public bool TakeSend(out QuizAction action, out byte index, out byte choice)
+        {
+            action = _sendAction;
+            index = _sendIndex;
+            choice = _sendChoice;
+            bool had = _hasSend;
+            _hasSend = false;
+            return had;
+        }
+
         /// Server verdicts arrive here.
         public void Apply(QuizStatePacket state)
         {
             // Every verdict ends the wait, a Closed one too. Otherwise the buttons would stay
             // disabled after the server refuses.
             _waiting = false;
-            if (state.Phase == QuizPhase.Closed) return;   // a closed verdict leaves the parchment as it is
+            if (state.Phase == QuizPhase.Rejected) return;   // a closed verdict leaves the parchment as it is
             if (state.Phase == QuizPhase.Question)
             {
                 // A question counts as new on first show, after a non-question phase, or when the
@@ -108,8 +121,8 @@ namespace Melbedor.Client.View.Panels
             switch (state.Reason)
             {
                 case QuizRejection.Closed: return Loc.T("Vấn đáp mở lúc ") + window + Loc.T(" mỗi ngày.");
-                case QuizRejection.AlreadyTaken: return Loc.T("Hôm nay bạn đã tham gia vấn đáp, mai quay lại nhé.");
-                case QuizRejection.TooFar: return Loc.T("Hãy đứng gần NPC vấn đáp.");
+                case QuizRejection.AlreadyPlayed: return Loc.T("Hôm nay bạn đã tham gia vấn đáp, mai quay lại nhé.");
+                case QuizRejection.NotNearNpc: return Loc.T("Hãy đứng gần NPC vấn đáp.");
                 case QuizRejection.Dead: return Loc.T("Không thể trả lời khi đã gục.");
                 case QuizRejection.Busy: return Loc.T("Máy chủ đang bận, thử lại sau giây lát.");
                 default: return Loc.T("Không tham gia vấn đáp được.");

@@ -258,13 +258,13 @@ namespace Melbedor.Client.View.Panels
             // node. Only one reason is kept: missing cores are reported before missing books.
             switch (ScriptureRules.CanOpen(catalog, level, mine, other))
             {
-                case MeridianOpenCheck.TooFewLevels:
+                case MeridianOpenCheck.LevelTooLow:
                     view.OpenBlocked = Loc.T("cần cấp ") + catalog.MinLevel;
                     break;
-                case MeridianOpenCheck.MeridianFull:
+                case MeridianOpenCheck.Finished:
                     view.OpenBlocked = Loc.T("đã mở hết");
                     break;
-                case MeridianOpenCheck.LeadTooFar:
+                case MeridianOpenCheck.LeadExceeded:
                     view.OpenBlocked = Loc.T("đã hơn mạch kia ") + catalog.MaxLead + Loc.T(" cấp — mở mạch kia trước");
                     break;
                 default:
@@ -360,22 +360,22 @@ namespace Melbedor.Client.View.Panels
             switch (result)
             {
                 // Ok gives an empty string, so the shared line shows nothing.
-                case ScriptureResult.Ok: return "";
-                case ScriptureResult.Opened:
+                case ScriptureResult.State: return "";
+                case ScriptureResult.Ok:
                     // newSkillName must not be null. Empty means no skill was unlocked.
                     return newSkillName.Length > 0 ? Loc.T("Đột phá thành công — mở chiêu «") + newSkillName + "»." : Loc.T("Thành công.");
                 case ScriptureResult.Unavailable: return Loc.T("Máy chủ chưa mở Tàng Kinh Các.");
                 case ScriptureResult.LevelTooLow: return Loc.T("Chưa đủ cấp để vào Tàng Kinh Các.");
-                case ScriptureResult.Complete: return Loc.T("Mạch này đã mở hết huyệt.");
-                case ScriptureResult.TooFarAhead: return Loc.T("Mạch này đã hơn mạch kia quá xa — mở mạch kia trước.");
+                case ScriptureResult.Finished: return Loc.T("Mạch này đã mở hết huyệt.");
+                case ScriptureResult.LeadExceeded: return Loc.T("Mạch này đã hơn mạch kia quá xa — mở mạch kia trước.");
                 case ScriptureResult.NotEnoughCores: return Loc.T("Không đủ Nội Đan trong túi.");
                 case ScriptureResult.NotEnoughBooks: return Loc.T("Không đủ sách đột phá trong túi.");
-                case ScriptureResult.NoSuchMeridian: return Loc.T("Mạch không hợp lệ.");
-                case ScriptureResult.TierNotDone: return Loc.T("Đột phá cấp mạch 1 rồi mới dùng được class này.");
-                case ScriptureResult.AlreadyInUse: return Loc.T("Bạn đang dùng class này rồi.");
+                case ScriptureResult.UnknownMeridian: return Loc.T("Mạch không hợp lệ.");
+                case ScriptureResult.NotUnlocked: return Loc.T("Đột phá cấp mạch 1 rồi mới dùng được class này.");
+                case ScriptureResult.SameClass: return Loc.T("Bạn đang dùng class này rồi.");
                 case ScriptureResult.InCombat: return Loc.T("Đang giao tranh — thoát giao tranh rồi đổi class.");
-                case ScriptureResult.TooSoon: return Loc.T("Vừa đổi class — chờ thêm rồi thử lại.");
-                case ScriptureResult.NoRoom: return Loc.T("Túi không đủ ô cho đồ class mới không mặc được. Dọn túi rồi thử lại.");
+                case ScriptureResult.OnCooldown: return Loc.T("Vừa đổi class — chờ thêm rồi thử lại.");
+                case ScriptureResult.BagFull: return Loc.T("Túi không đủ ô cho đồ class mới không mặc được. Dọn túi rồi thử lại.");
                 case ScriptureResult.Dead: return Loc.T("Hồi sinh rồi mới làm được.");
                 case ScriptureResult.Busy: return Loc.T("Đang bận (giao dịch / thao tác khác). Thử lại sau giây lát.");
                 default: return Loc.T("Không làm được lúc này. Không mất gì.");

@@ -234,6 +234,19 @@ namespace Melbedor.Client.View.Panels
             Message = "";
         }
 
+        /// <summary>
+        /// Hands the recorded request out once. Waiting stays set until the server's answer
+        /// clears it.
+        /// </summary>
+        public bool TakeRequest(out ScriptureAction action, out byte meridian)
+        {
+            action = _requestAction;
+            meridian = _requestMeridian;
+            bool had = _hasRequest;
+            _hasRequest = false;
+            return had;
+        }
+
         public void Draw()
         {
             if (!_window.Visible)
@@ -573,7 +586,7 @@ namespace Melbedor.Client.View.Panels
                     {
                         if (view.CanOpen)
                         {
-                            Request(ScriptureAction.Unlock, (byte)view.Index);
+                            Request(ScriptureAction.OpenNode, (byte)view.Index);
                         }
                         else
                         {
@@ -1022,7 +1035,7 @@ namespace Melbedor.Client.View.Panels
             if (UiButton.Draw(new Rect(x, y, 220f, 28f),
                 Loc.T("Dùng class ") + view.ClassName))
             {
-                Request(ScriptureAction.SetClass, (byte)view.Index);
+                Request(ScriptureAction.Switch, (byte)view.Index);
             }
 
             GUI.enabled = wasEnabled && _board.CanGoHome && !Waiting;
@@ -1030,7 +1043,7 @@ namespace Melbedor.Client.View.Panels
                 Loc.T("Về ") + _board.HomeClassName))
             {
                 // The home button sends 0xFF in place of a meridian index.
-                Request(ScriptureAction.SetClass, 0xFF);
+                Request(ScriptureAction.Switch, 0xFF);
             }
 
             GUI.enabled = wasEnabled;

@@ -888,7 +888,7 @@ namespace Melbedor.Client.View.Panels
 			string warning = Unfit(_openShop) ? NotMyClass : null;
 			MaterialExchangeRules.Offer offer = default(MaterialExchangeRules.Offer);
 			// A claim with random tiers lists the bonuses it can land on.
-			if (gold != null && MaterialExchangeRules.TryOffer(gold.Key, ref offer) && offer.RandomTier
+			if (gold != null && MaterialExchangeRules.TryOffer(gold.Key, out offer) && offer.RandomTier
 				&& WeaponCatalog.IsLoaded && ItemCatalog.IsLoaded)
 			{
 				var rows = MaterialExchange.RandomTiersOf(entry.Kind, entry.ItemId, offer.QualityKey,
@@ -906,7 +906,7 @@ namespace Melbedor.Client.View.Panels
 				warning = warning == null ? glen : warning + " " + glen;
 			}
 			// A claim with a level floor says what a claim buys
-			else if (gold != null && MaterialExchangeRules.TryOffer(gold.Key, ref offer) && offer.MinLevel > 0)
+			else if (gold != null && MaterialExchangeRules.TryOffer(gold.Key, out offer) && offer.MinLevel > 0)
 			{
 				string glen = Loc.T("Bậc chỉ số CAO NHẤT.");
 				warning = warning == null ? glen : warning + " " + glen;
@@ -1103,7 +1103,7 @@ namespace Melbedor.Client.View.Panels
 			// A missing definition sells for 0.
 			switch (slot.Kind)
 			{
-				case ItemKind.Armour:
+				case ItemKind.Armor:
 					ItemDefinition armour = ItemStatsText.Armor(slot.Id);
 					return armour == null ? 0 : ShopRules.SellPrice(armour.Price, slot.Durability, armour.Durability);
 				case ItemKind.Weapon:
@@ -1126,7 +1126,7 @@ namespace Melbedor.Client.View.Panels
 				WeaponDefinition weapon = ItemStatsText.Weapon(slot.Id);
 				return weapon == null ? "" : Loc.T("  (cấp ") + weapon.NeedLevel + ")";
 			}
-			if (slot.Kind == ItemKind.Armour)
+			if (slot.Kind == ItemKind.Armor)
 			{
 				ItemDefinition armour = ItemStatsText.Armor(slot.Id);
 				return armour == null ? "" : Loc.T("  (cấp ") + armour.NeedLevel + ")";
@@ -1147,7 +1147,7 @@ namespace Melbedor.Client.View.Panels
 				// durability 1.
 				slot.Durability = (ushort)(weapon == null ? 1 : Mathf.Clamp(weapon.Durability, 1, 65535));
 			}
-			else if (entry.Kind == ItemKind.Armour)
+			else if (entry.Kind == ItemKind.Armor)
 			{
 				ItemDefinition armour = ItemStatsText.Armor(entry.ItemId);
 				slot.Durability = (ushort)(armour == null ? 1 : Mathf.Clamp(armour.Durability, 1, 65535));

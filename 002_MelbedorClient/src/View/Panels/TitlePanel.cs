@@ -88,12 +88,12 @@ namespace Melbedor.Client.View.Panels
                 {
                     _titles.Add(titles[i]);
                     _endsAt.Add(endsAt[i]);
-                    for (int j = 0; j < TitleRules.StatsWorn; j++)
+                    for (int j = 0; j < TitleRules.PickCount; j++)
                     {
                         // Picks arrive flattened, three per title in input order, so this indexes
                         // by the input position i rather than the kept position. Missing entries
                         // default to options 0, 1, 2.
-                        int at = i * TitleRules.StatsWorn + j;
+                        int at = i * TitleRules.PickCount + j;
                         _picks.Add(at < picks.Count ? picks[at] : (byte)j);
                     }
                 }
@@ -189,8 +189,8 @@ namespace Melbedor.Client.View.Panels
             if (_draftOf != _selected || savedNow != _draftSaved)
             {
                 _draft.Clear();
-                for (int i = 0; i < TitleRules.StatsWorn; i++)
-                    _draft.Add(_picks[index * TitleRules.StatsWorn + i]);
+                for (int i = 0; i < TitleRules.PickCount; i++)
+                    _draft.Add(_picks[index * TitleRules.PickCount + i]);
                 _draftOf = _selected;
                 _draftSaved = savedNow;
             }
@@ -214,7 +214,7 @@ namespace Melbedor.Client.View.Panels
             }
 
             GUI.Label(new Rect(area.x, y, area.width, 20),
-                Loc.T("Chọn ") + TitleRules.StatsWorn + Loc.T(" chỉ số (đã chọn ") + _draft.Count + "/" + TitleRules.StatsWorn + ")", _note);
+                Loc.T("Chọn ") + TitleRules.PickCount + Loc.T(" chỉ số (đã chọn ") + _draft.Count + "/" + TitleRules.PickCount + ")", _note);
             y += 20;
 
             float listHeight = def.Stats.Count * StatRow;
@@ -231,7 +231,7 @@ namespace Melbedor.Client.View.Panels
                 // Once StatsWorn options are picked, the unpicked toggles are disabled, so the
                 // draft never holds more than StatsWorn. Picked ones stay clickable so they can be
                 // dropped.
-                GUI.enabled = welcomeClick && (picked || _draft.Count < TitleRules.StatsWorn);
+                GUI.enabled = welcomeClick && (picked || _draft.Count < TitleRules.PickCount);
                 bool toggled = GUI.Toggle(new Rect(area.x, y + option * StatRow, area.width - (scrolls ? 14 : 0), StatRow - 2),
                     picked, " " + TitleRules.Describe(def.Stats[option]));
                 // Restores the caller's enabled state so an outer disabled scope is not switched
@@ -246,7 +246,7 @@ namespace Melbedor.Client.View.Panels
                 TouchScroll.End(true);
             y += (scrolls ? listAvailable : listHeight) + 8;
 
-            bool complete = _draft.Count == TitleRules.StatsWorn;
+            bool complete = _draft.Count == TitleRules.PickCount;
             // Both keys are sorted, so re-picking the same three options in another order leaves
             // Save disabled.
             bool dirty = DraftKey() != savedNow;
@@ -254,14 +254,14 @@ namespace Melbedor.Client.View.Panels
             GUI.enabled = wasEnabled && complete && dirty;
             if (UiButton.Draw(new Rect(area.x, y, area.width, Row),
                     dirty ? Loc.T("Lưu chỉ số") : Loc.T("Đã lưu")))
-                Request(TitleAction.SavePicks, _draft.ToArray());
+                Request(TitleAction.SetPicks, _draft.ToArray());
             GUI.enabled = wasEnabled;
             y += Row + 8;
 
             bool worn = _selected == _active;
             if (UiButton.Draw(new Rect(area.x, y, area.width, Row),
                     worn ? Loc.T("Tháo danh hiệu") : Loc.T("Đeo danh hiệu")))
-                Request(worn ? TitleAction.Unwear : TitleAction.Wear, null);
+                Request(worn ? TitleAction.Unselect : TitleAction.Select, null);
         }
 
         /// Which options are worn, as a key — a permutation of the same set must
@@ -269,8 +269,8 @@ namespace Melbedor.Client.View.Panels
         private string SavedKey(int index)
         {
             var sorted = new List<byte>();
-            for (int i = 0; i < TitleRules.StatsWorn; i++)
-                sorted.Add(_picks[index * TitleRules.StatsWorn + i]);
+            for (int i = 0; i < TitleRules.PickCount; i++)
+                sorted.Add(_picks[index * TitleRules.PickCount + i]);
             sorted.Sort();
             return string.Join(",", sorted);
         }

@@ -200,16 +200,16 @@ namespace Melbedor.Client.View.Panels
         }
 
         /// <summary>True once you have locked your side; offering anything else is then refused.</summary>
-        private bool MyLocked => (_state.Flags & TradePartyFlags.Locked) != 0;
+        private bool MyLocked => (_state.Flags & TradeFlags.Locked) != 0;
 
         /// <summary>True once you have agreed to this exact table.</summary>
-        private bool MyConfirmed => (_state.Flags & TradePartyFlags.Confirmed) != 0;
+        private bool MyConfirmed => (_state.Flags & TradeFlags.Confirmed) != 0;
 
         /// <summary>True once the other trader has locked their side.</summary>
-        private bool TheirLocked => (_state.Flags & TradePartyFlags.TheirLocked) != 0;
+        private bool TheirLocked => (_state.Flags & TradeFlags.TheirLocked) != 0;
 
         /// <summary>True once the other trader has confirmed.</summary>
-        private bool TheirConfirmed => (_state.Flags & TradePartyFlags.TheirConfirmed) != 0;
+        private bool TheirConfirmed => (_state.Flags & TradeFlags.TheirConfirmed) != 0;
 
         /// <summary>
         /// The offer last sent wins over the snapshot, so a second edit made before the server
@@ -445,7 +445,7 @@ namespace Melbedor.Client.View.Panels
                     _popupRect = visible;
                 }
             }
-            TouchScroll.End(draggable: true);
+            TouchScroll.End(claim: true);
         }
 
         private void ShowPopup(Rect rect, SlotView slot, TradeEntry entry, bool inspect)
@@ -498,7 +498,7 @@ namespace Melbedor.Client.View.Panels
             // An unoffered stack of more than one opens the amount prompt instead of being added.
             // Single items, and any slot already offered, toggle straight away.
             if (!current.Contains(slot) && slot < _bag.Length
-                && _bag[slot].Kind == ItemKind.Stack && _bag[slot].Quantity > 1)
+                && _bag[slot].Kind == ItemKind.Goods && _bag[slot].Quantity > 1)
             {
                 // Capped at 20 so the offer fits the 4 x 5 grid that DrawSide shows.
                 if (current.Count >= 20)

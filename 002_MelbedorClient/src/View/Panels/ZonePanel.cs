@@ -1,9 +1,8 @@
 using UnityEngine;
-using Melbedor.Client.Managers;
 using Melbedor.Client.View.Framework;
 using Melbedor.Client.View.Panels;
+using Melbedor.Client.View.World;
 using Melbedor.Shared.Localization;
-using Melbedor.Shared.Map;
 using Melbedor.Shared.Protocol;
 
 namespace Melbedor.Client.View.Panels
@@ -211,7 +210,7 @@ namespace Melbedor.Client.View.Panels
             switch (door)
             {
                 case ZoneDoorState.Open: return OpenColor;
-                case ZoneDoorState.Party: return PartyColor;
+                case ZoneDoorState.PartyOnly: return PartyColor;
                 case ZoneDoorState.Full: return FullColor;
                 default: return UnknownColor;
             }

@@ -46,15 +46,15 @@ public sealed class FriendPanel : IPanel, ISessionScoped {
 
   public void BringToFront() => _window.BringToFront();
 
-  public void Open(Melbedor.Shared.Protocol.SocialState social) {
+  public void Open(SocialState social) {
     _window.Visible = true;
     _window.PlaceCentredOnce(NaturalHeight);
     _social = social;
     // Mở là nạp lại: danh sách bạn bè trước, lời mời ngay sau.
-    Queue(FriendAction.List);
+    Queue(FriendAction.RequestList);
     // Written straight into the second slot rather than through Queue, which would overwrite the
     // List command that is still pending.
-    _second = new SocialCommand { HasFriend = true, FriendAction = FriendAction.Invites, Target = "" };
+    _second = new SocialCommand { HasFriend = true, FriendAction = FriendAction.RequestPending, Target = "" };
     _hasSecond = true;
   }
 
@@ -173,7 +173,7 @@ public sealed class FriendPanel : IPanel, ISessionScoped {
       _tab = (Tab)pick;
       // Switching tabs asks the server for that tab's list. Invites is the fallback for any other
       // value.
-      Queue(_tab == Tab.Friends ? FriendAction.List : _tab == Tab.Blocked ? FriendAction.BlockList : _tab == Tab.Enemies ? FriendAction.EnemyList : FriendAction.Invites);
+      Queue(_tab == Tab.Friends ? FriendAction.RequestList : _tab == Tab.Blocked ? FriendAction.RequestBlocked : _tab == Tab.Enemies ? FriendAction.RequestEnemies : FriendAction.RequestPending);
     }
   }
 
@@ -217,7 +217,7 @@ public sealed class FriendPanel : IPanel, ISessionScoped {
       UiRule.BetweenRows(2f, ry + Row + RowGap / 2f, usable - RowGap / 2f, i, rows.Count);
     }
     UiRule.Vertical(nameW - RowGap / 2f, 0f, content.height);
-    TouchScroll.End(handleDrag: true);
+    TouchScroll.End(claim: true);
 
     DrawInviteRow(x, y + viewH + 4f, width);
   }
@@ -262,7 +262,7 @@ public sealed class FriendPanel : IPanel, ISessionScoped {
       if (UiButton.Draw(new Rect(usable - btnW, ry, btnW, Row), Melbedor.Shared.Localization.Loc.T("Bỏ chặn")))
         Queue(FriendAction.Unblock, rows[i]);
     }
-    TouchScroll.End(handleDrag: true);
+    TouchScroll.End(claim: true);
 
     var addY = y + viewH + RowGap / 2f;
     _blockName = UiInput.Text(new Rect(x, addY, width - btnW - 6f, Row), _blockName, 24);
@@ -302,9 +302,9 @@ public sealed class FriendPanel : IPanel, ISessionScoped {
       // A kill time in the future gives a negative age, which Ago shows as "just now".
       GUI.Label(new Rect(nameW + 144f, ry, 104f, Row), Ago(now - e.LastKilledUnix), _dimStyle);
       if (UiButton.Draw(new Rect(usable - btnW, ry, btnW, Row), Melbedor.Shared.Localization.Loc.T("Xoá")))
-        Queue(FriendAction.ForgetEnemy, e.Name);
+        Queue(FriendAction.RemoveEnemy, e.Name);
     }
-    TouchScroll.End(handleDrag: true);
+    TouchScroll.End(claim: true);
   }
 
   /// <summary>"x phút/giờ/ngày trước": đủ để biết hiềm khích còn tươi hay đã cũ.</summary>
@@ -387,7 +387,7 @@ public sealed class FriendPanel : IPanel, ISessionScoped {
       UiRule.BetweenRows(2f, ry + Row + RowGap / 2f, usable - RowGap / 2f, i, rows.Count);
     }
     UiRule.Vertical(inviteNameW, 0f, content.height);
-    TouchScroll.End(handleDrag: true);
+    TouchScroll.End(claim: true);
   }
 
   void DrawInviteRow(float x, float y, float width) {

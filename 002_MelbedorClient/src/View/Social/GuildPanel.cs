@@ -194,12 +194,12 @@ namespace Melbedor.Client.View.Social
         {
             if (social.InGuild)
             {
-                Queue(Melbedor.Shared.Protocol.GuildAction.ListMembers);
-                QueueSecond(Melbedor.Shared.Protocol.GuildAction.ListApplicants);
+                Queue(Melbedor.Shared.Protocol.GuildAction.RequestRoster);
+                QueueSecond(Melbedor.Shared.Protocol.GuildAction.RequestApplications);
             }
             else
             {
-                Queue(Melbedor.Shared.Protocol.GuildAction.ListGuilds);
+                Queue(Melbedor.Shared.Protocol.GuildAction.RequestList);
             }
         }
 
@@ -281,7 +281,7 @@ namespace Melbedor.Client.View.Social
                 && Time.realtimeSinceStartup - _listAskedAt > 3.0f)
             {
                 _listAskedAt = Time.realtimeSinceStartup;
-                Queue(Melbedor.Shared.Protocol.GuildAction.ListGuilds);
+                Queue(Melbedor.Shared.Protocol.GuildAction.RequestList);
             }
             // Out of the guild there is nothing left to confirm.
             if (!_social.InGuild)
@@ -437,7 +437,7 @@ namespace Melbedor.Client.View.Social
             // for nothing.
             if (_showingDirectory)
             {
-                Queue(Melbedor.Shared.Protocol.GuildAction.ListGuilds);
+                Queue(Melbedor.Shared.Protocol.GuildAction.RequestList);
             }
         }
 
@@ -654,23 +654,23 @@ namespace Melbedor.Client.View.Social
                     _tab = (Tab)i;
                     if (_tab == Tab.Members)
                     {
-                        Queue(Melbedor.Shared.Protocol.GuildAction.ListMembers);
+                        Queue(Melbedor.Shared.Protocol.GuildAction.RequestRoster);
                     }
                     else if (_tab == Tab.Applications)
                     {
-                        Queue(Melbedor.Shared.Protocol.GuildAction.ListApplicants);
+                        Queue(Melbedor.Shared.Protocol.GuildAction.RequestApplications);
                     }
                     else if (_tab == Tab.Log)
                     {
-                        Queue(Melbedor.Shared.Protocol.GuildAction.ListLog);
+                        Queue(Melbedor.Shared.Protocol.GuildAction.RequestLog);
                     }
                     else if (_tab == Tab.Shop)
                     {
-                        Queue(Melbedor.Shared.Protocol.GuildAction.ListShop);
+                        Queue(Melbedor.Shared.Protocol.GuildAction.RequestShop);
                     }
                     else if (_tab == Tab.War)
                     {
-                        Queue(Melbedor.Shared.Protocol.GuildAction.WarState);
+                        Queue(Melbedor.Shared.Protocol.GuildAction.RequestWar);
                     }
                 }
                 GUI.color = before;
@@ -1017,11 +1017,11 @@ namespace Melbedor.Client.View.Social
                 if (UiButton.Draw(new Rect(buttonBaseX, rowY, 60f, Row), Loc.T("Duyệt")))
                 {
                     // Approve and reject have no confirmation; every click queues a command.
-                    Queue(Melbedor.Shared.Protocol.GuildAction.Approve, applicant.Name);
+                    Queue(Melbedor.Shared.Protocol.GuildAction.AcceptApplication, applicant.Name);
                 }
                 if (UiButton.Draw(new Rect(buttonBaseX + 64f, rowY, 60f, Row), Loc.T("Từ chối")))
                 {
-                    Queue(Melbedor.Shared.Protocol.GuildAction.Reject, applicant.Name);
+                    Queue(Melbedor.Shared.Protocol.GuildAction.DeclineApplication, applicant.Name);
                 }
                 UiRule.BetweenRows(2f, rowY + Row + 7f, body - 4f, i, applicants.Count);
             }
@@ -1036,7 +1036,7 @@ namespace Melbedor.Client.View.Social
             _guildSearch = UiInput.Text(new Rect(x, y, width - 74f, Row), _guildSearch, 24);
             if (UiButton.Field(new Rect(x + width - 70f, y, 70f, Row), Loc.T("Làm mới")))
             {
-                Queue(Melbedor.Shared.Protocol.GuildAction.ListGuilds);
+                Queue(Melbedor.Shared.Protocol.GuildAction.RequestList);
             }
             y += 28f;
 
@@ -1168,7 +1168,7 @@ namespace Melbedor.Client.View.Social
             _profileName = guildName ?? "";
             _profileScroll = Vector2.zero;
             // This replaces any command not yet taken.
-            Queue(Melbedor.Shared.Protocol.GuildAction.Profile, _profileName);
+            Queue(Melbedor.Shared.Protocol.GuildAction.RequestProfile, _profileName);
         }
 
 
@@ -1302,7 +1302,7 @@ namespace Melbedor.Client.View.Social
             GUI.Label(new Rect(x, y, width, rulesHeight), rules, WrapDim());
             y += rulesHeight + 6f;
 
-            bool running = war.Phase == WarPhase.Running;
+            bool running = war.Phase == WarPhase.Fighting;
             string headline = running
                 ? Loc.T("GIẢI ĐANG ĐÁNH") + (war.Round > 0 ? Loc.T(" — vòng ") + war.Round : "")
                 : Loc.T("Khai giải sau ") + Duration(untilNext);
@@ -1415,7 +1415,7 @@ namespace Melbedor.Client.View.Social
                 if (!_warBoxRosterAsked)
                 {
                     _warBoxRosterAsked = true;
-                    Queue(Melbedor.Shared.Protocol.GuildAction.ListMembers);
+                    Queue(Melbedor.Shared.Protocol.GuildAction.RequestRoster);
                 }
                 GUI.Label(new Rect(x, y, width, Row), Loc.T("Đang lấy danh sách thành viên…"), _dimStyle);
                 return y + Row + 6f;
@@ -1601,7 +1601,7 @@ namespace Melbedor.Client.View.Social
                 if (UiButton.Field(new Rect(body - 62f, rowY, 60f, Row), Loc.T("Mua")))
                 {
                     // Sent as "id:quantity", for example "17:4".
-                    Queue(Melbedor.Shared.Protocol.GuildAction.Buy, entry.GoodsId + ":" + qty);
+                    Queue(Melbedor.Shared.Protocol.GuildAction.BuyShop, entry.GoodsId + ":" + qty);
                 }
                 GUI.enabled = true;
             }
@@ -1666,15 +1666,15 @@ namespace Melbedor.Client.View.Social
             {
                 case LogKind.Donate:
                     return row.Actor + Loc.T(" góp ") + Money.Format(row.Amount) + Loc.T(" vàng");
-                case LogKind.Buy:
+                case LogKind.ShopBuy:
                     return row.Actor + Loc.T(" đổi ") + Loc.Server(row.Detail) + " (" + row.Amount + Loc.T(" điểm)");
                 case LogKind.Upgrade:
                     return row.Actor + Loc.T(" nâng bang lên ") + Loc.Server(row.Detail)
                         + " (" + Money.Format(row.Amount) + Loc.T(" từ quỹ)");
-                case LogKind.IconChange:
+                case LogKind.Icon:
                     return row.Actor + Loc.T(" đổi icon bang")
                         + (row.Amount > 0L ? " (" + Money.Format(row.Amount) + Loc.T(" từ quỹ)") : "");
-                case LogKind.WarFee:
+                case LogKind.WarRegister:
                     // A fee row with an actor is a registration. One without an actor is money
                     // returned to the fund.
                     if (!string.IsNullOrEmpty(row.Actor))
@@ -1682,7 +1682,7 @@ namespace Melbedor.Client.View.Social
                         return row.Actor + Loc.T(" báo danh bang chiến (") + Money.Format(row.Amount) + Loc.T(" từ quỹ)");
                     }
                     return Loc.T("Quỹ nhận lại ") + Money.Format(row.Amount) + " — " + Loc.Server(row.Detail);
-                case LogKind.War:
+                case LogKind.WarResult:
                     // A war row with no actor whose detail starts with the checked prefix is a
                     // reward into the fund; every other war row is a match line.
                     if (!string.IsNullOrEmpty(row.Actor) || !row.Detail.StartsWith("thưởng"))

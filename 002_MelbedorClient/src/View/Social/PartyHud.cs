@@ -57,6 +57,14 @@ namespace Melbedor.Client.View.Social
             return new Rect(header.xMax - s - 2f, header.y, s + 2f, header.height);
         }
 
+        /// <summary>Hàng thành viên vừa bấm: tên, chức và ô của hàng để neo menu; đọc một lần.</summary>
+        public bool TakePressed(out string name, out PartyRank rank, out Rect anchor)
+        {
+            name = _pressedName; rank = _pressedRank; anchor = _pressedRow;
+            _pressedName = "";
+            return name.Length > 0;
+        }
+
         /// <summary>Bạn vừa bấm nút theo dõi đội trưởng.</summary>
         public bool TakeFollowPressed()
         {

@@ -33,9 +33,9 @@ namespace Melbedor.Client.View.Social
             if (!inParty || PartyRules.CanInvite(myPartyRank)) Buffer.Add(new MenuItem((byte)PlayerAction.InviteParty, Loc.T("Rủ / xin vào đội"), hostility));
             if (inGuild && GuildRules.CanInvite(myGuildRank) && !targetInGuild)
                 Buffer.Add(new MenuItem((byte)PlayerAction.InviteGuild, Loc.T("Mời vào bang"), hostility));
-            Buffer.Add(new MenuItem((byte)PlayerAction.Challenge, Loc.T("Khiêu chiến"), hostility));
-            Buffer.Add(new MenuItem((byte)PlayerAction.OfferTrade, Loc.T("Giao dịch"), hostility));
-            if (!alreadyFriend && !blocked) Buffer.Add(new MenuItem((byte)PlayerAction.AddFriend, Loc.T("Kết bạn"), hostility));
+            Buffer.Add(new MenuItem((byte)PlayerAction.Duel, Loc.T("Khiêu chiến"), hostility));
+            Buffer.Add(new MenuItem((byte)PlayerAction.Trade, Loc.T("Giao dịch"), hostility));
+            if (!alreadyFriend && !blocked) Buffer.Add(new MenuItem((byte)PlayerAction.Befriend, Loc.T("Kết bạn"), hostility));
             // Exactly one of Block and Unblock is always present.
             Buffer.Add(blocked
                 ? new MenuItem((byte)PlayerAction.Unblock, Loc.T("Bỏ chặn"), "")

@@ -251,8 +251,8 @@ namespace Melbedor.Client.View.Social
                 UiRule.BetweenRows(2f, rowY + ControlRow + 4f, listWidth - 4f, index, social.Party.Count);
                 // My own row gets labels and a divider but no action buttons.
                 if (mate.Name == myName) continue;
-                if (showVipButton && UiButton.Draw(new Rect(buttonX, rowY, 46, ControlRow), Loc.T("Tới"))) Queue(PartyAction.GoTo, mate.Name);
-                if (canKick && UiButton.Draw(new Rect(buttonX + vipOffset, rowY, 66, ControlRow), "Phong")) Queue(PartyAction.SetRank, mate.Name);
+                if (showVipButton && UiButton.Draw(new Rect(buttonX, rowY, 46, ControlRow), Loc.T("Tới"))) Queue(PartyAction.TeleportTo, mate.Name);
+                if (canKick && UiButton.Draw(new Rect(buttonX + vipOffset, rowY, 66, ControlRow), "Phong")) Queue(PartyAction.Promote, mate.Name);
                 if (canKick && UiButton.Draw(new Rect(buttonX + vipOffset + 70, rowY, 66, ControlRow), Loc.T("Đuổi"))) Queue(PartyAction.Kick, mate.Name);
             }
             UiRule.Vertical(colName - 4f, 0f, content.height);

@@ -428,9 +428,9 @@ namespace Melbedor.Client.View.Social
                 case PartyAction.Invite:
                 case PartyAction.Apply:
                     return Melbedor.Shared.Localization.Loc.T("Bạn đã ở trong một tổ đội rồi — rời đội trước đã");
-                case PartyAction.ApproveApply:
+                case PartyAction.AcceptApplication:
                     return Melbedor.Shared.Localization.Loc.T("Người xin đã vào một tổ đội khác");
-                case PartyAction.AcceptApply:
+                case PartyAction.Accept:
                     return selfInParty
                         ? Melbedor.Shared.Localization.Loc.T("Bạn đã ở trong một tổ đội rồi — rời đội trước đã")
                         : Melbedor.Shared.Localization.Loc.T("Người này đã ở trong một tổ đội khác");
@@ -443,22 +443,22 @@ namespace Melbedor.Client.View.Social
         {
             switch (reason)
             {
-                case PartyRejection.NotOnline: return Melbedor.Shared.Localization.Loc.T("Không tìm thấy người này đang online");
+                case PartyRejection.TargetNotFound: return Melbedor.Shared.Localization.Loc.T("Không tìm thấy người này đang online");
                 case PartyRejection.AlreadyInParty: return Melbedor.Shared.Localization.Loc.T("Một trong hai người đã ở trong tổ đội khác");
                 case PartyRejection.NotInParty: return Melbedor.Shared.Localization.Loc.T("Bạn chưa ở tổ đội nào");
                 // Limits in these messages are literals joined onto the text and are not read from
                 // any setting, so they must be edited here to stay in step.
                 case PartyRejection.PartyFull: return Melbedor.Shared.Localization.Loc.T("Tổ đội đã đủ ") + 10 + Melbedor.Shared.Localization.Loc.T(" người");
-                case PartyRejection.NotAuthorised: return Melbedor.Shared.Localization.Loc.T("Bạn không có quyền làm việc này");
-                case PartyRejection.NoPendingInvite: return Melbedor.Shared.Localization.Loc.T("Không có lời mời nào đang chờ");
-                case PartyRejection.SelfInvite: return Melbedor.Shared.Localization.Loc.T("Không tự rủ mình được");
-                case PartyRejection.AssistLimit: return Melbedor.Shared.Localization.Loc.T("Mỗi đội chỉ có tối đa ") + 2 + Melbedor.Shared.Localization.Loc.T(" trợ thủ");
-                case PartyRejection.TargetNotInParty: return Melbedor.Shared.Localization.Loc.T("Người đó chưa ở tổ đội nào — rủ họ thay vì xin vào");
+                case PartyRejection.NoPermission: return Melbedor.Shared.Localization.Loc.T("Bạn không có quyền làm việc này");
+                case PartyRejection.NoInvitePending: return Melbedor.Shared.Localization.Loc.T("Không có lời mời nào đang chờ");
+                case PartyRejection.CannotInviteSelf: return Melbedor.Shared.Localization.Loc.T("Không tự rủ mình được");
+                case PartyRejection.TooManyAssistants: return Melbedor.Shared.Localization.Loc.T("Mỗi đội chỉ có tối đa ") + 2 + Melbedor.Shared.Localization.Loc.T(" trợ thủ");
+                case PartyRejection.TargetHasNoParty: return Melbedor.Shared.Localization.Loc.T("Người đó chưa ở tổ đội nào — rủ họ thay vì xin vào");
                 case PartyRejection.AlreadyApplied: return Melbedor.Shared.Localization.Loc.T("Bạn đã xin vào đội đó rồi");
-                case PartyRejection.NoPendingApply: return Melbedor.Shared.Localization.Loc.T("Lá đơn đó không còn nữa");
-                case PartyRejection.NotYourInvite: return Melbedor.Shared.Localization.Loc.T("Người này không nhận lời mời của bạn");
-                case PartyRejection.FactionLocked: return Melbedor.Shared.Localization.Loc.T("Không thể lập tổ đội với người khác phe");
-                case PartyRejection.SummonBlocked: return Melbedor.Shared.Localization.Loc.T("Không dịch chuyển tới người này được (đang ở phó bản, chiến trường bang, hoặc bạn đang gục)");
+                case PartyRejection.NoApplicationPending: return Melbedor.Shared.Localization.Loc.T("Lá đơn đó không còn nữa");
+                case PartyRejection.Blocked: return Melbedor.Shared.Localization.Loc.T("Người này không nhận lời mời của bạn");
+                case PartyRejection.OtherFaction: return Melbedor.Shared.Localization.Loc.T("Không thể lập tổ đội với người khác phe");
+                case PartyRejection.CannotTeleport: return Melbedor.Shared.Localization.Loc.T("Không dịch chuyển tới người này được (đang ở phó bản, chiến trường bang, hoặc bạn đang gục)");
                 // Unlisted reasons fall back to a generic failure message rather than throwing.
                 default: return Melbedor.Shared.Localization.Loc.T("Thao tác tổ đội không thành");
             }
@@ -468,44 +468,44 @@ namespace Melbedor.Client.View.Social
         {
             switch (reason)
             {
-                case GuildRejection.NotOnline: return Melbedor.Shared.Localization.Loc.T("Không tìm thấy người này");
+                case GuildRejection.TargetNotFound: return Melbedor.Shared.Localization.Loc.T("Không tìm thấy người này");
                 case GuildRejection.AlreadyInGuild: return Melbedor.Shared.Localization.Loc.T("Người này đã có bang");
                 case GuildRejection.NotInGuild: return Melbedor.Shared.Localization.Loc.T("Bạn chưa vào bang nào");
                 case GuildRejection.GuildFull: return Melbedor.Shared.Localization.Loc.T("Bang đã đủ người — phải nâng cấp bang trước");
-                case GuildRejection.NotAuthorised: return Melbedor.Shared.Localization.Loc.T("Bạn không có quyền làm việc này");
-                case GuildRejection.NoPendingInvite: return Melbedor.Shared.Localization.Loc.T("Không có lời mời nào đang chờ");
+                case GuildRejection.NoPermission: return Melbedor.Shared.Localization.Loc.T("Bạn không có quyền làm việc này");
+                case GuildRejection.NoInvitePending: return Melbedor.Shared.Localization.Loc.T("Không có lời mời nào đang chờ");
                 // As with party messages, the level, cost, length and count figures in this switch
                 // are literal text.
-                case GuildRejection.LevelRequired: return Melbedor.Shared.Localization.Loc.T("Phải đạt cấp ") + 20 + Melbedor.Shared.Localization.Loc.T(" mới lập bang được");
+                case GuildRejection.LevelTooLow: return Melbedor.Shared.Localization.Loc.T("Phải đạt cấp ") + 20 + Melbedor.Shared.Localization.Loc.T(" mới lập bang được");
                 case GuildRejection.NotEnoughGold: return Melbedor.Shared.Localization.Loc.T("Không đủ vàng");
-                case GuildRejection.NotEnoughCrystals: return Melbedor.Shared.Localization.Loc.T("Không đủ Ngọc");
-                case GuildRejection.CardRequired: return Melbedor.Shared.Localization.Loc.T("Cần 1 Thẻ Thành Lập Bang (Thần Y bán, ") + 1080L + Melbedor.Shared.Localization.Loc.T(" ngọc) để lập bang");
+                case GuildRejection.NotEnoughGems: return Melbedor.Shared.Localization.Loc.T("Không đủ Ngọc");
+                case GuildRejection.NeedFoundingCard: return Melbedor.Shared.Localization.Loc.T("Cần 1 Thẻ Thành Lập Bang (Thần Y bán, ") + 1080L + Melbedor.Shared.Localization.Loc.T(" ngọc) để lập bang");
                 case GuildRejection.NameTaken: return Melbedor.Shared.Localization.Loc.T("Tên bang này đã có người dùng");
                 case GuildRejection.NameInvalid: return Melbedor.Shared.Localization.Loc.T("Tên bang phải dài từ ") + 2 + Melbedor.Shared.Localization.Loc.T(" tới ") + 24 + Melbedor.Shared.Localization.Loc.T(" ký tự");
-                case GuildRejection.ViceChiefLimit: return Melbedor.Shared.Localization.Loc.T("Bang chỉ có tối đa ") + 5 + Melbedor.Shared.Localization.Loc.T(" phó bang");
-                case GuildRejection.LeaderCannotLeave: return Melbedor.Shared.Localization.Loc.T("Bang chủ không rời bang được — phải giải tán bang");
+                case GuildRejection.TooManyOfficers: return Melbedor.Shared.Localization.Loc.T("Bang chỉ có tối đa ") + 5 + Melbedor.Shared.Localization.Loc.T(" phó bang");
+                case GuildRejection.PresidentMustDisband: return Melbedor.Shared.Localization.Loc.T("Bang chủ không rời bang được — phải giải tán bang");
                 case GuildRejection.MaxLevel: return Melbedor.Shared.Localization.Loc.T("Bang đã đạt cấp cao nhất");
-                case GuildRejection.TargetNotInGuild: return Melbedor.Shared.Localization.Loc.T("Không tìm thấy bang đó");
+                case GuildRejection.GuildNotFound: return Melbedor.Shared.Localization.Loc.T("Không tìm thấy bang đó");
                 case GuildRejection.AlreadyApplied: return Melbedor.Shared.Localization.Loc.T("Bạn đã xin bang này rồi — chờ họ trả lời");
-                case GuildRejection.ApplicationsFull: return Melbedor.Shared.Localization.Loc.T("Đang xin quá nhiều bang — tối đa ") + 5
+                case GuildRejection.TooManyApplications: return Melbedor.Shared.Localization.Loc.T("Đang xin quá nhiều bang — tối đa ") + 5
                        + Melbedor.Shared.Localization.Loc.T(". Rút bớt một đơn rồi thử lại");
-                case GuildRejection.NoPendingApply: return Melbedor.Shared.Localization.Loc.T("Lá đơn đó không còn nữa");
-                case GuildRejection.SloganTooLong: return Melbedor.Shared.Localization.Loc.T("Khẩu hiệu dài quá — tối đa ") + 60 + Melbedor.Shared.Localization.Loc.T(" ký tự");
-                case GuildRejection.NotYourInvite: return Melbedor.Shared.Localization.Loc.T("Người này không nhận lời mời của bạn");
-                case GuildRejection.FundShort: return Melbedor.Shared.Localization.Loc.T("Quỹ bang không đủ");
-                case GuildRejection.DailyCapHit: return Melbedor.Shared.Localization.Loc.T("Hôm nay đã góp đủ trần");
-                case GuildRejection.NotEnoughFavor: return Melbedor.Shared.Localization.Loc.T("Không đủ điểm cống hiến");
-                case GuildRejection.NotInShop: return Melbedor.Shared.Localization.Loc.T("Cửa hàng bang không bán món ấy");
+                case GuildRejection.NoApplicationPending: return Melbedor.Shared.Localization.Loc.T("Lá đơn đó không còn nữa");
+                case GuildRejection.MottoTooLong: return Melbedor.Shared.Localization.Loc.T("Khẩu hiệu dài quá — tối đa ") + 60 + Melbedor.Shared.Localization.Loc.T(" ký tự");
+                case GuildRejection.Blocked: return Melbedor.Shared.Localization.Loc.T("Người này không nhận lời mời của bạn");
+                case GuildRejection.NotEnoughFund: return Melbedor.Shared.Localization.Loc.T("Quỹ bang không đủ");
+                case GuildRejection.DonateLimit: return Melbedor.Shared.Localization.Loc.T("Hôm nay đã góp đủ trần");
+                case GuildRejection.NotEnoughContribution: return Melbedor.Shared.Localization.Loc.T("Không đủ điểm cống hiến");
+                case GuildRejection.ShopItemUnknown: return Melbedor.Shared.Localization.Loc.T("Cửa hàng bang không bán món ấy");
                 case GuildRejection.BagFull: return Melbedor.Shared.Localization.Loc.T("Túi không còn chỗ");
-                case GuildRejection.TournamentRunning: return Melbedor.Shared.Localization.Loc.T("Giải bang chiến đang đánh — báo danh lại sau khi giải kết thúc");
-                case GuildRejection.AlreadySignedUp: return Melbedor.Shared.Localization.Loc.T("Bang đã báo danh buổi bang chiến kế tiếp");
-                case GuildRejection.NotInWarCountdown: return Melbedor.Shared.Localization.Loc.T("Bang mình không có trận nào đang đếm ngược — cửa chiến trường đã khoá hoặc chưa tới lượt");
-                case GuildRejection.NoPrizesLeft: return Melbedor.Shared.Localization.Loc.T("Bang không còn hộp quà bang chiến nào để phát");
+                case GuildRejection.WarClosed: return Melbedor.Shared.Localization.Loc.T("Giải bang chiến đang đánh — báo danh lại sau khi giải kết thúc");
+                case GuildRejection.WarAlreadyRegistered: return Melbedor.Shared.Localization.Loc.T("Bang đã báo danh buổi bang chiến kế tiếp");
+                case GuildRejection.WarNotJoinable: return Melbedor.Shared.Localization.Loc.T("Bang mình không có trận nào đang đếm ngược — cửa chiến trường đã khoá hoặc chưa tới lượt");
+                case GuildRejection.WarNoBoxes: return Melbedor.Shared.Localization.Loc.T("Bang không còn hộp quà bang chiến nào để phát");
                 case GuildRejection.IconInvalid: return Melbedor.Shared.Localization.Loc.T("Icon không hợp lệ");
                 case GuildRejection.AmountInvalid: return Melbedor.Shared.Localization.Loc.T("Số không hợp lệ — góp ít nhất ") + 100L + Melbedor.Shared.Localization.Loc.T(" vàng");
-                case GuildRejection.LevelTooLow: return Melbedor.Shared.Localization.Loc.T("Cấp bang chưa đủ để mua món này");
-                case GuildRejection.WarBusy: return Melbedor.Shared.Localization.Loc.T("Bang đang trong trận bang chiến — không thể rời bang, đuổi thành viên hay giải tán cho tới khi trận kết thúc");
-                case GuildRejection.CrossFaction: return Melbedor.Shared.Localization.Loc.T("Bang chỉ nhận người cùng phe");
+                case GuildRejection.GuildLevelTooLow: return Melbedor.Shared.Localization.Loc.T("Cấp bang chưa đủ để mua món này");
+                case GuildRejection.InGuildWar: return Melbedor.Shared.Localization.Loc.T("Bang đang trong trận bang chiến — không thể rời bang, đuổi thành viên hay giải tán cho tới khi trận kết thúc");
+                case GuildRejection.OtherFaction: return Melbedor.Shared.Localization.Loc.T("Bang chỉ nhận người cùng phe");
                 // Unlisted reasons fall back to a generic failure message rather than throwing.
                 default: return Melbedor.Shared.Localization.Loc.T("Thao tác bang hội không thành");
             }
@@ -531,7 +531,7 @@ namespace Melbedor.Client.View.Social
             // Any rank not listed here reads as a plain member.
             switch (rank)
             {
-                case PartyRank.AssistLeader: return Melbedor.Shared.Localization.Loc.T("Trợ thủ");
+                case PartyRank.Assistant: return Melbedor.Shared.Localization.Loc.T("Trợ thủ");
                 case PartyRank.Leader: return Melbedor.Shared.Localization.Loc.T("Đội trưởng");
                 default: return Melbedor.Shared.Localization.Loc.T("Thành viên");
             }
@@ -542,8 +542,8 @@ namespace Melbedor.Client.View.Social
             // Any rank not listed here reads as a plain member.
             switch (rank)
             {
-                case GuildRank.ViceChief: return Melbedor.Shared.Localization.Loc.T("Phó bang");
-                case GuildRank.Leader: return Melbedor.Shared.Localization.Loc.T("Bang chủ");
+                case GuildRank.Officer: return Melbedor.Shared.Localization.Loc.T("Phó bang");
+                case GuildRank.President: return Melbedor.Shared.Localization.Loc.T("Bang chủ");
                 default: return Melbedor.Shared.Localization.Loc.T("Thành viên");
             }
         }

@@ -19,34 +19,34 @@ namespace Melbedor.Client.View.Social
             string who = string.IsNullOrEmpty(subject) ? Loc.T("Người ấy") : subject;
             switch (reason)
             {
-                case TradeRejection.TargetGone: return who + Loc.T(" không còn trong game.");
-                case TradeRejection.Self: return Loc.T("Không tự giao dịch với mình được.");
+                case TradeRejection.TargetNotFound: return who + Loc.T(" không còn trong game.");
+                case TradeRejection.TargetIsSelf: return Loc.T("Không tự giao dịch với mình được.");
                 case TradeRejection.TooFar: return who + Loc.T(" ở xa quá — lại gần hơn rồi mời lại.");
-                case TradeRejection.SelfBusy: return Loc.T("Bạn đang giao dịch với người khác rồi.");
+                case TradeRejection.Busy: return Loc.T("Bạn đang giao dịch với người khác rồi.");
                 case TradeRejection.TargetBusy: return who + Loc.T(" đang giao dịch với người khác.");
-                case TradeRejection.Expired: return Loc.T("Lời mời giao dịch đã hết hạn.");
+                case TradeRejection.NoInvite: return Loc.T("Lời mời giao dịch đã hết hạn.");
                 case TradeRejection.Declined: return who + Loc.T(" đã từ chối giao dịch.");
                 // The 20-item limit here is a separate literal from the cap in Toggle, so change
                 // both together.
                 case TradeRejection.TooManyItems: return Loc.T("Mỗi lần chỉ giao dịch tối đa ") + 20 + Loc.T(" món.");
                 // The 100,000,000 gold limit here is a separate literal from the ceiling in
                 // ParseGold, so change both together.
-                case TradeRejection.GoldCap: return Loc.T("Mỗi lần chỉ giao dịch tối đa ") + Melbedor.Client.View.Framework.Money.Format(100000000L) + Loc.T(" vàng.");
-                case TradeRejection.GoldShort: return Loc.T("Không đủ vàng.");
-                case TradeRejection.Locked: return Loc.T("Món khoá thì không giao dịch được.");
-                case TradeRejection.Gone: return Loc.T("Món ấy không còn trong túi.");
-                case TradeRejection.NoLongerOffer: return Loc.T("Đã khoá thì không sửa được — mở khoá trước.");
+                case TradeRejection.TooMuchGold: return Loc.T("Mỗi lần chỉ giao dịch tối đa ") + Melbedor.Client.View.Framework.Money.Format(100000000L) + Loc.T(" vàng.");
+                case TradeRejection.NotEnoughGold: return Loc.T("Không đủ vàng.");
+                case TradeRejection.ItemBound: return Loc.T("Món khoá thì không giao dịch được.");
+                case TradeRejection.ItemMissing: return Loc.T("Món ấy không còn trong túi.");
+                case TradeRejection.Locked: return Loc.T("Đã khoá thì không sửa được — mở khoá trước.");
                 case TradeRejection.NotLocked: return Loc.T("Cả hai bên phải khoá rồi mới đồng ý được.");
-                case TradeRejection.NoRoom: return Loc.T("Túi không đủ chỗ nhận đồ.");
-                case TradeRejection.NotOpen: return Loc.T("Không có giao dịch nào đang mở.");
-                case TradeRejection.RateLimit: return Loc.T("Mời chậm lại một chút rồi thử lại.");
+                case TradeRejection.BagFull: return Loc.T("Túi không đủ chỗ nhận đồ.");
+                case TradeRejection.NotTrading: return Loc.T("Không có giao dịch nào đang mở.");
+                case TradeRejection.TooFrequent: return Loc.T("Mời chậm lại một chút rồi thử lại.");
                 case TradeRejection.Dead: return Loc.T("Không giao dịch được khi đang nằm xuống.");
                 case TradeRejection.OtherFaction: return Loc.T("Không thể giao dịch với người khác phe.");
-                case TradeRejection.ChestLocked: return Loc.T("Rương đang khoá — nhập mật khẩu rương để giao dịch.");
-                case TradeRejection.TargetNotAccepting: return Loc.T("Người này không nhận lời giao dịch của bạn.");
-                case TradeRejection.RequireVip:
+                case TradeRejection.BagLocked: return Loc.T("Rương đang khoá — nhập mật khẩu rương để giao dịch.");
+                case TradeRejection.Blocked: return Loc.T("Người này không nhận lời giao dịch của bạn.");
+                case TradeRejection.VipTooLow:
                     return Loc.T("Cần VIP ") + 2 + Loc.T(" mới giao dịch được.");
-                case TradeRejection.TargetNeedsVip:
+                case TradeRejection.TargetVipTooLow:
                     return who + Loc.T(" chưa đủ VIP ") + 2 + Loc.T(" để giao dịch.");
                 default: return Loc.T("Không giao dịch được.");
             }
@@ -59,7 +59,7 @@ namespace Melbedor.Client.View.Social
             {
                 case TradeCloseReason.Completed: return Loc.T("Giao dịch với ") + name + Loc.T(" thành công.");
                 case TradeCloseReason.Cancelled: return Loc.T("Giao dịch với ") + name + Loc.T(" đã huỷ.");
-                case TradeCloseReason.PartnerLeft: return Loc.T("Giao dịch huỷ: một bên đã rời đi.");
+                case TradeCloseReason.PartnerGone: return Loc.T("Giao dịch huỷ: một bên đã rời đi.");
                 // Any other close reason is explained through Rejected. It receives the name after
                 // the fallback has already been applied, so it never substitutes its own default
                 // word.

@@ -69,7 +69,7 @@ namespace Melbedor.Client.View.World
         public void AddNumber(Vector3 where, HitNumber kind, int value, float now, bool critical = false, float offsetX = 0f)
         {
             // Zero or negative values and HitNumber.Nothing add nothing.
-            if (kind == HitNumber.Nothing || value <= 0) return;
+            if (kind == HitNumber.None || value <= 0) return;
             if (_entries.Count >= Cap) _entries.RemoveAt(0);
             // The sign only shows in the fallback text. The digit sheet draws a plus glyph for
             // healing only and never a minus.
@@ -202,7 +202,7 @@ namespace Melbedor.Client.View.World
                 // Example: age 0.75 gives 0.5.
                 color.a = Mathf.Clamp01((1f - age) * 2f);
 
-                if (entry.Number != HitNumber.Nothing)
+                if (entry.Number != HitNumber.None)
                 {
                     // The baseline climbs up to Rise (38) over the full life.
                     float top = ui.y - age * Rise + entry.OffsetY;

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Melbedor.Client.View.Framework;
 using Melbedor.Client.View.Ugui.Framework;
 using Melbedor.Client.View.Ugui.World;
 using Melbedor.Shared.Maps;
@@ -71,7 +72,7 @@ namespace Melbedor.Client.View.World
             // The cylinder primitive is 1 unit wide and 2 units tall, so these scales give a disc
             // of diameter Radius*2 resting on the ground and a pillar PillarHeight tall centred at
             // half its height.
-            disc.transform.localScale = new Vector3(gate.Radius * 2f, DiscThickness, gate.Radius * 2f);
+            disc.transform.localScale = new Vector3((float)gate.Radius * 2f, DiscThickness, (float)gate.Radius * 2f);
             GameObject post = NewBody(Loc.T("Cổng ") + gate.Key, where + Vector3.up * (PillarHeight * 0.5f));
             post.transform.localScale = new Vector3(PillarThickness, PillarHeight * 0.5f, PillarThickness);
             _sprites.Add(null);

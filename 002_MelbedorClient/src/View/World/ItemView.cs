@@ -43,7 +43,7 @@ namespace Melbedor.Client.View.World
         public static void AppendBaseStats(SlotView slot, List<string> lines, bool inspect = false)
         {
             if (lines == null || slot.IsEmpty) return;
-            if (slot.Kind == ItemKind.Equipment)
+            if (slot.Kind == ItemKind.Armor)
             {
                 ItemDefinition armour = Armor(slot.Id);
                 if (armour == null) return;
@@ -98,14 +98,14 @@ namespace Melbedor.Client.View.World
 
         public static int RequiredLevel(SlotView slot)
         {
-            if (slot.Kind == ItemKind.Equipment) { ItemDefinition a = Armor(slot.Id); return a == null ? 0 : a.NeedLevel; }
+            if (slot.Kind == ItemKind.Armor) { ItemDefinition a = Armor(slot.Id); return a == null ? 0 : a.NeedLevel; }
             if (slot.Kind == ItemKind.Weapon) { WeaponDefinition w = Weapon(slot.Id); return w == null ? 0 : w.NeedLevel; }
             return 0;
         }
 
         public static long Price(SlotView slot)
         {
-            if (slot.Kind == ItemKind.Equipment) { ItemDefinition a = Armor(slot.Id); return a == null ? 0 : a.Price; }
+            if (slot.Kind == ItemKind.Armor) { ItemDefinition a = Armor(slot.Id); return a == null ? 0 : a.Price; }
             if (slot.Kind == ItemKind.Weapon) { WeaponDefinition w = Weapon(slot.Id); return w == null ? 0 : w.Price; }
             if (slot.Kind == ItemKind.Goods) { GoodsDefinition g = Goods(slot.Id); return g == null ? 0 : g.Price; }
             return 0;
@@ -120,7 +120,7 @@ namespace Melbedor.Client.View.World
             {
                 WeaponDefinition w = Weapon(slot.Id);
                 if (w == null) return;
-                if (w.Bind == BindType.Acquire) lines.Add(Loc.T("Khoá khi nhặt"));
+                if (w.Bind == BindType.OnPickup) lines.Add(Loc.T("Khoá khi nhặt"));
                 else if (w.Bind == BindType.Equip) lines.Add(Loc.T("Khoá khi mặc"));
                 if (!w.Exchangeable) lines.Add(Loc.T("Không trao đổi được"));
             }
@@ -137,7 +137,7 @@ namespace Melbedor.Client.View.World
         /// draws no line rather than an empty one.</summary>
         public static string RolesFor(SlotView slot)
         {
-            if (slot.Kind == ItemKind.Equipment) return ClassesFor(Armor(slot.Id));
+            if (slot.Kind == ItemKind.Armor) return ClassesFor(Armor(slot.Id));
             if (slot.Kind != ItemKind.Weapon) return "";
             WeaponDefinition weapon = Weapon(slot.Id);
             // An unloaded catalog or an unknown weapon gives empty, so the caller skips the line.
@@ -195,7 +195,7 @@ namespace Melbedor.Client.View.World
             if (slot.IsEmpty || !WeaponCatalog.IsLoaded || !ItemCatalog.IsLoaded) return null;
             string quality = null;
             int need = 0;
-            if (slot.Kind == ItemKind.Equipment)
+            if (slot.Kind == ItemKind.Armor)
             {
                 ItemDefinition a = Armor(slot.Id);
                 if (a != null) { quality = a.Quality.Key; need = a.NeedLevel; }
@@ -486,7 +486,7 @@ namespace Melbedor.Client.View.World
         public static Sprite Icon(SlotView slot)
         {
             int icon = 0;
-            if (slot.Kind == ItemKind.Equipment)
+            if (slot.Kind == ItemKind.Armor)
             {
                 ItemDefinition a = ItemStatsText.Armor(slot.Id);
                 if (a != null) icon = a.IconId;
@@ -588,7 +588,7 @@ namespace Melbedor.Client.View.World
 
         private static ItemQuality QualityOf(SlotView slot)
         {
-            if (slot.Kind == ItemKind.Equipment)
+            if (slot.Kind == ItemKind.Armor)
             {
                 ItemDefinition a = ItemStatsText.Armor(slot.Id);
                 return a == null ? null : a.Quality;    // quality lives on the definition
@@ -610,7 +610,7 @@ namespace Melbedor.Client.View.World
         public static string FullName(SlotView slot)
         {
             if (slot.IsEmpty) return "";
-            if (slot.Kind == ItemKind.Equipment) { ItemDefinition a = ItemStatsText.Armor(slot.Id); if (a != null) return a.DisplayName; }
+            if (slot.Kind == ItemKind.Armor) { ItemDefinition a = ItemStatsText.Armor(slot.Id); if (a != null) return a.DisplayName; }
             else if (slot.Kind == ItemKind.Weapon) { WeaponDefinition w = ItemStatsText.Weapon(slot.Id); if (w != null) return w.DisplayName; }
             else if (slot.Kind == ItemKind.Goods) { GoodsDefinition g = ItemStatsText.Goods(slot.Id); if (g != null) return g.DisplayName; }
             // An id the catalogs don't know shows as "#" and its number, so the cell still has a
@@ -634,7 +634,7 @@ namespace Melbedor.Client.View.World
 
         public static string Description(SlotView slot)
         {
-            if (slot.Kind == ItemKind.Equipment)
+            if (slot.Kind == ItemKind.Armor)
             {
                 ItemDefinition a = ItemStatsText.Armor(slot.Id);
                 if (a != null) return a.Quality.DisplayName;

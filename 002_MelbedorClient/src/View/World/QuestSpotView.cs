@@ -61,7 +61,7 @@ namespace Melbedor.Client.View.World
 					if (spot.MapKey != mapKey) continue;
 					// The index is the spot's position in the quest's full list, spots on other
 					// maps included, not its position among this map's markers.
-					_spots.Add(Build(quest, (byte)i, spot.X, spot.Y, root));
+					_spots.Add(Build(quest, (byte)i, (float)spot.X, (float)spot.Y, root));
 				}
 			}
 		}

@@ -28,7 +28,7 @@ namespace Melbedor.Client.View.World
 		/// </summary>
 		public static SetDefinition Of(SetCatalog sets, SlotView slot)
 		{
-			if (sets == null || slot.IsEmpty || slot.Kind != ItemKind.Gear) return null;
+			if (sets == null || slot.IsEmpty || slot.Kind != ItemKind.Armor) return null;
 			ItemDefinition item = ItemStatsText.Armor(slot.Id);
 			return item == null ? null : sets.SetOf(item.Key);
 		}
@@ -184,7 +184,7 @@ namespace Melbedor.Client.View.World
 			for (int i = 0; i < ring.Length && i < slots.Count; i++)
 			{
 				SlotView slot = ring[i];
-				if (slot.IsEmpty || slot.Kind != ItemKind.Gear) continue;
+				if (slot.IsEmpty || slot.Kind != ItemKind.Armor) continue;
 				ItemDefinition item = ItemStatsText.Armor(slot.Id);
 				if (item == null) continue;
 				bool broken = slot.LooksBroken || (brokenAt != null && brokenAt(i));
@@ -210,7 +210,7 @@ namespace Melbedor.Client.View.World
 		public static WornPiece PieceOf(SlotView slot, bool broken)
 		{
 			// Change returns early on a candidate whose SlotKey is null.
-			if (slot.IsEmpty || slot.Kind != ItemKind.Gear) return default(WornPiece);
+			if (slot.IsEmpty || slot.Kind != ItemKind.Armor) return default(WornPiece);
 			ItemDefinition item = ItemStatsText.Armor(slot.Id);
 			if (item == null || item.Slot == null) return default(WornPiece);
 			return new WornPiece(item.Slot.Key, item.Key, broken || slot.LooksBroken);

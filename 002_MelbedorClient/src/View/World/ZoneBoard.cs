@@ -157,23 +157,23 @@ namespace Melbedor.Client.View.World
             string zone = zoneIndex > 0 ? Loc.T("Khu ") + zoneIndex : Loc.T("Khu đó");
             switch (reason)
             {
-                case TravelRejection.UnknownZone:
+                case TravelRejection.NoSuchZone:
                     return zone + Loc.T(" không còn mở. Bảng vừa rồi đã cũ — thử lại.");
                 case TravelRejection.ZoneFull:
                     return zone + Loc.T(" không còn chỗ cho người đi một mình.");
-                case TravelRejection.DifferentMap:
+                case TravelRejection.OtherMap:
                     return zone + Loc.T(" thuộc map khác. Sang map khác phải đi qua cổng.");
                 case TravelRejection.SameZone:
                     return Loc.T("Bạn đang đứng ở ") + (zoneIndex > 0 ? "khu " + zoneIndex : Loc.T("chính khu đó")) + Loc.T(" rồi.");
-                case TravelRejection.RealmLocked:
+                case TravelRejection.LevelTooLow:
                     return Loc.T("Chưa đủ cấp để qua cổng này.");
-                case TravelRejection.RealmGateClosed:
+                case TravelRejection.GateSealed:
                     return Loc.T("Cổng còn đóng — hạ quái giữ cổng trước.");
-                case TravelRejection.NoTicket:
+                case TravelRejection.NeedTicket:
                     return Loc.T("Cần Đá dịch chuyển (mua ở Thần Y) để dịch chuyển.");
-                case TravelRejection.MapForbidden:
+                case TravelRejection.NotFromHere:
                     return Loc.T("Bản đồ hiện tại không thể sử dụng tính năng này.");
-                case TravelRejection.UnreachableTarget:
+                case TravelRejection.NoSuchPlace:
                     return Loc.T("Không dịch chuyển tới đó được.");
                 default:
                     return Loc.T("Server từ chối lần đi vừa rồi.");

@@ -14,7 +14,7 @@ public sealed class UiKeyHint
     /// <summary>Creates the tag, hidden until <see cref="Show"/> places it.</summary>
     public UiKeyHint(Transform button)
     {
-        _back = UiControls.Panel(button, "Key", null, new Color(0.00f, 0.00f, 0.00f, 0.60f), raycasts: false);
+        _back = UiControls.Panel(button, "Key", null, new Color(0.00f, 0.00f, 0.00f, 0.60f), blocksClicks: false);
         UiPlace.At(_back.rectTransform, Rect.zero);
         _text = UiText.Make(_back.transform, "Text", 15, TextColor, TMPro.TextAlignmentOptions.Center, true);
     }

@@ -69,14 +69,14 @@ public sealed class UiRoundButton : MonoBehaviour, IPointerDownHandler, IPointer
 
     private static Image Child(RectTransform parent, string name, Sprite sprite, Color color)
     {
-        var image = UiControls.Panel(parent, name, sprite, color, raycasts: false);
+        var image = UiControls.Panel(parent, name, sprite, color, blocksClicks: false);
         // Whole discs stay simple, not sliced.
         image.type = Image.Type.Simple;
         return image;
     }
 
     /// <summary>The live layout: the disc at its rect, the badge up-right.</summary>
-    public void Show(Rect rect, Sprite icon, string label, string key, bool badge)
+    public void Show(Rect rect, Sprite icon, string label, string key = null, bool badge = false)
     {
         UiPlace.At(_rt, rect);
         // The smaller side drives the font, icon and badge sizes.

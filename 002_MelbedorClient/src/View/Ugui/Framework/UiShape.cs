@@ -54,6 +54,13 @@ public sealed class UiTriangle : RawImage
 {
     private int _direction = -1;
 
+    /// <summary>Names for the direction numbers: 0 is apex up, 1 apex down.</summary>
+    public static class Dir
+    {
+        public const int Up = 0;
+        public const int Down = 1;
+    }
+
     public int Direction
     {
         get => _direction;

@@ -31,6 +31,10 @@ public sealed class MobileActionBar {
   /// </summary>
   private readonly UiRoundButton[] _row = new UiRoundButton[TouchMenu.Entries.Length];
   private readonly UiRoundSlot[] _quick = new UiRoundSlot[2];
+  /// <summary>
+  /// The seconds each quick slot's cooldown started from, so the shade can show the share left.
+  /// </summary>
+  private readonly float[] _quickFull = new float[2];
 
   public MobileActionBar(
       Transform layer,
@@ -145,6 +149,23 @@ public sealed class MobileActionBar {
     if (!visible) return;
     UiPlace.At(_autoFight.rectTransform, rect);
     UiText.Set(_autoFight, Loc.T("TỰ ĐÁNH"));
+  }
+
+  /// <summary>
+  /// One potion button: HP when health, else MP. Without a potion held the icon stands in faded
+  /// and no count shows. cooling is the seconds left on the shared cooldown; zero or less is none.
+  /// </summary>
+  public void ShowQuick(bool health, Rect rect, Texture2D icon, bool held, int count, float cooling) {
+    int i = health ? 0 : 1;
+    UiRoundSlot cell = _quick[i];
+    cell.SetVisible(true);
+    cell.Show(rect, icon, health ? "HP" : "MP", 1f, held ? 1f : 0.4f, true);
+    // A cooldown is longest when it is first seen, so that reading is its full length.
+    if (cooling <= 0f) _quickFull[i] = 0f;
+    else if (cooling > _quickFull[i]) _quickFull[i] = cooling;
+    cell.Cooldown(cooling > 0f ? cooling / _quickFull[i] : 0f, 0.62f,
+        cooling > 0f ? cooling.ToString("0.0") : null, 22f, false);
+    cell.Count(held ? count.ToString() : null, 13f);
   }
 
   public void HideQuick() { _quick[0].SetVisible(false);

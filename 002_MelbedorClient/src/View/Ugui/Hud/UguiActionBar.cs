@@ -10,6 +10,10 @@ namespace Melbedor.Client.View.Ugui.Hud {
     readonly UiSquareSlot[] _skills = new UiSquareSlot[5];
     readonly UiSquareSlot[] _quick = new UiSquareSlot[2];
     /// <summary>
+    /// The seconds each quick slot's cooldown started from, so the shade can show the share left.
+    /// </summary>
+    readonly float[] _quickFull = new float[2];
+    /// <summary>
     /// Indexed in step with TouchMenu.Entries, so both must keep the same order and length.
     /// </summary>
     readonly UiRoundButton[] _row = new UiRoundButton[TouchMenu.Entries.Length];
@@ -43,6 +47,21 @@ namespace Melbedor.Client.View.Ugui.Hud {
     }
     public void ShowPage(Rect rect) { _page.Show(rect, false); }
     public void ShowAutoFight(bool visible, Rect rect) { SetActive(_autoFight, visible); if (!visible) return; UiPlace.At(_autoFight.rectTransform, rect); UiText.Set(_autoFight, global::Melbedor.Shared.Localization.Loc.T("TỰ ĐÁNH")); }
+    /// <summary>
+    /// One potion slot, HP when health, else MP, tinted to match and keyed D / F like the hotkeys.
+    /// Without a potion held the icon stands in faded and no count shows; cooling is the seconds
+    /// left on the shared cooldown, zero or less for none.
+    /// </summary>
+    public void ShowQuick(bool health, Rect rect, Sprite icon, bool held, int count, float cooling) {
+      int i = health ? 0 : 1;
+      var it = _quick[i];
+      it.SetVisible(true);
+      it.Show(rect, false, health ? HpTint : MpTint, icon, 4, held ? 1 : Empty.a, health ? "HP" : "MP", 14, health ? "D" : "F", 1);
+      // A cooldown is longest when it is first seen, so that reading is its full length.
+      if (cooling <= 0) _quickFull[i] = 0; else if (cooling > _quickFull[i]) _quickFull[i] = cooling;
+      it.Cooldown(cooling > 0 ? cooling / _quickFull[i] : 0, 0.62f, cooling > 0 ? cooling.ToString("0.0") : null, 22, false);
+      it.Count(held ? count.ToString() : null, 13);
+    }
     public void HideQuick() { _quick[0].SetVisible(false); _quick[1].SetVisible(false); }
     public void ShowFocus(bool visible, Rect rect, Sprite icon, bool locked) {
       _focus.SetVisible(visible); if (!visible) return;

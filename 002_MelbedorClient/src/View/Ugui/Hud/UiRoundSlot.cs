@@ -93,7 +93,7 @@ namespace Melbedor.Client.View.Ugui.Hud
         /// Lays the slot out at the rect; a round icon replaces the label and darkens while the button is held.
         /// </summary>
         /// <param name="roundIcon">the icon, masked into the round shape itself — else null</param>
-        public void Show(Rect rect, Texture roundIcon, string label, float alpha, float iconAlpha, bool rim)
+        public void Show(Rect rect, Texture roundIcon, string label, float alpha = 1f, float iconAlpha = 1f, bool rim = true)
         {
             _size = rect.size;
             // With a round icon the button gets an empty label, so the icon takes the label's
@@ -175,7 +175,7 @@ namespace Melbedor.Client.View.Ugui.Hud
         }
 
         /// <summary>The centered countdown and its dark shade rising from the foot.</summary>
-        public void Cooldown(float fraction, float shadeAlpha, string seconds, float fontSize, bool outlined)
+        public void Cooldown(float fraction, float shadeAlpha, string seconds, float fontSize = 22f, bool outlined = false)
         {
             // A fraction of zero or less hides the shade. Anything above 1 fills the whole face.
             fraction = Mathf.Clamp01(fraction);
@@ -215,7 +215,7 @@ namespace Melbedor.Client.View.Ugui.Hud
         }
 
         /// <summary>The bottom-right use-count / charge number; null hides it.</summary>
-        public void Count(string text, float fontSize)
+        public void Count(string text, float fontSize = 13f)
         {
             // Only null hides the count. An empty string leaves it enabled.
             _count.enabled = text != null;

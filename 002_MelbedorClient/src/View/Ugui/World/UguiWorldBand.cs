@@ -15,7 +15,7 @@ namespace Melbedor.Client.View.Ugui.World {
     public WorldBand(Transform parent) { _raws = new Slots<RawImage>(UiPlace.Child(parent, "Raws"), MakeRaw); _images = new Slots<Image>(UiPlace.Child(parent, "Images"), MakeImage); _texts = new Slots<TextMeshProUGUI>(UiPlace.Child(parent, "Texts"), MakeText); _measure = UiText.Make(UiPlace.Child(parent, "Measure"), "Measure", 14, Color.clear, TextAlignmentOptions.Center); _measure.text = ""; }
     public void Begin() { _raws.Begin(); _images.Begin(); _texts.Begin(); }
     public void End() { _raws.End(); _images.End(); _texts.End(); }
-    public void Text(Rect rect, string text, float size, Color color, TextAlignmentOptions align, Material outline = null, bool wrap = false) {
+    public void Text(Rect rect, string text, float size, Color color, TextAlignmentOptions align = TextAlignmentOptions.Center, Material outline = null, bool wrap = false) {
       // Properties are compared before assigning so unchanged values do not mark the graphic
       // dirty.
       var t = _texts.Next(); var mode = wrap ? TextWrappingModes.Normal : TextWrappingModes.NoWrap; if (t.textWrappingMode != mode) t.textWrappingMode = mode;

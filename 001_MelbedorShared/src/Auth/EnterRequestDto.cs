@@ -1,0 +1,11 @@
+using System;
+
+namespace Melbedor.Shared.Auth
+{
+    /// <summary>Body of POST /auth/enter.</summary>
+    [Serializable]
+    public class EnterRequestDto
+    {
+        public string serverId;
+    }
+}

@@ -1,0 +1,14 @@
+namespace Melbedor.Shared.Protocol;
+
+/// <summary>
+/// A duel request; the intent names the other player.
+/// </summary>
+public enum DuelAction : byte
+{
+    Invite = 0,
+    Accept,
+    Decline,
+
+    /// <summary>Gives up the running duel.</summary>
+    Surrender,
+}

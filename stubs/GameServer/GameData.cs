@@ -1,0 +1,29 @@
+// Stand-in for the game's servers: the config/ tables it reads through the shared catalogs.
+using Melbedor.Shared.Combat;
+using Melbedor.Shared.Data;
+using Melbedor.Shared.Ids;
+using Melbedor.Shared.Maps;
+
+namespace Melbedor.Stubs.GameServer
+{
+    public sealed class GameData
+    {
+        public ServerCatalog Servers { get; private set; }
+        public IdCatalog Ids { get; private set; }
+        public MapCatalog Maps { get; private set; }
+        public MonsterCatalog Monsters { get; private set; }
+
+        /// <summary>Throws the catalogs' ConfigException when a table is missing or broken.</summary>
+        public static GameData Load(string configDirectory)
+        {
+            string Read(string name) => File.ReadAllText(Path.Combine(configDirectory, name));
+            return new GameData
+            {
+                Servers = ServerCatalog.LoadFromDirectory(configDirectory),
+                Ids = IdCatalog.Load(Read("roles.json")),
+                Maps = MapCatalog.Load(Read("maps.json"), "maps.json"),
+                Monsters = MonsterCatalog.Load(Read("monsters.json"), "monsters.json"),
+            };
+        }
+    }
+}

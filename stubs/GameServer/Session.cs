@@ -1,0 +1,17 @@
+// Stand-in for the game's servers: one player connected over UDP after its handshake.
+using LiteNetLib;
+using Melbedor.Shared.Auth;
+using Melbedor.Shared.Ids;
+
+namespace Melbedor.Stubs.GameServer
+{
+    public sealed class Session
+    {
+        public NetPeer Peer;
+        public PacketCrypto Crypto;
+        public Character Character;
+        public int EntityId;
+        public float X, Y;
+        public Direction8 Direction;
+    }
+}

@@ -1,0 +1,306 @@
+// Stand-in for the game's servers: the UDP game server the client connects to (LiteNetLib).
+// It checks the ticket of the plaintext handshake, seals everything after it with the session
+// key, sends what the client needs to show a world, answers Ping, echoes moves, relays chat and
+// drops a player on Leave. Every other packet is printed, not acted on: it is not a game server.
+using System.Net;
+using LiteNetLib;
+using Melbedor.Shared.Auth;
+using Melbedor.Shared.Ids;
+using Melbedor.Shared.Protocol;
+using DisconnectReason = Melbedor.Shared.Protocol.DisconnectReason;
+
+namespace Melbedor.Stubs.GameServer
+{
+    public sealed class World
+    {
+        /// <summary>Must equal the client's LiteNetLibTransport.ConnectionKey.</summary>
+        private const string ConnectionKey = "melbedor/1";
+        private const int BufferSize = 1224;
+        /// <summary>Monster entity ids start here, clear of the players'.</summary>
+        private const int FirstMonsterId = 100000;
+
+        private readonly Settings _settings;
+        private readonly GameData _data;
+        private readonly Accounts _accounts;
+        private readonly EventBasedNetListener _listener = new EventBasedNetListener();
+        private readonly NetManager _manager;
+        private readonly Dictionary<int, Session> _sessions = new Dictionary<int, Session>();
+        private readonly byte[] _received = new byte[BufferSize];
+        private readonly byte[] _opened = new byte[BufferSize];
+        private readonly byte[] _written = new byte[BufferSize];
+        private readonly byte[] _sealed = new byte[BufferSize];
+        private int _nextEntityId = 1;
+
+        public World(Settings settings, GameData data, Accounts accounts)
+        {
+            _settings = settings;
+            _data = data;
+            _accounts = accounts;
+            _manager = new NetManager(_listener) { IPv6Enabled = false, DisconnectTimeout = 60000 };
+            _listener.ConnectionRequestEvent += request => request.AcceptIfKey(ConnectionKey);
+            _listener.PeerConnectedEvent += peer => Console.WriteLine("UDP peer " + peer.Id + " connected from " + peer);
+            _listener.PeerDisconnectedEvent += (peer, info) => Drop(peer, info.Reason.ToString());
+            _listener.NetworkReceiveEvent += (peer, reader, channel, method) =>
+            {
+                var length = reader.AvailableBytes;
+                if (length > 0 && length <= BufferSize)
+                {
+                    reader.GetBytes(_received, length);
+                    Receive(peer, length);
+                }
+                reader.Recycle();
+            };
+        }
+
+        public void Start()
+        {
+            _manager.Start(IPAddress.Loopback, IPAddress.IPv6Loopback, _settings.UdpPort);
+        }
+
+        /// <summary>Runs the network events on the caller's thread.</summary>
+        public void Poll()
+        {
+            _manager.PollEvents();
+        }
+
+        private void Receive(NetPeer peer, int length)
+        {
+            if (!_sessions.TryGetValue(peer.Id, out var session))
+            {
+                Handshake(peer, length);
+                return;
+            }
+
+            length = session.Crypto.Open(_received, 0, length, _opened, 0);
+            if (length < 1)
+            {
+                Console.WriteLine("UDP " + session.Character.Name + ": datagram refused (does not open with the session key)");
+                return;
+            }
+
+            var r = new PacketReader(_opened, 1, length - 1);
+            switch ((ClientOpcode)_opened[0])
+            {
+                case ClientOpcode.Ping:
+                {
+                    var w = new PacketWriter(_written);
+                    w.WriteByte((byte)ServerOpcode.Pong);
+                    w.WriteLong(r.ReadLong());
+                    Send(session, w, DeliveryMethod.Unreliable);
+                    break;
+                }
+
+                case ClientOpcode.MoveInput:
+                {
+                    var move = MoveInputPacket.Read(ref r);
+                    var moved = move.X != session.X || move.Y != session.Y;
+                    (session.X, session.Y, session.Direction) = (move.X, move.Y, move.Direction);
+                    var w = new PacketWriter(_written);
+                    // StateId 1 plays the run animation, 0 idle (the client's CharacterState).
+                    new EntityStatePacket
+                    {
+                        EntityId = session.EntityId, Tick = move.Tick, X = move.X, Y = move.Y,
+                        Direction = move.Direction, StateId = (byte)(moved ? 1 : 0),
+                    }.Write(ref w);
+                    Send(session, w, DeliveryMethod.Unreliable);
+                    break;
+                }
+
+                case ClientOpcode.ChatMessage:
+                    Relay(session, ChatMessagePacket.Read(ref r));
+                    break;
+
+                case ClientOpcode.Leave:
+                    Console.WriteLine("UDP " + session.Character.Name + ": Leave");
+                    peer.Disconnect();
+                    Drop(peer, "Leave");
+                    break;
+
+                default:
+                    Console.WriteLine("UDP " + session.Character.Name + ": " + PacketPrinter.Describe(_opened, length));
+                    break;
+            }
+        }
+
+        /// <summary>The first datagram of a peer is the plaintext handshake with its ticket.</summary>
+        private void Handshake(NetPeer peer, int length)
+        {
+            if ((ClientOpcode)_received[0] != ClientOpcode.Handshake)
+            {
+                Console.WriteLine("UDP peer " + peer.Id + ": before its handshake: " + PacketPrinter.Describe(_received, length));
+                return;
+            }
+
+            var r = new PacketReader(_received, 1, length - 1);
+            var handshake = HandshakePacket.Read(ref r);
+            Console.WriteLine("UDP peer " + peer.Id + ": " + PacketPrinter.Describe(_received, length));
+            var ticket = _accounts.TakeTicket(handshake.Ticket);
+            var refusal = ticket == null || ticket.Character.ServerId != handshake.ServerId ? DisconnectReason.BadTicket
+                : ticket.Character.Id != handshake.CharacterId ? DisconnectReason.CharacterMismatch
+                : (DisconnectReason?)null;
+            if (refusal != null)
+            {
+                // No key is known for a bad ticket, so the refusal goes out in plaintext, which the
+                // client still accepts while it waits for this answer.
+                var w = new PacketWriter(_written);
+                new HandshakeResultPacket { Accepted = false, Rejection = refusal.Value }.Write(ref w);
+                peer.Send(_written, 0, w.Position, DeliveryMethod.ReliableOrdered);
+                Console.WriteLine("UDP peer " + peer.Id + ": handshake refused, " + refusal.Value);
+                return;
+            }
+
+            var character = ticket.Character;
+            var home = _data.Maps.HomeFor(character.FactionKey);
+            var (x, y) = home.EntryPoint;
+            var session = new Session
+            {
+                Peer = peer,
+                Crypto = new PacketCrypto(Convert.FromBase64String(ticket.SessionKey), true),
+                Character = character,
+                EntityId = _nextEntityId++,
+                X = x,
+                Y = y,
+            };
+            _sessions[peer.Id] = session;
+            _data.Servers.TryGet(character.ServerId, out var server);
+            Console.WriteLine("UDP " + character.Name + ": entered " + home.Key + " at " + x + "," + y + " as entity " + session.EntityId);
+
+            var hello = new PacketWriter(_written);
+            new HandshakeResultPacket
+            {
+                Accepted = true,
+                EntityId = session.EntityId,
+                ServerId = character.ServerId,
+                ServerDisplayName = server?.DisplayName ?? character.ServerId,
+                MapKey = home.Key,
+                MapDisplayName = home.DisplayName,
+                ZoneIndex = 0,
+                ReconnectGraceSeconds = _settings.ReconnectGraceSeconds,
+            }.Write(ref hello);
+            Send(session, hello, DeliveryMethod.ReliableOrdered);
+            SendWorld(session);
+        }
+
+        /// <summary>
+        /// What the client needs to show its world: its own body, sheet, an empty bag, no skills
+        /// yet, VIP 0, an empty mailbox and a few monsters of monsters.json near the entry point.
+        /// The numbers are fixed stand-in values.
+        /// </summary>
+        private void SendWorld(Session session)
+        {
+            var character = session.Character;
+            var w = new PacketWriter(_written);
+            new EntitySpawnPacket
+            {
+                EntityId = session.EntityId,
+                Kind = EntityKind.Player,
+                Name = character.Name,
+                Level = 1,
+                X = session.X,
+                Y = session.Y,
+                Hp = 100,
+                MaxHp = 100,
+                Faction = _data.Ids.Factions.ByKey(character.FactionKey),
+                BaseClass = _data.Ids.BaseClasses.ByKey(character.BaseClassKey),
+                Sex = SexNames.Parse(character.SexKey),
+            }.Write(ref w);
+            Send(session, w, DeliveryMethod.ReliableOrdered);
+
+            w = new PacketWriter(_written);
+            new CharacterStatsPacket
+            {
+                EntityId = session.EntityId, Level = 1,
+                MinPhysicalAttack = 5, MaxPhysicalAttack = 8, MagicAttack = 5, Defense = 5,
+                HitLevel = 5, CriticalLevel = 1, DuckLevel = 1, MagicCriticalLevel = 1,
+                Strength = 5, Agility = 5, Stamina = 5, Intellect = 5, Spirit = 5, Lucky = 5,
+                MaxHp = 100, MaxMp = 50, AttackRange = 1.5f, AttackInterval = 1f,
+            }.Write(ref w);
+            Send(session, w, DeliveryMethod.ReliableOrdered);
+
+            w = new PacketWriter(_written);
+            InventorySnapshotPacket.WriteHeader(ref w, 30, 0, 0, 0);
+            InventorySnapshotPacket.WriteEquipCount(ref w, 0);
+            Send(session, w, DeliveryMethod.ReliableOrdered);
+
+            w = new PacketWriter(_written);
+            new SkillListPacket { SkillPoints = 0 }.WriteHeader(ref w, 0);
+            Send(session, w, DeliveryMethod.ReliableOrdered);
+
+            w = new PacketWriter(_written);
+            SkillBarPacket.Write(ref w, null);
+            Send(session, w, DeliveryMethod.ReliableOrdered);
+
+            w = new PacketWriter(_written);
+            new VipStatePacket().Write(ref w);
+            Send(session, w, DeliveryMethod.ReliableOrdered);
+
+            w = new PacketWriter(_written);
+            new MailBadgePacket().Write(ref w);
+            Send(session, w, DeliveryMethod.ReliableOrdered);
+
+            // Two of each kind, a few steps around the entry point.
+            var monsters = _data.Monsters.All();
+            for (var i = 0; i < monsters.Count * 2 && i < 6; i++)
+            {
+                var monster = monsters[i % monsters.Count];
+                w = new PacketWriter(_written);
+                new EntitySpawnPacket
+                {
+                    EntityId = FirstMonsterId + i,
+                    Kind = EntityKind.Monster,
+                    ArchetypeId = monster.Id,
+                    SpriteId = monster.SpriteId,
+                    AnimId = monster.AnimId,
+                    Name = monster.DisplayName,
+                    Level = monster.Level,
+                    X = session.X + 3f * MathF.Cos(i * MathF.PI / 3f),
+                    Y = session.Y + 3f * MathF.Sin(i * MathF.PI / 3f),
+                    Hp = 100,
+                    MaxHp = 100,
+                    GuildIcon = monster.ScalePercent,
+                }.Write(ref w);
+                Send(session, w, DeliveryMethod.ReliableOrdered);
+            }
+        }
+
+        /// <summary>
+        /// Chat goes to every connected player; a whisper only to its sender and the one it names
+        /// (who sees an empty target: an incoming whisper).
+        /// </summary>
+        private void Relay(Session from, ChatMessagePacket message)
+        {
+            Console.WriteLine("UDP " + from.Character.Name + ": chat " + message.Channel + " \"" + message.Text + "\"");
+            foreach (var to in _sessions.Values)
+            {
+                var target = message.Target;
+                if (message.Channel == ChatChannel.Whisper && to != from)
+                {
+                    if (!string.Equals(to.Character.Name, message.Target, StringComparison.OrdinalIgnoreCase))
+                        continue;
+                    target = "";
+                }
+
+                var w = new PacketWriter(_written);
+                new ChatBroadcastPacket
+                {
+                    Channel = message.Channel, Sender = from.Character.Name, Target = target, Text = message.Text,
+                }.Write(ref w);
+                Send(to, w, DeliveryMethod.ReliableOrdered);
+            }
+        }
+
+        private void Send(Session session, PacketWriter w, DeliveryMethod method)
+        {
+            var length = session.Crypto.Seal(w.Buffer, 0, w.Position, _sealed, 0, method != DeliveryMethod.Unreliable);
+            session.Peer.Send(_sealed, 0, length, method);
+        }
+
+        private void Drop(NetPeer peer, string reason)
+        {
+            if (!_sessions.Remove(peer.Id, out var session))
+                return;
+            session.Crypto.Dispose();
+            Console.WriteLine("UDP " + session.Character.Name + ": dropped (" + reason + ")");
+        }
+    }
+}
