@@ -6,6 +6,7 @@ using Melbedor.Client.View.Framework;
 using Melbedor.Client.View.Panels;
 using Melbedor.Client.View.Screens;
 using Melbedor.Client.View.World;
+using Melbedor.Shared.Auth;
 using Melbedor.Shared.Ids;
 using Melbedor.Shared.Localization;
 using Melbedor.Shared.Maps;

@@ -6,6 +6,7 @@ using Melbedor.Client.Net;
 using Melbedor.Client.View.Framework;
 using Melbedor.Client.View.Screens;
 using Melbedor.Client.View.World;
+using Melbedor.Shared.Auth;
 using Melbedor.Shared.Combat;
 using Melbedor.Shared.Dungeons;
 using Melbedor.Shared.Ids;

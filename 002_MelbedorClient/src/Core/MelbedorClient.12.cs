@@ -14,6 +14,7 @@ using Melbedor.Shared.Pets;
 using Melbedor.Shared.Protocol;
 using Melbedor.Shared.Quests;
 using Melbedor.Client.View.Panels;
+using Melbedor.Shared.Art;
 
 namespace Melbedor.Client.Core
 {
@@ -55,7 +56,7 @@ namespace Melbedor.Client.Core
         private string _mapKey = "";
         private string _mapName = "";
         private string _lastCombatLine = "";
-        private readonly Melbedor.Client.View.Panels.ZoneBoard _zoneBoard = new Melbedor.Client.View.Panels.ZoneBoard();
+        private readonly Melbedor.Client.View.World.ZoneBoard _zoneBoard = new Melbedor.Client.View.World.ZoneBoard();
         private readonly Melbedor.Client.View.Panels.ZonePanel _zonePanel = new Melbedor.Client.View.Panels.ZonePanel();
         private readonly ChatLog _chatLog = new ChatLog();
         private readonly ChatPanel _chatPanel = new ChatPanel();

@@ -3,28 +3,21 @@ using LiteNetLib;
 using LiteNetLib.Utils;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using Melbedor.Client.Assets;
 using Melbedor.Client.Config;
 using Melbedor.Client.Net;
-using Melbedor.Client.Tcp;
 using Melbedor.Client.View.Framework;
 using Melbedor.Client.View.Ugui.Framework;
 using Melbedor.Client.View.Panels;
-using Melbedor.Client.View.Ugui.Panels;
-using Melbedor.Client.View.Panels.Bag;
 using Melbedor.Client.View.Social;
 using Melbedor.Client.View.World;
-using Melbedor.Client.Worlds;
 using Melbedor.Shared.Ids;
 using Melbedor.Shared.Maps;
-using Melbedor.Shared.Player;
 using Melbedor.Shared.Protocol;
 using Melbedor.Shared.Quests;
 using Melbedor.Shared.Social;
 using Melbedor.Shared.Items;
 using Melbedor.Shared.Npcs;
 using Melbedor.Shared.Combat;
-using Melbedor.Shared.Inventory;
 using Melbedor.Shared.Localization;
 using Melbedor.Shared.Auth;
 
@@ -287,7 +280,7 @@ namespace Melbedor.Client.Core
                 // tabs at once instead of sending a 0 back and forth to pick them.
                 bool both = _vipLevel >= 5;
                 _smith.ShowTabs = both;
-                _smith.Open(openReforge: !both);
+                _smith.Open(!both);
             }
         }
 

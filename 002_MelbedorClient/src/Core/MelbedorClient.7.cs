@@ -7,14 +7,12 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using Melbedor.Client.Assets;
 using Melbedor.Shared.Items;
 using Melbedor.Shared.Localization;
 using Melbedor.Client.Config;
+using Melbedor.Shared.Auth;
 using Melbedor.Shared.Ids;
 using Melbedor.Client.Net;
-using Melbedor.Client.Settings;
-using Melbedor.Client.View.Canvas;
 using Melbedor.Client.View.Social;
 using Melbedor.Client.View.World;
 using Melbedor.Shared.Protocol;
@@ -467,7 +465,7 @@ namespace Melbedor.Client.Core
         /// </summary>
         private void SendShopIntent(ShopAction action,
             ItemKind kind = ItemKind.Goods, ushort itemId = 0, byte bagSlot = 0,
-            int quantity = 1, ShopCurrency payWith = ShopCurrency.Gold)
+            int amount = 1, ShopCurrency currency = ShopCurrency.Gold)
         {
             if (_myEntityId == 0)
             {
@@ -480,8 +478,8 @@ namespace Melbedor.Client.Core
                 Kind = kind,
                 ItemId = itemId,
                 BagSlot = bagSlot,
-                Quantity = (ushort)Mathf.Clamp(quantity, 0, ushort.MaxValue),
-                PayWith = payWith,
+                Quantity = (ushort)Mathf.Clamp(amount, 0, ushort.MaxValue),
+                PayWith = currency,
                 NpcKey = _npcAtPanels is null ? "" : _npcAtPanels.Key,
             }.Write(ref writer);
             _transport.SendReliable(writer.Written());
@@ -647,7 +645,7 @@ namespace Melbedor.Client.Core
         }
 
         /// <summary>Gửi lệnh đến server. Server tự kiểm khoảng cách và trạng thái hai bên.</summary>
-        private void SendTradeIntent(TradeAction action, string target, List<byte> slots = null,
+        private void SendTradeIntent(TradeAction action, string target = "", List<byte> slots = null,
             long gold = 0, List<ushort> quantities = null)
         {
             if (_myEntityId == 0)
@@ -681,7 +679,7 @@ namespace Melbedor.Client.Core
         /// <summary>
         /// Gửi một hành động tổ đội lên server. `target` bỏ trống với những thao tác không cần người nhận.
         /// </summary>
-        private void SendPartyIntent(PartyAction action, string target)
+        private void SendPartyIntent(PartyAction action, string target = "")
         {
             if (_myEntityId == 0)
             {
@@ -826,7 +824,7 @@ namespace Melbedor.Client.Core
             // with it. Crit is dropped for misses and heals.
             if ((flags & AttackFlags.Missed) != 0)
             {
-                _floating.Add(head, Loc.T("Trượt"), HitMissed, Time.time, crit: false, jitterX);
+                _floating.Add(head, Loc.T("Trượt"), HitMissed, Time.time, big: false, jitterX);
                 return;
             }
 
@@ -834,7 +832,7 @@ namespace Melbedor.Client.Core
             // Healed.
             if (damage < 0)
             {
-                _floating.AddNumber(head, HitNumber.Healed, -damage, Time.time, crit: false, jitterX);
+                _floating.AddNumber(head, HitNumber.Healed, -damage, Time.time, critical: false, jitterX);
                 return;
             }
 

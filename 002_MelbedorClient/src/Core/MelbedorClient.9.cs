@@ -5,24 +5,18 @@ using LiteNetLib;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.UI;
-using Melbedor.Client.Audio;
 using Melbedor.Client.Config;
-using Melbedor.Client.Input;
 using Melbedor.Client.Net;
 using Melbedor.Client.View.Framework;
 using Melbedor.Client.View.Panels;
 using Melbedor.Client.View.Screens;
-using Melbedor.Client.View.Tutorials;
 using Melbedor.Client.View.World;
 using Melbedor.Shared.Combat;
 using Melbedor.Shared.Ids;
-using Melbedor.Shared.Input;
-using Melbedor.Shared.Invariants;
 using Melbedor.Shared.Items;
 using Melbedor.Shared.Localization;
 using Melbedor.Shared.Protocol;
 using Melbedor.Shared.Skills;
-using ArchivesVisibility = Melbedor.Shared.Invariants.Archives.Visibility;
 
 namespace Melbedor.Client.Core
 {

@@ -35,7 +35,7 @@ namespace Melbedor.Client.Core
                 case BagLockResult.Required:
                     // The prompt opens in unlock mode only when it is closed or open in another
                     // mode, so a repeated demand leaves an open unlock prompt as it is.
-                    if (!_bagLockOpen || _bagLockMode != BagLockPromptMode.Unlock) OpenBagLockPrompt(true);
+                    if (!_bagLockOpen || _bagLockMode != BagLockMode.Unlock) OpenBagLockPrompt(true);
                     return;
                 case BagLockResult.Ok:
                     // An Ok with no action is a plain state report: the prompt stays as it is and

@@ -5,15 +5,11 @@ using UnityEngine;
 using Melbedor.Shared.Combat;
 using Melbedor.Shared.Items;
 using Melbedor.Shared.Localization;
-using Melbedor.Shared.Map;
 using Melbedor.Shared.Protocol;
 using Melbedor.Shared.Skills;
-using Melbedor.Client.Audio;
 using Melbedor.Client.Config;
-using Melbedor.Client.Network;
 using Melbedor.Client.Simulation;
 using Melbedor.Client.View.Framework;
-using Melbedor.Client.View.HUD;
 using Melbedor.Client.View.Panels;
 using Melbedor.Client.View.Social;
 using Melbedor.Client.View.World;
@@ -210,7 +206,7 @@ namespace Melbedor.Client.Core
                     if (header.CasterEntityId == _myEntityId && SkillCatalogs.Skills != null
                         && SkillCatalogs.Skills.TryGet(header.SkillId, out var usedDef)
                         && usedDef.At(header.SkillLevel) is { } usedLevel)
-                        _skillBar.StartCooldown(SkillCatalogs.Skills, header.SkillId, Time.time, usedLevel.CooldownSeconds);
+                        _skillBar.StartCooldown(SkillCatalogs.Skills, header.SkillId, Time.time, (float)usedLevel.CooldownSeconds);
                     break;
                 }
 
@@ -1067,7 +1063,7 @@ namespace Melbedor.Client.Core
                     _status = Loc.T("bị ngắt: ") + kickReason;
                     // Read before _flow.Kicked, which may move the flow off the World screen and
                     // hide that we were playing.
-                    bool wasPlaying = _flow.Screen == GameFlow.ScreenKind.World;
+                    bool wasPlaying = _flow.Screen == AppScreen.Playing;
                     _flow.Kicked(kickReason);
 
                     if (wasPlaying)

@@ -45,9 +45,6 @@ namespace Melbedor.Client.Core
         private const int BagLockWindowId = 9122;
 
         // The skill being held for its mana.
-        private int   _castSkillId;
-        private float _castStartedAt;
-        private float _castEndsAt;
         private const float CastResultGraceSeconds = 1f;
 
         // Chaos mode: the last state the server sent and how its button is drawn.
@@ -211,8 +208,6 @@ namespace Melbedor.Client.Core
         private Vector3? _movePathFor;
 
         private bool _npcRemote;
-
-        private bool _storageWasDocked;
 
         private const int MenuMyInfo      = 2;
         private const int MenuLeaveParty  = 4;
@@ -398,7 +393,6 @@ namespace Melbedor.Client.Core
         private const float BootArtFrom      = 0.1f;
         private const float BootCatalogsFrom = 0.8f;
         private const float BootBackdropFrom = 0.9f;
-        private bool _releaseKeyboardFocus;
         private const float SmallestMapTiles = 40f;
         private const int DefaultViewRadius  = 30;
 

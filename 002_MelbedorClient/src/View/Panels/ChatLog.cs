@@ -215,7 +215,6 @@ public sealed class ChatLog : ISessionScoped
             case ChatChannel.Whisper: return Loc.T("Riêng");
             case ChatChannel.System: return Loc.T("Hệ thống");
             case ChatChannel.Speaker: return Loc.T("Loa");
-            case ChatChannel.Nearby: return Loc.T("Gần");
             case ChatChannel.Notice: return Loc.T("Thông báo");
             default: return channel.ToString();
         }

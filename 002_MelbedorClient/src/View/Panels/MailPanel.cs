@@ -263,7 +263,7 @@ namespace Melbedor.Client.View.Panels
                 bool unclaimed = ((int)open.Flags & (int)MailFlags.Claimed) == 0;
                 // The client mirrors the server rule for the greyed button only;
                 // the server still decides.
-                deletable = ((int)open.Flags & (int)MailFlags.Important) == 0 &&
+                deletable = ((int)open.Flags & (int)MailFlags.Locked) == 0 &&
                     (!claimable || !unclaimed);
             }
             GUI.enabled = !_waiting && deletable;

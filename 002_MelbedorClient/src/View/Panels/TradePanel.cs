@@ -200,10 +200,10 @@ namespace Melbedor.Client.View.Panels
         }
 
         /// <summary>True once you have locked your side; offering anything else is then refused.</summary>
-        private bool MyLocked => (_state.Flags & TradeFlags.Locked) != 0;
+        private bool MyLocked => (_state.Flags & TradeFlags.MyLocked) != 0;
 
         /// <summary>True once you have agreed to this exact table.</summary>
-        private bool MyConfirmed => (_state.Flags & TradeFlags.Confirmed) != 0;
+        private bool MyConfirmed => (_state.Flags & TradeFlags.MyConfirmed) != 0;
 
         /// <summary>True once the other trader has locked their side.</summary>
         private bool TheirLocked => (_state.Flags & TradeFlags.TheirLocked) != 0;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using Melbedor.Client.Net;
 using Melbedor.Client.View.Framework;
+using Melbedor.Shared.Auth;
 using Melbedor.Shared.Localization;
 
 namespace Melbedor.Client.View.Screens

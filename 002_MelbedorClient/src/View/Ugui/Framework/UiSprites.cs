@@ -1,5 +1,4 @@
 using UnityEngine;
-using UnityEngine.U2D;
 using Melbedor.Client.View.Framework;
 
 namespace Melbedor.Client.View.Ugui.Framework;
