@@ -30,6 +30,9 @@ namespace Melbedor.Stubs.GameServer
             var settings = JsonSerializer.Deserialize<Settings>(File.ReadAllText(Path.Combine(folder, "settings.json")),
                 new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
             settings.ConfigDirectory = Path.GetFullPath(Path.Combine(folder, settings.ConfigDirectory));
+            // Test runs put each stand-in on ports of their own.
+            if (int.TryParse(Environment.GetEnvironmentVariable("MELBEDOR_HTTP_PORT"), out int http)) settings.HttpPort = http;
+            if (int.TryParse(Environment.GetEnvironmentVariable("MELBEDOR_UDP_PORT"), out int udp)) settings.UdpPort = udp;
             return settings;
         }
     }

@@ -87,6 +87,8 @@ public class ClientRulesTests
         Assert.Equal(0.0, trail.DistanceTo(7.475f, 14f, 0f, 15f, 0f), 3);
         Assert.Equal(0.0, trail.DistanceTo(7.475f, 14.95f, 0f, 15f, 0f), 3);
         Assert.Equal(2.0, trail.DistanceTo(7.475f, 14f, 2f, 15f, 0f), 3);
+        // Before any send only where we stand counts.
+        Assert.Equal(5.0, new MoveTrail().DistanceTo(1f, 3f, 4f, 0f, 0f), 3);
     }
 
     [Fact]
@@ -97,8 +99,8 @@ public class ClientRulesTests
         Assert.Equal(3.5, trail.DistanceTo(7.475f, 10f, 0f, 15f, 0f), 3);
         trail.SetRoundTrip(-1);
         Assert.Equal(3.5, trail.DistanceTo(7.475f, 10f, 0f, 15f, 0f), 3);
-        trail.SetRoundTrip(3000);
-        Assert.Equal(0.0, trail.DistanceTo(7.475f, 10f, 0f, 15f, 0f), 3);
+        trail.SetRoundTrip(1000);
+        Assert.Equal(1.9, trail.DistanceTo(7.475f, 10f, 0f, 15f, 0f), 3);
         // However long the round trip, only the last 120 sends are kept (from x 3).
         trail.SetRoundTrip(100000);
         Assert.Equal(2.0, trail.DistanceTo(7.475f, 1f, 0f, 15f, 0f), 3);

@@ -1,17 +1,53 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 
 namespace Melbedor.Tests;
 
 /// <summary>
-/// The built game-server stand-in, started once for the tests that play against it and ended with them.
-/// A stand-in the developer already runs on the same ports serves them just as well.
+/// The built game-server stand-in, started once on free ports for the tests that play against it and
+/// ended with them, and a copy of the built client whose BuildInfo points at it.
 /// </summary>
 static class GameServerProcess
 {
     static readonly Lazy<Process> Server = new(Start);
     static readonly List<string> Lines = new();
+    static int _httpPort;
 
-    public static void EnsureStarted() => _ = Server.Value;
+    /// <summary>Starts the stand-in if need be; returns the client that plays against it.</summary>
+    public static string Client()
+    {
+        _ = Server.Value;
+        return ClientCopy.Value;
+    }
+
+    static readonly Lazy<string> ClientCopy = new(() => CopyClient("http://127.0.0.1:" + _httpPort));
+
+    /// <summary>A copy of the built client whose BuildInfo.json names <paramref name="authUrl"/>.</summary>
+    public static string CopyClient(string authUrl)
+    {
+        string folder = Directory.CreateTempSubdirectory("melbedor-client").FullName;
+        string built = Path.GetDirectoryName(PlayerSession.ClientDll);
+        foreach (string file in Directory.GetFiles(built, "*", SearchOption.AllDirectories))
+        {
+            string copy = Path.Combine(folder, Path.GetRelativePath(built, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(copy));
+            File.Copy(file, copy);
+        }
+        File.WriteAllText(Path.Combine(folder, "Resources", "Melbedor", "BuildInfo.json"),
+            "{ \"version\": \"0.1.0\", \"url\": \"\", \"authUrl\": \"" + authUrl + "\" }");
+        return Path.Combine(folder, "Melbedor.Client.dll");
+    }
+
+    /// <summary>A port nothing listens on now.</summary>
+    public static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
 
     /// <summary>Waits for a line the stand-in prints (it prints every packet it gets, decoded).</summary>
     public static bool Printed(string text, double seconds = 10)
@@ -32,6 +68,10 @@ static class GameServerProcess
         {
             RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true,
         };
+        _httpPort = FreePort();
+        using (var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            start.Environment["MELBEDOR_UDP_PORT"] = ((IPEndPoint)udp.Client.LocalEndPoint).Port.ToString();
+        start.Environment["MELBEDOR_HTTP_PORT"] = _httpPort.ToString();
         var process = Process.Start(start);
         var ready = new TaskCompletionSource();
         process.OutputDataReceived += (_, e) =>

@@ -14,9 +14,11 @@ sealed class PlayerSession : IDisposable
     readonly BlockingCollection<string> _lines = new();
     public readonly string DataFolder = Directory.CreateTempSubdirectory("melbedor-player").FullName;
 
+    /// <summary>Runs the given client, or else the one that plays against the game-server stand-in.</summary>
     public PlayerSession(string clientDll = null)
     {
-        var start = new ProcessStartInfo(Dotnet, new[] { Built("stubs/UnityPlayer", "UnityPlayer.dll"), clientDll ?? ClientDll })
+        clientDll ??= GameServerProcess.Client();
+        var start = new ProcessStartInfo(Dotnet, new[] { Built("stubs/UnityPlayer", "UnityPlayer.dll"), clientDll })
         {
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
         };
@@ -94,7 +96,6 @@ sealed class PlayerSession : IDisposable
     /// </summary>
     public string EnterNewCharacter()
     {
-        GameServerProcess.EnsureStarted();
         Click("Chạm để tải dữ liệu");
         Click("Long Môn");
         Click("Đăng ký");
