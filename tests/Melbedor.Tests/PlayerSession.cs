@@ -38,8 +38,11 @@ sealed class PlayerSession : IDisposable
     /// <summary>A project's built dll, in the configuration these tests were built in.</summary>
     public static string Built(string project, string dll)
     {
-        string configuration = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/', '\\')).Parent.Name;
-        return Path.Combine(Root(), project, "bin", configuration, "net10.0", dll);
+        var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/', '\\'));
+        // Built with --artifacts-path, every project's output is bin/<project>/<configuration>.
+        if (output.Parent.Name == "Melbedor.Tests")
+            return Path.Combine(output.Parent.Parent.FullName, Path.GetFileNameWithoutExtension(dll), output.Name, dll);
+        return Path.Combine(Root(), project, "bin", output.Parent.Name, "net10.0", dll);
     }
 
     public static string ClientDll => Built("002_MelbedorClient", "Melbedor.Client.dll");
