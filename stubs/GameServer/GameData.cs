@@ -12,17 +12,24 @@ namespace Melbedor.Stubs.GameServer
         public IdCatalog Ids { get; private set; }
         public MapCatalog Maps { get; private set; }
         public MonsterCatalog Monsters { get; private set; }
+        public ItemCatalog Items { get; private set; }
+        public WeaponCatalog Weapons { get; private set; }
+        public GoodsCatalog Goods { get; private set; }
 
         /// <summary>Throws the catalogs' ConfigException when a table is missing or broken.</summary>
         public static GameData Load(string configDirectory)
         {
             string Read(string name) => File.ReadAllText(Path.Combine(configDirectory, name));
+            var ids = IdCatalog.Load(Read("roles.json"));
             return new GameData
             {
                 Servers = ServerCatalog.LoadFromDirectory(configDirectory),
-                Ids = IdCatalog.Load(Read("roles.json")),
+                Ids = ids,
                 Maps = MapCatalog.Load(Read("maps.json"), "maps.json"),
                 Monsters = MonsterCatalog.Load(Read("monsters.json"), "monsters.json"),
+                Items = ItemCatalog.Load(Read("items.json"), "items.json"),
+                Weapons = WeaponCatalog.Load(Read("weapons.json"), ids, "weapons.json"),
+                Goods = GoodsCatalog.Load(Read("goods.json")),
             };
         }
     }

@@ -5,7 +5,9 @@
 using System.Net;
 using LiteNetLib;
 using Melbedor.Shared.Auth;
+using Melbedor.Shared.Combat;
 using Melbedor.Shared.Ids;
+using Melbedor.Shared.Npcs;
 using Melbedor.Shared.Protocol;
 using DisconnectReason = Melbedor.Shared.Protocol.DisconnectReason;
 
@@ -182,8 +184,9 @@ namespace Melbedor.Stubs.GameServer
         }
 
         /// <summary>
-        /// What the client needs to show its world: its own body, sheet, an empty bag, no skills
-        /// yet, VIP 0, an empty mailbox and a few monsters of monsters.json near the entry point.
+        /// What the client needs to show its world: its own body, sheet, a starting bag without a
+        /// PIN, no skills yet, VIP 0, an empty mailbox and a few monsters of monsters.json near the
+        /// entry point.
         /// The numbers are fixed stand-in values.
         /// </summary>
         private void SendWorld(Session session)
@@ -218,8 +221,12 @@ namespace Melbedor.Stubs.GameServer
             Send(session, w, DeliveryMethod.ReliableOrdered);
 
             w = new PacketWriter(_written);
-            InventorySnapshotPacket.WriteHeader(ref w, 30, 0, 0, 0);
-            InventorySnapshotPacket.WriteEquipCount(ref w, 0);
+            WriteStartingInventory(ref w, character);
+            Send(session, w, DeliveryMethod.ReliableOrdered);
+
+            // The bag's lock as it starts: no PIN set.
+            w = new PacketWriter(_written);
+            new BagLockStatePacket { Result = BagLockResult.Ok, Action = BagLockAction.None }.Write(ref w);
             Send(session, w, DeliveryMethod.ReliableOrdered);
 
             w = new PacketWriter(_written);
@@ -261,6 +268,34 @@ namespace Melbedor.Stubs.GameServer
                 }.Write(ref w);
                 Send(session, w, DeliveryMethod.ReliableOrdered);
             }
+        }
+
+        /// <summary>
+        /// A small starting bag from the config tables, the same for every entry: the first weapon
+        /// of the class's starter type worn; in the bag the first armour the class may wear, HP and
+        /// MP potions, newbie chests and the legendary weapon of the starter type (one to dismantle);
+        /// no gold or gems. Nothing the client asks changes it.
+        /// </summary>
+        private void WriteStartingInventory(ref PacketWriter w, Character character)
+        {
+            _data.Ids.BaseClasses.TryByKey(character.BaseClassKey, out var baseClass);
+            var weapons = _data.Weapons.All().Where(x => x.Type.Key == baseClass.StarterWeapon).ToList();
+            var starter = weapons.First();
+            var legendary = weapons.First(x => x.Quality.Key == LegendaryDismantle.QualityKey);
+            var armour = _data.Items.All().First(x => x.Type.Allows(_data.Ids, baseClass.Id));
+            _data.Goods.TryGet("BinhHPBe", out var hp);
+            _data.Goods.TryGet("BinhMPBe", out var mp);
+            _data.Goods.TryGet("RuongTanThu", out var chest);
+            _data.Items.TryGetSlot("VuKhi", out var weaponSlot);
+
+            InventorySnapshotPacket.WriteHeader(ref w, 30, 5, 0, 0);
+            InventorySnapshotPacket.WriteSlot(ref w, 0, ItemKind.Armor, armour.Id, 1, (ushort)armour.Durability);
+            InventorySnapshotPacket.WriteSlot(ref w, 1, ItemKind.Goods, hp.Id, 20, 0);
+            InventorySnapshotPacket.WriteSlot(ref w, 2, ItemKind.Goods, mp.Id, 20, 0);
+            InventorySnapshotPacket.WriteSlot(ref w, 3, ItemKind.Goods, chest.Id, 3, 0);
+            InventorySnapshotPacket.WriteSlot(ref w, 4, ItemKind.Weapon, legendary.Id, 1, (ushort)legendary.Durability);
+            InventorySnapshotPacket.WriteEquipCount(ref w, 1);
+            InventorySnapshotPacket.WriteSlot(ref w, (byte)weaponSlot.Index, ItemKind.Weapon, starter.Id, 1, (ushort)starter.Durability);
         }
 
         /// <summary>

@@ -187,7 +187,7 @@ public class ClientRulesTests
     {
         Assert.EndsWith("02:05", TopUpStatus.Describe("pending", TopUpStatus.SecondsLeftNow(300, 174.5f)));
         Assert.EndsWith("00:00", TopUpStatus.Describe("pending", -5));
-        Assert.EndsWith("00:00", TopUpStatus.Describe("pending", TopUpStatus.SecondsLeftNow(300, 400f)));
+        Assert.Equal(0, TopUpStatus.SecondsLeftNow(300, 400f));
 
         string[] texts =
         {

@@ -12,12 +12,18 @@ sealed class PlayerSession : IDisposable
 {
     readonly Process _process;
     readonly BlockingCollection<string> _lines = new();
-    public readonly string DataFolder = Directory.CreateTempSubdirectory("melbedor-player").FullName;
+    readonly bool _ownData;
+    public readonly string DataFolder;
 
-    /// <summary>Runs the given client, or else the one that plays against the game-server stand-in.</summary>
-    public PlayerSession(string clientDll = null)
+    /// <summary>
+    /// Runs the given client, or else the one that plays against the game-server stand-in, keeping its
+    /// data in a new folder or in <paramref name="dataFolder"/>, where a later session finds it again.
+    /// </summary>
+    public PlayerSession(string clientDll = null, string dataFolder = null)
     {
         clientDll ??= GameServerProcess.Client();
+        _ownData = dataFolder == null;
+        DataFolder = dataFolder ?? Directory.CreateTempSubdirectory("melbedor-player").FullName;
         var start = new ProcessStartInfo(Dotnet, new[] { Built("stubs/UnityPlayer", "UnityPlayer.dll"), clientDll })
         {
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
@@ -127,6 +133,7 @@ sealed class PlayerSession : IDisposable
         }
         catch (Exception) { }
         _process.Dispose();
-        try { Directory.Delete(DataFolder, true); } catch (IOException) { }
+        if (_ownData)
+            try { Directory.Delete(DataFolder, true); } catch (IOException) { }
     }
 }

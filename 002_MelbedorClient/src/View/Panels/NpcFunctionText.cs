@@ -183,7 +183,7 @@ namespace Melbedor.Client.View.Panels
             // anything else from the general item catalogue.
             switch (reward.Kind)
             {
-                case ItemKind.Armor:
+                case ItemKind.Weapon:
                     if (WeaponCatalog.IsLoaded && WeaponCatalog.Current.TryGet(reward.Key, out var weapon))
                         name = weapon.DisplayName;
                     break;

@@ -1,0 +1,128 @@
+namespace Melbedor.Tests;
+
+/// <summary>
+/// The feature windows of the world (news, ranking, titles, pets, mounts, books, skills, chaos,
+/// exchange), played through the real client against the stand-in, whose new character is
+/// level 1 with no skills, gold or gems, and gets no server state for these windows.
+/// </summary>
+public class FeatureJobsTests
+{
+    /// <summary>Enters the world with a new character; Esc lets go of the create screen's field, so keys reach the world.</summary>
+    static string Enter(PlayerSession player)
+    {
+        string name = player.EnterNewCharacter();
+        player.Send("key Escape");
+        return name;
+    }
+
+    /// <summary>Lets frames run until a text that <paramref name="match"/> accepts is on the screen.</summary>
+    static (string text, float x, float y, string kind) Shown(PlayerSession player, Func<(string text, float x, float y, string kind), bool> match)
+    {
+        for (var clock = System.Diagnostics.Stopwatch.StartNew(); clock.Elapsed.TotalSeconds < 30; player.Send("wait 0.2"))
+            foreach (var shown in player.Screen())
+                if (match(shown)) return shown;
+        throw new TimeoutException("no such text showed");
+    }
+
+    [Fact]
+    public void NewsButtonOpensNewsAndEventsWithNothingRunning()
+    {
+        using var player = new PlayerSession();
+        Enter(player);
+        player.Click(Shown(player, t => t.text == "Tin"));
+        player.WaitFor("Tin tức & sự kiện");
+        player.WaitFor("Hiện chưa có sự kiện nào.");
+    }
+
+    [Fact]
+    public void RankButtonBelowLevel15SaysTheBoardOpensAtLevel15()
+    {
+        using var player = new PlayerSession();
+        Enter(player);
+        player.Click(Shown(player, t => t.text == "BXH"));
+        player.WaitFor("Cấp 15 mới xem được Bảng xếp hạng.");
+    }
+
+    [Fact]
+    public void SheetTitlesButtonListsTheOwnedTitles()
+    {
+        using var player = new PlayerSession();
+        Enter(player);
+        player.Send("key B");
+        player.Click("Danh Hiệu");
+        player.WaitFor("Bạn chưa có danh hiệu nào.");
+    }
+
+    [Fact]
+    public void SheetPetsShowsWhatASpeciesNeedsToFuse()
+    {
+        using var player = new PlayerSession();
+        Enter(player);
+        player.Send("key B");
+        player.Click("Dị Thú");
+        // The species' cell sits above its name.
+        var name = player.WaitFor("Hồ Ly");
+        player.Send(FormattableString.Invariant($"click {name.x} {name.y - 36}"));
+        player.WaitFor("Chưa có");
+        var screen = player.Screen();
+        Assert.Contains(screen, t => t.text == "Mảnh");
+        Assert.Contains(screen, t => t.text == "Dung Hợp" && t.kind.EndsWith("+off"));
+    }
+
+    [Fact]
+    public void KeyKWithoutAMountSaysThereIsNone()
+    {
+        using var player = new PlayerSession();
+        Enter(player);
+        player.Send("key K");
+        player.WaitFor("Bạn chưa có toạ kỵ nào còn hạn");
+    }
+
+    [Fact]
+    public void SheetHeavenlyBookShowsTheSlotsAndTheBagsBooks()
+    {
+        using var player = new PlayerSession();
+        Enter(player);
+        player.Send("key B");
+        player.Click("Thiên Thư");
+        player.WaitFor("Điểm kỹ năng từ Thiên Thư: +0");
+        player.WaitFor("Không có Thiên Thư nào trong túi.");
+    }
+
+    [Fact]
+    public void KeySShowsTheClassSkillsAndWhyOneCannotBeLearnedYet()
+    {
+        using var player = new PlayerSession();
+        Enter(player);
+        player.Send("key S");
+        player.WaitFor("Điểm kỹ năng: 0");
+        // Each base class's first skill has three levels.
+        player.Click("0/3");
+        player.WaitFor("Học: 1 điểm · 100 tiền  —  thiếu 1 điểm kỹ năng");
+        Assert.Contains(player.Screen(), t => t.text == "Học" && t.kind.EndsWith("+off"));
+    }
+
+    [Fact]
+    public void KeyNOpensChaosAndAsksForTheFriendList()
+    {
+        using var player = new PlayerSession();
+        string name = Enter(player);
+        player.Send("key N");
+        player.WaitFor("Hỗn Độn Hư Không");
+        Assert.True(GameServerProcess.Printed("UDP " + name + ": FriendIntent FriendIntentPacket Action=RequestList"));
+        player.WaitFor("Đang hỏi máy chủ...");
+    }
+
+    [Fact]
+    public void GoldRowOpensTheExchangeWhichPricesGemsButWantsGems()
+    {
+        using var player = new PlayerSession();
+        Enter(player);
+        // The gold amount is the left one of the two amounts at the top right, by the minimap.
+        player.Click(Shown(player, t => t.kind == "ugui" && t.x > 1000 && t.x < 1100 && t.y < 30));
+        player.WaitFor("đang có 0 ngọc");
+        player.Click(Shown(player, t => t.text == "1,000"));
+        player.WaitFor("Nhận: 1,000,000 vàng");
+        Assert.Contains(player.Screen(), t => t.text == "Đổi" && t.kind.EndsWith("+off"));
+    }
+}

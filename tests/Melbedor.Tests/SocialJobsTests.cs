@@ -1,0 +1,119 @@
+using static Melbedor.Tests.GameServerProcess;
+
+namespace Melbedor.Tests;
+
+/// <summary>
+/// The social jobs played through the client against the stand-in, which relays chat and prints
+/// every other request it gets.
+/// </summary>
+public class SocialJobsTests
+{
+    [Fact]
+    public void ChatInTheZoneThenWhisperTheSpeaker()
+    {
+        using var speaker = new PlayerSession();
+        using var listener = new PlayerSession();
+        var (_, listenerName) = OpenNameMenuOnChat(speaker, listener);
+        listener.Click("Nhắn riêng");
+        listener.WaitFor("Riêng ▸");
+        listener.Send("type bi mat");
+        listener.Send("key Return");
+        speaker.WaitFor("[Riêng] " + listenerName + ": bi mat");
+        Assert.True(Printed(listenerName + ": chat Whisper \"bi mat\""));
+    }
+
+    [Fact]
+    public void InviteAChatSpeakerToTheParty()
+    {
+        using var speaker = new PlayerSession();
+        using var listener = new PlayerSession();
+        var (speakerName, listenerName) = OpenNameMenuOnChat(speaker, listener);
+        listener.Click("Mời vào đội");
+        listener.WaitFor("Đã ngỏ lời đi chung đội với " + speakerName);
+        Assert.True(Printed(listenerName + ": PartyIntent PartyIntentPacket Action=Together Target=\"" + speakerName + "\""));
+    }
+
+    [Fact]
+    public void InspectAChatSpeaker()
+    {
+        using var speaker = new PlayerSession();
+        using var listener = new PlayerSession();
+        var (speakerName, listenerName) = OpenNameMenuOnChat(speaker, listener);
+        listener.Click("Xem thông tin");
+        listener.WaitFor("Thông tin nhân vật");
+        listener.WaitFor(speakerName + "   cấp");
+        Assert.True(Printed(listenerName + ": RequestPlayerInfo RequestPlayerInfoPacket EntityId=0 Name=\"" + speakerName + "\""));
+    }
+
+    [Fact]
+    public void BefriendBlockAndListEnemiesInTheFriendsPanel()
+    {
+        using var player = new PlayerSession();
+        string name = player.EnterNewCharacter();
+        player.Send("key Escape"); // lets go of the keyboard focus the character name field kept
+        player.Send("key H");
+        player.WaitFor("Gõ tên vào ô dưới để mời");
+        player.TypeInto(0, "Ban Than");
+        player.Click("Mời kết bạn");
+        player.Click("Chặn (0)");
+        player.WaitFor("Chưa chặn ai");
+        player.TypeInto(0, "Ke Xau");
+        player.Click(player.Screen().Last(t => t.text == "Chặn"));
+        player.Click("Kẻ thù (0)");
+        Assert.True(Printed(name + ": FriendIntent FriendIntentPacket Action=Invite Target=\"Ban Than\""));
+        Assert.True(Printed(name + ": FriendIntent FriendIntentPacket Action=Block Target=\"Ke Xau\""));
+        Assert.True(Printed(name + ": FriendIntent FriendIntentPacket Action=RequestEnemies"));
+    }
+
+    [Fact]
+    public void FoundAGuild()
+    {
+        using var player = new PlayerSession();
+        string name = player.EnterNewCharacter();
+        player.Send("key Escape"); // lets go of the keyboard focus the character name field kept
+        player.Send("key G");
+        player.WaitFor("Lập bang cần cấp 20");
+        player.TypeInto(0, "Thien Ha");
+        player.Click(player.Screen().Last(t => t.text == "Lập bang"));
+        Assert.True(Printed(name + ": GuildIntent GuildIntentPacket Action=RequestList"));
+        Assert.True(Printed(name + ": GuildIntent GuildIntentPacket Action=Create Target=\"Thien Ha\""));
+    }
+
+    [Fact]
+    public void OpenTheMailboxAndDeleteReadMail()
+    {
+        using var player = new PlayerSession();
+        string name = player.EnterNewCharacter();
+        player.Click(player.Screen().First(t => t.text == "Thư"));
+        player.WaitFor("Không có thư");
+        player.Click("Xoá thư đã đọc");
+        Assert.True(Printed(name + ": Mail MailIntentPacket Action=List"));
+        Assert.True(Printed(name + ": Mail MailIntentPacket Action=DeleteRead"));
+    }
+
+    [Fact]
+    public void LogOutFromTheSelfMenu()
+    {
+        using var player = new PlayerSession();
+        string name = player.EnterNewCharacter();
+        player.Click(player.Screen().Where(t => t.text == name).MinBy(t => t.y)); // the own plate, top left
+        player.Click("Đăng xuất");
+        player.WaitFor("Quên mật khẩu");
+        Assert.True(Printed(name + ": Leave"));
+    }
+
+    /// <summary>
+    /// Two players enter the world; the first says "xin chao" and the second clicks that chat line
+    /// for the name menu. Returns both names.
+    /// </summary>
+    static (string speaker, string listener) OpenNameMenuOnChat(PlayerSession speaker, PlayerSession listener)
+    {
+        string speakerName = speaker.EnterNewCharacter();
+        string listenerName = listener.EnterNewCharacter();
+        speaker.Send("key Return");
+        speaker.Send("type xin chao");
+        speaker.Send("key Return");
+        listener.Click("[Khu] " + speakerName + ": xin chao");
+        return (speakerName, listenerName);
+    }
+}
