@@ -3,6 +3,7 @@ using Melbedor.Shared.Combat;
 using Melbedor.Shared.Data;
 using Melbedor.Shared.Ids;
 using Melbedor.Shared.Maps;
+using Melbedor.Shared.Skills;
 
 namespace Melbedor.Stubs.GameServer
 {
@@ -15,6 +16,7 @@ namespace Melbedor.Stubs.GameServer
         public ItemCatalog Items { get; private set; }
         public WeaponCatalog Weapons { get; private set; }
         public GoodsCatalog Goods { get; private set; }
+        public SkillCatalog Skills { get; private set; }
 
         /// <summary>Throws the catalogs' ConfigException when a table is missing or broken.</summary>
         public static GameData Load(string configDirectory)
@@ -30,6 +32,7 @@ namespace Melbedor.Stubs.GameServer
                 Items = ItemCatalog.Load(Read("items.json"), "items.json"),
                 Weapons = WeaponCatalog.Load(Read("weapons.json"), ids, "weapons.json"),
                 Goods = GoodsCatalog.Load(Read("goods.json")),
+                Skills = SkillCatalog.Parse(Read("skills.json"), ids),
             };
         }
     }

@@ -9,6 +9,7 @@ using Melbedor.Shared.Combat;
 using Melbedor.Shared.Ids;
 using Melbedor.Shared.Npcs;
 using Melbedor.Shared.Protocol;
+using Melbedor.Shared.Skills;
 using DisconnectReason = Melbedor.Shared.Protocol.DisconnectReason;
 
 namespace Melbedor.Stubs.GameServer
@@ -185,8 +186,8 @@ namespace Melbedor.Stubs.GameServer
 
         /// <summary>
         /// What the client needs to show its world: its own body, sheet, a starting bag without a
-        /// PIN, no skills yet, VIP 0, an empty mailbox and a few monsters of monsters.json near the
-        /// entry point.
+        /// PIN, full HP and MP, one skill, VIP 0, an empty mailbox and a few monsters of
+        /// monsters.json near the entry point.
         /// The numbers are fixed stand-in values.
         /// </summary>
         private void SendWorld(Session session)
@@ -229,12 +230,20 @@ namespace Melbedor.Stubs.GameServer
             new BagLockStatePacket { Result = BagLockResult.Ok, Action = BagLockAction.None }.Write(ref w);
             Send(session, w, DeliveryMethod.ReliableOrdered);
 
+            // Full HP and MP, so a skill's mana cost is met.
             w = new PacketWriter(_written);
-            new SkillListPacket { SkillPoints = 0 }.WriteHeader(ref w, 0);
+            new StatChangedPacket { EntityId = session.EntityId, Level = 1, Hp = 100, MaxHp = 100, Mp = 50, MaxMp = 50 }.Write(ref w);
+            Send(session, w, DeliveryMethod.ReliableOrdered);
+
+            // One skill learned at level 1 and on bar slot 0, no points left.
+            var skill = StartingSkill(character);
+            w = new PacketWriter(_written);
+            new SkillListPacket { SkillPoints = 0 }.WriteHeader(ref w, 1);
+            SkillListPacket.WriteSkill(ref w, skill.Id, 1);
             Send(session, w, DeliveryMethod.ReliableOrdered);
 
             w = new PacketWriter(_written);
-            SkillBarPacket.Write(ref w, null);
+            SkillBarPacket.Write(ref w, new[] { skill.Id });
             Send(session, w, DeliveryMethod.ReliableOrdered);
 
             w = new PacketWriter(_written);
@@ -271,10 +280,22 @@ namespace Melbedor.Stubs.GameServer
         }
 
         /// <summary>
+        /// The role's last active skill of skills.json that strikes an enemy and needs no other
+        /// skill, so its first skill is still there to learn.
+        /// </summary>
+        private SkillDefinition StartingSkill(Character character)
+        {
+            var role = _data.Ids.Roles.ByKey(character.RoleKey);
+            return _data.Skills.All().Last(x => x.Active && x.RequiresSkillId == 0 && x.LearnableBy(role)
+                                                && x.Levels[0].Target == SkillTarget.Enemy);
+        }
+
+        /// <summary>
         /// A small starting bag from the config tables, the same for every entry: the first weapon
         /// of the class's starter type worn; in the bag the first armour the class may wear, HP and
-        /// MP potions, newbie chests and the legendary weapon of the starter type (one to dismantle);
-        /// no gold or gems. Nothing the client asks changes it.
+        /// MP potions, newbie chests and the legendary weapon of the starter type (one to dismantle),
+        /// then, past the empty slot 5, loudspeakers and a rename card; no gold or gems. Nothing the
+        /// client asks changes it.
         /// </summary>
         private void WriteStartingInventory(ref PacketWriter w, Character character)
         {
@@ -286,14 +307,18 @@ namespace Melbedor.Stubs.GameServer
             _data.Goods.TryGet("BinhHPBe", out var hp);
             _data.Goods.TryGet("BinhMPBe", out var mp);
             _data.Goods.TryGet("RuongTanThu", out var chest);
+            _data.Goods.TryGet("LoaNho", out var speaker);
+            _data.Goods.TryGet("TheDoiTen", out var rename);
             _data.Items.TryGetSlot("VuKhi", out var weaponSlot);
 
-            InventorySnapshotPacket.WriteHeader(ref w, 30, 5, 0, 0);
+            InventorySnapshotPacket.WriteHeader(ref w, 30, 7, 0, 0);
             InventorySnapshotPacket.WriteSlot(ref w, 0, ItemKind.Armor, armour.Id, 1, (ushort)armour.Durability);
             InventorySnapshotPacket.WriteSlot(ref w, 1, ItemKind.Goods, hp.Id, 20, 0);
             InventorySnapshotPacket.WriteSlot(ref w, 2, ItemKind.Goods, mp.Id, 20, 0);
             InventorySnapshotPacket.WriteSlot(ref w, 3, ItemKind.Goods, chest.Id, 3, 0);
             InventorySnapshotPacket.WriteSlot(ref w, 4, ItemKind.Weapon, legendary.Id, 1, (ushort)legendary.Durability);
+            InventorySnapshotPacket.WriteSlot(ref w, 6, ItemKind.Goods, speaker.Id, 5, 0);
+            InventorySnapshotPacket.WriteSlot(ref w, 7, ItemKind.Goods, rename.Id, 1, 0);
             InventorySnapshotPacket.WriteEquipCount(ref w, 1);
             InventorySnapshotPacket.WriteSlot(ref w, (byte)weaponSlot.Index, ItemKind.Weapon, starter.Id, 1, (ushort)starter.Durability);
         }

@@ -3,7 +3,7 @@ namespace Melbedor.Tests;
 /// <summary>
 /// The feature windows of the world (news, ranking, titles, pets, mounts, books, skills, chaos,
 /// exchange), played through the real client against the stand-in, whose new character is
-/// level 1 with no skills, gold or gems, and gets no server state for these windows.
+/// level 1 with one skill on the bar and no gold or gems, and gets no server state for these windows.
 /// </summary>
 public class FeatureJobsTests
 {
@@ -100,6 +100,20 @@ public class FeatureJobsTests
         player.Click("0/3");
         player.WaitFor("Học: 1 điểm · 100 tiền  —  thiếu 1 điểm kỹ năng");
         Assert.Contains(player.Screen(), t => t.text == "Học" && t.kind.EndsWith("+off"));
+    }
+
+    [Fact]
+    public void ARenameCardFromTheBagAsksForTheNewName()
+    {
+        using var player = new PlayerSession();
+        string name = Enter(player);
+        player.Send("key B");
+        player.Click("Thẻ Đổi Tên");
+        player.Click("Dùng");
+        player.WaitFor("Thẻ Đổi Tên — nhập tên nhân vật mới");
+        player.Send("type x");                              // before the current name, which the field starts with
+        player.Click("Đổi tên");
+        Assert.True(GameServerProcess.Printed($"UDP {name}: RenameIntent RenameIntentPacket Name=\"x{name}\""));
     }
 
     [Fact]

@@ -92,6 +92,21 @@ public class SocialJobsTests
     }
 
     [Fact]
+    public void ALoudspeakerFromTheBagSendsASpeakerMessage()
+    {
+        using var player = new PlayerSession();
+        string name = player.EnterNewCharacter();
+        player.Send("key Escape");
+        player.Send("key B");
+        player.Click("Loa Nhỏ ×5");
+        player.Click("Dùng");
+        player.WaitFor("📢 Loa");
+        player.Send("type xin chao ca may chu");
+        player.Click("Gửi");
+        Assert.True(Printed(name + ": chat Speaker \"xin chao ca may chu\""));
+    }
+
+    [Fact]
     public void LogOutFromTheSelfMenu()
     {
         using var player = new PlayerSession();

@@ -51,6 +51,19 @@ public class WorldJobsTests
     }
 
     [Fact]
+    public void Key1CastsTheBarsFirstSkillAtTheTarget()
+    {
+        using var player = new PlayerSession();
+        string name = player.EnterNewCharacter();
+        player.Click(EastMonster(player));
+        player.Send("key Alpha1");
+        // The stand-in puts the role's last enemy skill on slot 0: "Kiếm Khí" (4) or "Băng Tiễn" (12).
+        Assert.True(GameServerProcess.Printed($"UDP {name}: UseSkillIntent UseSkillIntentPacket SkillId="));
+        Assert.True(GameServerProcess.Printed($"UDP {name}: UseSkillIntent UseSkillIntentPacket SkillId=4 TargetEntityId=100000", 0)
+                    || GameServerProcess.Printed($"UDP {name}: UseSkillIntent UseSkillIntentPacket SkillId=12 TargetEntityId=100000", 0));
+    }
+
+    [Fact]
     public void DoubleClickingAMonsterFightsItOnItsOwn()
     {
         using var player = new PlayerSession();
