@@ -294,8 +294,8 @@ namespace Melbedor.Stubs.GameServer
         /// A small starting bag from the config tables, the same for every entry: the first weapon
         /// of the class's starter type worn; in the bag the first armour the class may wear, HP and
         /// MP potions, newbie chests and the legendary weapon of the starter type (one to dismantle),
-        /// then, past the empty slot 5, loudspeakers and a rename card; no gold or gems. Nothing the
-        /// client asks changes it.
+        /// then, past the empty slot 5, loudspeakers, a rename card, a heavenly book and a teleport
+        /// stone; no gold or gems. Nothing the client asks changes it.
         /// </summary>
         private void WriteStartingInventory(ref PacketWriter w, Character character)
         {
@@ -309,9 +309,11 @@ namespace Melbedor.Stubs.GameServer
             _data.Goods.TryGet("RuongTanThu", out var chest);
             _data.Goods.TryGet("LoaNho", out var speaker);
             _data.Goods.TryGet("TheDoiTen", out var rename);
+            _data.Goods.TryGet("SachKyNangSo", out var book);
+            _data.Goods.TryGet("DaDichChuyen", out var stone);
             _data.Items.TryGetSlot("VuKhi", out var weaponSlot);
 
-            InventorySnapshotPacket.WriteHeader(ref w, 30, 7, 0, 0);
+            InventorySnapshotPacket.WriteHeader(ref w, 30, 9, 0, 0);
             InventorySnapshotPacket.WriteSlot(ref w, 0, ItemKind.Armor, armour.Id, 1, (ushort)armour.Durability);
             InventorySnapshotPacket.WriteSlot(ref w, 1, ItemKind.Goods, hp.Id, 20, 0);
             InventorySnapshotPacket.WriteSlot(ref w, 2, ItemKind.Goods, mp.Id, 20, 0);
@@ -319,6 +321,8 @@ namespace Melbedor.Stubs.GameServer
             InventorySnapshotPacket.WriteSlot(ref w, 4, ItemKind.Weapon, legendary.Id, 1, (ushort)legendary.Durability);
             InventorySnapshotPacket.WriteSlot(ref w, 6, ItemKind.Goods, speaker.Id, 5, 0);
             InventorySnapshotPacket.WriteSlot(ref w, 7, ItemKind.Goods, rename.Id, 1, 0);
+            InventorySnapshotPacket.WriteSlot(ref w, 8, ItemKind.Goods, book.Id, 1, 0);
+            InventorySnapshotPacket.WriteSlot(ref w, 9, ItemKind.Goods, stone.Id, 1, 0);
             InventorySnapshotPacket.WriteEquipCount(ref w, 1);
             InventorySnapshotPacket.WriteSlot(ref w, (byte)weaponSlot.Index, ItemKind.Weapon, starter.Id, 1, (ushort)starter.Durability);
         }

@@ -79,14 +79,17 @@ public class FeatureJobsTests
     }
 
     [Fact]
-    public void SheetHeavenlyBookShowsTheSlotsAndTheBagsBooks()
+    public void SheetHeavenlyBookSocketsTheBagsBookIntoThePickedSlot()
     {
         using var player = new PlayerSession();
-        Enter(player);
+        string name = Enter(player);
         player.Send("key B");
         player.Click("Thiên Thư");
-        player.WaitFor("Điểm kỹ năng từ Thiên Thư: +0");
-        player.WaitFor("Không có Thiên Thư nào trong túi.");
+        player.Click("Ô 3");
+        // The stand-in's book lies in bag slot 8; its cell sits above its "+1 điểm" caption.
+        var caption = player.WaitFor("+1 điểm");
+        player.Send(FormattableString.Invariant($"click {caption.x} {caption.y - 30}"));
+        Assert.True(GameServerProcess.Printed(name + ": BookEquip BookIntentPacket Slot=2 BagSlot=8"));
     }
 
     [Fact]

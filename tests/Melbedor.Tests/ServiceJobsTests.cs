@@ -75,14 +75,15 @@ public class ServiceJobsTests
     }
 
     [Fact]
-    public void MinimapOpensTheWorldMapWhichWantsATeleportStone()
+    public void MinimapWorldMapTeleportsWithAStone()
     {
         using var player = new PlayerSession();
-        Enter(player);
+        string name = Enter(player);
         AskForRungTruc(player);
-        player.WaitFor("Muốn dịch chuyển thì cần Đá dịch chuyển");
-        player.WaitFor("Đá dịch chuyển: 0");
-        Assert.Contains(player.Screen(), t => t.text == "Dùng đá" && t.kind.EndsWith("+off"));
+        player.WaitFor("Đá dịch chuyển: 1");
+        player.Click("Dùng đá");
+        // Rừng Trúc is node 1 of the first realm in worldmap.json.
+        Assert.True(GameServerProcess.Printed(name + ": WorldTravelIntent WorldTravelIntentPacket Realm=0 Node=1 NpcKey="));
     }
 
     [Fact]
