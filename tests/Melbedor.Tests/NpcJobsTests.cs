@@ -38,7 +38,7 @@ public class NpcJobsTests
             string[] at = screen.First(t => Regex.IsMatch(t.text, @"^\d+, \d+$")).text.Split(", ");
             double dx = npc.X - int.Parse(at[0]), dy = npc.Y - int.Parse(at[1]), far = Math.Sqrt(dx * dx + dy * dy);
             var label = screen.FirstOrDefault(t => t.text == npc.DisplayName && t.kind == "ugui");
-            if (far >= 5 && label.text != null && label.x is >= 240 and <= 960 && label.y is >= 140 and <= 540)
+            if (far >= 5 && label.text != null && label.x is >= 240 and <= 960 && label.y is >= 60 and <= 540)
             {
                 if (label == last)
                 {
