@@ -170,7 +170,7 @@ namespace Melbedor.Shared.Combat
                     ConfigReader.ReadNumber(fileName, element, "immobilityTime", "weapons", key, 0.1, 60.0),
                     (int)ConfigReader.ReadInt(fileName, element, "durability", "weapons", key, 0, 10000000),
                     (int)ConfigReader.ReadInt(fileName, element, "price", "weapons", key, 0, 1000000000),
-                    ReadBool(fileName, element, "exchangeable", key),
+                    ConfigReader.ReadBool(fileName, element, "exchangeable", "weapons", key),
                     ReadBind(fileName, element, key));
 
                 // Bonus stats and the picture ids may be omitted, in which case they are 0.
@@ -215,17 +215,6 @@ namespace Melbedor.Shared.Combat
                 default:
                     throw new ConfigException(fileName, "\"bind\" của \"" + key + "\" là \"" + text + "\" — chỉ nhận: None, OnPickup, Equip", ConfigReader.LineOf(element, "bind"));
             }
-        }
-
-        private static bool ReadBool(string fileName, JsonValue element, string field, string key)
-        {
-            JsonValue value = ConfigReader.RequireField(fileName, element, field);
-            if (value.Kind != JsonKind.Bool)
-            {
-                throw new ConfigException(fileName, "\"" + field + "\" của \"" + key + "\" phải là true hoặc false", value.Line);
-            }
-
-            return value.AsBool();
         }
 
         private static int ReadOptionalInt(string fileName, JsonValue element, string field, string key)

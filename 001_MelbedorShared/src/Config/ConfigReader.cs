@@ -175,6 +175,16 @@ namespace Melbedor.Shared.Config
             return text;
         }
 
+        public static bool ReadBool(string fileName, JsonValue element, string field, string table, string ownerKey)
+        {
+            JsonValue value = RequireField(fileName, element, field);
+            if (value.Kind != JsonKind.Bool)
+            {
+                throw new ConfigException(fileName, "\"" + field + "\" của \"" + ownerKey + "\" trong bảng \"" + table + "\" phải là true hoặc false", value.Line);
+            }
+            return value.AsBool();
+        }
+
         public static long ReadInt(string fileName, JsonValue element, string field, string table, string ownerKey, long min, long max)
         {
             JsonValue value = RequireField(fileName, element, field);

@@ -130,13 +130,13 @@ namespace Melbedor.Shared.Maps
                 if (m.Member("height") != null) map.Height = (int)ConfigReader.ReadInt(file, m, "height", "maps", key, 0, 100000);
                 if (m.Member("monsterMinLevel") != null) map.MonsterMinLevel = (int)ConfigReader.ReadInt(file, m, "monsterMinLevel", "maps", key, 0, 1000);
                 if (m.Member("monsterMaxLevel") != null) map.MonsterMaxLevel = (int)ConfigReader.ReadInt(file, m, "monsterMaxLevel", "maps", key, 0, 1000);
-                if (m.Member("contested") != null) map.Contested = ReadBool(file, m, "contested", key);
-                if (m.Member("instanced") != null) map.Instanced = ReadBool(file, m, "instanced", key);
+                if (m.Member("contested") != null) map.Contested = ConfigReader.ReadBool(file, m, "contested", "maps", key);
+                if (m.Member("instanced") != null) map.Instanced = ConfigReader.ReadBool(file, m, "instanced", "maps", key);
                 if (m.Member("faction") != null) map.Faction = ConfigReader.ReadString(file, m, "faction", "maps", key);
                 if (m.Member("experienceMultiplier") != null) map.ExperienceMultiplier = ConfigReader.ReadNumber(file, m, "experienceMultiplier", "maps", key, 0, 100);
                 if (m.Member("respawnWhileAlive") != null) map.RespawnWhileAlive = ConfigReader.ReadString(file, m, "respawnWhileAlive", "maps", key);
 
-                if (m.Member("home") != null && ReadBool(file, m, "home", key))
+                if (m.Member("home") != null && ConfigReader.ReadBool(file, m, "home", "maps", key))
                 {
                     // A home belongs to the faction written on the map, one home per faction.
                     if (map.Faction.Length == 0)
@@ -172,14 +172,6 @@ namespace Melbedor.Shared.Maps
                 default:
                     throw new ConfigException(file, "\"pkRule\" của map \"" + key + "\" là \"" + text + "\" — chỉ nhận: Peace, Territory, Open", ConfigReader.LineOf(m, "pkRule"));
             }
-        }
-
-        private static bool ReadBool(string file, JsonValue m, string field, string key)
-        {
-            JsonValue value = ConfigReader.RequireField(file, m, field);
-            if (value.Kind != JsonKind.Bool)
-                throw new ConfigException(file, "\"" + field + "\" của map \"" + key + "\" phải là true hoặc false", value.Line);
-            return value.AsBool();
         }
     }
 }
