@@ -135,6 +135,29 @@ public class ScreenJobsTests
     }
 
     [Fact]
+    public void ChineseChosenOnTheSplashCarriesIntoTheWorldsHudAndSelfMenu()
+    {
+        using var player = new PlayerSession();
+        player.Click("中文");
+        player.Click("点击下载数据");
+        player.Click("龙门");
+        player.Click("注册");
+        player.WaitFor("创建账号");
+        string digits = (DateTime.UtcNow.Ticks % 100000000).ToString();
+        player.TypeInto(0, "zh" + digits);
+        player.TypeInto(1, Password);
+        player.TypeInto(2, Password);
+        player.Click(player.Screen().Last(t => t.text == "注册"));
+        player.WaitFor("角色名长度为");
+        string name = "Hiep Khach " + digits;
+        player.TypeInto(0, name);
+        player.Click(player.Screen().Last(t => t.text == "创建角色"));
+        player.WaitFor("经验——等待服务器");
+        player.Click(player.Screen().Where(t => t.text == name).MinBy(t => t.y));
+        player.WaitFor("退出登录");
+    }
+
+    [Fact]
     public void LogOutKeepsTheAccountInTheFormAndLogsBackIn()
     {
         using var player = new PlayerSession();
