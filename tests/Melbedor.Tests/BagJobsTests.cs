@@ -10,11 +10,10 @@ namespace Melbedor.Tests;
 /// </summary>
 public class BagJobsTests
 {
-    /// <summary>Enters the world and opens the sheet with B; Esc first lets go of the create screen's name field.</summary>
+    /// <summary>Enters the world and opens the sheet with B.</summary>
     static string OpenBag(PlayerSession player)
     {
         string name = player.EnterNewCharacter();
-        player.Send("key Escape");
         player.Send("key B");
         player.WaitFor("Túi đồ");
         return name;
@@ -73,6 +72,16 @@ public class BagJobsTests
     }
 
     [Fact]
+    public void TheLegendaryWeaponsPopupComparesItWithTheWornWeapon()
+    {
+        using var player = new PlayerSession();
+        OpenBag(player);
+        player.Click("Thần ");
+        string worn = player.Screen().First(t => t.text is "Kiếm sắt" or "Trượng gỗ").text;
+        player.WaitFor(" với " + worn + " đang mặc");
+    }
+
+    [Fact]
     public void DismantleTheLegendaryWeaponAfterConfirming()
     {
         using var player = new PlayerSession();
@@ -127,7 +136,6 @@ public class BagJobsTests
     {
         using var player = new PlayerSession();
         player.EnterNewCharacter();
-        player.Send("key Escape");
         player.Send("key B");
         player.WaitFor("Công  5–8");
         var screen = player.Screen();

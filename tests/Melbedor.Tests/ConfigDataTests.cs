@@ -87,6 +87,11 @@ public class ConfigDataTests
             MapDefinition home = t.Maps.HomeFor(faction.Key);
             Assert.True(TownFinder.IsTown(home, t.Npcs, faction.Key), faction.Key);
             Assert.Contains(home.Gates(), g => g.ToMap != null && !g.ToMap.Instanced);
+            // The client sends players to Thần Y for potions and mount cards, and trades as him on the go.
+            NpcDefinition healer = t.Npcs.OnMap(home.Key).Find(n => n.DisplayName == "Thần Y" && n.Offers(NpcFunction.Shop));
+            Assert.True(t.Shops.TryGet(healer?.Key ?? "", out ShopDefinition healerShop), faction.Key);
+            foreach (string key in new[] { "BinhHPBe", "BinhMPBe", "TheToaKyNgua7" })
+                Assert.Contains(healerShop.Entries(), e => e.Kind == ItemKind.Goods && t.Goods.TryGet(key, out GoodsDefinition g) && e.ItemId == g.Id);
         }
         List<NpcDefinition> town = t.Npcs.OnMap(t.Maps.HomeFor("Long").Key);
         foreach (string name in new[] { "Shop", "Blacksmith", "Quest", "Dungeon", "Quiz", "ClassAdvance" })
@@ -105,6 +110,21 @@ public class ConfigDataTests
         }
         Assert.NotEmpty(t.Dungeons.AtNpc(town.Find(n => n.Offers(NpcFunction.Dungeon)).Key));
         Assert.NotEmpty(t.Quests.AtNpc(town.Find(n => n.Offers(NpcFunction.Quest)).Key));
+    }
+
+    [Fact]
+    public void MainQuestsAreForTheFactionOfTheTownGivingThemAndPotionCooldownsUseTheClientsGroups()
+    {
+        Tables t = Loaded.Value;
+        foreach (QuestDefinition quest in t.Quests.All())
+        {
+            Assert.True(t.Npcs.TryGet(quest.GiverKey, out NpcDefinition giver), quest.Key);
+            Assert.True(t.Maps.TryGet(giver.MapKey, out MapDefinition map), quest.Key);
+            if (quest.Category == QuestCategory.Main && map.Faction.Length > 0) Assert.Equal(map.Faction, quest.Faction);
+        }
+        // The HUD and auto-fight read the potion timers under "hp" and "mp".
+        foreach (GoodsDefinition goods in t.Goods.All())
+            if (goods.Use != null && goods.Use.CooldownGroup.Length > 0) Assert.Contains(goods.Use.CooldownGroup, new[] { "hp", "mp" });
     }
 
     [Fact]

@@ -7,14 +7,6 @@ namespace Melbedor.Tests;
 /// </summary>
 public class FeatureJobsTests
 {
-    /// <summary>Enters the world with a new character; Esc lets go of the create screen's field, so keys reach the world.</summary>
-    static string Enter(PlayerSession player)
-    {
-        string name = player.EnterNewCharacter();
-        player.Send("key Escape");
-        return name;
-    }
-
     /// <summary>Lets frames run until a text that <paramref name="match"/> accepts is on the screen.</summary>
     static (string text, float x, float y, string kind) Shown(PlayerSession player, Func<(string text, float x, float y, string kind), bool> match)
     {
@@ -28,7 +20,7 @@ public class FeatureJobsTests
     public void NewsButtonOpensNewsAndEventsWithNothingRunning()
     {
         using var player = new PlayerSession();
-        Enter(player);
+        player.EnterNewCharacter();
         player.Click(Shown(player, t => t.text == "Tin"));
         player.WaitFor("Tin tức & sự kiện");
         player.WaitFor("Hiện chưa có sự kiện nào.");
@@ -38,7 +30,7 @@ public class FeatureJobsTests
     public void RankButtonBelowLevel15SaysTheBoardOpensAtLevel15()
     {
         using var player = new PlayerSession();
-        Enter(player);
+        player.EnterNewCharacter();
         player.Click(Shown(player, t => t.text == "BXH"));
         player.WaitFor("Cấp 15 mới xem được Bảng xếp hạng.");
     }
@@ -47,7 +39,7 @@ public class FeatureJobsTests
     public void SheetTitlesButtonListsTheOwnedTitles()
     {
         using var player = new PlayerSession();
-        Enter(player);
+        player.EnterNewCharacter();
         player.Send("key B");
         player.Click("Danh Hiệu");
         player.WaitFor("Bạn chưa có danh hiệu nào.");
@@ -57,7 +49,7 @@ public class FeatureJobsTests
     public void SheetPetsShowsWhatASpeciesNeedsToFuse()
     {
         using var player = new PlayerSession();
-        Enter(player);
+        player.EnterNewCharacter();
         player.Send("key B");
         player.Click("Dị Thú");
         // The species' cell sits above its name.
@@ -73,7 +65,7 @@ public class FeatureJobsTests
     public void KeyKWithoutAMountSaysThereIsNone()
     {
         using var player = new PlayerSession();
-        Enter(player);
+        player.EnterNewCharacter();
         player.Send("key K");
         player.WaitFor("Bạn chưa có toạ kỵ nào còn hạn");
     }
@@ -82,7 +74,7 @@ public class FeatureJobsTests
     public void SheetHeavenlyBookSocketsTheBagsBookIntoThePickedSlot()
     {
         using var player = new PlayerSession();
-        string name = Enter(player);
+        string name = player.EnterNewCharacter();
         player.Send("key B");
         player.Click("Thiên Thư");
         player.Click("Ô 3");
@@ -96,7 +88,7 @@ public class FeatureJobsTests
     public void KeySShowsTheClassSkillsAndWhyOneCannotBeLearnedYet()
     {
         using var player = new PlayerSession();
-        Enter(player);
+        player.EnterNewCharacter();
         player.Send("key S");
         player.WaitFor("Điểm kỹ năng: 0");
         // Each base class's first skill has three levels.
@@ -109,7 +101,7 @@ public class FeatureJobsTests
     public void ARenameCardFromTheBagAsksForTheNewName()
     {
         using var player = new PlayerSession();
-        string name = Enter(player);
+        string name = player.EnterNewCharacter();
         player.Send("key B");
         player.Click("Thẻ Đổi Tên");
         player.Click("Dùng");
@@ -123,7 +115,7 @@ public class FeatureJobsTests
     public void KeyNOpensChaosAndAsksForTheFriendList()
     {
         using var player = new PlayerSession();
-        string name = Enter(player);
+        string name = player.EnterNewCharacter();
         player.Send("key N");
         player.WaitFor("Hỗn Độn Hư Không");
         Assert.True(GameServerProcess.Printed("UDP " + name + ": FriendIntent FriendIntentPacket Action=RequestList"));
@@ -134,7 +126,7 @@ public class FeatureJobsTests
     public void GoldRowOpensTheExchangeWhichPricesGemsButWantsGems()
     {
         using var player = new PlayerSession();
-        Enter(player);
+        player.EnterNewCharacter();
         // The gold amount is the left one of the two amounts at the top right, by the minimap.
         player.Click(Shown(player, t => t.kind == "ugui" && t.x > 1000 && t.x < 1100 && t.y < 30));
         player.WaitFor("đang có 0 ngọc");

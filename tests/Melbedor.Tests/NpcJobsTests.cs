@@ -117,7 +117,6 @@ public class NpcJobsTests
         using var player = new PlayerSession();
         string name = player.EnterNewCharacter();
         QuestDefinition quest = Config.Value.Quests.AtNpc(TownNpc(name, NpcFunction.Quest).Key).First(q => q.NeedLevel == 1);
-        player.Send("key Escape");                          // the name typed at creation still holds the keys
         player.Send("key L");
         player.Click("Chưa nhận (");
         var row = player.WaitFor("! " + quest.DisplayName + "  (cấp 1)");

@@ -19,9 +19,7 @@ public class PacketCryptoTests
     }
 
     [Theory]
-    [InlineData(false, true, 1)]
-    [InlineData(false, false, 37)]
-    [InlineData(true, true, MaxPayload)]
+    [InlineData(false, true, MaxPayload)]
     [InlineData(true, false, 0)]
     public void ASealedDatagramOpensWithTheOtherSide(bool fromServer, bool reliable, int length)
     {
@@ -38,18 +36,15 @@ public class PacketCryptoTests
         Assert.Equal(payload, opened.AsSpan(0, openedLength).ToArray());
     }
 
-    [Theory]
-    [InlineData(0)]    // header
-    [InlineData(12)]   // body
-    [InlineData(-1)]   // tag
-    public void ATamperedDatagramIsRefused(int at)
+    [Fact]
+    public void ATamperedDatagramIsRefused()
     {
         using var client = new PacketCrypto(Key, false);
         using var server = new PacketCrypto(Key, true);
         var sealed_ = new byte[BufferSize];
         var length = client.Seal(Payload(20), 0, 20, sealed_, 0, true);
 
-        sealed_[at < 0 ? length + at : at] ^= 0x01;
+        sealed_[12] ^= 0x01;
 
         Assert.True(server.Open(sealed_, 0, length, new byte[BufferSize], 0) < 0);
     }

@@ -17,14 +17,15 @@ sealed class PlayerSession : IDisposable
 
     /// <summary>
     /// Runs the given client, or else the one that plays against the game-server stand-in, keeping its
-    /// data in a new folder or in <paramref name="dataFolder"/>, where a later session finds it again.
+    /// data in a new folder or in <paramref name="dataFolder"/>, where a later session finds it again,
+    /// on a screen of the player's default size or of <paramref name="size"/> ("WxH").
     /// </summary>
-    public PlayerSession(string clientDll = null, string dataFolder = null)
+    public PlayerSession(string clientDll = null, string dataFolder = null, string size = "1280x720")
     {
         clientDll ??= GameServerProcess.Client();
         _ownData = dataFolder == null;
         DataFolder = dataFolder ?? Directory.CreateTempSubdirectory("melbedor-player").FullName;
-        var start = new ProcessStartInfo(Dotnet, new[] { Built("stubs/UnityPlayer", "UnityPlayer.dll"), clientDll })
+        var start = new ProcessStartInfo(Dotnet, new[] { Built("stubs/UnityPlayer", "UnityPlayer.dll"), clientDll, "--size", size })
         {
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
         };

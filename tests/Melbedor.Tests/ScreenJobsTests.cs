@@ -135,6 +135,18 @@ public class ScreenJobsTests
     }
 
     [Fact]
+    public void AServerChosenInChineseIsNamedInVietnameseAfterSwitchingBack()
+    {
+        using var player = new PlayerSession();
+        player.Click("中文");
+        player.Click("点击下载数据");
+        player.Click("龙门");
+        player.WaitFor("记住登录");
+        player.Click("Tiếng Việt");
+        player.WaitFor("Máy chủ: Long Môn");
+    }
+
+    [Fact]
     public void ChineseChosenOnTheSplashCarriesIntoTheWorldsHudAndSelfMenu()
     {
         using var player = new PlayerSession();

@@ -11,19 +11,11 @@ namespace Melbedor.Tests;
 /// </summary>
 public class ServiceJobsTests
 {
-    /// <summary>Enters the world with a new character; Esc lets go of the create screen's field.</summary>
-    static string Enter(PlayerSession player)
-    {
-        string name = player.EnterNewCharacter();
-        player.Send("key Escape");
-        return name;
-    }
-
     [Fact]
     public void VipBadgeOpensTheVipLadderReadFromTheServer()
     {
         using var player = new PlayerSession();
-        Enter(player);
+        player.EnterNewCharacter();
         player.Click(Shown(player, t => t.text == "VIP")[0]);
         player.WaitFor("Nạp thêm 200 ngọc để lên VIP 1");  // level 0, points 0 of nextPoints 200
         player.WaitFor("Vàng ×10,000");                     // the VIP 1 reward
@@ -34,7 +26,7 @@ public class ServiceJobsTests
     public void GemRowOrdersAPackThatStaysPendingUntilTheTransfer()
     {
         using var player = new PlayerSession();
-        Enter(player);
+        player.EnterNewCharacter();
         // The gem row is the right one of the two amounts above the minimap.
         player.Click(Shown(player, t => Regex.IsMatch(t.text, @"^[\d,.]+$") && t.x > 900 && t.y < 30).MaxBy(t => t.x));
         player.Click("520 ngọc");
@@ -50,7 +42,7 @@ public class ServiceJobsTests
     public void GiftButtonShowsTheFirstTopUpRewardsAndLeadsToTopUp()
     {
         using var player = new PlayerSession();
-        Enter(player);
+        player.EnterNewCharacter();
         player.WaitFor("Quà");
         player.Click(player.Screen().First(t => t.text == "Quà"));
         player.WaitFor("Nạp từ 20,000 đ — nhận một lần cho nhân vật này");
@@ -65,7 +57,7 @@ public class ServiceJobsTests
     public void SelfMenuGiftcodeSendsTheNormalisedCodeForAPreview()
     {
         using var player = new PlayerSession();
-        string name = Enter(player);
+        string name = player.EnterNewCharacter();
         player.Click(Shown(player, t => t.text == name && t.y < 40)[0]);  // the player plate
         player.Click("Nhập giftcode");
         player.WaitFor("Kiểm tra");
@@ -78,7 +70,7 @@ public class ServiceJobsTests
     public void MinimapWorldMapTeleportsWithAStone()
     {
         using var player = new PlayerSession();
-        string name = Enter(player);
+        string name = player.EnterNewCharacter();
         AskForRungTruc(player);
         player.WaitFor("Đá dịch chuyển: 1");
         player.Click("Dùng đá");
@@ -90,7 +82,7 @@ public class ServiceJobsTests
     public void WorldMapWalkHeadsForTheGateTowardsThePickedMap()
     {
         using var player = new PlayerSession();
-        string name = Enter(player);
+        string name = player.EnterNewCharacter();
         var maps = MapCatalog.Parse(File.ReadAllText(Path.Combine(PlayerSession.Root(), "config", "maps.json")), "maps.json");
         string town = new[] { "LongThanh", "MaThanh" }.First(k => GameServerProcess.Printed(name + ": entered " + k + " ", 0));
         maps.TryGet(town, out MapDefinition home);
@@ -115,7 +107,7 @@ public class ServiceJobsTests
     public void FoldRibbonHidesTheTopButtonsAndRemembersIt()
     {
         using var player = new PlayerSession();
-        Enter(player);
+        player.EnterNewCharacter();
         player.WaitFor("60, 50");                           // the entry point, under the minimap
         player.Click(player.Screen().First(t => t.text == "Ẩn"));
         player.WaitFor("Mở");
@@ -151,7 +143,7 @@ public class ServiceJobsTests
     /// <summary>Opens the settings from the self menu; returns the character's name.</summary>
     static string OpenSettings(PlayerSession player)
     {
-        string name = Enter(player);
+        string name = player.EnterNewCharacter();
         player.Click(Shown(player, t => t.text == name && t.y < 40)[0]);  // the player plate
         player.Click("Cài đặt");
         player.WaitFor("Đồ hoạ");

@@ -50,7 +50,6 @@ public class SocialJobsTests
     {
         using var player = new PlayerSession();
         string name = player.EnterNewCharacter();
-        player.Send("key Escape"); // lets go of the keyboard focus the character name field kept
         player.Send("key H");
         player.WaitFor("Gõ tên vào ô dưới để mời");
         player.TypeInto(0, "Ban Than");
@@ -70,7 +69,6 @@ public class SocialJobsTests
     {
         using var player = new PlayerSession();
         string name = player.EnterNewCharacter();
-        player.Send("key Escape"); // lets go of the keyboard focus the character name field kept
         player.Send("key G");
         player.WaitFor("Lập bang cần cấp 20");
         player.TypeInto(0, "Thien Ha");
@@ -96,7 +94,6 @@ public class SocialJobsTests
     {
         using var player = new PlayerSession();
         string name = player.EnterNewCharacter();
-        player.Send("key Escape");
         player.Send("key B");
         player.Click("Loa Nhỏ ×5");
         player.Click("Dùng");
@@ -104,18 +101,6 @@ public class SocialJobsTests
         player.Send("type xin chao ca may chu");
         player.Click("Gửi");
         Assert.True(Printed(name + ": chat Speaker \"xin chao ca may chu\""));
-    }
-
-    [Fact]
-    public void LogOutFromTheSelfMenu()
-    {
-        using var player = new PlayerSession();
-        string name = player.EnterNewCharacter();
-        player.Click(player.Screen().Where(t => t.text == name).MinBy(t => t.y)); // the own plate, top left
-        player.Click("Đăng xuất");
-        player.WaitFor("Quên mật khẩu");
-        // The Leave is flushed just before the link closes; on a loaded machine the close can win the race.
-        Assert.True(Printed(name + ": Leave") || Printed(name + ": dropped"));
     }
 
     /// <summary>

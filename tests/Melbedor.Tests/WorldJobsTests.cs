@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using Melbedor.Client.View.Framework;
 
 namespace Melbedor.Tests;
 
@@ -15,13 +16,27 @@ public class WorldJobsTests
         using var player = new PlayerSession();
         player.EnterNewCharacter();
         var start = WaitForPlace(player, _ => true);
-        player.Send("key Escape");                          // no window open: lets go of the name field's focus
         for (int i = 0; i < 10; i++) player.Send("key UpArrow");
         var keyed = WaitForPlace(player, p => p.y >= start.y + 1);
         Assert.Equal(start.x, keyed.x);
 
         player.Send("click 950 400");                       // the ground east of the character
         WaitForPlace(player, p => p.x >= keyed.x + 8);
+    }
+
+    [Fact]
+    public void OnAHandheldScreenADragFromTheJoystickRingWalksTheCharacter()
+    {
+        // 400 pixels high at the player's 96 dpi is a handheld screen, so the touch controls show.
+        using var player = new PlayerSession(size: "800x400");
+        player.EnterNewCharacter();
+        var start = WaitForPlace(player, _ => true);
+        UnityEngine.Screen.SetResolution(800, 400, false);
+        var ring = HudLayout.JoystickRing(HudLayout.Safe).center * UiScale.Factor;
+        player.Send(FormattableString.Invariant($"down {ring.x} {ring.y}"));
+        player.Send(FormattableString.Invariant($"move {ring.x} {ring.y - 40}"));
+        WaitForPlace(player, p => p.y >= start.y + 1);
+        player.Send(FormattableString.Invariant($"up {ring.x} {ring.y - 40}"));
     }
 
     [Fact]
@@ -85,7 +100,6 @@ public class WorldJobsTests
     {
         using var player = new PlayerSession();
         string name = player.EnterNewCharacter();
-        player.Send("key Escape");                          // no window open: lets go of the name field's focus
         player.Send("key D");
         // The stand-in's starting bag holds "Bình HP bé" (goods 1) in slot 1 and "Bình MP bé" (goods 2) in slot 2.
         Assert.True(GameServerProcess.Printed($"UDP {name}: UseItem UseItemIntentPacket BagSlot=1 GoodsId=1 Choice=0 Count=1"));

@@ -219,6 +219,7 @@ namespace Melbedor.Client.Core
                 ShowNotice);
             _sheet.UseItem = id => SendUseItem(id);
             _sheet.DismantleItem = (id, count) => SendDismantle(id, count);
+            ItemInfoPopup.Worn = _sheet.WornFor;
 
             // The quest log's bag-item rows count from the bag the player already sees.
             _questLog.BagCount = CountBagGoods;
@@ -563,6 +564,7 @@ namespace Melbedor.Client.Core
             if (_handshakeOutcome == 1)
             {
                 _flow.ToPlaying();
+                _releaseKeyboardFocus = true;
                 // The backdrop is released only once the player is in the world.
                 _backdrop.Release();
             }

@@ -290,7 +290,7 @@ public sealed partial class MelbedorClient : MonoBehaviour
         }
         if (!_serverSelect.TakeChoice(out var chosen)) return;
         ServerId = chosen.serverId;
-        _serverName = Loc.T(chosen.displayName);
+        _serverName = chosen.displayName;
         PlayerPrefs.SetString(ServerKey, ServerId);
         PlayerPrefs.SetString(ServerNameKey, _serverName);
         PlayerPrefs.Save();

@@ -457,6 +457,7 @@ namespace Melbedor.Client.Core
                         overlayEvent.type = EventType.Used;
                     }
                     _panels.DrawAll();
+                    _socialPanel.DrawInvites(_social);
 
                     DrawFeaturesHud(safe);
                     _chatPanel.Bind(_social);

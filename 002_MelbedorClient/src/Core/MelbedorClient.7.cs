@@ -243,6 +243,13 @@ namespace Melbedor.Client.Core
             // The session key is set before _transport is published and the handshake is sent, so
             // the handshake goes out on a keyed link.
             transport.UseSessionKey(Convert.FromBase64String(enter.ticket.sessionKey));
+            // Entity state from before the drop is discarded before the handshake goes out: the
+            // server sends the world again on the new link, and its reply is handled in Update.
+            if (_world != null)
+            {
+                _world.Reset();
+            }
+            _targetEntityId = 0;
             _transport = transport;
             SendHandshake(enter.ticket.ticket, _characterId);
 
@@ -268,14 +275,8 @@ namespace Melbedor.Client.Core
         private void ResumeAfterReconnect()
         {
             _flow.ToPlaying();
+            _releaseKeyboardFocus = true;
             _backdrop.Release();
-            // Entity state from before the drop is discarded. The server sends the world again on
-            // the new link.
-            if (_world != null)
-            {
-                _world.Reset();
-            }
-            _targetEntityId = 0;
             CommandMove(null);
             _zoneBoard.Forget();
             _zonePanel.Visible = false;

@@ -163,6 +163,25 @@ namespace Melbedor.Client.Simulation
             return equipped ? _character.TryGetDetail(slot, out detail) : _bagPanel.TryGetDetail(slot, out detail);
         }
 
+        /// <summary>
+        /// The item popup's <see cref="ItemInfoPopup.WornLookup"/>: the piece worn in the slot that
+        /// takes the candidate (a weapon the weapon slot, armour its own slot), with its detail.
+        /// </summary>
+        public bool WornFor(SlotView candidate, out SlotView worn, out bool hasDetail, out ItemDetailPacket detail)
+        {
+            for (int i = 0; i < _worn.Length; i++)
+            {
+                if (_worn[i].IsEmpty || !_character.Accepts(i, candidate)) continue;
+                worn = _worn[i];
+                hasDetail = TryGetDetail((byte)i, true, out detail);
+                return true;
+            }
+            worn = default(SlotView);
+            hasDetail = false;
+            detail = default(ItemDetailPacket);
+            return false;
+        }
+
         /// <summary>The inventory changed: every cached detail may be stale.</summary>
         public void InvalidateDetail()
         {

@@ -81,7 +81,7 @@ public static class ChoiceChestText
         }
         if (ItemCatalog.IsLoaded && ItemCatalog.Current.TryGet(key, out var item))
         {
-            slot.Kind = ItemKind.Goods; slot.Id = item.Id;
+            slot.Kind = ItemKind.Armor; slot.Id = item.Id;
             slot.Durability = (ushort)System.Math.Max(0, System.Math.Min(65535, item.Durability));
             return true;
         }

@@ -175,7 +175,7 @@ namespace Melbedor.Client.View.Screens
             float width = box.width - Pad * 2f;
             float y = box.y + 39f + 12f;
 
-            UiInput.Label(new Rect(left, y, width - changeWidth, Row), Loc.T("Máy chủ: ") + (ServerName.Length > 0 ? ServerName : "—"));
+            UiInput.Label(new Rect(left, y, width - changeWidth, Row), Loc.T("Máy chủ: ") + (ServerName.Length > 0 ? Loc.T(ServerName) : "—"));
             GUI.enabled = !Busy;
             if (UiButton.Draw(new Rect(left + width - changeButtonWidth, y, changeButtonWidth, Row), Loc.T("Đổi")))
                 _changeServer = true;

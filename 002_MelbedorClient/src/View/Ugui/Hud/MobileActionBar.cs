@@ -45,9 +45,9 @@ public sealed class MobileActionBar {
       System.Action openQuests) {
     _root = UiPlace.Child(layer, "MobileActionBar");
 
-    _stickBase = UiControls.Panel(_root, "StickBase", null, Color.white);
+    _stickBase = UiControls.Panel(_root, "StickBase", null, Color.white, blocksClicks: false);
     _stickBase.preserveAspect = true;
-    _stickKnob = UiControls.Panel(_root, "StickKnob", null, Color.white);
+    _stickKnob = UiControls.Panel(_root, "StickKnob", null, Color.white, blocksClicks: false);
     _stickKnob.preserveAspect = true;
 
     for (int i = 0; i < _skills.Length; i++) {
