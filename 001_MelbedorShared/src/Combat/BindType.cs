@@ -11,6 +11,7 @@ namespace Melbedor.Shared.Combat
 
         /// <summary>Khoá khi nhặt: không trao đổi được nữa.</summary>
         OnPickup,
+        Acquire = OnPickup,
 
         /// <summary>Khoá khi mặc.</summary>
         Equip,

@@ -8,6 +8,8 @@ namespace Melbedor.Shared.Combat
     {
         /// <summary>Restores Hp and/or Mp.</summary>
         Heal,
+        Potion = Heal,
+        Recover = Heal,
 
         /// <summary>Sends a message on the speaker channel.</summary>
         Speaker,
@@ -17,9 +19,11 @@ namespace Melbedor.Shared.Combat
 
         /// <summary>Gives a percent of a level's experience.</summary>
         Exp,
+        ExpPill = Exp,
 
         /// <summary>A chest whose content the player picks from Choices (or ByLevel).</summary>
         Choice,
+        ChoiceChest = Choice,
 
         EventBox,
 
@@ -31,6 +35,7 @@ namespace Melbedor.Shared.Combat
 
         /// <summary>A mount card: MountSprite, MountName, MountDays.</summary>
         Mount,
+        Image = Mount,
 
         Rename,
         ClassChange,

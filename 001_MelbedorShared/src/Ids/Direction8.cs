@@ -7,14 +7,27 @@ namespace Melbedor.Shared.Ids
     public enum Direction8 : byte
     {
         N = 0,
+        Down = N,
+        North = N,
         NE,
+        DownRight = NE,
         E,
+        Right = E,
         SE,
+        UpRight = SE,
 
         /// <summary>Facing the camera; what a zero vector gives.</summary>
         S,
+        Up = S,
+        South = S,
         SW,
+        UpLeft = SW,
+        Southwest = SW,
         W,
+        Left = W,
+        West = W,
         NW,
+        DownLeft = NW,
+        Northwest = NW,
     }
 }

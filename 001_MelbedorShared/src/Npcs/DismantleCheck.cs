@@ -4,6 +4,7 @@ namespace Melbedor.Shared.Npcs
     public enum DismantleCheck
     {
         Ok = 0,
+        Possible = Ok,
 
         /// <summary>Not a legendary item, or not found.</summary>
         NotLegendary,

@@ -10,10 +10,17 @@ namespace Melbedor.Shared.Npcs
         None = 0,
         ClassAdvance,
         Shop,
+        ShopExchange = Shop,
         Blacksmith,
+        BlacksmithRepair = Blacksmith,
+        RepairAndSkill = Blacksmith,
         Quest,
+        QuestAccept = Quest,
         Dungeon,
+        RequestDungeon = Dungeon,
         Quiz,
+        TestYourWisdom = Quiz,
+        Riddle = Quiz,
 
         /// <summary>A running live event at this NPC; the client adds it, npcs.json never names it.</summary>
         Event,

@@ -13,11 +13,14 @@ namespace Melbedor.Shared.Npcs
 
         /// <summary>Below ThanBinhForge.MinLevel.</summary>
         LevelTooLow,
+        TooLow = LevelTooLow,
 
         /// <summary>Already the top tier, or the family has a single tier.</summary>
         AlreadyMax,
+        Done = AlreadyMax,
 
         /// <summary>Only the tier right below the top can be forged.</summary>
         NotNearMax,
+        NotTop = NotNearMax,
     }
 }

@@ -7,6 +7,7 @@ public enum PetFood : byte
 {
     /// <summary>Children only.</summary>
     Normal = 0,
+    Regular = Normal,
 
     /// <summary>Children only; adds growth toward evolving.</summary>
     Growth = 1,

@@ -8,12 +8,15 @@ public enum PetSkillKind
 {
     /// <summary>A strike: Multiply, Value, and Radius when declared.</summary>
     Physical,
+    Button = Physical,
 
     /// <summary>A spell on one target: Element and Value.</summary>
     Magic,
+    FadeSingle = Magic,
 
     /// <summary>A spell on an area: Element, Value and Radius.</summary>
     MagicArea,
+    FadeArea = MagicArea,
 
     HealHp,
     HealMp,

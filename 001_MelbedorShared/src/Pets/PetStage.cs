@@ -8,7 +8,9 @@ public enum PetStage : byte
 {
     Egg = 0,
     Child = 1,
+    Baby = Child,
 
     /// <summary>The battle pet: fights, gains levels and ability points.</summary>
     Adult = 2,
+    Battle = Adult,
 }

@@ -22,4 +22,5 @@ public enum BagLockAction : byte
 
     /// <summary>Closes the lock again; needs no password.</summary>
     Lock,
+    Engage = Lock,
 }

@@ -17,17 +17,21 @@ public enum BlacksmithAction : byte
     RepairAll,
 
     DrillHole,
+    Drill = DrillHole,
 
     /// <summary>Inlays a stone in a hole; the result carries the gem tier it gave.</summary>
     InlayGem,
+    Enhance = InlayGem,
 
     RemoveGem,
 
     /// <summary>Forges a legendary item next to the top tier up to the top tier (Thần Binh).</summary>
     ForgeThanBinh,
+    ForgeItem = ForgeThanBinh,
 
     /// <summary>Breaks a legendary item or chest into fragments.</summary>
     Dismantle,
+    SalvageRelic = Dismantle,
 
     /// <summary>Repairs worn gear with materials instead of gold; names no slot.</summary>
     RepairMaterials,

@@ -6,7 +6,7 @@ namespace Melbedor.Shared.Protocol;
 public enum BlacksmithRejection : byte
 {
     /// <summary>The job was done.</summary>
-    None = 0,
+    Ok = 0,
 
     /// <summary>The slot holds no equipment.</summary>
     NoItem,

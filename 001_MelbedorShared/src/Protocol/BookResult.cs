@@ -6,7 +6,7 @@ namespace Melbedor.Shared.Protocol;
 public enum BookResult : byte
 {
     /// <summary>The book was put into the row.</summary>
-    Ok = 0,
+    Socketed = 0,
 
     /// <summary>A snapshot of the rows, not an answer to a request.</summary>
     Sockets,

@@ -7,6 +7,7 @@ public enum ChaosRejection : byte
 {
     /// <summary>Nothing was refused.</summary>
     None = 0,
+    Accepted = None,
 
     /// <summary>No turns left today.</summary>
     NoTurns,

@@ -13,12 +13,14 @@ public enum ChatChannel : byte
 
     /// <summary>A whisper (private message); the message names its addressee.</summary>
     Whisper,
+    Private = Whisper,
 
     /// <summary>Server notices. The text travels as a localization key.</summary>
     System,
 
     /// <summary>A speaker item's broadcast, shown as a banner.</summary>
     Speaker,
+    Nearby = Speaker,
 
     /// <summary>A server announcement shown on screen.</summary>
     Notice,

@@ -4,7 +4,7 @@ namespace Melbedor.Shared.Protocol
 {
     /// <summary>
     /// Sends one chat message (<c>ClientOpcode.ChatMessage</c>, SRD §10.5a). <see cref="Target"/>
-    /// is the addressee name for <see cref="ChatChannel.Whisper"/> and empty otherwise.
+    /// is the addressee name for <see cref="ChatChannel.Private"/> and empty otherwise.
     /// </summary>
     public struct ChatMessagePacket
     {

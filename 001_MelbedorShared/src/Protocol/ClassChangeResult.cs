@@ -27,6 +27,7 @@ public enum ClassChangeResult : byte
     /// it.
     /// </summary>
     Missing,
+    GearWontFit = Missing,
 
     Busy,
     Dead,

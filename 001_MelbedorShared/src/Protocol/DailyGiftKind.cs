@@ -6,8 +6,8 @@ namespace Melbedor.Shared.Protocol;
 public enum DailyGiftKind : byte
 {
     /// <summary>Today's attendance reward.</summary>
-    Attendance = 0,
+    Free = 0,
 
     /// <summary>The reward for time spent online.</summary>
-    Online,
+    Vip,
 }

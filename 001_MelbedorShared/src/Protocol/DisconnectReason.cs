@@ -11,6 +11,7 @@ public enum DisconnectReason : byte
 
     /// <summary>The entry ticket is unknown or expired.</summary>
     BadTicket,
+    InvalidTicket = BadTicket,
 
     /// <summary>The login behind the ticket is no longer valid.</summary>
     BadLogin,
@@ -22,6 +23,7 @@ public enum DisconnectReason : byte
     Banned,
     Maintenance,
     Full,
+    ServerFull = Full,
 
     /// <summary>The server cannot take the session right now; worth retrying.</summary>
     Busy,
@@ -37,6 +39,7 @@ public enum DisconnectReason : byte
 
     /// <summary>Another device took over this session.</summary>
     SessionReplacedElsewhere,
+    ConnectionReplaced = SessionReplacedElsewhere,
 
     /// <summary>The character was logged in on another machine.</summary>
     DuplicateLogin,
@@ -46,6 +49,7 @@ public enum DisconnectReason : byte
 
     /// <summary>Standing still too long.</summary>
     Idle,
+    TimedOut = Idle,
 
     /// <summary>The connection itself failed.</summary>
     TransportFailure,

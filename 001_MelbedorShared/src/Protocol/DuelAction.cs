@@ -7,7 +7,7 @@ public enum DuelAction : byte
 {
     Invite = 0,
     Accept,
-    Decline,
+    Refuse,
 
     /// <summary>Gives up the running duel.</summary>
     Surrender,

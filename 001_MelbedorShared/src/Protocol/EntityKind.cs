@@ -6,6 +6,7 @@ namespace Melbedor.Shared.Protocol;
 public enum EntityKind : byte
 {
     Player = 0,
+    PLAYER = Player,
     Monster,
     Npc,
 }

@@ -598,7 +598,7 @@ namespace Melbedor.Client.Core
             if (error.Is("server_unavailable"))
                 return Loc.T("Máy chủ đang bảo trì.");
             if (error.Is("server_full"))
-                return ScreenFlow.Describe(DisconnectReason.Full);
+                return ScreenFlow.Describe(DisconnectReason.ServerFull);
             if (error.Is("directory_unavailable"))
                 return Loc.T("Danh bạ máy chủ không phản hồi. Thử lại sau.");
             if (error.Is("unknown_server"))

@@ -849,11 +849,11 @@ namespace Melbedor.Client.Core
                     return Loc.T("Mất kết nối");
                 case DisconnectReason.Kicked:
                     return Loc.T("Bạn bị quản trị viên ngắt kết nối.");
-                case DisconnectReason.Idle:
+                case DisconnectReason.TimedOut:
                     return Loc.T("Bạn đã đứng yên quá lâu nên bị ngắt kết nối.");
                 case DisconnectReason.DuplicateLogin:
                     return Loc.T("Nhân vật này vừa được đăng nhập ở máy khác.");
-                case DisconnectReason.SessionReplacedElsewhere:
+                case DisconnectReason.ConnectionReplaced:
                     return Loc.T("Tài khoản của bạn vừa được đăng nhập ở một thiết bị khác.");
                 default:
                     // Unlisted reasons show the enum name after the prefix.

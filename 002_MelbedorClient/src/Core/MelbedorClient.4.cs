@@ -51,7 +51,7 @@ namespace Melbedor.Client.Core
                 return;
             }
             // A current revenge target, a dodged hit or a held focus all keep the present target.
-            if (_autoFight.AvengeId != 0 || (flags & AttackFlags.Missed) != 0 || FocusHolds)
+            if (_autoFight.AvengeId != 0 || (flags & AttackFlags.Dodged) != 0 || FocusHolds)
             {
                 return; // đang trả đũa / né được / giữ mục tiêu — không cướp mục tiêu
             }
@@ -743,7 +743,7 @@ namespace Melbedor.Client.Core
                 case NpcFunction.ClassAdvance:
                     if (me != null) _classAdvance.Open(me.Faction, me.BaseClass, me.Level);
                     break;
-                case NpcFunction.Shop:
+                case NpcFunction.ShopExchange:
                     _npcAtPanels = talked;
                     _npcRemote = false;
                     if (_npcDialog.PickedStorage)
@@ -754,22 +754,22 @@ namespace Melbedor.Client.Core
                     else
                         SendShopIntent(_npcDialog.PickedExchange ? ShopAction.OpenExchange : ShopAction.Open);
                     break;
-                case NpcFunction.Blacksmith:
+                case NpcFunction.BlacksmithRepair:
                     _npcAtPanels = talked;
                     _npcRemote = false;
                     _smith.ShowTabs = true; // gặp thợ: hiện các tab
                     _smith.Open(_npcDialog.PickedRepair);
                     break;
-                case NpcFunction.Dungeon:
+                case NpcFunction.RequestDungeon:
                     SendDungeonIntent(_npcDialog.PickedQuestId, _npcDialog.PickedHard);
                     break;
-                case NpcFunction.Quiz:
+                case NpcFunction.TestYourWisdom:
                     SendQuizIntent(QuizAction.Start, talked != null ? talked.Key : "", 0, 0);
                     break;
                 case NpcFunction.Event:
                     OpenEventPanel(_npcDialog.PickedEventId, talked);
                     break;
-                case NpcFunction.Quest:
+                case NpcFunction.QuestAccept:
                     if (me != null && QuestCatalog.IsLoaded && QuestCatalog.Current.TryGetById(_npcDialog.PickedQuestId, out QuestDefinition quest))
                     {
                         _npcAtPanels = talked;

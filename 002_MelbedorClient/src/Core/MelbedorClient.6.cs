@@ -78,7 +78,7 @@ namespace Melbedor.Client.Core
             NoticeBoard.Action noticeAction; bool accepted; string noticeWho;
             if (_notices.TakeAnswer(out noticeAction, out accepted, out noticeWho))
             {
-                if (noticeAction == NoticeBoard.Action.DuelInvite) SendDuelIntent(accepted ? DuelAction.Accept : DuelAction.Decline, noticeWho);
+                if (noticeAction == NoticeBoard.Action.DuelInvite) SendDuelIntent(accepted ? DuelAction.Accept : DuelAction.Refuse, noticeWho);
                 if (noticeAction == NoticeBoard.Action.TradeInvite) SendTradeIntent(accepted ? TradeAction.Accept : TradeAction.Decline, noticeWho);
                 if (noticeAction == NoticeBoard.Action.PartyInvite)
                 {

@@ -211,7 +211,7 @@ namespace Melbedor.Client.Core
                 else if (failure != null && failure.Is("invalid_token"))
                 {
                     // Token đã hết giá trị: thả nhanh về đăng nhập, không giữ người chơi treo tới hết ân hạn.
-                    RejectReconnect(DisconnectReason.BadTicket);
+                    RejectReconnect(DisconnectReason.InvalidTicket);
                 }
                 yield break;
             }
@@ -819,10 +819,10 @@ namespace Melbedor.Client.Core
             // from stacking exactly.
             float jitterX = UnityEngine.Random.Range(-22f, 22f);
 
-            bool crit = (flags & AttackFlags.Critical) != 0;
+            bool crit = (flags & AttackFlags.Crit) != 0;
             // Miss is checked before damage, so a miss shows "Trượt" whatever damage value came
             // with it. Crit is dropped for misses and heals.
-            if ((flags & AttackFlags.Missed) != 0)
+            if ((flags & AttackFlags.Miss) != 0)
             {
                 _floating.Add(head, Loc.T("Trượt"), HitMissed, Time.time, big: false, jitterX);
                 return;

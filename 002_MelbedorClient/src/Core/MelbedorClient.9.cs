@@ -505,7 +505,7 @@ namespace Melbedor.Client.Core
                 {
                     // Presses inside the busy window, measured on unscaled time, are ignored.
                     if (Time.unscaledTime < _dailyGiftBusyUntil) return;
-                    SendDailyGift(index == 0 ? DailyGiftKind.Attendance : DailyGiftKind.Online);
+                    SendDailyGift(index == 0 ? DailyGiftKind.Free : DailyGiftKind.Vip);
                 });
             _mobileBar = new Melbedor.Client.View.Ugui.Hud.MobileActionBar(hud,
                 position =>

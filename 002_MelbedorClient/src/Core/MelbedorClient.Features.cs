@@ -75,7 +75,7 @@ namespace Melbedor.Client.Core
             }
             // This marks a 3-second window in which an EXP gain is expected from the pill. The
             // ExpPill and Chest kinds never overlap, so this does not affect the chest branch.
-            if (goods.Use.Kind == GoodsUseKind.Exp) _pillExpExpectedUntil = Time.time + 3f;
+            if (goods.Use.Kind == GoodsUseKind.ExpPill) _pillExpExpectedUntil = Time.time + 3f;
             // Only a chest with several choices that are not picked by level opens the picker.
             // Other chests are sent with choice 0.
             if (goods.Use.Kind == GoodsUseKind.Choice && ((IReadOnlyCollection<GoodsChoice>)goods.Use.Choices).Count > 1 && !goods.Use.ByLevel)
@@ -169,7 +169,7 @@ namespace Melbedor.Client.Core
             {
                 SlotView slot = _bag[i];
                 if (slot.IsEquipment || slot.Quantity == 0) continue;
-                if (!GoodsCatalog.Current.TryGetById(slot.Id, out GoodsDefinition goods) || goods.Use is null || goods.Use.Kind != GoodsUseKind.Heal) continue;
+                if (!GoodsCatalog.Current.TryGetById(slot.Id, out GoodsDefinition goods) || goods.Use is null || goods.Use.Kind != GoodsUseKind.Potion) continue;
                 int amount = hp ? goods.Use.Hp : goods.Use.Mp;
                 if (amount <= 0) continue;
                 // The strict comparison keeps the earliest slot when two potions restore the same
@@ -375,7 +375,7 @@ namespace Melbedor.Client.Core
                 {
                     // The EXP window restarts at confirm time, because the prompt may have stayed
                     // open longer than the 3 seconds set when it opened.
-                    if (goods.Use.Kind == GoodsUseKind.Exp) _pillExpExpectedUntil = Time.time + 3f;
+                    if (goods.Use.Kind == GoodsUseKind.ExpPill) _pillExpExpectedUntil = Time.time + 3f;
                     // Count is clamped to 1..max again. Max is capped at 99, so the value always
                     // fits the byte.
                     SendUseItemPacket(_useCountSlot, _useCountGoods, 0, (byte)Mathf.Clamp(_useCount, 1, max));

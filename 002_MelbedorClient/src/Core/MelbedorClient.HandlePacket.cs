@@ -95,7 +95,7 @@ namespace Melbedor.Client.Core
                     var msg = ChatBroadcastPacket.Read(ref r);
                     _chatLog.Add(msg.Channel, msg.Sender, msg.Target, msg.Text, msg.Seen,
                         msg.HasItem, msg.Item, msg.SenderVip);
-                    if (msg.Channel == ChatChannel.Speaker) QueueSpeaker(msg.Sender, msg.Text);
+                    if (msg.Channel == ChatChannel.Nearby) QueueSpeaker(msg.Sender, msg.Text);
                     // A notice longer than 60 characters stays 7 seconds, otherwise 4. Null text
                     // counts as short.
                     if (msg.Channel == ChatChannel.Notice) ShowNotice(msg.Text, msg.Text != null && msg.Text.Length > 60 ? 7f : 4f);
@@ -805,12 +805,12 @@ namespace Melbedor.Client.Core
                     var result = BlacksmithResultPacket.Read(ref r);
                     // A successful dismantle with a pending note shows that note instead of the generic line.
                     if (result.Action == BlacksmithAction.Dismantle
-                        && result.Reason == BlacksmithRejection.None && !string.IsNullOrEmpty(_dismantleNotice))
+                        && result.Reason == BlacksmithRejection.Ok && !string.IsNullOrEmpty(_dismantleNotice))
                     {
                         ShowNotice(_dismantleNotice);
                         _dismantleNotice = null;
                     }
-                    else ShowNotice(result.Reason != BlacksmithRejection.None
+                    else ShowNotice(result.Reason != BlacksmithRejection.Ok
                         ? Melbedor.Client.View.Panels.NpcFunctionText.BlacksmithRejected(result.Reason)
                         : Melbedor.Client.View.Panels.NpcFunctionText.BlacksmithDone(result.Action, result.GemLevel));
                     break;

@@ -741,7 +741,7 @@ namespace Melbedor.Client.Core
                 if (GUI.Button(new Rect(left, row, wide, 30f), Loc.T("Khoá lại")))
                 {
                     // Engaging sends no pins and leaves the prompt open on the manage buttons.
-                    SendBagLock(BagLockAction.Lock, "", "");
+                    SendBagLock(BagLockAction.Engage, "", "");
                 }
                 if (GUI.Button(new Rect(left + wide + 6f, row, wide, 30f), Loc.T("Đổi mã")))
                 {
@@ -949,7 +949,7 @@ namespace Melbedor.Client.Core
             }
 
             // Engaging waits on no answer, so only the other actions mark a request in flight.
-            _bagLockWaiting = action != BagLockAction.Lock;
+            _bagLockWaiting = action != BagLockAction.Engage;
 
             // The packet is written into the shared send buffer, and only its written span goes
             // out.

@@ -128,7 +128,7 @@ namespace Melbedor.Client.View.Panels
                 return fragments > 0 ? fragments : -1;
             }
             int equipmentFragments;
-            if (LegendaryDismantle.Check(slot.Kind, slot.Id, WeaponCatalog.Current, ItemCatalog.Current, out equipmentFragments) != DismantleCheck.Ok) return -1;
+            if (LegendaryDismantle.Check(slot.Kind, slot.Id, WeaponCatalog.Current, ItemCatalog.Current, out equipmentFragments) != DismantleCheck.Possible) return -1;
             // Enhancement counts as 0 until this slot's detail has arrived and been found, so the
             // yield can rise once it lands.
             int enhance = _details.TryGetValue(index, out ItemDetailPacket detail) && detail.Found ? detail.EnhancePermille : 0;

@@ -1217,14 +1217,14 @@ namespace Melbedor.Client.View.Panels
                 case ThanBinhCheck.NotLegendary:
                     _info.Add(Loc.T("Chỉ ghép được đồ Truyền Thuyết."));
                     break;
-                case ThanBinhCheck.LevelTooLow:
+                case ThanBinhCheck.TooLow:
                     _info.Add(Loc.T("Chỉ đồ Truyền Thuyết từ cấp ") + 75 + Loc.T(" mới ghép Thần Binh."));
                     _info.Add(Loc.T("Đồ cấp thấp hơn đổi bậc cao nhất ở quầy đổi đồ."));
                     break;
-                case ThanBinhCheck.AlreadyMax:
+                case ThanBinhCheck.Done:
                     _info.Add(Loc.T("Món này đã ở bậc chỉ số cao nhất."));
                     break;
-                case ThanBinhCheck.NotNearMax:
+                case ThanBinhCheck.NotTop:
                     _info.Add(Loc.T("Món phải ở bậc KỀ cao nhất mới ghép được."));
                     _info.Add(Loc.T("Đổi lại ở quầy đổi đồ cho tới khi ra bậc ấy."));
                     break;

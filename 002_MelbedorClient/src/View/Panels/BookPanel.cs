@@ -85,7 +85,7 @@ namespace Melbedor.Client.View.Panels
             // answer clears _waiting and sets the message.
             if (packet.Result == BookResult.Sockets) return;   // a list snapshot, not an answer
             _waiting = false;
-            _messageGood = packet.Result == BookResult.Ok;
+            _messageGood = packet.Result == BookResult.Socketed;
             _message = _messageGood ? Loc.T("Đã khảm. Điểm kỹ năng từ Thiên Thư: +") + _bonus + "."
                 : packet.Result == BookResult.BadSlot ? Loc.T("Ô Thiên Thư không hợp lệ.")
                 : Loc.T("Không khảm được — Thiên Thư không còn trong túi (hoặc đang giao dịch).");

@@ -253,7 +253,7 @@ namespace Melbedor.Client.View.Panels
         {
             switch (rejection)
             {
-                case ChaosRejection.None: return "";
+                case ChaosRejection.Accepted: return "";
                 case ChaosRejection.NoTurns: return Loc.T("Hết lượt tìm hôm nay — mua thêm lượt hoặc chờ sang ngày.");
                 case ChaosRejection.NoResources: return Loc.T("Không đủ ngọc.");
                 case ChaosRejection.BoughtOut: return Loc.T("Hôm nay đã mua đủ số lượt tối đa.");

@@ -59,7 +59,7 @@ public sealed class ChoiceChestPanel : IPanel, ISessionScoped
     {
         // Any goods that is not a choice chest is ignored, and the window keeps whatever state it
         // had.
-        if (chest == null || chest.Use == null || chest.Use.Kind != GoodsUseKind.Choice) return;
+        if (chest == null || chest.Use == null || chest.Use.Kind != GoodsUseKind.ChoiceChest) return;
 
         _window.Visible = true;
         _window.Resize(Width, WindowHeight(chest));

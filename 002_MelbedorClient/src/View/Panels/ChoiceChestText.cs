@@ -38,7 +38,7 @@ public static class ChoiceChestText
     /// <summary>All the chest's row labels in one line, separated by " / ", with no prefix.</summary>
     public static string Summary(GoodsDefinition chest, System.Func<string, string> nameOf)
     {
-        if (chest == null || chest.Use == null || chest.Use.Kind != GoodsUseKind.Choice)
+        if (chest == null || chest.Use == null || chest.Use.Kind != GoodsUseKind.ChoiceChest)
             return "";
         var parts = new List<string>();
         for (int i = 0; i < chest.Use.Choices.Count; i++)

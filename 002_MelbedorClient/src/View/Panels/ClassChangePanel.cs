@@ -255,7 +255,7 @@ namespace Melbedor.Client.View.Panels
                 case ClassChangeResult.Level: return Loc.T("Chưa đủ cấp để dùng Thẻ Chuyển Phái.");
                 case ClassChangeResult.SameFaction: return Loc.T("Chỉ đổi được sang phái cùng tộc.");
                 case ClassChangeResult.SameRole: return Loc.T("Bạn đang là phái này rồi.");
-                case ClassChangeResult.Missing:
+                case ClassChangeResult.GearWontFit:
                     return Loc.T("Phái mới không mặc được «") + itemName + Loc.T("» và không có món tương ứng. Tháo nó ra rồi dùng lại thẻ.");
                 case ClassChangeResult.Busy: return Loc.T("Đang bận (giao dịch / đang đổi). Thử lại sau giây lát.");
                 case ClassChangeResult.Dead: return Loc.T("Hồi sinh rồi mới đổi phái được.");

@@ -268,7 +268,7 @@ namespace Melbedor.Client.View.Panels
             {
                 // Skips self, non-players, and entities without a GameObject, whose position
                 // cannot be read.
-                if (entity == null || entity.EntityId == myEntityId || entity.Kind != EntityKind.Player
+                if (entity == null || entity.EntityId == myEntityId || entity.Kind != EntityKind.PLAYER
                     || entity.GameObject == null)
                 {
                     continue;

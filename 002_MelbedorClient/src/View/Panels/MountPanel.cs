@@ -568,7 +568,7 @@ namespace Melbedor.Client.View.Panels
                 Cards.Clear();
                 foreach (GoodsDefinition g in _cardsOf.All())
                 {
-                    if (g.Use == null || g.Use.Kind != GoodsUseKind.Mount) continue;
+                    if (g.Use == null || g.Use.Kind != GoodsUseKind.Image) continue;
                     // The first card listed for a picture wins. Later ones are ignored.
                     if (Cards.ContainsKey(g.Use.MountSprite)) continue;
                     Cards[g.Use.MountSprite] = g.Id;

@@ -67,11 +67,11 @@ namespace Melbedor.Client.View.Panels
                             rows.Add(new NpcDialogRow { Function = NpcFunction.Shop, Label = Loc.T("Đổi đồ"), Enabled = true, Reason = "", Exchange = true });
                         break;
 
-                    case NpcFunction.Blacksmith:
+                    case NpcFunction.RepairAndSkill:
                         // Both live at the same NPC — one is mending, the other enchanting.
                         // They are separate rows and neither claims the other's name.
-                        rows.Add(new NpcDialogRow { Function = NpcFunction.Blacksmith, Label = Loc.T("Sửa đồ"), Enabled = true, Reason = "", Repair = true });
-                        rows.Add(new NpcDialogRow { Function = NpcFunction.Blacksmith, Label = Loc.T("Phụ Ma"), Enabled = true, Reason = "" });
+                        rows.Add(new NpcDialogRow { Function = NpcFunction.RepairAndSkill, Label = Loc.T("Sửa đồ"), Enabled = true, Reason = "", Repair = true });
+                        rows.Add(new NpcDialogRow { Function = NpcFunction.RepairAndSkill, Label = Loc.T("Phụ Ma"), Enabled = true, Reason = "" });
                         break;
 
                     case NpcFunction.Quest:
@@ -100,8 +100,8 @@ namespace Melbedor.Client.View.Panels
                         foreach (var row in ordered) rows.Add(row.Row);
                         break;
 
-                    case NpcFunction.Quiz:
-                        rows.Add(new NpcDialogRow { Function = NpcFunction.Quiz, Label = Loc.T("Trả lời câu hỏi"), Enabled = true, Reason = "" });
+                    case NpcFunction.Riddle:
+                        rows.Add(new NpcDialogRow { Function = NpcFunction.Riddle, Label = Loc.T("Trả lời câu hỏi"), Enabled = true, Reason = "" });
                         break;
 
                     case NpcFunction.Dungeon:

@@ -71,11 +71,11 @@ namespace Melbedor.Client.View.Panels
             {
                 case BlacksmithAction.Repair:   return Loc.T("Đã sửa xong.");
                 case BlacksmithAction.RepairAll:return Loc.T("Đã sửa hết đồ đang mặc.");
-                case BlacksmithAction.DrillHole:    return Loc.T("Đã đục thêm một lỗ.");
-                case BlacksmithAction.InlayGem:  return Loc.T("Phụ ma xong: ngọc ") + GemName(gemLevel) + ".";
+                case BlacksmithAction.Drill:    return Loc.T("Đã đục thêm một lỗ.");
+                case BlacksmithAction.Enhance:  return Loc.T("Phụ ma xong: ngọc ") + GemName(gemLevel) + ".";
                 case BlacksmithAction.RemoveGem:return Loc.T("Đã tháo ngọc.");
-                case BlacksmithAction.ForgeThanBinh:   return Loc.T("Ghép Thần Binh xong: món đã lên bậc chỉ số cao nhất.");
-                case BlacksmithAction.Dismantle:return Loc.T("Phân giải xong, nhận Mảnh Vỡ Địa Cầu.");
+                case BlacksmithAction.ForgeItem:   return Loc.T("Ghép Thần Binh xong: món đã lên bậc chỉ số cao nhất.");
+                case BlacksmithAction.SalvageRelic:return Loc.T("Phân giải xong, nhận Mảnh Vỡ Địa Cầu.");
                 default:                        return "Xong.";
             }
         }

@@ -172,7 +172,7 @@ namespace Melbedor.Client.View.Panels
 	 /// Only one request is held. A second Send before TakeRequest overwrites the first, so at most
 	 /// the last click of a frame reaches the server.
 	 /// </summary>
-	 private void Send(PetAction action, uint petId, byte arg = 0, PetFood food = PetFood.Normal, string name = "")
+	 private void Send(PetAction action, uint petId, byte arg = 0, PetFood food = PetFood.Regular, string name = "")
 	 {
 		 _hasRequest = true;
 		 _request = new Request { Action = action, PetId = petId, Arg = arg, Food = food, Name = name };
@@ -324,7 +324,7 @@ namespace Melbedor.Client.View.Panels
 
 		 string plate = pet.IsEgg ? Loc.T("Trứng") :
 	 pet.Fainted ? Loc.T("Ngất") :
-	 pet.Stage == PetStage.Child ? Loc.T("Con") : Loc.T("Cấp ") + pet.Level;
+	 pet.Stage == PetStage.Baby ? Loc.T("Con") : Loc.T("Cấp ") + pet.Level;
  GUI.Label(new Rect(rect.x - 3f, rect.yMax, rect.width + 6f, CellLabel), plate, _cellText);
 
  if (pet.Carried)
@@ -607,7 +607,7 @@ namespace Melbedor.Client.View.Panels
 	 _nameDraft = GUI.TextField(new Rect(x, y, w - 150f, 24f), _nameDraft, 12);
 	 if (UiButton.Draw(new Rect(x + w - 144f, y, 70f, 24f), Loc.T("Lưu")))
 	 {
-		 Send(PetAction.Rename, pet.Id, 0, PetFood.Normal, _nameDraft);
+		 Send(PetAction.Rename, pet.Id, 0, PetFood.Regular, _nameDraft);
 		 _renaming = false;
 	 }
 	 if (UiButton.Draw(new Rect(x + w - 70f, y, 70f, 24f), Loc.T("Huỷ")))
@@ -660,7 +660,7 @@ namespace Melbedor.Client.View.Panels
 	 GUI.Label(new Rect(sx, ly + 15f, sw, Line), "No: " + pet.Feeding + "/" + rules.FeedMax + (pet.Fainted ? Loc.T(" — ngất") : HungerNote(pet, rules)), _text);
 	 ly += 38f;
 
-	 if (pet.Stage == PetStage.Child)
+	 if (pet.Stage == PetStage.Baby)
 	 {
 		 GUI.Label(new Rect(sx, ly, sw, Line), Loc.T("Tăng trưởng: ") + pet.GrowthPoints + "/" + rules.GrowthPointsToEvolve, _text);
 		 GUI.Label(new Rect(sx, ly + Line, sw, 44f), Loc.T("Cho ăn Thức Ăn Tăng Trưởng lúc no 151–200 để được 1 điểm. Đủ điểm thì Tiến hoá."), _small);
@@ -772,12 +772,12 @@ namespace Melbedor.Client.View.Panels
  {
 		 buttons.Add(new KeyValuePair<string, System.Action>(Loc.T("Phục sinh (") + _revives + ")", () => Send(PetAction.Revive, pet.Id)));
  }
- else if (pet.Stage == PetStage.Child)
+ else if (pet.Stage == PetStage.Baby)
  {
 	 // Growth food gives the evolution points only; regular food keeps the
 	 // pet fed. Offer them in that priority — the wrong one is rejected.
 	 bool growth = pet.Feeding > rules.FeedMax / 2 || _normalFood == 0;
-	 PetFood food = growth ? PetFood.Growth : PetFood.Normal;
+	 PetFood food = growth ? PetFood.Growth : PetFood.Regular;
 	 buttons.Add(new KeyValuePair<string, System.Action>(Loc.T("Cho ăn (") + (growth ? _growthFood : _normalFood) + ")", () => Send(PetAction.Feed, pet.Id, 0, food)));
 
 	 if (PetLogic.CanEvolve(pet, rules))

@@ -38,7 +38,7 @@ namespace Melbedor.Client.View.Panels
                 return Loc.T("Trứng");
             if (pet.Fainted)
                 return Loc.T("Ngất");
-            return pet.Stage == PetStage.Adult ? Loc.T("Pet chiến") : Loc.T("Pet con");
+            return pet.Stage == PetStage.Battle ? Loc.T("Pet chiến") : Loc.T("Pet con");
         }
 
         public static string Name(PetRecord pet)
@@ -56,7 +56,7 @@ namespace Melbedor.Client.View.Panels
         {
             switch (food)
             {
-                case PetFood.Normal: return Loc.T("Thức Ăn Thường");
+                case PetFood.Regular: return Loc.T("Thức Ăn Thường");
                 case PetFood.Growth: return Loc.T("Thức Ăn Tăng Trưởng");
                 // Any value other than the two listed, including unknown ones, gets the third
                 // food's name.
@@ -104,7 +104,7 @@ namespace Melbedor.Client.View.Panels
             string head = skill.Name + " " + skill.Level;
             switch (skill.Kind)
             {
-                case PetSkillKind.Physical:
+                case PetSkillKind.Button:
                     // The area part is shown only when Radius is positive, and the flat bonus only
                     // when Value is positive.
                     return head + Loc.T(": đòn") + (skill.Radius > 0
@@ -112,13 +112,13 @@ namespace Melbedor.Client.View.Panels
                         + " ×" + Fmt(skill.Multiply)
                         + (skill.Value > 0 ? " +" + skill.Value : "")
                         + Loc.T(" · hồi ") + Fmt(skill.CooldownSeconds) + "s";
-                case PetSkillKind.Magic:
+                case PetSkillKind.FadeSingle:
                     // Value is a percent bonus turned into a multiplier, for example Value 35
                     // shows "×1,35".
                     return head + Loc.T(": phép ") + Element(skill.Element)
                         + " ×" + Fmt(1.0 + skill.Value / 100.0)
                         + Loc.T(" · hồi ") + Fmt(skill.CooldownSeconds) + "s";
-                case PetSkillKind.MagicArea:
+                case PetSkillKind.FadeArea:
                     return head + Loc.T(": phép ") + Element(skill.Element)
                         + Loc.T(" vùng ") + Fmt(skill.Radius) + Loc.T(" ô ×")
                         + Fmt(1.0 + skill.Value / 100.0)

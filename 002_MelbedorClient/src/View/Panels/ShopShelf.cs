@@ -115,7 +115,7 @@ namespace Melbedor.Client.View.Panels
             if (GoodsCatalog.IsLoaded
                 && GoodsCatalog.Current.TryGetById(entry.ItemId, out var goods)
                 && goods.Use != null
-                && goods.Use.Kind == GoodsUseKind.Heal)
+                && goods.Use.Kind == GoodsUseKind.Recover)
             {
                 item.GoodsLine = goods.Use.Hp <= 0 ? 1 : 0;
             }

@@ -120,7 +120,7 @@ namespace Melbedor.Client.View.World
             {
                 WeaponDefinition w = Weapon(slot.Id);
                 if (w == null) return;
-                if (w.Bind == BindType.OnPickup) lines.Add(Loc.T("Khoá khi nhặt"));
+                if (w.Bind == BindType.Acquire) lines.Add(Loc.T("Khoá khi nhặt"));
                 else if (w.Bind == BindType.Equip) lines.Add(Loc.T("Khoá khi mặc"));
                 if (!w.Exchangeable) lines.Add(Loc.T("Không trao đổi được"));
             }

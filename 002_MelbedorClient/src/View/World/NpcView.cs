@@ -118,7 +118,7 @@ namespace Melbedor.Client.View.World
                 SpriteRenderer sprite = _sprites[i];
                 if (player == null || sprite == null) continue;
                 // NPCs always play the standing pose facing Up.
-                int animation = SheetAnimation.For(SheetAnimation.Stand, Direction8.S, true,
+                int animation = SheetAnimation.For(SheetAnimation.Stand, Direction8.Up, true,
                     player.Source.AnimationCount);
                 sprite.sprite = player.Tick(animation, deltaTime);
                 sprite.transform.rotation = billboard;

@@ -150,11 +150,11 @@ namespace Melbedor.Client.View.World
         {
             switch (facing)
             {
-                case Direction8.N: return 0;
-                case Direction8.S: return 1;
-                case Direction8.NW:
-                case Direction8.W:
-                case Direction8.SW: return 2;
+                case Direction8.Down: return 0;
+                case Direction8.Up: return 1;
+                case Direction8.DownLeft:
+                case Direction8.Left:
+                case Direction8.UpLeft: return 2;
                 // Right and both right diagonals, plus any other value, map to 3.
                 default: return 3;
             }
@@ -172,8 +172,8 @@ namespace Melbedor.Client.View.World
             // When |x| equals |z| the vertical facing wins. Positive z maps to Down, negative z to
             // Up.
             if (Mathf.Abs(delta.x) > Mathf.Abs(delta.z))
-                return delta.x > 0f ? Direction8.E : Direction8.W;
-            return delta.z > 0f ? Direction8.N : Direction8.S;
+                return delta.x > 0f ? Direction8.Right : Direction8.Left;
+            return delta.z > 0f ? Direction8.Down : Direction8.Up;
         }
     }
 }

@@ -790,9 +790,9 @@ public sealed class PlayerAvatar
     /// <summary>the eight facings onto the sheets' four directions: front, back and the two sides.</summary>
     private static int Dir4(Direction8 facing) => facing switch
     {
-        Direction8.S => 0,
-        Direction8.N => 1,
-        Direction8.SW or Direction8.W or Direction8.NW => 2,
+        Direction8.South => 0,
+        Direction8.North => 1,
+        Direction8.Southwest or Direction8.West or Direction8.Northwest => 2,
         _ => 3,
     };
 

@@ -707,14 +707,14 @@ namespace Melbedor.Client.View.World
             switch (direction)
             {
                 // Yaw 0 faces +z, and ToWorld maps server y to z, so Down faces growing server y.
-                case Direction8.N: return 0f;
-                case Direction8.NE: return 45f;
-                case Direction8.E: return 90f;
-                case Direction8.SE: return 135f;
-                case Direction8.S: return 180f;
-                case Direction8.SW: return 225f;
-                case Direction8.W: return 270f;
-                case Direction8.NW: return 315f;
+                case Direction8.Down: return 0f;
+                case Direction8.DownRight: return 45f;
+                case Direction8.Right: return 90f;
+                case Direction8.UpRight: return 135f;
+                case Direction8.Up: return 180f;
+                case Direction8.UpLeft: return 225f;
+                case Direction8.Left: return 270f;
+                case Direction8.DownLeft: return 315f;
                 // Any other value faces Up.
                 default: return 180f;
             }
