@@ -73,7 +73,7 @@ namespace Melbedor.Shared.Protocol
             w.WriteInt(CombatPower);
         }
         /// <summary>
-        /// No tag is read here. The caller has already consumed the ServerMessage byte that Write
+        /// No tag is read here. The caller has already consumed the ServerOpcode byte that Write
         /// puts in front.
         /// </summary>
         public static CharacterStatsPacket Read(ref PacketReader r) => ReadBody(ref r);

@@ -126,7 +126,7 @@ namespace Melbedor.Shared.Protocol
         /// <summary>Writes the header + stats block (everything except the worn entries).</summary>
         public void WriteHeader(ref PacketWriter w)
         {
-            // Despite the name, this writes the ServerMessage tag too. ReadHeader does not read it
+            // Despite the name, this writes the ServerOpcode tag too. ReadHeader does not read it
             // back, because the caller has already taken it.
             w.WriteByte((byte)ServerOpcode.PlayerInfo);
             w.WriteInt(EntityId);

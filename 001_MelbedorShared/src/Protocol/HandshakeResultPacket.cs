@@ -29,7 +29,7 @@ namespace Melbedor.Shared.Protocol
         public ushort ReconnectGraceSeconds;
 
         /// <summary>
-        /// The first byte is the Wire tag. Read does not consume it, so the caller must already
+        /// The first byte is the ServerOpcode tag. Read does not consume it, so the caller must already
         /// have read it to choose this decoder.
         /// </summary>
         public void Write(ref PacketWriter w)

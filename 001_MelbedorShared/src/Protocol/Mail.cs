@@ -4,11 +4,6 @@ using Melbedor.Shared.Items;
 
 namespace Melbedor.Shared.Protocol
 {
-    /// <summary>
-    /// The player-side mailbox (MailIntentPacket up; MailListPacket/MailDetailPacket/
-    /// MailResultPacket down). One action per packet: the client names a mail and asks
-    /// the server to settle it.
-    /// </summary>
     public static class MailRules
     {
         public const int InboxLimit = 100;

@@ -36,7 +36,7 @@ namespace Melbedor.Shared.Protocol
     public struct RequestZoneListPacket
     {
         /// <summary>
-        /// The frame is just the Wire tag, and Read consumes nothing.
+        /// The frame is just the ClientOpcode tag, and Read consumes nothing.
         /// </summary>
         public void Write(ref PacketWriter w) => w.WriteByte((byte)ClientOpcode.RequestZoneList);
 

@@ -588,7 +588,7 @@ namespace Melbedor.Client.Core
             string message = ScriptureBoard.Describe(packet.Result, name);
             _scripturePanel.MessageGood = packet.Result == ScriptureResult.Ok;
             _scripturePanel.Message = message;
-            // Switched repeats the board's own line: one toast per action.
+            // Ok repeats the board's own line: one toast per action.
             if (packet.Result != ScriptureResult.Ok || packet.NewSkillId != 0) ShowNotice(message);
             // Rebuilt after the role fields are assigned, so it reads the new class.
             RebuildSkillBoard();

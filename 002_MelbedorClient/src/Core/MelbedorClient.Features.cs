@@ -74,7 +74,7 @@ namespace Melbedor.Client.Core
                 return;
             }
             // This marks a 3-second window in which an EXP gain is expected from the pill. The
-            // ExpPill and Chest kinds never overlap, so this does not affect the chest branch.
+            // ExpPill and Choice kinds never overlap, so this does not affect the chest branch.
             if (goods.Use.Kind == GoodsUseKind.ExpPill) _pillExpExpectedUntil = Time.time + 3f;
             // Only a chest with several choices that are not picked by level opens the picker.
             // Other chests are sent with choice 0.

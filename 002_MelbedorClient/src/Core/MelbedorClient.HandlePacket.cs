@@ -709,7 +709,7 @@ namespace Melbedor.Client.Core
                     // must not pop the panel open.
                     bool viaPanels = _storage.Visible || _storageAsked;
                     _storageAsked = false;
-                    // A Shared rejection closes the panel whether or not it was asked for, and
+                    // A Busy rejection closes the panel whether or not it was asked for, and
                     // before the visibility check.
                     if (reason == StorageRejection.Busy) { _storage.Close(); break; }
                     if (!viaPanels) break;

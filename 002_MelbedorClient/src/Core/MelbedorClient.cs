@@ -44,7 +44,6 @@ namespace Melbedor.Client.Core
         private const string BagLockField = "BagLockInput";
         private const int BagLockWindowId = 9122;
 
-        // The skill being held for its mana.
         private const float CastResultGraceSeconds = 1f;
 
         // Chaos mode: the last state the server sent and how its button is drawn.

@@ -92,10 +92,10 @@ namespace Melbedor.Client.View.Panels
         /// Server verdicts arrive here.
         public void Apply(QuizStatePacket state)
         {
-            // Every verdict ends the wait, a Closed one too. Otherwise the buttons would stay
+            // Every verdict ends the wait, a Rejected one too. Otherwise the buttons would stay
             // disabled after the server refuses.
             _waiting = false;
-            if (state.Phase == QuizPhase.Rejected) return;   // a closed verdict leaves the parchment as it is
+            if (state.Phase == QuizPhase.Rejected) return;   // a rejected verdict leaves the parchment as it is
             if (state.Phase == QuizPhase.Question)
             {
                 // A question counts as new on first show, after a non-question phase, or when the

@@ -228,8 +228,8 @@ namespace Melbedor.Client.View.Panels
             {
                 bool picked = _draft.Contains((byte)option);
                 bool welcomeClick = GUI.enabled;
-                // Once StatsWorn options are picked, the unpicked toggles are disabled, so the
-                // draft never holds more than StatsWorn. Picked ones stay clickable so they can be
+                // Once PickCount options are picked, the unpicked toggles are disabled, so the
+                // draft never holds more than PickCount. Picked ones stay clickable so they can be
                 // dropped.
                 GUI.enabled = welcomeClick && (picked || _draft.Count < TitleRules.PickCount);
                 bool toggled = GUI.Toggle(new Rect(area.x, y + option * StatRow, area.width - (scrolls ? 14 : 0), StatRow - 2),
