@@ -3,6 +3,7 @@ using Melbedor.Shared.Combat;
 using Melbedor.Shared.Data;
 using Melbedor.Shared.Ids;
 using Melbedor.Shared.Maps;
+using Melbedor.Shared.Npcs;
 using Melbedor.Shared.Skills;
 
 namespace Melbedor.Stubs.GameServer
@@ -17,13 +18,14 @@ namespace Melbedor.Stubs.GameServer
         public WeaponCatalog Weapons { get; private set; }
         public GoodsCatalog Goods { get; private set; }
         public SkillCatalog Skills { get; private set; }
+        public ShopCatalog Shops { get; private set; }
 
         /// <summary>Throws the catalogs' ConfigException when a table is missing or broken.</summary>
         public static GameData Load(string configDirectory)
         {
             string Read(string name) => File.ReadAllText(Path.Combine(configDirectory, name));
             var ids = IdCatalog.Load(Read("roles.json"));
-            return new GameData
+            var data = new GameData
             {
                 Servers = ServerCatalog.LoadFromDirectory(configDirectory),
                 Ids = ids,
@@ -34,6 +36,9 @@ namespace Melbedor.Stubs.GameServer
                 Goods = GoodsCatalog.Load(Read("goods.json")),
                 Skills = SkillCatalog.Parse(Read("skills.json"), ids),
             };
+            var npcs = NpcCatalog.Parse(Read("npcs.json"), data.Maps, "npcs.json");
+            data.Shops = ShopCatalog.Parse(Read("shops.json"), npcs, data.Weapons, data.Items, data.Goods, "shops.json");
+            return data;
         }
     }
 }

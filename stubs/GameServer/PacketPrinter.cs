@@ -1,5 +1,5 @@
 // Stand-in for the game's servers: prints a client packet it does not act on, decoded with its
-// shared packet class, on one line: the opcode name and the fields.
+// shared packet class, on one line: the opcode name and the fields, nested ones in braces.
 using System.Collections;
 using System.Reflection;
 using Melbedor.Shared.Protocol;
@@ -92,6 +92,7 @@ namespace Melbedor.Stubs.GameServer
                 .Select(f => f.Name + "=" + Value(f.GetValue(packet))));
         }
 
+        /// <summary>A value whose type has no ToString of its own (a LootFilter...) prints its fields.</summary>
         private static string Value(object value)
         {
             return value switch
@@ -99,6 +100,8 @@ namespace Melbedor.Stubs.GameServer
                 null => "null",
                 string text => "\"" + text + "\"",
                 IEnumerable list => "[" + string.Join(",", list.Cast<object>().Select(Value)) + "]",
+                _ when value.GetType().GetMethod("ToString", Type.EmptyTypes).DeclaringType is var type &&
+                       (type == typeof(object) || type == typeof(ValueType)) => "{" + Fields(value) + "}",
                 _ => value.ToString(),
             };
         }

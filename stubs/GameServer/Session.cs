@@ -11,6 +11,8 @@ namespace Melbedor.Stubs.GameServer
         public PacketCrypto Crypto;
         public Character Character;
         public int EntityId;
+        /// <summary>The map it entered, its faction's town; the stand-in moves no one elsewhere.</summary>
+        public string MapKey;
         public float X, Y;
         public Direction8 Direction;
     }

@@ -2,6 +2,7 @@
 using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Melbedor.Shared.Protocol;
 
 namespace Melbedor.Stubs.GameServer
 {
@@ -18,22 +19,43 @@ namespace Melbedor.Stubs.GameServer
         public JsonObject Bank { get; set; }
         public JsonObject Vip { get; set; }
         public JsonObject FirstTopUp { get; set; }
+        public NewCharacter NewCharacter { get; set; }
+        /// <summary>The chaos state a character gets at login, as it is.</summary>
+        public ChaosStatePacket Chaos { get; set; }
+        public byte StorageCapacity { get; set; }
 
         /// <summary>
         /// Reads settings.json from the project folder (stamped into the build), so the start
-        /// command works from any working directory; ConfigDirectory becomes a full path.
+        /// command works from any working directory, then the fields of the file
+        /// MELBEDOR_SETTINGS names, if any, over it; ConfigDirectory becomes a full path.
         /// </summary>
         public static Settings Load()
         {
             var folder = typeof(Settings).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
                 .First(a => a.Key == "ProjectDirectory").Value;
-            var settings = JsonSerializer.Deserialize<Settings>(File.ReadAllText(Path.Combine(folder, "settings.json")),
-                new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+            var json = JsonNode.Parse(File.ReadAllText(Path.Combine(folder, "settings.json"))).AsObject();
+            var other = Environment.GetEnvironmentVariable("MELBEDOR_SETTINGS");
+            if (!string.IsNullOrEmpty(other))
+                foreach (var field in JsonNode.Parse(File.ReadAllText(other)).AsObject())
+                    json[field.Key] = field.Value?.DeepClone();
+            var settings = json.Deserialize<Settings>(
+                new JsonSerializerOptions { PropertyNameCaseInsensitive = true, IncludeFields = true });
             settings.ConfigDirectory = Path.GetFullPath(Path.Combine(folder, settings.ConfigDirectory));
             // Test runs put each stand-in on ports of their own.
             if (int.TryParse(Environment.GetEnvironmentVariable("MELBEDOR_HTTP_PORT"), out int http)) settings.HttpPort = http;
             if (int.TryParse(Environment.GetEnvironmentVariable("MELBEDOR_UDP_PORT"), out int udp)) settings.UdpPort = udp;
             return settings;
         }
+    }
+
+    /// <summary>What a character starts with at each entry.</summary>
+    public sealed class NewCharacter
+    {
+        public int Level { get; set; }
+        public long Gold { get; set; }
+        public long Gems { get; set; }
+        public int SkillPoints { get; set; }
+        /// <summary>Whether it has already taken its role, which its body then carries; if not, it can still advance.</summary>
+        public bool Advanced { get; set; }
     }
 }

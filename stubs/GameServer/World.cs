@@ -1,7 +1,8 @@
 // Stand-in for the game's servers: the UDP game server the client connects to (LiteNetLib).
 // It checks the ticket of the plaintext handshake, seals everything after it with the session
-// key, sends what the client needs to show a world, answers Ping, echoes moves, relays chat and
-// drops a player on Leave. Every other packet is printed, not acted on: it is not a game server.
+// key, sends what the client needs to show a world, shows the players of a map to each other,
+// answers Ping, echoes moves, relays chat, opens the storage and shops from config/ and drops a
+// player on Leave. Every other packet is printed, not acted on: it is not a game server.
 using System.Net;
 using LiteNetLib;
 using Melbedor.Shared.Auth;
@@ -105,12 +106,24 @@ namespace Melbedor.Stubs.GameServer
                         EntityId = session.EntityId, Tick = move.Tick, X = move.X, Y = move.Y,
                         Direction = move.Direction, StateId = (byte)(moved ? 1 : 0),
                     }.Write(ref w);
-                    Send(session, w, DeliveryMethod.Unreliable);
+                    // To the mover and to everyone in its map.
+                    foreach (var to in _sessions.Values.Where(x => x.MapKey == session.MapKey))
+                        Send(to, w, DeliveryMethod.Unreliable);
                     break;
                 }
 
                 case ClientOpcode.ChatMessage:
                     Relay(session, ChatMessagePacket.Read(ref r));
+                    break;
+
+                case ClientOpcode.StorageIntent:
+                    Console.WriteLine("UDP " + session.Character.Name + ": " + PacketPrinter.Describe(_opened, length));
+                    OpenStorage(session, StorageIntentPacket.Read(ref r));
+                    break;
+
+                case ClientOpcode.ShopIntent:
+                    Console.WriteLine("UDP " + session.Character.Name + ": " + PacketPrinter.Describe(_opened, length));
+                    OpenShop(session, ShopIntentPacket.Read(ref r));
                     break;
 
                 case ClientOpcode.Leave:
@@ -161,6 +174,7 @@ namespace Melbedor.Stubs.GameServer
                 Crypto = new PacketCrypto(Convert.FromBase64String(ticket.SessionKey), true),
                 Character = character,
                 EntityId = _nextEntityId++,
+                MapKey = home.Key,
                 X = x,
                 Y = y,
             };
@@ -177,43 +191,40 @@ namespace Melbedor.Stubs.GameServer
                 ServerDisplayName = server?.DisplayName ?? character.ServerId,
                 MapKey = home.Key,
                 MapDisplayName = home.DisplayName,
-                ZoneIndex = 0,
+                // Zones count from 1; the stand-in has one.
+                ZoneIndex = 1,
                 ReconnectGraceSeconds = _settings.ReconnectGraceSeconds,
             }.Write(ref hello);
             Send(session, hello, DeliveryMethod.ReliableOrdered);
             SendWorld(session);
+
+            // Each player sees the others in its map: the newcomer them, and they the newcomer.
+            foreach (var other in _sessions.Values)
+            {
+                if (other == session || other.MapKey != session.MapKey)
+                    continue;
+                SendSpawn(session, other);
+                SendSpawn(other, session);
+            }
         }
 
         /// <summary>
         /// What the client needs to show its world: its own body, sheet, a starting bag without a
-        /// PIN, full HP and MP, one skill, VIP 0, an empty mailbox and a few monsters of
-        /// monsters.json near the entry point.
-        /// The numbers are fixed stand-in values.
+        /// PIN, full HP and MP, one skill, VIP 0, an empty mailbox, the login state of its daily
+        /// gifts, chaos and scripture, a pile of loot and a few monsters of monsters.json near the
+        /// entry point. Level, gold, gems, skill points and chaos turns come from the settings; the
+        /// other numbers are fixed stand-in values.
         /// </summary>
         private void SendWorld(Session session)
         {
             var character = session.Character;
-            var w = new PacketWriter(_written);
-            new EntitySpawnPacket
-            {
-                EntityId = session.EntityId,
-                Kind = EntityKind.Player,
-                Name = character.Name,
-                Level = 1,
-                X = session.X,
-                Y = session.Y,
-                Hp = 100,
-                MaxHp = 100,
-                Faction = _data.Ids.Factions.ByKey(character.FactionKey),
-                BaseClass = _data.Ids.BaseClasses.ByKey(character.BaseClassKey),
-                Sex = SexNames.Parse(character.SexKey),
-            }.Write(ref w);
-            Send(session, w, DeliveryMethod.ReliableOrdered);
+            var start = _settings.NewCharacter;
+            SendSpawn(session, session);
 
-            w = new PacketWriter(_written);
+            var w = new PacketWriter(_written);
             new CharacterStatsPacket
             {
-                EntityId = session.EntityId, Level = 1,
+                EntityId = session.EntityId, Level = start.Level,
                 MinPhysicalAttack = 5, MaxPhysicalAttack = 8, MagicAttack = 5, Defense = 5,
                 HitLevel = 5, CriticalLevel = 1, DuckLevel = 1, MagicCriticalLevel = 1,
                 Strength = 5, Agility = 5, Stamina = 5, Intellect = 5, Spirit = 5, Lucky = 5,
@@ -232,13 +243,13 @@ namespace Melbedor.Stubs.GameServer
 
             // Full HP and MP, so a skill's mana cost is met.
             w = new PacketWriter(_written);
-            new StatChangedPacket { EntityId = session.EntityId, Level = 1, Hp = 100, MaxHp = 100, Mp = 50, MaxMp = 50 }.Write(ref w);
+            new StatChangedPacket { EntityId = session.EntityId, Level = start.Level, Hp = 100, MaxHp = 100, Mp = 50, MaxMp = 50 }.Write(ref w);
             Send(session, w, DeliveryMethod.ReliableOrdered);
 
-            // One skill learned at level 1 and on bar slot 0, no points left.
+            // One skill learned at level 1 and on bar slot 0, the points of the settings left.
             var skill = StartingSkill(character);
             w = new PacketWriter(_written);
-            new SkillListPacket { SkillPoints = 0 }.WriteHeader(ref w, 1);
+            new SkillListPacket { SkillPoints = start.SkillPoints }.WriteHeader(ref w, 1);
             SkillListPacket.WriteSkill(ref w, skill.Id, 1);
             Send(session, w, DeliveryMethod.ReliableOrdered);
 
@@ -252,6 +263,28 @@ namespace Melbedor.Stubs.GameServer
 
             w = new PacketWriter(_written);
             new MailBadgePacket().Write(ref w);
+            Send(session, w, DeliveryMethod.ReliableOrdered);
+
+            // A new character's first day: both gifts ready.
+            w = new PacketWriter(_written);
+            new DailyGiftStatePacket { AttendanceReady = true, AttendanceDay = 1, OnlineReady = true }.Write(ref w);
+            Send(session, w, DeliveryMethod.ReliableOrdered);
+
+            w = new PacketWriter(_written);
+            _settings.Chaos.Write(ref w);
+            Send(session, w, DeliveryMethod.ReliableOrdered);
+
+            // No meridian opened, in the role the body carries.
+            var role = Role(character);
+            w = new PacketWriter(_written);
+            new ScriptureStatePacket { Result = ScriptureResult.State, ActiveRole = role, HomeRole = role }.Write(ref w);
+            Send(session, w, DeliveryMethod.ReliableOrdered);
+
+            // A pile of five HP potions a step east of the entry point.
+            _data.Goods.TryGet("BinhHPBe", out var potion);
+            w = new PacketWriter(_written);
+            new LootPilePacket { PileId = 1, X = session.X + 1f, Y = session.Y, Count = 1 }.WriteHeader(ref w);
+            LootPilePacket.WriteEntry(ref w, ItemKind.Goods, potion.Id, 5);
             Send(session, w, DeliveryMethod.ReliableOrdered);
 
             // Two of each kind, a few steps around the entry point.
@@ -279,6 +312,61 @@ namespace Melbedor.Stubs.GameServer
             }
         }
 
+        /// <summary>The body of player <paramref name="of"/>, sent to <paramref name="to"/>.</summary>
+        private void SendSpawn(Session to, Session of)
+        {
+            var character = of.Character;
+            var w = new PacketWriter(_written);
+            new EntitySpawnPacket
+            {
+                EntityId = of.EntityId,
+                Kind = EntityKind.Player,
+                ArchetypeId = Role(character).Value,
+                Name = character.Name,
+                Level = _settings.NewCharacter.Level,
+                X = of.X,
+                Y = of.Y,
+                Direction = of.Direction,
+                Hp = 100,
+                MaxHp = 100,
+                Faction = _data.Ids.Factions.ByKey(character.FactionKey),
+                BaseClass = _data.Ids.BaseClasses.ByKey(character.BaseClassKey),
+                Sex = SexNames.Parse(character.SexKey),
+            }.Write(ref w);
+            Send(to, w, DeliveryMethod.ReliableOrdered);
+        }
+
+        /// <summary>The character's role once it has taken it (settings' newCharacter.advanced), else none.</summary>
+        private RoleId Role(Character character)
+        {
+            return _settings.NewCharacter.Advanced ? _data.Ids.Roles.ByKey(character.RoleKey) : RoleId.None;
+        }
+
+        /// <summary>Opening the storage opens it empty, with the settings' capacity; nothing else is answered.</summary>
+        private void OpenStorage(Session session, StorageIntentPacket intent)
+        {
+            if (intent.Action != StorageAction.Open)
+                return;
+            var w = new PacketWriter(_written);
+            StorageSnapshotPacket.WriteHeader(ref w, StorageRejection.None, _settings.StorageCapacity, 0);
+            Send(session, w, DeliveryMethod.ReliableOrdered);
+        }
+
+        /// <summary>Opening a shop or its exchange sends that NPC's list of shops.json; nothing else is answered.</summary>
+        private void OpenShop(Session session, ShopIntentPacket intent)
+        {
+            if ((intent.Action != ShopAction.Open && intent.Action != ShopAction.OpenExchange) ||
+                !_data.Shops.TryGet(intent.NpcKey, out var shop))
+                return;
+            var entries = intent.Action == ShopAction.Open ? shop.Entries() : shop.Exchange();
+            foreach (var page in ShopContentsPacket.Pages(shop.NpcKey, entries))
+            {
+                var w = new PacketWriter(_written);
+                page.Write(ref w);
+                Send(session, w, DeliveryMethod.ReliableOrdered);
+            }
+        }
+
         /// <summary>
         /// The role's last active skill of skills.json that strikes an enemy and needs no other
         /// skill, so its first skill is still there to learn.
@@ -295,7 +383,7 @@ namespace Melbedor.Stubs.GameServer
         /// of the class's starter type worn; in the bag the first armour the class may wear, HP and
         /// MP potions, newbie chests and the legendary weapon of the starter type (one to dismantle),
         /// then, past the empty slot 5, loudspeakers, a rename card, a heavenly book and a teleport
-        /// stone; no gold or gems. Nothing the client asks changes it.
+        /// stone; the settings' gold and gems. Nothing the client asks changes it.
         /// </summary>
         private void WriteStartingInventory(ref PacketWriter w, Character character)
         {
@@ -313,7 +401,7 @@ namespace Melbedor.Stubs.GameServer
             _data.Goods.TryGet("DaDichChuyen", out var stone);
             _data.Items.TryGetSlot("VuKhi", out var weaponSlot);
 
-            InventorySnapshotPacket.WriteHeader(ref w, 30, 9, 0, 0);
+            InventorySnapshotPacket.WriteHeader(ref w, 30, 9, _settings.NewCharacter.Gold, _settings.NewCharacter.Gems);
             InventorySnapshotPacket.WriteSlot(ref w, 0, ItemKind.Armor, armour.Id, 1, (ushort)armour.Durability);
             InventorySnapshotPacket.WriteSlot(ref w, 1, ItemKind.Goods, hp.Id, 20, 0);
             InventorySnapshotPacket.WriteSlot(ref w, 2, ItemKind.Goods, mp.Id, 20, 0);
@@ -365,6 +453,11 @@ namespace Melbedor.Stubs.GameServer
                 return;
             session.Crypto.Dispose();
             Console.WriteLine("UDP " + session.Character.Name + ": dropped (" + reason + ")");
+
+            var w = new PacketWriter(_written);
+            new EntityDespawnPacket { EntityId = session.EntityId, Reason = DespawnReason.OutOfRange }.Write(ref w);
+            foreach (var to in _sessions.Values.Where(x => x.MapKey == session.MapKey))
+                Send(to, w, DeliveryMethod.ReliableOrdered);
         }
     }
 }

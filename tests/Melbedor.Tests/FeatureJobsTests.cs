@@ -3,7 +3,8 @@ namespace Melbedor.Tests;
 /// <summary>
 /// The feature windows of the world (news, ranking, titles, pets, mounts, books, skills, chaos,
 /// exchange), played through the real client against the stand-in, whose new character is
-/// level 1 with one skill on the bar and no gold or gems, and gets no server state for these windows.
+/// level 1 with one skill on the bar and no gold or gems, and gets no server state for these windows
+/// but its chaos turns.
 /// </summary>
 public class FeatureJobsTests
 {
@@ -127,7 +128,7 @@ public class FeatureJobsTests
         player.Send("key N");
         player.WaitFor("Hỗn Độn Hư Không");
         Assert.True(GameServerProcess.Printed("UDP " + name + ": FriendIntent FriendIntentPacket Action=RequestList"));
-        player.WaitFor("Đang hỏi máy chủ...");
+        player.WaitFor("Lượt tìm hôm nay: 3 / 3");          // the stand-in's chaos state, from its settings
     }
 
     [Fact]

@@ -7,7 +7,8 @@ namespace Melbedor.Tests;
 
 /// <summary>
 /// The NPCs of the town a new character enters (its faction's): their dialog rows and what picking
-/// one sends. The stand-in answers none of it, so each job ends at the request it printed.
+/// one sends. The stand-in answers only the opening of a shop or the storage, so each job ends at the
+/// request it printed.
 /// </summary>
 public class NpcJobsTests
 {
@@ -18,10 +19,14 @@ public class NpcJobsTests
         return (npcs, QuestCatalog.Parse(Text("quests.json"), npcs, null, "quests.json"));
     });
 
-    /// <summary>The NPC offering <paramref name="function"/> in the town the stand-in put the character in.</summary>
-    static NpcDefinition TownNpc(string name, NpcFunction function, Func<NpcDefinition, bool> also = null) =>
+    /// <summary>
+    /// The NPC offering <paramref name="function"/> in the town the stand-in (or the one whose lines
+    /// <paramref name="printed"/> reads) put the character in.
+    /// </summary>
+    internal static NpcDefinition TownNpc(string name, NpcFunction function, Func<NpcDefinition, bool> also = null,
+        Func<string, double, bool> printed = null) =>
         Config.Value.Npcs.All().Where(n => n.Offers(function) && (also == null || also(n)))
-            .First(n => GameServerProcess.Printed(name + ": entered " + n.MapKey + " ", 0));
+            .First(n => (printed ?? GameServerProcess.Printed)(name + ": entered " + n.MapKey + " ", 0));
 
     /// <summary>
     /// Clicks the ground toward a spot eight steps short of the NPC (from the position shown under the
@@ -29,7 +34,7 @@ public class NpcJobsTests
     /// clicks the label, which walks the rest of the way and opens the dialog on arrival. (Clicked from
     /// nearer, the dialog opens at once under the pointer, and the release lands on its buttons.)
     /// </summary>
-    static void TalkTo(PlayerSession player, NpcDefinition npc)
+    internal static void TalkTo(PlayerSession player, NpcDefinition npc)
     {
         (string text, float x, float y, string kind) last = default;
         for (int step = 0; step < 60; step++)
@@ -94,6 +99,8 @@ public class NpcJobsTests
         TalkTo(player, npc);
         player.Click("Mua bán");
         Assert.True(GameServerProcess.Printed(name + ": ShopIntent ShopIntentPacket Action=Open Kind=Goods ItemId=0 BagSlot=0 Quantity=1 PayWith=Gold NpcKey=\"" + npc.Key + "\""));
+        player.WaitFor(npc.DisplayName + " — Mua bán");     // the stand-in sends his shelves
+        player.Send("key Escape");
 
         TalkTo(player, npc);
         player.Click("Đổi đồ");

@@ -51,8 +51,7 @@ public class ServiceJobsTests
     {
         using var player = new PlayerSession();
         Enter(player);
-        player.WaitFor("Quà");
-        player.Click(player.Screen().First(t => t.text == "Quà"));
+        player.Click(Shown(player, t => t.text == "Quà")[0]);   // not the online gift's "Quà 0ph"
         player.WaitFor("Nạp từ 20,000 đ — nhận một lần cho nhân vật này");
         player.WaitFor("Vàng ×20,000");
         player.WaitFor("Ngọc ×100");
@@ -145,7 +144,7 @@ public class ServiceJobsTests
         player.Click("Bán đồ Phổ Thông");
         player.WaitFor("Trong túi ");                        // what the bag holds that it would sell
         player.Click(player.Screen().First(t => t.text == "Lưu"));
-        Assert.True(GameServerProcess.Printed($"UDP {name}: ApplyPickupFilter LootFilterIntentPacket"));
+        Assert.True(GameServerProcess.Printed($"UDP {name}: ApplyPickupFilter LootFilterIntentPacket Filter={{SellEquipment=1 "));
     }
 
     /// <summary>Opens the settings from the self menu; returns the character's name.</summary>

@@ -101,7 +101,8 @@ public class WorldJobsTests
         Assert.DoesNotContain(player.Screen(), t => t.text.StartsWith("entity: "));
         player.Send("key F1");
         Assert.Matches(@"^\d+ ms  ·  \d+\.\d KB/s$", player.WaitFor(" ms  ·  ").text);
-        Assert.Matches(@"^entity: 7 · của tôi: \d+ · mục tiêu: \d+ · nối: True · rtt: \d+ms", player.WaitFor("entity: ").text);
+        // Itself, six monsters and the other players in its town.
+        Assert.Matches(@"^entity: ([7-9]|\d\d) · của tôi: \d+ · mục tiêu: \d+ · nối: True · rtt: \d+ms", player.WaitFor("entity: ").text);
     }
 
     /// <summary>The nameplate of entity 100000, the rightmost "Sói Hoang" once all six monsters show.</summary>
