@@ -10,7 +10,7 @@ namespace Melbedor.Tests;
 /// </summary>
 static class GameServerProcess
 {
-    static readonly Lazy<Process> Server = new(Start);
+    static readonly Lazy<Process> Server = new(() => Start(Lines, _httpPort = FreePort(), null));
     static readonly List<string> Lines = new();
     static int _httpPort;
 
@@ -50,37 +50,57 @@ static class GameServerProcess
     }
 
     /// <summary>Waits for a line the stand-in prints (it prints every packet it gets, decoded).</summary>
-    public static bool Printed(string text, double seconds = 10)
+    public static bool Printed(string text, double seconds = 10) => Printed(Lines, text, seconds);
+
+    static bool Printed(List<string> lines, string text, double seconds)
     {
         var until = DateTime.UtcNow.AddSeconds(seconds);
         do
         {
-            lock (Lines) if (Lines.Any(l => l.Contains(text))) return true;
+            lock (lines) if (lines.Any(l => l.Contains(text))) return true;
             Thread.Sleep(100);
         } while (DateTime.UtcNow < until);
         return false;
     }
 
-    static Process Start()
+    static readonly List<string> LevelledLines = new();
+
+    /// <summary>
+    /// Starts, if need be, a second stand-in with Data/standin-level20.json read over its settings (a new
+    /// character of level 20 with gold, gems and skill points); returns the client that plays against it.
+    /// </summary>
+    public static string LevelledClient() => Levelled.Value;
+
+    static readonly Lazy<string> Levelled = new(() =>
+    {
+        int port = FreePort();
+        Start(LevelledLines, port, Path.Combine(AppContext.BaseDirectory, "Data", "standin-level20.json"));
+        return CopyClient("http://127.0.0.1:" + port);
+    });
+
+    /// <summary>Waits for a line the levelled stand-in prints.</summary>
+    public static bool PrintedByLevelled(string text, double seconds = 10) => Printed(LevelledLines, text, seconds);
+
+    static Process Start(List<string> lines, int httpPort, string settings)
     {
         var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet",
             new[] { PlayerSession.Built("stubs/GameServer", "GameServer.dll") })
         {
             RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true,
         };
-        _httpPort = FreePort();
+        if (settings != null) start.Environment["MELBEDOR_SETTINGS"] = settings;
         using (var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
             start.Environment["MELBEDOR_UDP_PORT"] = ((IPEndPoint)udp.Client.LocalEndPoint).Port.ToString();
-        start.Environment["MELBEDOR_HTTP_PORT"] = _httpPort.ToString();
+        start.Environment["MELBEDOR_HTTP_PORT"] = httpPort.ToString();
         var process = Process.Start(start);
         var ready = new TaskCompletionSource();
         process.OutputDataReceived += (_, e) =>
         {
             if (e.Data == null) return;
-            lock (Lines) Lines.Add(e.Data);
+            lock (lines) lines.Add(e.Data);
             if (e.Data.Contains("HTTP http://")) ready.TrySetResult();
         };
-        process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (Lines) Lines.Add(e.Data); };
+        process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
         process.Exited += (_, _) => ready.TrySetResult();

@@ -1,0 +1,154 @@
+using Melbedor.Shared.Ids;
+using Melbedor.Shared.Npcs;
+using static Melbedor.Tests.GameServerProcess;
+
+namespace Melbedor.Tests;
+
+/// <summary>
+/// The jobs that need what the stand-in sends any new character (the other players of its town, its
+/// daily gifts, a pile of loot by the entry point) or the panels it opens on request (storage, shop),
+/// played through the client; then, on a second stand-in whose new character is level 20 with 1,000
+/// gold (Data/standin-level20.json), the jobs behind the level gates. Each ends at what the stand-in printed.
+/// </summary>
+public class StandInJobsTests
+{
+    [Fact]
+    public void TradeAndDuelAreAskedOfASecondPlayerInView()
+    {
+        using var first = new PlayerSession();
+        string firstName = first.EnterNewCharacter();
+        var other = EnterTownOf(firstName);
+        using var second = other.player;
+        first.Send("click 400 339");                        // the ground west, away from the entry point
+        second.Click(Plate(second, firstName));
+        second.Click("Giao dịch");
+        Assert.True(Printed(other.name + ": TradeIntent TradeIntentPacket Action=Invite TargetName=\"" + firstName + "\""));
+
+        first.Click(Plate(first, other.name));              // the newcomer, still at the entry point
+        first.Click("Khiêu chiến");
+        Assert.True(Printed(firstName + ": DuelIntent DuelIntentPacket Action=Invite TargetName=\"" + other.name + "\""));
+    }
+
+    [Fact]
+    public void TheAttendanceGiftIsClaimed()
+    {
+        using var player = new PlayerSession();
+        string name = player.EnterNewCharacter();
+        Still(player, t => t.text == "Quà");                // the first top-up's button, left of which the gifts sit
+        player.Click(Still(player, t => t.text == "Điểm danh"));
+        Assert.True(Printed(name + ": DailyGiftIntent DailyGiftIntentPacket Kind=Attendance"));
+    }
+
+    [Fact]
+    public void APotionIsDepositedAtTheStorage()
+    {
+        using var player = new PlayerSession();
+        string name = player.EnterNewCharacter();
+        NpcJobsTests.TalkTo(player, NpcJobsTests.TownNpc(name, NpcFunction.Shop, n => n.Storage));
+        player.Click("Kho đồ");
+        player.WaitFor("Kho 0 / 50 ô");
+        player.Click("Bình HP bé ×20");                     // bag slot 1, on the storage's bag side
+        Assert.True(Printed(name + ": StorageIntent StorageIntentPacket Action=Deposit Slot=1 "));
+    }
+
+    [Fact]
+    public void ThePileBesideTheEntryPointIsPickedUp()
+    {
+        using var player = new PlayerSession();
+        string name = player.EnterNewCharacter();
+        player.Click("Nhặt");
+        Assert.True(Printed(name + ": Pickup PickupIntentPacket PileId=1"));
+    }
+
+    [Fact]
+    public void ABuyIsRefusedForGoldThenSent()
+    {
+        using var player = new PlayerSession(LevelledClient());
+        string name = player.EnterNewCharacter();
+        NpcJobsTests.TalkTo(player, NpcJobsTests.TownNpc(name, NpcFunction.Shop, n => n.Storage, PrintedByLevelled));
+        player.Click("Mua bán");
+        player.Click(player.WaitFor("Vật phẩm"));           // the goods, where the shelf has other groups too
+        player.Click(Still(player, t => t.text == "Bình HP bé"));
+        player.TypeInto(0, "");                             // the quantity, 1
+        player.Send("key Backspace");
+        player.Send("type 999");
+        player.WaitFor("Giá: 9,990 vàng  — không đủ");
+        Assert.Contains(player.Screen(), t => t.text == "Mua" && t.kind.EndsWith("+off"));
+        player.Send("key Backspace");
+        player.Send("key Backspace");
+        player.WaitFor("Giá: 90 vàng");
+        player.Click(Still(player, t => t.text == "Mua"));
+        Assert.True(PrintedByLevelled(name + ": ShopIntent ShopIntentPacket Action=Buy Kind=Goods ItemId=1 BagSlot=0 Quantity=9 PayWith=Gold NpcKey="));
+    }
+
+    [Fact]
+    public void TheLeaderboardIsAskedFor()
+    {
+        using var player = new PlayerSession(LevelledClient());
+        string name = player.EnterNewCharacter();
+        player.Click("BXH");
+        Assert.True(PrintedByLevelled(name + ": Leaderboard LeaderboardIntentPacket Board=Level Page=0"));
+    }
+
+    [Fact]
+    public void TheDungeonEnvoySendsIntoHisDungeon()
+    {
+        using var player = new PlayerSession(LevelledClient());
+        string name = player.EnterNewCharacter();
+        NpcJobsTests.TalkTo(player, NpcJobsTests.TownNpc(name, NpcFunction.Dungeon, null, PrintedByLevelled));
+        player.Click("Vào Hang Sói Vương (Dễ)");
+        Assert.True(PrintedByLevelled(name + ": DungeonIntent DungeonIntentPacket DungeonId=1 Hard=False"));
+    }
+
+    [Fact]
+    public void TheClassMasterAdvancesToAPickedRole()
+    {
+        using var player = new PlayerSession(LevelledClient());
+        string name = player.EnterNewCharacter();
+        NpcJobsTests.TalkTo(player, NpcJobsTests.TownNpc(name, NpcFunction.ClassAdvance, null, PrintedByLevelled));
+        player.Click("Chuyển phái");
+        player.WaitFor(" · cấp 20");
+        var screen = player.Screen();
+        var branch = screen[screen.FindIndex(t => t.text.EndsWith(" · cấp 20")) + 1];   // the first role offered
+        player.Click(branch);
+        var roles = IdCatalog.Build(File.ReadAllText(Path.Combine(PlayerSession.Root(), "config", "roles.json")));
+        string key = roles.AllRoles().First(r => r.DisplayName == branch.text).Key;
+        Assert.True(PrintedByLevelled(name + ": ClassAdvanceIntent ClassAdvanceIntentPacket Role=" + key));
+    }
+
+    /// <summary>
+    /// Another player with a new character in the town of <paramref name="name"/>, the only players it
+    /// sees; a new character's faction, and so its town, is drawn at random.
+    /// </summary>
+    static (PlayerSession player, string name) EnterTownOf(string name)
+    {
+        for (int tries = 0; tries < 10; tries++)
+        {
+            var player = new PlayerSession();
+            string own = player.EnterNewCharacter();
+            if (Town(own) == Town(name)) return (player, own);
+            player.Dispose();
+        }
+        throw new InvalidOperationException("ten new characters in the other town");
+    }
+
+    static string Town(string name) => new[] { "LongThanh", "MaThanh" }.First(k => Printed(name + ": entered " + k + " ", 5));
+
+    /// <summary>The nameplate of player <paramref name="name"/> once it stands still away from the own body, mid-screen.</summary>
+    static (string text, float x, float y, string kind) Plate(PlayerSession player, string name) =>
+        Still(player, t => t.text == name && Math.Abs(t.x - 640) > 80);
+
+    /// <summary>A text that <paramref name="match"/> accepts, once it stands still on the screen.</summary>
+    static (string text, float x, float y, string kind) Still(PlayerSession player, Func<(string text, float x, float y, string kind), bool> match)
+    {
+        (string text, float x, float y, string kind) last = default;
+        for (int i = 0; i < 150; i++)
+        {
+            var now = player.Screen().FirstOrDefault(match);
+            if (now.text != null && now == last) return now;
+            last = now;
+            player.Send("wait 0.2");
+        }
+        throw new TimeoutException("no such text stood still on the screen");
+    }
+}
