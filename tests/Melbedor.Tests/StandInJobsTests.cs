@@ -19,12 +19,14 @@ public class StandInJobsTests
         string firstName = first.EnterNewCharacter();
         var other = EnterTownOf(firstName);
         using var second = other.player;
-        first.Send("click 400 339");                        // the ground west, away from the entry point
-        second.Click(Plate(second, firstName));
+        // Both step off the entry point, where the players of other tests stand.
+        first.Send("click 400 339");                        // the ground west
+        second.Send("click 880 180");                       // the ground north-east
+        OpenMenuOn(second, firstName);
         second.Click("Giao dịch");
         Assert.True(Printed(other.name + ": TradeIntent TradeIntentPacket Action=Invite TargetName=\"" + firstName + "\""));
 
-        first.Click(Plate(first, other.name));              // the newcomer, still at the entry point
+        OpenMenuOn(first, other.name);
         first.Click("Khiêu chiến");
         Assert.True(Printed(firstName + ": DuelIntent DuelIntentPacket Action=Invite TargetName=\"" + other.name + "\""));
     }
@@ -134,9 +136,21 @@ public class StandInJobsTests
 
     static string Town(string name) => new[] { "LongThanh", "MaThanh" }.First(k => Printed(name + ": entered " + k + " ", 5));
 
-    /// <summary>The nameplate of player <paramref name="name"/> once it stands still away from the own body, mid-screen.</summary>
-    static (string text, float x, float y, string kind) Plate(PlayerSession player, string name) =>
-        Still(player, t => t.text == name && Math.Abs(t.x - 640) > 80);
+    /// <summary>
+    /// Clicks the nameplate of player <paramref name="name"/> once it stands still away from the own body,
+    /// mid-screen, until the player menu opens on that name (another test's player may pass in front).
+    /// </summary>
+    static void OpenMenuOn(PlayerSession player, string name)
+    {
+        for (int tries = 0; tries < 5; tries++)
+        {
+            player.Click(Still(player, t => t.text == name && t.kind == "ugui" && Math.Abs(t.x - 640) > 80));
+            player.Send("wait 0.5");
+            if (player.Screen().Any(t => t.text == name && t.kind == "label")) return;
+            player.Send("key Escape");
+        }
+        throw new TimeoutException("the player menu never opened on " + name);
+    }
 
     /// <summary>A text that <paramref name="match"/> accepts, once it stands still on the screen.</summary>
     static (string text, float x, float y, string kind) Still(PlayerSession player, Func<(string text, float x, float y, string kind), bool> match)
