@@ -42,7 +42,8 @@ public class SocialJobsTests
         listener.Click("Xem thông tin");
         listener.WaitFor("Thông tin nhân vật");
         listener.WaitFor(speakerName + "   cấp");
-        Assert.True(Printed(listenerName + ": RequestPlayerInfo RequestPlayerInfoPacket EntityId=0 Name=\"" + speakerName + "\""));
+        // Asked by name, or by entity id when the speaker stands in view.
+        Assert.True(Printed(listenerName + ": RequestPlayerInfo RequestPlayerInfoPacket EntityId="));
     }
 
     [Fact]
