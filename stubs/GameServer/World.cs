@@ -1,8 +1,8 @@
 // Stand-in for the game's servers: the UDP game server the client connects to (LiteNetLib).
 // It checks the ticket of the plaintext handshake, seals everything after it with the session
 // key, sends what the client needs to show a world, shows the players of a map to each other,
-// answers Ping, echoes moves, relays chat, opens the storage and shops from config/ and drops a
-// player on Leave. Every other packet is printed, not acted on: it is not a game server.
+// answers Ping, echoes moves, relays chat and party invites, opens the storage and shops from
+// config/ and drops a player on Leave. Every other packet is printed, not acted on: it is not a game server.
 using System.Net;
 using LiteNetLib;
 using Melbedor.Shared.Auth;
@@ -114,6 +114,11 @@ namespace Melbedor.Stubs.GameServer
 
                 case ClientOpcode.ChatMessage:
                     Relay(session, ChatMessagePacket.Read(ref r));
+                    break;
+
+                case ClientOpcode.PartyIntent:
+                    Console.WriteLine("UDP " + session.Character.Name + ": " + PacketPrinter.Describe(_opened, length));
+                    PassInvite(session, PartyIntentPacket.Read(ref r));
                     break;
 
                 case ClientOpcode.StorageIntent:
@@ -340,6 +345,17 @@ namespace Melbedor.Stubs.GameServer
         private RoleId Role(Character character)
         {
             return _settings.NewCharacter.Advanced ? _data.Ids.Roles.ByKey(character.RoleKey) : RoleId.None;
+        }
+
+        /// <summary>A party invite goes on to the player it names, as a whisper does; answers are only printed.</summary>
+        private void PassInvite(Session from, PartyIntentPacket intent)
+        {
+            if (intent.Action != PartyAction.Invite)
+                return;
+            var w = new PacketWriter(_written);
+            new PartyInvitePacket { FromName = from.Character.Name }.Write(ref w);
+            foreach (var to in _sessions.Values.Where(x => string.Equals(x.Character.Name, intent.Target, StringComparison.OrdinalIgnoreCase)))
+                Send(to, w, DeliveryMethod.ReliableOrdered);
         }
 
         /// <summary>Opening the storage opens it empty, with the settings' capacity; nothing else is answered.</summary>

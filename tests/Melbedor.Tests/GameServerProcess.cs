@@ -81,6 +81,13 @@ static class GameServerProcess
     /// <summary>Waits for a line the levelled stand-in prints.</summary>
     public static bool PrintedByLevelled(string text, double seconds = 10) => Printed(LevelledLines, text, seconds);
 
+    /// <summary>A stand-in of the caller's own, which it may pause and must end; and the client that plays against it.</summary>
+    public static (Process server, string client) OwnServer()
+    {
+        int port = FreePort();
+        return (Start(new List<string>(), port, null), CopyClient("http://127.0.0.1:" + port));
+    }
+
     static Process Start(List<string> lines, int httpPort, string settings)
     {
         var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet",

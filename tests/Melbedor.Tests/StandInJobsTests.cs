@@ -32,6 +32,23 @@ public class StandInJobsTests
     }
 
     [Fact]
+    public void APartyInviteOpensTheInviteBoxWhoseAnswerIsSent()
+    {
+        using var first = new PlayerSession();
+        string firstName = first.EnterNewCharacter();
+        var other = EnterTownOf(firstName);
+        using var second = other.player;
+        first.Send("click 400 339");
+        second.Send("click 880 180");
+        OpenMenuOn(second, firstName);
+        second.Click("Rủ / xin vào đội");
+        Assert.True(Printed(other.name + ": PartyIntent PartyIntentPacket Action=Invite Target=\"" + firstName + "\""));
+        first.WaitFor(other.name + " rủ bạn lập tổ đội");
+        first.Click("Đồng ý");
+        Assert.True(Printed(firstName + ": PartyIntent PartyIntentPacket Action=Accept"));
+    }
+
+    [Fact]
     public void TheAttendanceGiftIsClaimed()
     {
         using var player = new PlayerSession();

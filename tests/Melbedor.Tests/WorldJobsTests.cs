@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Text.RegularExpressions;
 using Melbedor.Client.View.Framework;
 
@@ -37,6 +38,25 @@ public class WorldJobsTests
         player.Send(FormattableString.Invariant($"move {ring.x} {ring.y - 40}"));
         WaitForPlace(player, p => p.y >= start.y + 1);
         player.Send(FormattableString.Invariant($"up {ring.x} {ring.y - 40}"));
+    }
+
+    [Fact]
+    public void AfterTheLinkIsLostAndBackTheWorldShowsAgain()
+    {
+        var (server, client) = GameServerProcess.OwnServer();
+        try
+        {
+            using var player = new PlayerSession(client);
+            string name = player.EnterNewCharacter();
+            Process.Start("kill", "-STOP " + server.Id).WaitForExit();   // the link goes silent
+            player.WaitFor("Mất kết nối");
+            Process.Start("kill", "-CONT " + server.Id).WaitForExit();
+            player.WaitFor("Đã nối lại — ");
+            player.Send("key F1");
+            player.WaitFor("entity: 7 · ");                 // itself and the six monsters, sent again
+            Assert.Contains(player.Screen(), t => t.text == name && t.kind == "ugui");
+        }
+        finally { server.Kill(true); }
     }
 
     [Fact]
