@@ -165,6 +165,7 @@ public class ScreenJobsTests
         player.TypeInto(0, name);
         player.Click(player.Screen().Last(t => t.text == "创建角色"));
         player.WaitFor("经验——等待服务器");
+        player.WaitFor("拾取");                              // the pickup button, built before the language was chosen
         player.Click(player.Screen().Where(t => t.text == name).MinBy(t => t.y));
         player.WaitFor("退出登录");
     }
@@ -178,6 +179,7 @@ public class ScreenJobsTests
         player.Click(player.Screen().Where(t => t.text == name).MinBy(t => t.y));
         player.Click("Đăng xuất");
         player.WaitFor("Nhớ đăng nhập");
+        Assert.True(GameServerProcess.Printed(name + ": Leave"));
         Assert.Contains(player.Screen(), t => t.kind.StartsWith("field") && t.text == AccountOf(name));
         player.TypeInto(1, Password);
         player.Click(player.Screen().Last(t => t.text == "Đăng nhập"));

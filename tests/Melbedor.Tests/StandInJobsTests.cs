@@ -44,8 +44,13 @@ public class StandInJobsTests
         second.Click("Rủ / xin vào đội");
         Assert.True(Printed(other.name + ": PartyIntent PartyIntentPacket Action=Invite Target=\"" + firstName + "\""));
         first.WaitFor(other.name + " rủ bạn lập tổ đội");
+        first.Send("move 640 540");                         // over the notice button above the chat
+        first.WaitFor("Lời mời vào tổ đội");                // its tip: the invite is offered there too
         first.Click("Đồng ý");
         Assert.True(Printed(firstName + ": PartyIntent PartyIntentPacket Action=Accept"));
+        first.Send("move 640 540");
+        first.Send("wait 0.3");
+        Assert.DoesNotContain(first.Screen(), t => t.text == "Lời mời vào tổ đội");
     }
 
     [Fact]

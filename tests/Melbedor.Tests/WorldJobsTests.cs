@@ -50,6 +50,7 @@ public class WorldJobsTests
             string name = player.EnterNewCharacter();
             Process.Start("kill", "-STOP " + server.Id).WaitForExit();   // the link goes silent
             player.WaitFor("Mất kết nối");
+            player.WaitFor(" (lần 1/");                     // the retry line, with its attempt count
             Process.Start("kill", "-CONT " + server.Id).WaitForExit();
             player.WaitFor("Đã nối lại — ");
             player.Send("key F1");

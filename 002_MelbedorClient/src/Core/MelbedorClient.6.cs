@@ -113,7 +113,13 @@ namespace Melbedor.Client.Core
             // Each queue is drained fully every tick, so several commands queued in one frame all
             // go out.
             SocialCommand command;
-            while (_socialPanel.TakeCommand(out command)) Send(command);
+            while (_socialPanel.TakeCommand(out command))
+            {
+                // An invite answered in the box is taken off the notice button too.
+                if (command.HasParty && (command.PartyAction == PartyAction.Accept || command.PartyAction == PartyAction.Decline)) _notices.DropInvites(NoticeBoard.Action.PartyInvite);
+                if (command.HasGuild && (command.GuildAction == GuildAction.Accept || command.GuildAction == GuildAction.Decline)) _notices.DropInvites(NoticeBoard.Action.GuildInvite);
+                Send(command);
+            }
             while (_guildPanel.TakeCommand(out command)) Send(command);
             while (_friendPanel.TakeCommand(out command)) Send(command);
         }

@@ -142,8 +142,10 @@ namespace Melbedor.Client.Core
                 _reconnectReadyAt = Time.time + ReconnectPolicy.DelayBefore(attempt);
                 while (Time.time < _reconnectReadyAt)
                 {
+                    _status = ReconnectPolicy.Describe(_reconnectAttempt, _reconnectAttempts, _reconnectReadyAt - Time.time);
                     yield return null;
                 }
+                _status = ReconnectPolicy.Describe(_reconnectAttempt, _reconnectAttempts, 0f);
 
                 // The previous attempt's link is disposed before each new try, so at most one
                 // transport is alive. AttemptReconnect only assigns _transport after a successful

@@ -592,7 +592,12 @@ namespace Melbedor.Client.Core
             // The time passed may be negative once the duel end has gone by.
             _duelBar.Tick(hud && _duelOpponentId != 0, _duelOpponentName, _duelEndsAt - Time.time);
             SetShown(_warLeave.Root, showWarLeave);
-            if (showWarLeave) Melbedor.Client.View.Ugui.Framework.UiPlace.At(_warLeave.Root, WarLeaveRect(safe));
+            if (showWarLeave)
+            {
+                // The label is set where shown, so it follows a language chosen after the build.
+                Melbedor.Client.View.Ugui.Framework.UiText.Set(_warLeave.Label, Loc.T("Rời"));
+                Melbedor.Client.View.Ugui.Framework.UiPlace.At(_warLeave.Root, WarLeaveRect(safe));
+            }
 
             // The pickup button and its X hint show only when there is loot to pick up.
             var pickupVisible = hud && UpdatePickupButton(_world.Get(_myEntityId));
@@ -600,6 +605,7 @@ namespace Melbedor.Client.Core
             if (pickupVisible)
             {
                 var r = PickupButtonRect(safe);
+                Melbedor.Client.View.Ugui.Framework.UiText.Set(_pickup.Label, Loc.T("Nhặt"));
                 Melbedor.Client.View.Ugui.Framework.UiPlace.At(_pickup.Root, r);
                 _pickupKey.Show(r.size, "X", false, 1f);
             }

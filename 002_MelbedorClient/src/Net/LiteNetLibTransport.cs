@@ -27,6 +27,11 @@ namespace Melbedor.Client.Net
         /// </summary>
         const int BufferSize=1224;
 
+        /// <summary>
+        /// How long `Flush` waits at most for the network thread to send the reliable queue.
+        /// </summary>
+        const int FlushTimeoutMs=250;
+
         private readonly NetManager _manager;
 
         /// <summary>
@@ -265,14 +270,19 @@ namespace Melbedor.Client.Net
         }
 
         /// <summary>
-        /// Pushes queued outbound datagrams out now by waking the network thread.
+        /// Pushes queued outbound datagrams out now: wakes the network thread and waits, bounded,
+        /// until it has taken the reliable queue off, so a `Disconnect` right after drops nothing.
         /// </summary>
         public void Flush()
         {
-            if(_peer==null)
+            var peer=_peer;
+            if(peer==null)
                 return;
 
             _manager.TriggerUpdate();
+            var until=DateTime.UtcNow.AddMilliseconds(FlushTimeoutMs);
+            while(peer.GetPacketsCountInReliableQueue(0,true)>0&&DateTime.UtcNow<until)
+                Thread.Sleep(1);
         }
 
         public void Disconnect()
