@@ -33,8 +33,10 @@ public class NpcJobsTests
     /// minimap) until its label is well on screen and still, with the NPC five or more steps away; then
     /// clicks the label, which walks the rest of the way and opens the dialog on arrival. (Clicked from
     /// nearer, the dialog opens at once under the pointer, and the release lands on its buttons.)
+    /// The label and greeting looked for are the NPC's own unless <paramref name="shownName"/> and
+    /// <paramref name="shownHello"/> are given (as translated).
     /// </summary>
-    internal static void TalkTo(PlayerSession player, NpcDefinition npc)
+    internal static void TalkTo(PlayerSession player, NpcDefinition npc, string shownName = null, string shownHello = null)
     {
         (string text, float x, float y, string kind) last = default;
         for (int step = 0; step < 60; step++)
@@ -42,13 +44,13 @@ public class NpcJobsTests
             var screen = player.Screen();
             string[] at = screen.First(t => Regex.IsMatch(t.text, @"^\d+, \d+$")).text.Split(", ");
             double dx = npc.X - int.Parse(at[0]), dy = npc.Y - int.Parse(at[1]), far = Math.Sqrt(dx * dx + dy * dy);
-            var label = screen.FirstOrDefault(t => t.text == npc.DisplayName && t.kind == "ugui");
+            var label = screen.FirstOrDefault(t => t.text == (shownName ?? npc.DisplayName) && t.kind == "ugui");
             if (far >= 5 && label.text != null && label.x is >= 240 and <= 960 && label.y is >= 60 and <= 540)
             {
                 if (label == last)
                 {
                     player.Click(label);
-                    player.WaitFor(npc.Hello);
+                    player.WaitFor(shownHello ?? npc.Hello);
                     return;
                 }
                 last = label;

@@ -1,3 +1,5 @@
+using Melbedor.Shared.Npcs;
+
 namespace Melbedor.Tests;
 
 /// <summary>The screens before the game and the flows between them, played through the client against the stand-in.</summary>
@@ -165,6 +167,13 @@ public class ScreenJobsTests
         player.TypeInto(0, name);
         player.Click(player.Screen().Last(t => t.text == "创建角色"));
         player.WaitFor("经验——等待服务器");
+        // Names and texts of config/ too: Thần Y and his greeting, and the potions in the bag.
+        NpcJobsTests.TalkTo(player, NpcJobsTests.TownNpc(name, NpcFunction.Shop, n => n.DisplayName == "Thần Y"),
+            "神医", "回血回蓝的药、坐骑卡、传送石——需要什么尽管开口。");
+        player.Click("再见");
+        player.Send("key B");
+        player.WaitFor("小 HP 药水 ×20");
+        player.Send("key B");
         player.Click(player.Screen().Where(t => t.text == name).MinBy(t => t.y));
         player.WaitFor("退出登录");
     }
