@@ -2,6 +2,7 @@
 using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.Json.Serialization;
 using Melbedor.Shared.Protocol;
 
 namespace Melbedor.Stubs.GameServer
@@ -23,6 +24,15 @@ namespace Melbedor.Stubs.GameServer
         /// <summary>The chaos state a character gets at login, as it is.</summary>
         public ChaosStatePacket Chaos { get; set; }
         public byte StorageCapacity { get; set; }
+        /// <summary>What the character owns, sent at login as it is: its titles, pets and fragments, mounts.</summary>
+        public TitleStatePacket Titles { get; set; }
+        public PetStatePacket Pets { get; set; }
+        public MountStatePacket Mount { get; set; }
+        /// <summary>The running events, sent at login as they are, then each one's detail (its NPCs).</summary>
+        public LiveEventsPacket LiveEvents { get; set; }
+        public List<EventDetailPacket> EventDetails { get; set; }
+        /// <summary>Whether the bag has a PIN set and starts locked (off by default: nothing asks for the PIN then).</summary>
+        public bool BagLocked { get; set; }
 
         /// <summary>
         /// Reads settings.json from the project folder (stamped into the build), so the start
@@ -39,7 +49,8 @@ namespace Melbedor.Stubs.GameServer
                 foreach (var field in JsonNode.Parse(File.ReadAllText(other)).AsObject())
                     json[field.Key] = field.Value?.DeepClone();
             var settings = json.Deserialize<Settings>(
-                new JsonSerializerOptions { PropertyNameCaseInsensitive = true, IncludeFields = true });
+                new JsonSerializerOptions { PropertyNameCaseInsensitive = true, IncludeFields = true,
+                                            Converters = { new JsonStringEnumConverter(), new ByteList() } });
             settings.ConfigDirectory = Path.GetFullPath(Path.Combine(folder, settings.ConfigDirectory));
             // Test runs put each stand-in on ports of their own.
             if (int.TryParse(Environment.GetEnvironmentVariable("MELBEDOR_HTTP_PORT"), out int http)) settings.HttpPort = http;
@@ -57,5 +68,15 @@ namespace Melbedor.Stubs.GameServer
         public int SkillPoints { get; set; }
         /// <summary>Whether it has already taken its role, which its body then carries; if not, it can still advance.</summary>
         public bool Advanced { get; set; }
+    }
+
+    /// <summary>A byte array in the settings is a list of numbers, not base64. Settings are only read.</summary>
+    public sealed class ByteList : JsonConverter<byte[]>
+    {
+        public override byte[] Read(ref Utf8JsonReader reader, Type type, JsonSerializerOptions options) =>
+            JsonSerializer.Deserialize<List<byte>>(ref reader).ToArray();
+
+        public override void Write(Utf8JsonWriter writer, byte[] value, JsonSerializerOptions options) =>
+            throw new NotSupportedException();
     }
 }

@@ -215,10 +215,11 @@ namespace Melbedor.Stubs.GameServer
 
         /// <summary>
         /// What the client needs to show its world: its own body, sheet, a starting bag without a
-        /// PIN, full HP and MP, one skill, VIP 0, an empty mailbox, the login state of its daily
-        /// gifts, chaos and scripture, a pile of loot and a few monsters of monsters.json near the
-        /// entry point. Level, gold, gems, skill points and chaos turns come from the settings; the
-        /// other numbers are fixed stand-in values.
+        /// PIN (unless the settings lock it), full HP and MP, one skill, VIP 0, an empty mailbox,
+        /// the login state of its daily gifts, chaos and scripture, its titles, pets and mounts, the
+        /// running events, a pile of loot and a few monsters of monsters.json near the entry point.
+        /// Level, gold, gems, skill points, chaos turns, what it owns and the events come from the
+        /// settings; the other numbers are fixed stand-in values.
         /// </summary>
         private void SendWorld(Session session)
         {
@@ -241,9 +242,9 @@ namespace Melbedor.Stubs.GameServer
             WriteStartingInventory(ref w, character);
             Send(session, w, DeliveryMethod.ReliableOrdered);
 
-            // The bag's lock as it starts: no PIN set.
+            // The bag's lock as it starts: no PIN set, or with the settings' bagLocked a PIN set and the bag locked.
             w = new PacketWriter(_written);
-            new BagLockStatePacket { Result = BagLockResult.Ok, Action = BagLockAction.None }.Write(ref w);
+            new BagLockStatePacket { Result = BagLockResult.Ok, Action = BagLockAction.None, HasPassword = _settings.BagLocked }.Write(ref w);
             Send(session, w, DeliveryMethod.ReliableOrdered);
 
             // Full HP and MP, so a skill's mana cost is met.
@@ -284,6 +285,27 @@ namespace Melbedor.Stubs.GameServer
             w = new PacketWriter(_written);
             new ScriptureStatePacket { Result = ScriptureResult.State, ActiveRole = role, HomeRole = role }.Write(ref w);
             Send(session, w, DeliveryMethod.ReliableOrdered);
+
+            // What it owns and the running events, as the settings give them: titles, pets, mounts,
+            // the events, then each event's detail, which names the NPCs that hold it.
+            w = new PacketWriter(_written);
+            _settings.Titles.Write(ref w);
+            Send(session, w, DeliveryMethod.ReliableOrdered);
+            w = new PacketWriter(_written);
+            _settings.Pets.Write(ref w);
+            Send(session, w, DeliveryMethod.ReliableOrdered);
+            w = new PacketWriter(_written);
+            _settings.Mount.Write(ref w);
+            Send(session, w, DeliveryMethod.ReliableOrdered);
+            w = new PacketWriter(_written);
+            _settings.LiveEvents.Write(ref w);
+            Send(session, w, DeliveryMethod.ReliableOrdered);
+            foreach (var detail in _settings.EventDetails)
+            {
+                w = new PacketWriter(_written);
+                detail.Write(ref w);
+                Send(session, w, DeliveryMethod.ReliableOrdered);
+            }
 
             // A pile of five HP potions a step east of the entry point.
             _data.Goods.TryGet("BinhHPBe", out var potion);

@@ -3,8 +3,8 @@ namespace Melbedor.Tests;
 /// <summary>
 /// The feature windows of the world (news, ranking, titles, pets, mounts, books, skills, chaos,
 /// exchange), played through the real client against the stand-in, whose new character is
-/// level 1 with one skill on the bar and no gold or gems, and gets no server state for these windows
-/// but its chaos turns.
+/// level 1 with one skill on the bar and no gold or gems; the empty news, titles, pets and mounts
+/// on the second stand-in (Data/standin-level20.json), whose character owns none and sees no event.
 /// </summary>
 public class FeatureJobsTests
 {
@@ -20,7 +20,7 @@ public class FeatureJobsTests
     [Fact]
     public void NewsButtonOpensNewsAndEventsWithNothingRunning()
     {
-        using var player = new PlayerSession();
+        using var player = new PlayerSession(GameServerProcess.LevelledClient());
         player.EnterNewCharacter();
         player.Click(Shown(player, t => t.text == "Tin"));
         player.WaitFor("Tin tức & sự kiện");
@@ -39,7 +39,7 @@ public class FeatureJobsTests
     [Fact]
     public void SheetTitlesButtonListsTheOwnedTitles()
     {
-        using var player = new PlayerSession();
+        using var player = new PlayerSession(GameServerProcess.LevelledClient());
         player.EnterNewCharacter();
         player.Send("key B");
         player.Click("Danh Hiệu");
@@ -49,7 +49,7 @@ public class FeatureJobsTests
     [Fact]
     public void SheetPetsShowsWhatASpeciesNeedsToFuse()
     {
-        using var player = new PlayerSession();
+        using var player = new PlayerSession(GameServerProcess.LevelledClient());
         player.EnterNewCharacter();
         player.Send("key B");
         player.Click("Dị Thú");
@@ -65,7 +65,7 @@ public class FeatureJobsTests
     [Fact]
     public void KeyKWithoutAMountSaysThereIsNone()
     {
-        using var player = new PlayerSession();
+        using var player = new PlayerSession(GameServerProcess.LevelledClient());
         player.EnterNewCharacter();
         player.Send("key K");
         player.WaitFor("Bạn chưa có toạ kỵ nào còn hạn");
