@@ -182,4 +182,67 @@ public class StandInJobsTests
         }
         throw new TimeoutException("no such text stood still on the screen");
     }
+
+    // Owned at login: titles, pets, mount, events, bag lock
+
+    [Fact]
+    public void TheTitleNotWornIsWorn()
+    {
+        using var player = new PlayerSession();
+        string name = player.EnterNewCharacter();
+        player.Send("key B");
+        player.Click("Danh Hiệu");
+        player.Click("Hiệp Khách Hành Đạo");                // the settings' second title; the first is worn
+        player.Click("Đeo danh hiệu");
+        Assert.True(Printed(name + ": TitleIntent TitleIntentPacket Action=Select Title=2 "));
+    }
+
+    [Fact]
+    public void TheYoungPetEvolves()
+    {
+        using var player = new PlayerSession();
+        string name = player.EnterNewCharacter();
+        player.Send("key B");
+        player.Click("Dị Thú");
+        // The young pet's cell sits above its "Con" plate.
+        var plate = Still(player, t => t.text == "Con");
+        player.Send(FormattableString.Invariant($"click {plate.x} {plate.y - 36}"));
+        player.Click(Still(player, t => t.text == "Tiến hoá"));    // the button, not the hint that names it
+        Assert.True(Printed(name + ": PetIntent PetIntentPacket Action=Evolve PetId=2 "));
+    }
+
+    [Fact]
+    public void KeyKRidesTheOwnedMount()
+    {
+        using var player = new PlayerSession();
+        string name = player.EnterNewCharacter();
+        Still(player, t => t.text == "Lên");                // the mount button, once the mount is known
+        player.Send("key K");
+        Assert.True(Printed(name + ": MountIntent MountIntentPacket Action=Ride Mount=0 "));
+    }
+
+    [Fact]
+    public void TheEventRowOfItsNpcOpensTheEventPanel()
+    {
+        using var player = new PlayerSession();
+        string name = player.EnterNewCharacter();
+        // The settings' collect event is held by the Thần Y of each town.
+        NpcJobsTests.TalkTo(player, NpcJobsTests.TownNpc(name, NpcFunction.Shop, n => n.Key.StartsWith("ThanY")));
+        player.Click("Sự kiện: Lá Phong Mùa Thu");
+        player.WaitFor("bạn đã chế 0 hộp");
+        Assert.Contains(player.Screen(), t => t.text == "Mua nguyên liệu");
+    }
+
+    [Fact]
+    public void TheLockedBagIsUnlockedWithItsPin()
+    {
+        using var player = new PlayerSession(LevelledClient());
+        string name = player.EnterNewCharacter();
+        player.Send("key B");
+        player.Click("🔒 Mở");
+        player.WaitFor("Mở khoá rương");
+        player.TypeInto(0, "135790");
+        player.Click(player.Screen().Last(t => t.text == "Mở khoá"));
+        Assert.True(PrintedByLevelled(name + ": BagLock BagLockIntentPacket Action=Unlock Password=\"135790\""));
+    }
 }
