@@ -347,10 +347,10 @@ namespace Melbedor.Stubs.GameServer
             return _settings.NewCharacter.Advanced ? _data.Ids.Roles.ByKey(character.RoleKey) : RoleId.None;
         }
 
-        /// <summary>A party invite goes on to the player it names, as a whisper does; answers are only printed.</summary>
+        /// <summary>A party invite (or a Together) goes on to the player it names, as a whisper does; answers are only printed.</summary>
         private void PassInvite(Session from, PartyIntentPacket intent)
         {
-            if (intent.Action != PartyAction.Invite)
+            if (intent.Action != PartyAction.Invite && intent.Action != PartyAction.Together)
                 return;
             var w = new PacketWriter(_written);
             new PartyInvitePacket { FromName = from.Character.Name }.Write(ref w);
@@ -384,13 +384,13 @@ namespace Melbedor.Stubs.GameServer
         }
 
         /// <summary>
-        /// The role's last active skill of skills.json that strikes an enemy and needs no other
-        /// skill, so its first skill is still there to learn.
+        /// The last active skill of skills.json that strikes an enemy and needs no other skill, of
+        /// the role the body carries, or of its base class before it takes one.
         /// </summary>
         private SkillDefinition StartingSkill(Character character)
         {
-            var role = _data.Ids.Roles.ByKey(character.RoleKey);
-            return _data.Skills.All().Last(x => x.Active && x.RequiresSkillId == 0 && x.LearnableBy(role)
+            var baseClass = _data.Ids.BaseClasses.ByKey(character.BaseClassKey);
+            return _data.Skills.All().Last(x => x.Active && x.RequiresSkillId == 0 && x.LearnableBy(Role(character), baseClass)
                                                 && x.Levels[0].Target == SkillTarget.Enemy);
         }
 

@@ -92,10 +92,11 @@ public class FeatureJobsTests
         player.EnterNewCharacter();
         player.Send("key S");
         player.WaitFor("Điểm kỹ năng: 0");
-        // Each base class's first skill has three levels.
-        player.Click("0/3");
+        Assert.Contains(player.Screen(), t => t.text.StartsWith("1/"));     // the bar's skill, learned
+        // Each base class's first skill has three levels (a warrior's is the one on its bar).
+        player.Click(player.Screen().First(t => t.text.EndsWith("/3")));
         player.WaitFor("Học: 1 điểm · 100 tiền  —  thiếu 1 điểm kỹ năng");
-        Assert.Contains(player.Screen(), t => t.text == "Học" && t.kind.EndsWith("+off"));
+        Assert.Contains(player.Screen(), t => t.text is "Học" or "Nâng cấp" && t.kind.EndsWith("+off"));
     }
 
     [Fact]

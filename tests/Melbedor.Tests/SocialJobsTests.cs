@@ -31,6 +31,7 @@ public class SocialJobsTests
         listener.Click("Mời vào đội");
         listener.WaitFor("Đã ngỏ lời đi chung đội với " + speakerName);
         Assert.True(Printed(listenerName + ": PartyIntent PartyIntentPacket Action=Together Target=\"" + speakerName + "\""));
+        speaker.WaitFor(listenerName + " rủ bạn lập tổ đội");           // passed on as an invite
     }
 
     [Fact]

@@ -92,9 +92,9 @@ public class WorldJobsTests
         string name = player.EnterNewCharacter();
         player.Click(EastMonster(player));
         player.Send("key Alpha1");
-        // The stand-in puts the role's last enemy skill on slot 0: "Kiếm Khí" (4) or "Băng Tiễn" (12).
+        // The stand-in puts the base class's last enemy skill on slot 0: "Chém Mạnh" (1) or "Băng Tiễn" (12).
         Assert.True(GameServerProcess.Printed($"UDP {name}: UseSkillIntent UseSkillIntentPacket SkillId="));
-        Assert.True(GameServerProcess.Printed($"UDP {name}: UseSkillIntent UseSkillIntentPacket SkillId=4 TargetEntityId=100000", 0)
+        Assert.True(GameServerProcess.Printed($"UDP {name}: UseSkillIntent UseSkillIntentPacket SkillId=1 TargetEntityId=100000", 0)
                     || GameServerProcess.Printed($"UDP {name}: UseSkillIntent UseSkillIntentPacket SkillId=12 TargetEntityId=100000", 0));
     }
 
