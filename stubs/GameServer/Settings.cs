@@ -23,6 +23,8 @@ namespace Melbedor.Stubs.GameServer
         /// <summary>The chaos state a character gets at login, as it is.</summary>
         public ChaosStatePacket Chaos { get; set; }
         public byte StorageCapacity { get; set; }
+        /// <summary>The scripture state a character gets at login (its opened points), in the role its body carries.</summary>
+        public ScriptureStatePacket Scripture { get; set; }
 
         /// <summary>
         /// Reads settings.json from the project folder (stamped into the build), so the start

@@ -217,8 +217,8 @@ namespace Melbedor.Stubs.GameServer
         /// What the client needs to show its world: its own body, sheet, a starting bag without a
         /// PIN, full HP and MP, one skill, VIP 0, an empty mailbox, the login state of its daily
         /// gifts, chaos and scripture, a pile of loot and a few monsters of monsters.json near the
-        /// entry point. Level, gold, gems, skill points and chaos turns come from the settings; the
-        /// other numbers are fixed stand-in values.
+        /// entry point. Level, gold, gems, skill points, chaos turns and opened meridian points come
+        /// from the settings; the other numbers are fixed stand-in values.
         /// </summary>
         private void SendWorld(Session session)
         {
@@ -279,10 +279,11 @@ namespace Melbedor.Stubs.GameServer
             _settings.Chaos.Write(ref w);
             Send(session, w, DeliveryMethod.ReliableOrdered);
 
-            // No meridian opened, in the role the body carries.
-            var role = Role(character);
+            // The settings' opened meridian points, in the role the body carries.
+            var scripture = _settings.Scripture;
+            scripture.ActiveRole = scripture.HomeRole = Role(character);
             w = new PacketWriter(_written);
-            new ScriptureStatePacket { Result = ScriptureResult.State, ActiveRole = role, HomeRole = role }.Write(ref w);
+            scripture.Write(ref w);
             Send(session, w, DeliveryMethod.ReliableOrdered);
 
             // A pile of five HP potions a step east of the entry point.
@@ -398,8 +399,8 @@ namespace Melbedor.Stubs.GameServer
         /// A small starting bag from the config tables, the same for every entry: the first weapon
         /// of the class's starter type worn; in the bag the first armour the class may wear, HP and
         /// MP potions, newbie chests and the legendary weapon of the starter type (one to dismantle),
-        /// then, past the empty slot 5, loudspeakers, a rename card, a heavenly book and a teleport
-        /// stone; the settings' gold and gems. Nothing the client asks changes it.
+        /// then, past the empty slot 5, loudspeakers, a rename card, a heavenly book, a teleport
+        /// stone and meridian cores; the settings' gold and gems. Nothing the client asks changes it.
         /// </summary>
         private void WriteStartingInventory(ref PacketWriter w, Character character)
         {
@@ -415,9 +416,10 @@ namespace Melbedor.Stubs.GameServer
             _data.Goods.TryGet("TheDoiTen", out var rename);
             _data.Goods.TryGet("SachKyNangSo", out var book);
             _data.Goods.TryGet("DaDichChuyen", out var stone);
+            _data.Goods.TryGet("ChanNguyen", out var core);
             _data.Items.TryGetSlot("VuKhi", out var weaponSlot);
 
-            InventorySnapshotPacket.WriteHeader(ref w, 30, 9, _settings.NewCharacter.Gold, _settings.NewCharacter.Gems);
+            InventorySnapshotPacket.WriteHeader(ref w, 30, 10, _settings.NewCharacter.Gold, _settings.NewCharacter.Gems);
             InventorySnapshotPacket.WriteSlot(ref w, 0, ItemKind.Armor, armour.Id, 1, (ushort)armour.Durability);
             InventorySnapshotPacket.WriteSlot(ref w, 1, ItemKind.Goods, hp.Id, 20, 0);
             InventorySnapshotPacket.WriteSlot(ref w, 2, ItemKind.Goods, mp.Id, 20, 0);
@@ -427,6 +429,7 @@ namespace Melbedor.Stubs.GameServer
             InventorySnapshotPacket.WriteSlot(ref w, 7, ItemKind.Goods, rename.Id, 1, 0);
             InventorySnapshotPacket.WriteSlot(ref w, 8, ItemKind.Goods, book.Id, 1, 0);
             InventorySnapshotPacket.WriteSlot(ref w, 9, ItemKind.Goods, stone.Id, 1, 0);
+            InventorySnapshotPacket.WriteSlot(ref w, 10, ItemKind.Goods, core.Id, 10, 0);
             InventorySnapshotPacket.WriteEquipCount(ref w, 1);
             InventorySnapshotPacket.WriteSlot(ref w, (byte)weaponSlot.Index, ItemKind.Weapon, starter.Id, 1, (ushort)starter.Durability);
         }

@@ -135,6 +135,27 @@ public class StandInJobsTests
         Assert.True(PrintedByLevelled(name + ": ClassAdvanceIntent ClassAdvanceIntentPacket Role=" + key));
     }
 
+    // Meridians, storage, exchange
+
+    [Fact]
+    public void AMeridianNodeIsOpenedThenTheClassSwitchTried()
+    {
+        using var player = new PlayerSession(LevelledClient());
+        string name = player.EnterNewCharacter();
+        player.Send("key B");
+        player.Click("Kinh Mạch");
+        // Tier 1 of the first meridian is done: its next node, the first of tier 2, stands mid-picture
+        // (under the middle of the first meridian's tab), its cost label to its right.
+        var tab = player.WaitFor("Kim Cang Mạch · ");
+        var cost = Still(player, t => t.text == "2 Chân Nguyên");
+        player.Send(FormattableString.Invariant($"click {tab.x} {cost.y - 7.5f}"));
+        Assert.True(PrintedByLevelled(name + ": ScriptureIntent ScriptureIntentPacket Action=OpenNode Meridian=0"));
+        player.Send("key Escape");                          // opened again, it no longer waits for an answer
+        player.Click("Kinh Mạch");
+        player.Click("Dùng class ");
+        Assert.True(PrintedByLevelled(name + ": ScriptureIntent ScriptureIntentPacket Action=Switch Meridian=0"));
+    }
+
     /// <summary>
     /// Another player with a new character in the town of <paramref name="name"/>, the only players it
     /// sees; a new character's faction, and so its town, is drawn at random.
