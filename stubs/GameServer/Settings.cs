@@ -25,6 +25,8 @@ namespace Melbedor.Stubs.GameServer
         public byte StorageCapacity { get; set; }
         /// <summary>The scripture state a character gets at login (its opened points), in the role its body carries.</summary>
         public ScriptureStatePacket Scripture { get; set; }
+        /// <summary>What the storage holds when it is opened.</summary>
+        public List<StoredGoods> Storage { get; set; }
 
         /// <summary>
         /// Reads settings.json from the project folder (stamped into the build), so the start
@@ -59,5 +61,12 @@ namespace Melbedor.Stubs.GameServer
         public int SkillPoints { get; set; }
         /// <summary>Whether it has already taken its role, which its body then carries; if not, it can still advance.</summary>
         public bool Advanced { get; set; }
+    }
+
+    /// <summary>A stack of goods.json in the storage.</summary>
+    public sealed class StoredGoods
+    {
+        public string Goods { get; set; }
+        public ushort Quantity { get; set; }
     }
 }

@@ -359,13 +359,18 @@ namespace Melbedor.Stubs.GameServer
                 Send(to, w, DeliveryMethod.ReliableOrdered);
         }
 
-        /// <summary>Opening the storage opens it empty, with the settings' capacity; nothing else is answered.</summary>
+        /// <summary>Opening the storage opens it with the settings' goods and capacity; nothing else is answered.</summary>
         private void OpenStorage(Session session, StorageIntentPacket intent)
         {
             if (intent.Action != StorageAction.Open)
                 return;
             var w = new PacketWriter(_written);
-            StorageSnapshotPacket.WriteHeader(ref w, StorageRejection.None, _settings.StorageCapacity, 0);
+            StorageSnapshotPacket.WriteHeader(ref w, StorageRejection.None, _settings.StorageCapacity, (byte)_settings.Storage.Count);
+            for (var i = 0; i < _settings.Storage.Count; i++)
+            {
+                _data.Goods.TryGet(_settings.Storage[i].Goods, out var goods);
+                InventorySnapshotPacket.WriteSlot(ref w, (byte)i, ItemKind.Goods, goods.Id, _settings.Storage[i].Quantity, 0);
+            }
             Send(session, w, DeliveryMethod.ReliableOrdered);
         }
 

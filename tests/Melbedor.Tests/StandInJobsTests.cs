@@ -65,7 +65,7 @@ public class StandInJobsTests
         string name = player.EnterNewCharacter();
         NpcJobsTests.TalkTo(player, NpcJobsTests.TownNpc(name, NpcFunction.Shop, n => n.Storage));
         player.Click("Kho đồ");
-        player.WaitFor("Kho 0 / 50 ô");
+        player.WaitFor("Kho 1 / 50 ô");
         player.Click("Bình HP bé ×20");                     // bag slot 1, on the storage's bag side
         Assert.True(Printed(name + ": StorageIntent StorageIntentPacket Action=Deposit Slot=1 "));
     }
@@ -154,6 +154,17 @@ public class StandInJobsTests
         player.Click("Kinh Mạch");
         player.Click("Dùng class ");
         Assert.True(PrintedByLevelled(name + ": ScriptureIntent ScriptureIntentPacket Action=Switch Meridian=0"));
+    }
+
+    [Fact]
+    public void APotionIsWithdrawnFromTheStorage()
+    {
+        using var player = new PlayerSession();
+        string name = player.EnterNewCharacter();
+        NpcJobsTests.TalkTo(player, NpcJobsTests.TownNpc(name, NpcFunction.Shop, n => n.Storage));
+        player.Click("Kho đồ");
+        player.Click("Bình HP lớn ×10");                    // storage slot 0, from the settings
+        Assert.True(Printed(name + ": StorageIntent StorageIntentPacket Action=Withdraw Slot=0 "));
     }
 
     /// <summary>
