@@ -405,7 +405,8 @@ namespace Melbedor.Stubs.GameServer
         /// of the class's starter type worn; in the bag the first armour the class may wear, HP and
         /// MP potions, newbie chests and the legendary weapon of the starter type (one to dismantle),
         /// then, past the empty slot 5, loudspeakers, a rename card, a heavenly book, a teleport
-        /// stone and meridian cores; the settings' gold and gems. Nothing the client asks changes it.
+        /// stone, meridian cores and exchange shards; the settings' gold and gems. Nothing the
+        /// client asks changes it.
         /// </summary>
         private void WriteStartingInventory(ref PacketWriter w, Character character)
         {
@@ -422,9 +423,10 @@ namespace Melbedor.Stubs.GameServer
             _data.Goods.TryGet("SachKyNangSo", out var book);
             _data.Goods.TryGet("DaDichChuyen", out var stone);
             _data.Goods.TryGet("ChanNguyen", out var core);
+            _data.Goods.TryGet("ManhVoDiaCau", out var shard);
             _data.Items.TryGetSlot("VuKhi", out var weaponSlot);
 
-            InventorySnapshotPacket.WriteHeader(ref w, 30, 10, _settings.NewCharacter.Gold, _settings.NewCharacter.Gems);
+            InventorySnapshotPacket.WriteHeader(ref w, 30, 11, _settings.NewCharacter.Gold, _settings.NewCharacter.Gems);
             InventorySnapshotPacket.WriteSlot(ref w, 0, ItemKind.Armor, armour.Id, 1, (ushort)armour.Durability);
             InventorySnapshotPacket.WriteSlot(ref w, 1, ItemKind.Goods, hp.Id, 20, 0);
             InventorySnapshotPacket.WriteSlot(ref w, 2, ItemKind.Goods, mp.Id, 20, 0);
@@ -435,6 +437,7 @@ namespace Melbedor.Stubs.GameServer
             InventorySnapshotPacket.WriteSlot(ref w, 8, ItemKind.Goods, book.Id, 1, 0);
             InventorySnapshotPacket.WriteSlot(ref w, 9, ItemKind.Goods, stone.Id, 1, 0);
             InventorySnapshotPacket.WriteSlot(ref w, 10, ItemKind.Goods, core.Id, 10, 0);
+            InventorySnapshotPacket.WriteSlot(ref w, 11, ItemKind.Goods, shard.Id, 100, 0);
             InventorySnapshotPacket.WriteEquipCount(ref w, 1);
             InventorySnapshotPacket.WriteSlot(ref w, (byte)weaponSlot.Index, ItemKind.Weapon, starter.Id, 1, (ushort)starter.Durability);
         }

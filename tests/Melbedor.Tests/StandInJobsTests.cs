@@ -167,6 +167,20 @@ public class StandInJobsTests
         Assert.True(Printed(name + ": StorageIntent StorageIntentPacket Action=Withdraw Slot=0 "));
     }
 
+    [Fact]
+    public void TheExchangeListsALegendaryPieceWhichIsExchangedForShards()
+    {
+        using var player = new PlayerSession();
+        string name = player.EnterNewCharacter();
+        NpcJobsTests.TalkTo(player, NpcJobsTests.TownNpc(name, NpcFunction.Shop, n => n.Exchange));
+        player.Click("Đổi đồ");
+        player.WaitFor(" — Đổi đồ");
+        player.Click("Kiếm sắt");                           // the legendary tier of the "Kiếm sắt" he sells
+        player.WaitFor("Giá: 50 Mảnh Vỡ Địa Cầu");
+        player.Click(player.Screen().First(t => t.text == "Đổi" && t.kind == "button"));
+        Assert.True(Printed(name + ": ShopIntent ShopIntentPacket Action=Exchange Kind=Weapon ItemId=13 "));
+    }
+
     /// <summary>
     /// Another player with a new character in the town of <paramref name="name"/>, the only players it
     /// sees; a new character's faction, and so its town, is drawn at random.
