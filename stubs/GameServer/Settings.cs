@@ -33,6 +33,10 @@ namespace Melbedor.Stubs.GameServer
         public List<EventDetailPacket> EventDetails { get; set; }
         /// <summary>Whether the bag has a PIN set and starts locked (off by default: nothing asks for the PIN then).</summary>
         public bool BagLocked { get; set; }
+        /// <summary>The scripture state a character gets at login (its opened points), in the role its body carries.</summary>
+        public ScriptureStatePacket Scripture { get; set; }
+        /// <summary>What the storage holds when it is opened.</summary>
+        public List<StoredGoods> Storage { get; set; }
 
         /// <summary>
         /// Reads settings.json from the project folder (stamped into the build), so the start
@@ -78,5 +82,12 @@ namespace Melbedor.Stubs.GameServer
 
         public override void Write(Utf8JsonWriter writer, byte[] value, JsonSerializerOptions options) =>
             throw new NotSupportedException();
+    }
+
+    /// <summary>A stack of goods.json in the storage.</summary>
+    public sealed class StoredGoods
+    {
+        public string Goods { get; set; }
+        public ushort Quantity { get; set; }
     }
 }

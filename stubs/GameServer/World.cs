@@ -218,8 +218,8 @@ namespace Melbedor.Stubs.GameServer
         /// PIN (unless the settings lock it), full HP and MP, one skill, VIP 0, an empty mailbox,
         /// the login state of its daily gifts, chaos and scripture, its titles, pets and mounts, the
         /// running events, a pile of loot and a few monsters of monsters.json near the entry point.
-        /// Level, gold, gems, skill points, chaos turns, what it owns and the events come from the
-        /// settings; the other numbers are fixed stand-in values.
+        /// Level, gold, gems, skill points, chaos turns, opened meridian points, what it owns and the
+        /// events come from the settings; the other numbers are fixed stand-in values.
         /// </summary>
         private void SendWorld(Session session)
         {
@@ -280,10 +280,11 @@ namespace Melbedor.Stubs.GameServer
             _settings.Chaos.Write(ref w);
             Send(session, w, DeliveryMethod.ReliableOrdered);
 
-            // No meridian opened, in the role the body carries.
-            var role = Role(character);
+            // The settings' opened meridian points, in the role the body carries.
+            var scripture = _settings.Scripture;
+            scripture.ActiveRole = scripture.HomeRole = Role(character);
             w = new PacketWriter(_written);
-            new ScriptureStatePacket { Result = ScriptureResult.State, ActiveRole = role, HomeRole = role }.Write(ref w);
+            scripture.Write(ref w);
             Send(session, w, DeliveryMethod.ReliableOrdered);
 
             // What it owns and the running events, as the settings give them: titles, pets, mounts,
@@ -369,10 +370,10 @@ namespace Melbedor.Stubs.GameServer
             return _settings.NewCharacter.Advanced ? _data.Ids.Roles.ByKey(character.RoleKey) : RoleId.None;
         }
 
-        /// <summary>A party invite goes on to the player it names, as a whisper does; answers are only printed.</summary>
+        /// <summary>A party invite (or a Together) goes on to the player it names, as a whisper does; answers are only printed.</summary>
         private void PassInvite(Session from, PartyIntentPacket intent)
         {
-            if (intent.Action != PartyAction.Invite)
+            if (intent.Action != PartyAction.Invite && intent.Action != PartyAction.Together)
                 return;
             var w = new PacketWriter(_written);
             new PartyInvitePacket { FromName = from.Character.Name }.Write(ref w);
@@ -380,13 +381,18 @@ namespace Melbedor.Stubs.GameServer
                 Send(to, w, DeliveryMethod.ReliableOrdered);
         }
 
-        /// <summary>Opening the storage opens it empty, with the settings' capacity; nothing else is answered.</summary>
+        /// <summary>Opening the storage opens it with the settings' goods and capacity; nothing else is answered.</summary>
         private void OpenStorage(Session session, StorageIntentPacket intent)
         {
             if (intent.Action != StorageAction.Open)
                 return;
             var w = new PacketWriter(_written);
-            StorageSnapshotPacket.WriteHeader(ref w, StorageRejection.None, _settings.StorageCapacity, 0);
+            StorageSnapshotPacket.WriteHeader(ref w, StorageRejection.None, _settings.StorageCapacity, (byte)_settings.Storage.Count);
+            for (var i = 0; i < _settings.Storage.Count; i++)
+            {
+                _data.Goods.TryGet(_settings.Storage[i].Goods, out var goods);
+                InventorySnapshotPacket.WriteSlot(ref w, (byte)i, ItemKind.Goods, goods.Id, _settings.Storage[i].Quantity, 0);
+            }
             Send(session, w, DeliveryMethod.ReliableOrdered);
         }
 
@@ -406,13 +412,13 @@ namespace Melbedor.Stubs.GameServer
         }
 
         /// <summary>
-        /// The role's last active skill of skills.json that strikes an enemy and needs no other
-        /// skill, so its first skill is still there to learn.
+        /// The last active skill of skills.json that strikes an enemy and needs no other skill, of
+        /// the role the body carries, or of its base class before it takes one.
         /// </summary>
         private SkillDefinition StartingSkill(Character character)
         {
-            var role = _data.Ids.Roles.ByKey(character.RoleKey);
-            return _data.Skills.All().Last(x => x.Active && x.RequiresSkillId == 0 && x.LearnableBy(role)
+            var baseClass = _data.Ids.BaseClasses.ByKey(character.BaseClassKey);
+            return _data.Skills.All().Last(x => x.Active && x.RequiresSkillId == 0 && x.LearnableBy(Role(character), baseClass)
                                                 && x.Levels[0].Target == SkillTarget.Enemy);
         }
 
@@ -420,8 +426,9 @@ namespace Melbedor.Stubs.GameServer
         /// A small starting bag from the config tables, the same for every entry: the first weapon
         /// of the class's starter type worn; in the bag the first armour the class may wear, HP and
         /// MP potions, newbie chests and the legendary weapon of the starter type (one to dismantle),
-        /// then, past the empty slot 5, loudspeakers, a rename card, a heavenly book and a teleport
-        /// stone; the settings' gold and gems. Nothing the client asks changes it.
+        /// then, past the empty slot 5, loudspeakers, a rename card, a heavenly book, a teleport
+        /// stone, meridian cores and exchange shards; the settings' gold and gems. Nothing the
+        /// client asks changes it.
         /// </summary>
         private void WriteStartingInventory(ref PacketWriter w, Character character)
         {
@@ -437,9 +444,11 @@ namespace Melbedor.Stubs.GameServer
             _data.Goods.TryGet("TheDoiTen", out var rename);
             _data.Goods.TryGet("SachKyNangSo", out var book);
             _data.Goods.TryGet("DaDichChuyen", out var stone);
+            _data.Goods.TryGet("ChanNguyen", out var core);
+            _data.Goods.TryGet("ManhVoDiaCau", out var shard);
             _data.Items.TryGetSlot("VuKhi", out var weaponSlot);
 
-            InventorySnapshotPacket.WriteHeader(ref w, 30, 9, _settings.NewCharacter.Gold, _settings.NewCharacter.Gems);
+            InventorySnapshotPacket.WriteHeader(ref w, 30, 11, _settings.NewCharacter.Gold, _settings.NewCharacter.Gems);
             InventorySnapshotPacket.WriteSlot(ref w, 0, ItemKind.Armor, armour.Id, 1, (ushort)armour.Durability);
             InventorySnapshotPacket.WriteSlot(ref w, 1, ItemKind.Goods, hp.Id, 20, 0);
             InventorySnapshotPacket.WriteSlot(ref w, 2, ItemKind.Goods, mp.Id, 20, 0);
@@ -449,6 +458,8 @@ namespace Melbedor.Stubs.GameServer
             InventorySnapshotPacket.WriteSlot(ref w, 7, ItemKind.Goods, rename.Id, 1, 0);
             InventorySnapshotPacket.WriteSlot(ref w, 8, ItemKind.Goods, book.Id, 1, 0);
             InventorySnapshotPacket.WriteSlot(ref w, 9, ItemKind.Goods, stone.Id, 1, 0);
+            InventorySnapshotPacket.WriteSlot(ref w, 10, ItemKind.Goods, core.Id, 10, 0);
+            InventorySnapshotPacket.WriteSlot(ref w, 11, ItemKind.Goods, shard.Id, 100, 0);
             InventorySnapshotPacket.WriteEquipCount(ref w, 1);
             InventorySnapshotPacket.WriteSlot(ref w, (byte)weaponSlot.Index, ItemKind.Weapon, starter.Id, 1, (ushort)starter.Durability);
         }

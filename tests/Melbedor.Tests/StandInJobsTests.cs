@@ -70,7 +70,7 @@ public class StandInJobsTests
         string name = player.EnterNewCharacter();
         NpcJobsTests.TalkTo(player, NpcJobsTests.TownNpc(name, NpcFunction.Shop, n => n.Storage));
         player.Click("Kho đồ");
-        player.WaitFor("Kho 0 / 50 ô");
+        player.WaitFor("Kho 1 / 50 ô");
         player.Click("Bình HP bé ×20");                     // bag slot 1, on the storage's bag side
         Assert.True(Printed(name + ": StorageIntent StorageIntentPacket Action=Deposit Slot=1 "));
     }
@@ -138,6 +138,52 @@ public class StandInJobsTests
         var roles = IdCatalog.Build(File.ReadAllText(Path.Combine(PlayerSession.Root(), "config", "roles.json")));
         string key = roles.AllRoles().First(r => r.DisplayName == branch.text).Key;
         Assert.True(PrintedByLevelled(name + ": ClassAdvanceIntent ClassAdvanceIntentPacket Role=" + key));
+    }
+
+    // Meridians, storage, exchange
+
+    [Fact]
+    public void AMeridianNodeIsOpenedThenTheClassSwitchTried()
+    {
+        using var player = new PlayerSession(LevelledClient());
+        string name = player.EnterNewCharacter();
+        player.Send("key B");
+        player.Click("Kinh Mạch");
+        // Tier 1 of the first meridian is done: its next node, the first of tier 2, stands mid-picture
+        // (under the middle of the first meridian's tab), its cost label to its right.
+        var tab = player.WaitFor("Kim Cang Mạch · ");
+        var cost = Still(player, t => t.text == "2 Chân Nguyên");
+        player.Send(FormattableString.Invariant($"click {tab.x} {cost.y - 7.5f}"));
+        Assert.True(PrintedByLevelled(name + ": ScriptureIntent ScriptureIntentPacket Action=OpenNode Meridian=0"));
+        player.Send("key Escape");                          // opened again, it no longer waits for an answer
+        player.Click("Kinh Mạch");
+        player.Click("Dùng class ");
+        Assert.True(PrintedByLevelled(name + ": ScriptureIntent ScriptureIntentPacket Action=Switch Meridian=0"));
+    }
+
+    [Fact]
+    public void APotionIsWithdrawnFromTheStorage()
+    {
+        using var player = new PlayerSession();
+        string name = player.EnterNewCharacter();
+        NpcJobsTests.TalkTo(player, NpcJobsTests.TownNpc(name, NpcFunction.Shop, n => n.Storage));
+        player.Click("Kho đồ");
+        player.Click("Bình HP lớn ×10");                    // storage slot 0, from the settings
+        Assert.True(Printed(name + ": StorageIntent StorageIntentPacket Action=Withdraw Slot=0 "));
+    }
+
+    [Fact]
+    public void TheExchangeListsALegendaryPieceWhichIsExchangedForShards()
+    {
+        using var player = new PlayerSession();
+        string name = player.EnterNewCharacter();
+        NpcJobsTests.TalkTo(player, NpcJobsTests.TownNpc(name, NpcFunction.Shop, n => n.Exchange));
+        player.Click("Đổi đồ");
+        player.WaitFor(" — Đổi đồ");
+        player.Click("Kiếm sắt");                           // the legendary tier of the "Kiếm sắt" he sells
+        player.WaitFor("Giá: 50 Mảnh Vỡ Địa Cầu");
+        player.Click(player.Screen().First(t => t.text == "Đổi" && t.kind == "button"));
+        Assert.True(Printed(name + ": ShopIntent ShopIntentPacket Action=Exchange Kind=Weapon ItemId=13 "));
     }
 
     /// <summary>
