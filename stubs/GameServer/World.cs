@@ -427,8 +427,9 @@ namespace Melbedor.Stubs.GameServer
         /// of the class's starter type worn; in the bag the first armour the class may wear, HP and
         /// MP potions, newbie chests and the legendary weapon of the starter type (one to dismantle),
         /// then, past the empty slot 5, loudspeakers, a rename card, a heavenly book, a teleport
-        /// stone, meridian cores and exchange shards; the settings' gold and gems. Nothing the
-        /// client asks changes it.
+        /// stone, meridian cores, exchange shards, the three pet foods, a title card, event leaves,
+        /// drill and inlay stones; the settings' gold and gems. The worn weapon is at half its
+        /// durability. Nothing the client asks changes it.
         /// </summary>
         private void WriteStartingInventory(ref PacketWriter w, Character character)
         {
@@ -446,9 +447,16 @@ namespace Melbedor.Stubs.GameServer
             _data.Goods.TryGet("DaDichChuyen", out var stone);
             _data.Goods.TryGet("ChanNguyen", out var core);
             _data.Goods.TryGet("ManhVoDiaCau", out var shard);
+            _data.Goods.TryGet("ThucAnPet", out var food);
+            _data.Goods.TryGet("ThucAnTruongThanh", out var growthFood);
+            _data.Goods.TryGet("DaiDiaTinhHoa", out var essence);
+            _data.Goods.TryGet("TheDanhHieuTanThu7", out var titleCard);
+            _data.Goods.TryGet("LaPhongDo", out var leaf);
+            _data.Goods.TryGet("DaDucLo", out var drill);
+            _data.Goods.TryGet("NgocKham", out var gem);
             _data.Items.TryGetSlot("VuKhi", out var weaponSlot);
 
-            InventorySnapshotPacket.WriteHeader(ref w, 30, 11, _settings.NewCharacter.Gold, _settings.NewCharacter.Gems);
+            InventorySnapshotPacket.WriteHeader(ref w, 30, 18, _settings.NewCharacter.Gold, _settings.NewCharacter.Gems);
             InventorySnapshotPacket.WriteSlot(ref w, 0, ItemKind.Armor, armour.Id, 1, (ushort)armour.Durability);
             InventorySnapshotPacket.WriteSlot(ref w, 1, ItemKind.Goods, hp.Id, 20, 0);
             InventorySnapshotPacket.WriteSlot(ref w, 2, ItemKind.Goods, mp.Id, 20, 0);
@@ -460,8 +468,15 @@ namespace Melbedor.Stubs.GameServer
             InventorySnapshotPacket.WriteSlot(ref w, 9, ItemKind.Goods, stone.Id, 1, 0);
             InventorySnapshotPacket.WriteSlot(ref w, 10, ItemKind.Goods, core.Id, 10, 0);
             InventorySnapshotPacket.WriteSlot(ref w, 11, ItemKind.Goods, shard.Id, 100, 0);
+            InventorySnapshotPacket.WriteSlot(ref w, 12, ItemKind.Goods, food.Id, 10, 0);
+            InventorySnapshotPacket.WriteSlot(ref w, 13, ItemKind.Goods, growthFood.Id, 10, 0);
+            InventorySnapshotPacket.WriteSlot(ref w, 14, ItemKind.Goods, essence.Id, 10, 0);
+            InventorySnapshotPacket.WriteSlot(ref w, 15, ItemKind.Goods, titleCard.Id, 1, 0);
+            InventorySnapshotPacket.WriteSlot(ref w, 16, ItemKind.Goods, leaf.Id, 10, 0);
+            InventorySnapshotPacket.WriteSlot(ref w, 17, ItemKind.Goods, drill.Id, 3, 0);
+            InventorySnapshotPacket.WriteSlot(ref w, 18, ItemKind.Goods, gem.Id, 3, 0);
             InventorySnapshotPacket.WriteEquipCount(ref w, 1);
-            InventorySnapshotPacket.WriteSlot(ref w, (byte)weaponSlot.Index, ItemKind.Weapon, starter.Id, 1, (ushort)starter.Durability);
+            InventorySnapshotPacket.WriteSlot(ref w, (byte)weaponSlot.Index, ItemKind.Weapon, starter.Id, 1, (ushort)(starter.Durability / 2));
         }
 
         /// <summary>

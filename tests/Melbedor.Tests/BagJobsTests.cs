@@ -140,7 +140,7 @@ public class BagJobsTests
         player.WaitFor("Công  5–8");
         var screen = player.Screen();
         Assert.Contains(screen, t => t.text is "Kiếm sắt" or "Trượng gỗ");
-        Assert.Contains(screen, t => t.text == "Túi đang chứa 11/30");
+        Assert.Contains(screen, t => t.text == "Túi đang chứa 18/30");
         Assert.Contains(screen, t => t.text.StartsWith("Thần ") && t.kind == "button");
         player.Send("key B");
         player.Send("wait 0.3");

@@ -152,7 +152,7 @@ public class StandInJobsTests
         // Tier 1 of the first meridian is done: its next node, the first of tier 2, stands mid-picture
         // (under the middle of the first meridian's tab), its cost label to its right.
         var tab = player.WaitFor("Kim Cang Mạch · ");
-        var cost = Still(player, t => t.text == "2 Chân Nguyên");
+        var cost = Still(player, t => t.text == "2 Nội Đan");
         player.Send(FormattableString.Invariant($"click {tab.x} {cost.y - 7.5f}"));
         Assert.True(PrintedByLevelled(name + ": ScriptureIntent ScriptureIntentPacket Action=OpenNode Meridian=0"));
         player.Send("key Escape");                          // opened again, it no longer waits for an answer

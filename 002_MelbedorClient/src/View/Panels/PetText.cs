@@ -238,7 +238,7 @@ namespace Melbedor.Client.View.Panels
                 case PetRejection.BagFull: return Loc.T("Túi đầy.");
                 case PetRejection.WrongItem: return Loc.T("Món ấy không dùng được cho việc này.");
                 case PetRejection.BadName: return Loc.T("Tên dị thú 2–12 ký tự, chỉ chữ, số và dấu cách.");
-                case PetRejection.HasEquipment: return Loc.T("Tháo hết đồ của dị thútrước khi thả.");
+                case PetRejection.HasEquipment: return Loc.T("Tháo hết đồ của dị thú trước khi thả.");
                 case PetRejection.NotFainted: return Loc.T("dị thú không ngất — chưa cần phục sinh.");
                 case PetRejection.Dead: return Loc.T("Đang nằm xuống thì không làm được.");
                 case PetRejection.LevelCapped: return Loc.T("Dị thú đã bằng cấp của chủ — Linh Đan còn nguyên.");
