@@ -50,14 +50,14 @@ static class GameServerProcess
     }
 
     /// <summary>Waits for a line the stand-in prints (it prints every packet it gets, decoded).</summary>
-    public static bool Printed(string text, double seconds = 10) => Printed(Lines, text, seconds);
+    public static bool Printed(string text, double seconds = 10, int times = 1) => Printed(Lines, text, seconds, times);
 
-    static bool Printed(List<string> lines, string text, double seconds)
+    static bool Printed(List<string> lines, string text, double seconds, int times = 1)
     {
         var until = DateTime.UtcNow.AddSeconds(seconds);
         do
         {
-            lock (lines) if (lines.Any(l => l.Contains(text))) return true;
+            lock (lines) if (lines.Count(l => l.Contains(text)) >= times) return true;
             Thread.Sleep(100);
         } while (DateTime.UtcNow < until);
         return false;

@@ -26,7 +26,7 @@ public class NpcJobsTests
     internal static NpcDefinition TownNpc(string name, NpcFunction function, Func<NpcDefinition, bool> also = null,
         Func<string, double, bool> printed = null) =>
         Config.Value.Npcs.All().Where(n => n.Offers(function) && (also == null || also(n)))
-            .First(n => (printed ?? GameServerProcess.Printed)(name + ": entered " + n.MapKey + " ", 0));
+            .First(n => (printed ?? ((text, seconds) => GameServerProcess.Printed(text, seconds)))(name + ": entered " + n.MapKey + " ", 0));
 
     /// <summary>
     /// Clicks the ground toward a spot eight steps short of the NPC (from the position shown under the

@@ -168,6 +168,7 @@ public class ScreenJobsTests
         player.Click(player.Screen().Last(t => t.text == "创建角色"));
         player.WaitFor("经验——等待服务器");
         player.WaitFor("拾取");                              // the pickup button, built before the language was chosen
+        player.WaitFor("« 江湖新手 »");                        // the worn title over the own plate
         // Names and texts of config/ too: Thần Y and his greeting, and the potions in the bag.
         NpcJobsTests.TalkTo(player, NpcJobsTests.TownNpc(name, NpcFunction.Shop, n => n.DisplayName == "Thần Y"),
             "神医", "回血回蓝的药、坐骑卡、传送石——需要什么尽管开口。");
@@ -184,16 +185,20 @@ public class ScreenJobsTests
     {
         using var player = new PlayerSession();
         string name = player.EnterNewCharacter();
-        // The own plate at the top left opens the self menu.
-        player.Click(player.Screen().Where(t => t.text == name).MinBy(t => t.y));
-        player.Click("Đăng xuất");
-        player.WaitFor("Nhớ đăng nhập");
-        Assert.True(GameServerProcess.Printed(name + ": Leave"));
-        Assert.Contains(player.Screen(), t => t.kind.StartsWith("field") && t.text == AccountOf(name));
-        player.TypeInto(1, Password);
-        player.Click(player.Screen().Last(t => t.text == "Đăng nhập"));
-        player.WaitFor("kinh nghiệm");
-        Assert.Contains(player.Screen(), t => t.text == name && t.kind == "ugui");
+        // Each logout's Leave reaches the stand-in before the link closes.
+        for (int i = 1; i <= 3; i++)
+        {
+            // The own plate at the top left opens the self menu.
+            player.Click(player.Screen().Where(t => t.text == name).MinBy(t => t.y));
+            player.Click("Đăng xuất");
+            player.WaitFor("Nhớ đăng nhập");
+            Assert.True(GameServerProcess.Printed(name + ": Leave", times: i));
+            Assert.Contains(player.Screen(), t => t.kind.StartsWith("field") && t.text == AccountOf(name));
+            player.TypeInto(1, Password);
+            player.Click(player.Screen().Last(t => t.text == "Đăng nhập"));
+            player.WaitFor("kinh nghiệm");
+            Assert.Contains(player.Screen(), t => t.text == name && t.kind == "ugui");
+        }
     }
 
     /// <summary>A new account with a character on the first server: its account name and the character's.</summary>

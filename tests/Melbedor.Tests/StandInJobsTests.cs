@@ -180,6 +180,7 @@ public class StandInJobsTests
         NpcJobsTests.TalkTo(player, NpcJobsTests.TownNpc(name, NpcFunction.Shop, n => n.Exchange));
         player.Click("Đổi đồ");
         player.WaitFor(" — Đổi đồ");
+        player.WaitFor("Lõi Đại Địa: 0");                   // the balance line names each material of goods.json
         player.Click("Kiếm sắt");                           // the legendary tier of the "Kiếm sắt" he sells
         player.WaitFor("Giá: 50 Mảnh Vỡ Địa Cầu");
         player.Click(player.Screen().First(t => t.text == "Đổi" && t.kind == "button"));

@@ -28,9 +28,20 @@ namespace Melbedor.Client.Net
         const int BufferSize=1224;
 
         /// <summary>
-        /// How long `Flush` waits at most for the network thread to send the reliable queue.
+        /// How long `Flush` waits at most for the server to acknowledge what was sent reliably.
         /// </summary>
-        const int FlushTimeoutMs=250;
+        const int FlushTimeoutMs=500;
+
+        /// <summary>
+        /// Reliable datagrams sent and not yet acknowledged by the server; the delivery event
+        /// counts them down. Only `Flush` reads it.
+        /// </summary>
+        private int _unacknowledged;
+
+        /// <summary>
+        /// The `userData` of a reliable send: LiteNetLib raises the delivery event only with one.
+        /// </summary>
+        private static readonly object Acknowledged=new object();
 
         private readonly NetManager _manager;
 
@@ -76,6 +87,8 @@ namespace Melbedor.Client.Net
             {
                 // The manager runs on its own network thread and drains its own events there.
                 UnsyncedEvents=true,
+                // Acknowledgements count down `_unacknowledged` there too.
+                UnsyncedDeliveryEvent=true,
                 // The packet buffer is copied out in the callback and recycled there.
                 AutoRecycle=false,
                 UpdateTime=1,
@@ -91,8 +104,11 @@ namespace Melbedor.Client.Net
             _listener.PeerDisconnectedEvent+=(peer,info)=>
             {
                 _peer=null;
+                Interlocked.Exchange(ref _unacknowledged,0);
                 Debug.LogWarning("[Melbedor] Mất kết nối: "+info.Reason);
             };
+
+            _listener.DeliveryEvent+=(peer,userData)=>Interlocked.Decrement(ref _unacknowledged);
 
             _listener.NetworkReceiveEvent+=(peer,reader,channel,method)=>
             {
@@ -216,7 +232,13 @@ namespace Melbedor.Client.Net
             if(_peer==null)
                 return;
 
-            _peer.Send(payload.Array,payload.Offset,payload.Count,method);
+            if(method==DeliveryMethod.Unreliable)
+                _peer.Send(payload.Array,payload.Offset,payload.Count,method);
+            else
+            {
+                Interlocked.Increment(ref _unacknowledged);
+                _peer.SendWithDeliveryEvent(payload.Array,payload.Offset,payload.Count,method,Acknowledged);
+            }
             Interlocked.Add(ref _bytesSent,payload.Count);
 
             // Wakes the network thread so the datagram goes out now rather than on its next tick.
@@ -271,17 +293,17 @@ namespace Melbedor.Client.Net
 
         /// <summary>
         /// Pushes queued outbound datagrams out now: wakes the network thread and waits, bounded,
-        /// until it has taken the reliable queue off, so a `Disconnect` right after drops nothing.
+        /// until the server has acknowledged every reliable one or closed the link, so a
+        /// `Disconnect` right after drops nothing.
         /// </summary>
         public void Flush()
         {
-            var peer=_peer;
-            if(peer==null)
+            if(_peer==null)
                 return;
 
             _manager.TriggerUpdate();
             var until=DateTime.UtcNow.AddMilliseconds(FlushTimeoutMs);
-            while(peer.GetPacketsCountInReliableQueue(0,true)>0&&DateTime.UtcNow<until)
+            while(Volatile.Read(ref _unacknowledged)>0&&_peer!=null&&DateTime.UtcNow<until)
                 Thread.Sleep(1);
         }
 
