@@ -37,6 +37,8 @@ namespace Melbedor.Stubs.GameServer
         public ScriptureStatePacket Scripture { get; set; }
         /// <summary>What the storage holds when it is opened.</summary>
         public List<StoredGoods> Storage { get; set; }
+        /// <summary>What was sold lately, sent as it is when a shop opens, after its contents.</summary>
+        public BuybackListPacket Buyback { get; set; }
 
         /// <summary>
         /// Reads settings.json from the project folder (stamped into the build), so the start

@@ -396,7 +396,10 @@ namespace Melbedor.Stubs.GameServer
             Send(session, w, DeliveryMethod.ReliableOrdered);
         }
 
-        /// <summary>Opening a shop or its exchange sends that NPC's list of shops.json; nothing else is answered.</summary>
+        /// <summary>
+        /// Opening a shop or its exchange sends that NPC's list of shops.json, and a shop then the
+        /// settings' buy-back list; nothing else is answered.
+        /// </summary>
         private void OpenShop(Session session, ShopIntentPacket intent)
         {
             if ((intent.Action != ShopAction.Open && intent.Action != ShopAction.OpenExchange) ||
@@ -409,6 +412,11 @@ namespace Melbedor.Stubs.GameServer
                 page.Write(ref w);
                 Send(session, w, DeliveryMethod.ReliableOrdered);
             }
+            if (intent.Action != ShopAction.Open)
+                return;
+            var list = new PacketWriter(_written);
+            _settings.Buyback.Write(ref list);
+            Send(session, list, DeliveryMethod.ReliableOrdered);
         }
 
         /// <summary>

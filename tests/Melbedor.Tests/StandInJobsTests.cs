@@ -106,6 +106,20 @@ public class StandInJobsTests
     }
 
     [Fact]
+    public void ASaleOfTheSettingsIsBoughtBack()
+    {
+        using var player = new PlayerSession(LevelledClient());
+        string name = player.EnterNewCharacter();
+        NpcJobsTests.TalkTo(player, NpcJobsTests.TownNpc(name, NpcFunction.Shop, n => n.Key.StartsWith("ThanY"), PrintedByLevelled));
+        player.Click("Mua bán");
+        player.Click(player.WaitFor("Mua lại (1)"));        // the settings' buy-back list, one sale
+        player.Click("Bình MP bé ×5");
+        player.WaitFor("Giá: 15 vàng");
+        player.Click(player.Screen().First(t => t.text == "Mua lại" && t.kind == "button"));
+        Assert.True(PrintedByLevelled(name + ": ShopIntent ShopIntentPacket Action=BuyBack Kind=Goods ItemId=7 "));
+    }
+
+    [Fact]
     public void TheLeaderboardIsAskedFor()
     {
         using var player = new PlayerSession(LevelledClient());
