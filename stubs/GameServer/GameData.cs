@@ -19,6 +19,7 @@ namespace Melbedor.Stubs.GameServer
         public GoodsCatalog Goods { get; private set; }
         public SkillCatalog Skills { get; private set; }
         public ShopCatalog Shops { get; private set; }
+        public EnhanceCatalog Enhance { get; private set; }
 
         /// <summary>Throws the catalogs' ConfigException when a table is missing or broken.</summary>
         public static GameData Load(string configDirectory)
@@ -35,6 +36,7 @@ namespace Melbedor.Stubs.GameServer
                 Weapons = WeaponCatalog.Load(Read("weapons.json"), ids, "weapons.json"),
                 Goods = GoodsCatalog.Load(Read("goods.json")),
                 Skills = SkillCatalog.Parse(Read("skills.json"), ids),
+                Enhance = EnhanceCatalog.Parse(Read("enhance.json")),
             };
             var npcs = NpcCatalog.Parse(Read("npcs.json"), data.Maps, "npcs.json");
             data.Shops = ShopCatalog.Parse(Read("shops.json"), npcs, data.Weapons, data.Items, data.Goods, "shops.json");

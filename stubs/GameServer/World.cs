@@ -2,7 +2,8 @@
 // It checks the ticket of the plaintext handshake, seals everything after it with the session
 // key, sends what the client needs to show a world, shows the players of a map to each other,
 // answers Ping, echoes moves, relays chat and party invites, opens the storage and shops from
-// config/ and drops a player on Leave. Every other packet is printed, not acted on: it is not a game server.
+// config/, quotes the blacksmith's prices and drops a player on Leave. Every other packet is
+// printed, not acted on: it is not a game server.
 using System.Net;
 using LiteNetLib;
 using Melbedor.Shared.Auth;
@@ -129,6 +130,11 @@ namespace Melbedor.Stubs.GameServer
                 case ClientOpcode.ShopIntent:
                     Console.WriteLine("UDP " + session.Character.Name + ": " + PacketPrinter.Describe(_opened, length));
                     OpenShop(session, ShopIntentPacket.Read(ref r));
+                    break;
+
+                case ClientOpcode.Blacksmith:
+                    Console.WriteLine("UDP " + session.Character.Name + ": " + PacketPrinter.Describe(_opened, length));
+                    Quote(session, BlacksmithIntentPacket.Read(ref r));
                     break;
 
                 case ClientOpcode.Leave:
@@ -422,16 +428,19 @@ namespace Melbedor.Stubs.GameServer
                                                 && x.Levels[0].Target == SkillTarget.Enemy);
         }
 
+        /// <summary>A piece of the starting bag: its slot, in the bag or worn, what it is, how many and its durability.</summary>
+        private readonly record struct Piece(byte Slot, bool Worn, ItemKind Kind, ushort Id, ushort Quantity, ushort Durability);
+
         /// <summary>
         /// A small starting bag from the config tables, the same for every entry: the first weapon
         /// of the class's starter type worn; in the bag the first armour the class may wear, HP and
         /// MP potions, newbie chests and the legendary weapon of the starter type (one to dismantle),
         /// then, past the empty slot 5, loudspeakers, a rename card, a heavenly book, a teleport
         /// stone, meridian cores, exchange shards, the three pet foods, a title card, event leaves,
-        /// drill and inlay stones; the settings' gold and gems. The worn weapon is at half its
-        /// durability. Nothing the client asks changes it.
+        /// drill and inlay stones. The worn weapon is at half its durability. Nothing the client
+        /// asks changes it.
         /// </summary>
-        private void WriteStartingInventory(ref PacketWriter w, Character character)
+        private List<Piece> StartingBag(Character character)
         {
             _data.Ids.BaseClasses.TryByKey(character.BaseClassKey, out var baseClass);
             var weapons = _data.Weapons.All().Where(x => x.Type.Key == baseClass.StarterWeapon).ToList();
@@ -456,27 +465,114 @@ namespace Melbedor.Stubs.GameServer
             _data.Goods.TryGet("NgocKham", out var gem);
             _data.Items.TryGetSlot("VuKhi", out var weaponSlot);
 
-            InventorySnapshotPacket.WriteHeader(ref w, 30, 18, _settings.NewCharacter.Gold, _settings.NewCharacter.Gems);
-            InventorySnapshotPacket.WriteSlot(ref w, 0, ItemKind.Armor, armour.Id, 1, (ushort)armour.Durability);
-            InventorySnapshotPacket.WriteSlot(ref w, 1, ItemKind.Goods, hp.Id, 20, 0);
-            InventorySnapshotPacket.WriteSlot(ref w, 2, ItemKind.Goods, mp.Id, 20, 0);
-            InventorySnapshotPacket.WriteSlot(ref w, 3, ItemKind.Goods, chest.Id, 3, 0);
-            InventorySnapshotPacket.WriteSlot(ref w, 4, ItemKind.Weapon, legendary.Id, 1, (ushort)legendary.Durability);
-            InventorySnapshotPacket.WriteSlot(ref w, 6, ItemKind.Goods, speaker.Id, 5, 0);
-            InventorySnapshotPacket.WriteSlot(ref w, 7, ItemKind.Goods, rename.Id, 1, 0);
-            InventorySnapshotPacket.WriteSlot(ref w, 8, ItemKind.Goods, book.Id, 1, 0);
-            InventorySnapshotPacket.WriteSlot(ref w, 9, ItemKind.Goods, stone.Id, 1, 0);
-            InventorySnapshotPacket.WriteSlot(ref w, 10, ItemKind.Goods, core.Id, 10, 0);
-            InventorySnapshotPacket.WriteSlot(ref w, 11, ItemKind.Goods, shard.Id, 100, 0);
-            InventorySnapshotPacket.WriteSlot(ref w, 12, ItemKind.Goods, food.Id, 10, 0);
-            InventorySnapshotPacket.WriteSlot(ref w, 13, ItemKind.Goods, growthFood.Id, 10, 0);
-            InventorySnapshotPacket.WriteSlot(ref w, 14, ItemKind.Goods, essence.Id, 10, 0);
-            InventorySnapshotPacket.WriteSlot(ref w, 15, ItemKind.Goods, titleCard.Id, 1, 0);
-            InventorySnapshotPacket.WriteSlot(ref w, 16, ItemKind.Goods, leaf.Id, 10, 0);
-            InventorySnapshotPacket.WriteSlot(ref w, 17, ItemKind.Goods, drill.Id, 3, 0);
-            InventorySnapshotPacket.WriteSlot(ref w, 18, ItemKind.Goods, gem.Id, 3, 0);
-            InventorySnapshotPacket.WriteEquipCount(ref w, 1);
-            InventorySnapshotPacket.WriteSlot(ref w, (byte)weaponSlot.Index, ItemKind.Weapon, starter.Id, 1, (ushort)(starter.Durability / 2));
+            return new List<Piece>
+            {
+                new Piece(0, false, ItemKind.Armor, armour.Id, 1, (ushort)armour.Durability),
+                new Piece(1, false, ItemKind.Goods, hp.Id, 20, 0),
+                new Piece(2, false, ItemKind.Goods, mp.Id, 20, 0),
+                new Piece(3, false, ItemKind.Goods, chest.Id, 3, 0),
+                new Piece(4, false, ItemKind.Weapon, legendary.Id, 1, (ushort)legendary.Durability),
+                new Piece(6, false, ItemKind.Goods, speaker.Id, 5, 0),
+                new Piece(7, false, ItemKind.Goods, rename.Id, 1, 0),
+                new Piece(8, false, ItemKind.Goods, book.Id, 1, 0),
+                new Piece(9, false, ItemKind.Goods, stone.Id, 1, 0),
+                new Piece(10, false, ItemKind.Goods, core.Id, 10, 0),
+                new Piece(11, false, ItemKind.Goods, shard.Id, 100, 0),
+                new Piece(12, false, ItemKind.Goods, food.Id, 10, 0),
+                new Piece(13, false, ItemKind.Goods, growthFood.Id, 10, 0),
+                new Piece(14, false, ItemKind.Goods, essence.Id, 10, 0),
+                new Piece(15, false, ItemKind.Goods, titleCard.Id, 1, 0),
+                new Piece(16, false, ItemKind.Goods, leaf.Id, 10, 0),
+                new Piece(17, false, ItemKind.Goods, drill.Id, 3, 0),
+                new Piece(18, false, ItemKind.Goods, gem.Id, 3, 0),
+                new Piece((byte)weaponSlot.Index, true, ItemKind.Weapon, starter.Id, 1, (ushort)(starter.Durability / 2)),
+            };
+        }
+
+        /// <summary>The starting bag, with the settings' gold and gems.</summary>
+        private void WriteStartingInventory(ref PacketWriter w, Character character)
+        {
+            var pieces = StartingBag(character);
+            var start = _settings.NewCharacter;
+            InventorySnapshotPacket.WriteHeader(ref w, 30, (byte)pieces.Count(x => !x.Worn), start.Gold, start.Gems);
+            foreach (var x in pieces.Where(x => !x.Worn))
+                InventorySnapshotPacket.WriteSlot(ref w, x.Slot, x.Kind, x.Id, x.Quantity, x.Durability);
+            InventorySnapshotPacket.WriteEquipCount(ref w, (byte)pieces.Count(x => x.Worn));
+            foreach (var x in pieces.Where(x => x.Worn))
+                InventorySnapshotPacket.WriteSlot(ref w, x.Slot, x.Kind, x.Id, x.Quantity, x.Durability);
+        }
+
+        /// <summary>
+        /// A Quote is answered with the blacksmith's prices, by the rules of enhance.json, for the
+        /// piece of the starting bag it names (worn or in a bag slot; none when that slot holds no
+        /// piece): its repair, the repair of all it wears, the drill of its first hole (a new piece
+        /// has none), the drill stones for that hole, and the stones the bag holds with the odds of
+        /// the inlay ones. Nothing else is answered.
+        /// </summary>
+        private void Quote(Session session, BlacksmithIntentPacket intent)
+        {
+            if (intent.Action != BlacksmithAction.Quote)
+                return;
+            var enhance = _data.Enhance;
+            var pieces = StartingBag(session.Character);
+            var at = pieces.FindIndex(x => x.Slot == intent.Slot && x.Worn == intent.Equipped && x.Kind != ItemKind.Goods);
+            var quote = new BlacksmithQuotePacket
+            {
+                Slot = intent.Slot, Equipped = intent.Equipped, Found = at >= 0,
+                RepairCost = at >= 0 ? RepairCost(pieces[at]) : 0,
+                RepairAllWornCost = pieces.Where(x => x.Worn).Sum(RepairCost),
+                NextHole = 0,
+                DrillCost = at >= 0 ? enhance.DrillCost(0, Table(pieces[at]).Level) : 0,
+                DrillStoneIds = _data.Goods.All().Where(x => enhance.TryGetStone(x.Key, out var s) && s.Use == StoneUse.Drill && s.Fits(0))
+                    .Select(x => x.Id).ToList(),
+                Holes = new List<BlacksmithHoleQuote>(),
+                Stones = new List<BlacksmithStone>(),
+                Odds = new List<BlacksmithStoneOdds>(),
+            };
+            foreach (var x in pieces.Where(x => x.Kind == ItemKind.Goods))
+            {
+                _data.Goods.TryGetById(x.Id, out var goods);
+                if (!enhance.TryGetStone(goods.Key, out var stone))
+                    continue;
+                quote.Stones.Add(new BlacksmithStone
+                {
+                    ItemId = x.Id, Drill = stone.Use == StoneUse.Drill, HoleFrom = (byte)stone.HolesFrom, HoleTo = (byte)stone.HolesTo,
+                    Count = x.Quantity,
+                });
+                if (stone.Use == StoneUse.Inlay)
+                    quote.Odds.Add(new BlacksmithStoneOdds
+                    {
+                        ItemId = x.Id, Chipped = (byte)stone.ChanceChipped, Success = (byte)stone.ChanceSuccess,
+                        Flash = (byte)stone.ChanceFlash,
+                    });
+            }
+
+            var w = new PacketWriter(_written);
+            quote.Write(ref w);
+            Send(session, w, DeliveryMethod.ReliableOrdered);
+        }
+
+        /// <summary>A piece's price, full durability and level in weapons.json or items.json.</summary>
+        private (int Price, int Durability, int Level) Table(Piece piece)
+        {
+            if (piece.Kind == ItemKind.Weapon && _data.Weapons.TryGetById(piece.Id, out var weapon))
+                return (weapon.Price, weapon.Durability, weapon.NeedLevel);
+            _data.Items.TryGetById(piece.Id, out var item);
+            return (item.Price, item.Durability, item.NeedLevel);
+        }
+
+        /// <summary>
+        /// Mending a piece to full: its price over enhance.json's repairPriceDivisor, by the share of
+        /// its durability it lacks, rounded half up and never below 1 (as ShopRules.SellPrice prices
+        /// a sale by the share it keeps); nothing for a whole piece.
+        /// </summary>
+        private long RepairCost(Piece piece)
+        {
+            var (price, durability, _) = Table(piece);
+            if (piece.Durability >= durability)
+                return 0;
+            var lacking = durability - piece.Durability;
+            return Math.Max(1, (long)((double)price / _data.Enhance.RepairPriceDivisor * lacking / durability + 0.5));
         }
 
         /// <summary>

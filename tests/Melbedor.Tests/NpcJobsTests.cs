@@ -7,8 +7,8 @@ namespace Melbedor.Tests;
 
 /// <summary>
 /// The NPCs of the town a new character enters (its faction's): their dialog rows and what picking
-/// one sends. The stand-in answers only the opening of a shop or the storage, so each job ends at the
-/// request it printed.
+/// one sends. The stand-in answers only the opening of a shop or the storage and the blacksmith's
+/// quote, so each job ends at the request it printed.
 /// </summary>
 public class NpcJobsTests
 {
@@ -116,7 +116,7 @@ public class NpcJobsTests
         string name = player.EnterNewCharacter();
         TalkTo(player, TownNpc(name, NpcFunction.Blacksmith));
         player.Click("Sửa đồ");
-        player.WaitFor("Sửa hết đồ đang mặc");
+        player.WaitFor("Sửa hết");                          // "… đồ đang mặc", or its price once quoted
         Assert.True(GameServerProcess.Printed(name + ": Blacksmith BlacksmithIntentPacket Action=Quote Slot=0 Equipped=False"));
     }
 

@@ -6,9 +6,10 @@ namespace Melbedor.Tests;
 
 /// <summary>
 /// The jobs that need what the stand-in sends any new character (the other players of its town, its
-/// daily gifts, a pile of loot by the entry point) or the panels it opens on request (storage, shop),
-/// played through the client; then, on a second stand-in whose new character is level 20 with 1,000
-/// gold (Data/standin-level20.json), the jobs behind the level gates. Each ends at what the stand-in printed.
+/// daily gifts, a pile of loot by the entry point) or the panels it opens on request (storage, shop,
+/// the blacksmith's quote), played through the client; then, on a second stand-in whose new character
+/// is level 20 with 1,000 gold (Data/standin-level20.json), the jobs behind the level gates. Each ends
+/// at what the stand-in printed.
 /// </summary>
 public class StandInJobsTests
 {
@@ -184,6 +185,49 @@ public class StandInJobsTests
         player.WaitFor("Giá: 50 Mảnh Vỡ Địa Cầu");
         player.Click(player.Screen().First(t => t.text == "Đổi" && t.kind == "button"));
         Assert.True(Printed(name + ": ShopIntent ShopIntentPacket Action=Exchange Kind=Weapon ItemId=13 "));
+    }
+
+    // The blacksmith's quote: the worn weapon, at half its durability, on his bench
+
+    [Fact]
+    public void TheWornWeaponIsQuotedThenRepairedAndDrilled()
+    {
+        using var player = new PlayerSession(LevelledClient());
+        string name = player.EnterNewCharacter();
+        NpcJobsTests.TalkTo(player, NpcJobsTests.TownNpc(name, NpcFunction.Blacksmith, null, PrintedByLevelled));
+        player.Click("Sửa đồ");
+        player.WaitFor("Sửa hết — 1 vàng");                 // the quote the bench asks for as it opens
+        player.Click(player.Screen().First(t => t.text is "Kiếm sắt" or "Trượng gỗ"));
+        Assert.True(PrintedByLevelled(name + ": Blacksmith BlacksmithIntentPacket Action=Quote Slot=0 Equipped=True"));
+        player.Click("Sửa — 1 vàng");
+        Assert.True(PrintedByLevelled(name + ": Blacksmith BlacksmithIntentPacket Action=Repair Slot=0 Equipped=True"));
+
+        player.Click("Phụ Ma");
+        var worn = Still(player, t => t.text is "Kiếm sắt" or "Trượng gỗ");
+        player.Click(worn);                                 // a double click puts it on the bench, and the stone
+        player.Click(worn);
+        var stone = player.WaitFor("Đá Đục Lỗ ×3");
+        player.Click(stone);
+        player.Click(stone);
+        player.WaitFor("Tốn: 100 vàng");
+        player.Click(player.Screen().First(t => t.text == "Đục lỗ" && t.kind == "text"));
+        Assert.True(PrintedByLevelled(name + ": Blacksmith BlacksmithIntentPacket Action=DrillHole Slot=0 Equipped=True Hole=0 StoneId=90"));
+    }
+
+    [Fact]
+    public void WithoutGoldTheRepairIsQuotedButNotSent()
+    {
+        using var player = new PlayerSession();
+        string name = player.EnterNewCharacter();
+        NpcJobsTests.TalkTo(player, NpcJobsTests.TownNpc(name, NpcFunction.Blacksmith));
+        player.Click("Sửa đồ");
+        player.WaitFor("Sửa hết — 1 vàng");
+        player.Click(player.Screen().First(t => t.text is "Kiếm sắt" or "Trượng gỗ"));
+        player.WaitFor("Tốn: 1 vàng — KHÔNG ĐỦ VÀNG");
+        var repair = player.Screen().First(t => t.text == "Sửa — 1 vàng");
+        Assert.EndsWith("+off", repair.kind);
+        player.Click(repair);
+        Assert.False(Printed(name + ": Blacksmith BlacksmithIntentPacket Action=Repair", 2));
     }
 
     /// <summary>
