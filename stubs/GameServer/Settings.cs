@@ -31,8 +31,8 @@ namespace Melbedor.Stubs.GameServer
         /// <summary>The running events, sent at login as they are, then each one's detail (its NPCs).</summary>
         public LiveEventsPacket LiveEvents { get; set; }
         public List<EventDetailPacket> EventDetails { get; set; }
-        /// <summary>Whether the bag has a PIN set and starts locked (off by default: nothing asks for the PIN then).</summary>
-        public bool BagLocked { get; set; }
+        /// <summary>The bag's lock sent at login, as it is (no PIN set by default: nothing asks for the PIN then).</summary>
+        public BagLockStatePacket BagLock { get; set; }
         /// <summary>The scripture state a character gets at login (its opened points), in the role its body carries.</summary>
         public ScriptureStatePacket Scripture { get; set; }
         /// <summary>What the storage holds when it is opened.</summary>

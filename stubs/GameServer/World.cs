@@ -242,9 +242,9 @@ namespace Melbedor.Stubs.GameServer
             WriteStartingInventory(ref w, character);
             Send(session, w, DeliveryMethod.ReliableOrdered);
 
-            // The bag's lock as it starts: no PIN set, or with the settings' bagLocked a PIN set and the bag locked.
+            // The bag's lock as the settings give it: no PIN set, a PIN set and the bag locked, or unlocked.
             w = new PacketWriter(_written);
-            new BagLockStatePacket { Result = BagLockResult.Ok, Action = BagLockAction.None, HasPassword = _settings.BagLocked }.Write(ref w);
+            _settings.BagLock.Write(ref w);
             Send(session, w, DeliveryMethod.ReliableOrdered);
 
             // Full HP and MP, so a skill's mana cost is met.

@@ -52,7 +52,8 @@ static class GameServerProcess
     /// <summary>Waits for a line the stand-in prints (it prints every packet it gets, decoded).</summary>
     public static bool Printed(string text, double seconds = 10) => Printed(Lines, text, seconds);
 
-    static bool Printed(List<string> lines, string text, double seconds)
+    /// <summary>Waits for a line a stand-in of the caller's own prints into <paramref name="lines"/>.</summary>
+    public static bool Printed(List<string> lines, string text, double seconds = 10)
     {
         var until = DateTime.UtcNow.AddSeconds(seconds);
         do
@@ -82,11 +83,16 @@ static class GameServerProcess
     /// <summary>Waits for a line the levelled stand-in prints.</summary>
     public static bool PrintedByLevelled(string text, double seconds = 10) => Printed(LevelledLines, text, seconds);
 
-    /// <summary>A stand-in of the caller's own, which it may pause and must end; and the client that plays against it.</summary>
-    public static (Process server, string client) OwnServer()
+    /// <summary>
+    /// A stand-in of the caller's own, which it may pause and must end, with the file <paramref name="settings"/> of
+    /// Data/ read over its settings.json and what it prints put in <paramref name="lines"/>, if given; and the
+    /// client that plays against it.
+    /// </summary>
+    public static (Process server, string client) OwnServer(string settings = null, List<string> lines = null)
     {
         int port = FreePort();
-        return (Start(new List<string>(), port, null), CopyClient("http://127.0.0.1:" + port));
+        return (Start(lines ?? new List<string>(), port, settings == null ? null : Path.Combine(AppContext.BaseDirectory, "Data", settings)),
+                CopyClient("http://127.0.0.1:" + port));
     }
 
     static Process Start(List<string> lines, int httpPort, string settings)

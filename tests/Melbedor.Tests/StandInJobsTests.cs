@@ -8,7 +8,8 @@ namespace Melbedor.Tests;
 /// The jobs that need what the stand-in sends any new character (the other players of its town, its
 /// daily gifts, a pile of loot by the entry point) or the panels it opens on request (storage, shop),
 /// played through the client; then, on a second stand-in whose new character is level 20 with 1,000
-/// gold (Data/standin-level20.json), the jobs behind the level gates. Each ends at what the stand-in printed.
+/// gold (Data/standin-level20.json), the jobs behind the level gates; on a stand-in of its own, a bag with a
+/// PIN set and unlocked (Data/standin-bag-unlocked.json). Each ends at what the stand-in printed.
 /// </summary>
 public class StandInJobsTests
 {
@@ -249,6 +250,17 @@ public class StandInJobsTests
     }
 
     [Fact]
+    public void TheTitleCardIsUsedFromTheBag()
+    {
+        using var player = new PlayerSession();
+        string name = player.EnterNewCharacter();
+        player.Send("key B");
+        player.Click("Thẻ danh hiệu T");                    // its name cut short in the bag cell
+        player.Click("Dùng");
+        Assert.True(Printed(name + ": UseItem UseItemIntentPacket BagSlot=15 GoodsId=62 Choice=0 Count=1"));
+    }
+
+    [Fact]
     public void TheYoungPetEvolves()
     {
         using var player = new PlayerSession();
@@ -263,6 +275,17 @@ public class StandInJobsTests
     }
 
     [Fact]
+    public void TheAdultPetIsFedFromTheBag()
+    {
+        using var player = new PlayerSession();
+        string name = player.EnterNewCharacter();
+        player.Send("key B");
+        player.Click("Dị Thú");                             // opens on the carried battle pet
+        player.Click("Cho ăn (10)");                        // its food, Đại Địa Tinh Hoa, in bag slot 14
+        Assert.True(Printed(name + ": PetIntent PetIntentPacket Action=Feed PetId=3 Arg=0 BagSlot=14 "));
+    }
+
+    [Fact]
     public void KeyKRidesTheOwnedMount()
     {
         using var player = new PlayerSession();
@@ -273,7 +296,7 @@ public class StandInJobsTests
     }
 
     [Fact]
-    public void TheEventRowOfItsNpcOpensTheEventPanel()
+    public void TheEventRowOfItsNpcOpensTheEventPanelWhereABoxIsCrafted()
     {
         using var player = new PlayerSession();
         string name = player.EnterNewCharacter();
@@ -282,6 +305,9 @@ public class StandInJobsTests
         player.Click("Sự kiện: Lá Phong Mùa Thu");
         player.WaitFor("bạn đã chế 0 hộp");
         Assert.Contains(player.Screen(), t => t.text == "Mua nguyên liệu");
+        player.WaitFor("Lá Phong Đỏ: có 10 / cần 10");     // the ten of the bag
+        player.Click("Chế 1 hộp");
+        Assert.True(Printed(name + ": EventIntent EventIntentPacket Action=Craft EventId=2 GoodsId=0 Count=1 "));
     }
 
     [Fact]
@@ -295,5 +321,28 @@ public class StandInJobsTests
         player.TypeInto(0, "135790");
         player.Click(player.Screen().Last(t => t.text == "Mở khoá"));
         Assert.True(PrintedByLevelled(name + ": BagLock BagLockIntentPacket Action=Unlock Password=\"135790\""));
+    }
+
+    [Fact]
+    public void TheUnlockedBagsPinIsChanged()
+    {
+        var lines = new List<string>();
+        var (server, client) = OwnServer("standin-bag-unlocked.json", lines);
+        try
+        {
+            using var player = new PlayerSession(client);
+            string name = player.EnterNewCharacter();
+            player.Send("key B");
+            player.Click(Still(player, t => t.text == "Khoá"));    // a PIN set and the bag unlocked
+            player.WaitFor("Mật khẩu rương — đang mở");
+            player.Click("Đổi mã");
+            player.WaitFor("Đổi mật khẩu rương");
+            player.TypeInto(0, "135790");
+            player.TypeInto(1, "246801");
+            player.TypeInto(2, "246801");
+            player.Click(player.Screen().Last(t => t.text == "Đổi mã"));
+            Assert.True(Printed(lines, name + ": BagLock BagLockIntentPacket Action=Change Password=\"135790\" NewPassword=\"246801\""));
+        }
+        finally { server.Kill(true); }
     }
 }
