@@ -4,6 +4,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using Melbedor.Shared.Protocol;
+using Melbedor.Shared.Social;
 
 namespace Melbedor.Stubs.GameServer
 {
@@ -37,6 +38,20 @@ namespace Melbedor.Stubs.GameServer
         public ScriptureStatePacket Scripture { get; set; }
         /// <summary>What the storage holds when it is opened.</summary>
         public List<StoredGoods> Storage { get; set; }
+        /// <summary>The guild the character is in at login, as it is (a guildId of 0: in none).</summary>
+        public GuildStatePacket Guild { get; set; }
+        /// <summary>
+        /// What a guild request that opens the list, a guild's page or a tab gets, each the packet the
+        /// client reads, as it is, on one page: the guilds, their pages (members after the header),
+        /// the own guild's roster, applications, log, shop and war state.
+        /// </summary>
+        public List<GuildRow> GuildList { get; set; }
+        public List<GuildProfile> GuildProfiles { get; set; }
+        public List<GuildMember> GuildRoster { get; set; }
+        public List<GuildApplicant> GuildApplications { get; set; }
+        public List<GuildLogRow> GuildLog { get; set; }
+        public GuildShopPacket GuildShop { get; set; }
+        public GuildWarStatePacket GuildWar { get; set; }
 
         /// <summary>
         /// Reads settings.json from the project folder (stamped into the build), so the start
@@ -89,5 +104,54 @@ namespace Melbedor.Stubs.GameServer
     {
         public string Goods { get; set; }
         public ushort Quantity { get; set; }
+    }
+
+    /// <summary>A guild of the guild list, as GuildListPacket.WriteGuild writes it.</summary>
+    public sealed class GuildRow
+    {
+        public string Name { get; set; }
+        public byte Level { get; set; }
+        public ushort MemberCount { get; set; }
+        public ushort Capacity { get; set; }
+        public string PresidentName { get; set; }
+        public bool Applied { get; set; }
+        public int Icon { get; set; }
+        public string Faction { get; set; }
+    }
+
+    /// <summary>A guild's page: the packet's header (its page and count set when sent), then its members.</summary>
+    public sealed class GuildProfile
+    {
+        public GuildProfilePacket Guild { get; set; }
+        public List<GuildMember> Members { get; set; }
+    }
+
+    /// <summary>A member row of the roster or a guild's page, as GuildRosterPacket.WriteMember writes it.</summary>
+    public sealed class GuildMember
+    {
+        public string Name { get; set; }
+        public GuildRank Rank { get; set; }
+        public int Level { get; set; }
+        public bool Online { get; set; }
+        public int OfflineMinutes { get; set; }
+        public long Contributed { get; set; }
+    }
+
+    /// <summary>An application to the own guild, as GuildApplicationsPacket.WriteApplication writes it.</summary>
+    public sealed class GuildApplicant
+    {
+        public string Name { get; set; }
+        public ushort Level { get; set; }
+        public int WaitedSeconds { get; set; }
+    }
+
+    /// <summary>A line of the guild's log, as GuildLogPacket.WriteRow writes it.</summary>
+    public sealed class GuildLogRow
+    {
+        public GuildLogKind Kind { get; set; }
+        public string Actor { get; set; }
+        public long Amount { get; set; }
+        public string Detail { get; set; }
+        public int MinutesAgo { get; set; }
     }
 }

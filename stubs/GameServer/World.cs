@@ -1,8 +1,9 @@
 // Stand-in for the game's servers: the UDP game server the client connects to (LiteNetLib).
 // It checks the ticket of the plaintext handshake, seals everything after it with the session
 // key, sends what the client needs to show a world, shows the players of a map to each other,
-// answers Ping, echoes moves, relays chat and party invites, opens the storage and shops from
-// config/ and drops a player on Leave. Every other packet is printed, not acted on: it is not a game server.
+// answers Ping, echoes moves, relays chat and party and guild invites, opens the storage and shops
+// from config/, answers the guild panel from its settings and drops a player on Leave. Every other
+// packet is printed, not acted on: it is not a game server.
 using System.Net;
 using LiteNetLib;
 using Melbedor.Shared.Auth;
@@ -131,6 +132,11 @@ namespace Melbedor.Stubs.GameServer
                     OpenShop(session, ShopIntentPacket.Read(ref r));
                     break;
 
+                case ClientOpcode.GuildIntent:
+                    Console.WriteLine("UDP " + session.Character.Name + ": " + PacketPrinter.Describe(_opened, length));
+                    AnswerGuild(session, GuildIntentPacket.Read(ref r));
+                    break;
+
                 case ClientOpcode.Leave:
                     Console.WriteLine("UDP " + session.Character.Name + ": Leave");
                     peer.Disconnect();
@@ -217,9 +223,9 @@ namespace Melbedor.Stubs.GameServer
         /// What the client needs to show its world: its own body, sheet, a starting bag without a
         /// PIN (unless the settings lock it), full HP and MP, one skill, VIP 0, an empty mailbox,
         /// the login state of its daily gifts, chaos and scripture, its titles, pets and mounts, the
-        /// running events, a pile of loot and a few monsters of monsters.json near the entry point.
-        /// Level, gold, gems, skill points, chaos turns, opened meridian points, what it owns and the
-        /// events come from the settings; the other numbers are fixed stand-in values.
+        /// running events, its guild, a pile of loot and a few monsters of monsters.json near the entry
+        /// point. Level, gold, gems, skill points, chaos turns, opened meridian points, what it owns, the
+        /// events and the guild come from the settings; the other numbers are fixed stand-in values.
         /// </summary>
         private void SendWorld(Session session)
         {
@@ -307,6 +313,11 @@ namespace Melbedor.Stubs.GameServer
                 detail.Write(ref w);
                 Send(session, w, DeliveryMethod.ReliableOrdered);
             }
+
+            // The guild it is in, if any, as the settings give it.
+            w = new PacketWriter(_written);
+            _settings.Guild.Write(ref w);
+            Send(session, w, DeliveryMethod.ReliableOrdered);
 
             // A pile of five HP potions a step east of the entry point.
             _data.Goods.TryGet("BinhHPBe", out var potion);
@@ -409,6 +420,75 @@ namespace Melbedor.Stubs.GameServer
                 page.Write(ref w);
                 Send(session, w, DeliveryMethod.ReliableOrdered);
             }
+        }
+
+        /// <summary>
+        /// Asking for the guild list, a guild's page (by its name) or a tab of the own guild gets the
+        /// settings' packet for it, on one page; an invite goes on to the player it names, from the
+        /// settings' guild, as a party invite does. Nothing else is answered.
+        /// </summary>
+        private void AnswerGuild(Session session, GuildIntentPacket intent)
+        {
+            var w = new PacketWriter(_written);
+            switch (intent.Action)
+            {
+                case GuildAction.RequestList:
+                    new GuildListPacket { PageCount = 1, Count = (byte)_settings.GuildList.Count }.WriteHeader(ref w);
+                    foreach (var guild in _settings.GuildList)
+                        GuildListPacket.WriteGuild(ref w, guild.Name, guild.Level, guild.MemberCount, guild.Capacity,
+                                                   guild.PresidentName, guild.Applied, guild.Icon, guild.Faction);
+                    break;
+
+                case GuildAction.RequestProfile:
+                    var profile = _settings.GuildProfiles.FirstOrDefault(
+                        x => string.Equals(x.Guild.GuildName, intent.Target, StringComparison.OrdinalIgnoreCase));
+                    if (profile == null)
+                        return;
+                    var header = profile.Guild;
+                    (header.PageCount, header.Count) = (1, (byte)profile.Members.Count);
+                    header.WriteHeader(ref w);
+                    foreach (var member in profile.Members)
+                        GuildProfilePacket.WriteMember(ref w, member.Name, member.Rank, member.Level, member.Online,
+                                                       member.OfflineMinutes, member.Contributed);
+                    break;
+
+                case GuildAction.RequestRoster:
+                    new GuildRosterPacket { PageCount = 1, Count = (byte)_settings.GuildRoster.Count }.WriteHeader(ref w);
+                    foreach (var member in _settings.GuildRoster)
+                        GuildRosterPacket.WriteMember(ref w, member.Name, member.Rank, member.Level, member.Online,
+                                                      member.OfflineMinutes, member.Contributed);
+                    break;
+
+                case GuildAction.RequestApplications:
+                    new GuildApplicationsPacket { PageCount = 1, Count = (byte)_settings.GuildApplications.Count }.WriteHeader(ref w);
+                    foreach (var application in _settings.GuildApplications)
+                        GuildApplicationsPacket.WriteApplication(ref w, application.Name, application.Level, application.WaitedSeconds);
+                    break;
+
+                case GuildAction.RequestLog:
+                    new GuildLogPacket { PageCount = 1, Count = (byte)_settings.GuildLog.Count }.WriteHeader(ref w);
+                    foreach (var row in _settings.GuildLog)
+                        GuildLogPacket.WriteRow(ref w, row.Kind, row.Actor, row.Amount, row.Detail, row.MinutesAgo);
+                    break;
+
+                case GuildAction.RequestShop:
+                    _settings.GuildShop.Write(ref w);
+                    break;
+
+                case GuildAction.RequestWar:
+                    _settings.GuildWar.Write(ref w);
+                    break;
+
+                case GuildAction.Invite:
+                    new GuildInvitePacket { FromName = session.Character.Name, GuildName = _settings.Guild.GuildName }.Write(ref w);
+                    foreach (var to in _sessions.Values.Where(x => string.Equals(x.Character.Name, intent.Target, StringComparison.OrdinalIgnoreCase)))
+                        Send(to, w, DeliveryMethod.ReliableOrdered);
+                    return;
+
+                default:
+                    return;
+            }
+            Send(session, w, DeliveryMethod.ReliableOrdered);
         }
 
         /// <summary>

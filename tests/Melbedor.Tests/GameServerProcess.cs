@@ -67,8 +67,8 @@ static class GameServerProcess
 
     /// <summary>
     /// Starts, if need be, a second stand-in with Data/standin-level20.json read over its settings (a new
-    /// character of level 20 with gold, gems and skill points, owning nothing, its bag locked); returns
-    /// the client that plays against it.
+    /// character of level 20 with gold, gems and skill points, owning nothing, its bag locked, the
+    /// president of a guild); returns the client that plays against it.
     /// </summary>
     public static string LevelledClient() => Levelled.Value;
 

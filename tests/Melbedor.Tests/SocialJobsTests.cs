@@ -3,8 +3,9 @@ using static Melbedor.Tests.GameServerProcess;
 namespace Melbedor.Tests;
 
 /// <summary>
-/// The social jobs played through the client against the stand-in, which relays chat and prints
-/// every other request it gets.
+/// The social jobs played through the client against the stand-in, which relays chat and invites,
+/// answers the guild panel from its settings and prints every other request it gets; the guild's own
+/// jobs on the second stand-in (Data/standin-level20.json), whose character presides over a guild.
 /// </summary>
 public class SocialJobsTests
 {
@@ -77,6 +78,63 @@ public class SocialJobsTests
         player.Click(player.Screen().Last(t => t.text == "Lập bang"));
         Assert.True(Printed(name + ": GuildIntent GuildIntentPacket Action=RequestList"));
         Assert.True(Printed(name + ": GuildIntent GuildIntentPacket Action=Create Target=\"Thien Ha\""));
+    }
+
+    [Fact]
+    public void ApplyToAListedGuild()
+    {
+        using var player = new PlayerSession();
+        string name = player.EnterNewCharacter();
+        player.Send("key G");
+        player.WaitFor("Thiên Hạ Hội");                     // the settings' guilds, the other one full
+        player.Click("Xin vào");
+        Assert.True(Printed(name + ": GuildIntent GuildIntentPacket Action=Apply Target=\"Thiên Hạ Hội\""));
+    }
+
+    // In the level-20 stand-in's guild, as its president
+
+    [Fact]
+    public void TheGuildRosterShowsAndAMemberIsPromoted()
+    {
+        using var player = new PlayerSession(LevelledClient());
+        string name = player.EnterNewCharacter();
+        player.Send("key G");
+        player.WaitFor("A Phuc");                           // the settings' roster: an officer and a member
+        player.Click(player.Screen().First(t => t.text == "Phong"));
+        Assert.True(PrintedByLevelled(name + ": GuildIntent GuildIntentPacket Action=Promote Target=\"A Phuc\""));
+    }
+
+    [Fact]
+    public void TheGuildRegistersForTheGuildWar()
+    {
+        using var player = new PlayerSession(LevelledClient());
+        string name = player.EnterNewCharacter();
+        player.Send("key G");
+        player.Click("Bang chiến");
+        player.Click("Báo danh bang chiến");
+        Assert.True(PrintedByLevelled(name + ": GuildIntent GuildIntentPacket Action=WarRegister"));
+    }
+
+    [Fact]
+    public void AGuildInviteIsPassedOnAndAnsweredInTheInviteBox()
+    {
+        using var president = new PlayerSession(LevelledClient());
+        using var invited = new PlayerSession(LevelledClient());
+        string presidentName = president.EnterNewCharacter();
+        string invitedName = invited.EnterNewCharacter();
+        president.Send("key G");
+        president.WaitFor("A Phuc");                        // the roster, under which the invite row sits
+        president.TypeInto(0, invitedName);
+        president.Click("Mời vào bang");
+        Assert.True(PrintedByLevelled(presidentName + ": GuildIntent GuildIntentPacket Action=Invite Target=\"" + invitedName + "\""));
+        invited.WaitFor(presidentName + " mời bạn vào bang Hiệp Nghĩa Đường");
+        invited.Send("move 640 540");                       // over the notice button above the chat
+        invited.WaitFor("Lời mời vào bang");                // its tip: the invite is offered there too
+        invited.Click("Đồng ý");
+        Assert.True(PrintedByLevelled(invitedName + ": GuildIntent GuildIntentPacket Action=Accept"));
+        invited.Send("move 640 540");
+        invited.Send("wait 0.3");
+        Assert.DoesNotContain(invited.Screen(), t => t.text == "Lời mời vào bang");
     }
 
     [Fact]
