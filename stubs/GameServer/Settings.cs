@@ -36,6 +36,8 @@ namespace Melbedor.Stubs.GameServer
         public BagLockStatePacket BagLock { get; set; }
         /// <summary>The scripture state a character gets at login (its opened points), in the role its body carries.</summary>
         public ScriptureStatePacket Scripture { get; set; }
+        /// <summary>The gem in each drilled hole of a piece the blacksmith quotes: 0 an empty hole, 1–3 a gem's tier.</summary>
+        public List<sbyte> PieceHoles { get; set; }
         /// <summary>What the storage holds when it is opened.</summary>
         public List<StoredGoods> Storage { get; set; }
         /// <summary>What was sold lately, sent as it is when a shop opens, after its contents.</summary>

@@ -592,9 +592,10 @@ namespace Melbedor.Stubs.GameServer
         /// <summary>
         /// A Quote is answered with the blacksmith's prices, by the rules of enhance.json, for the
         /// piece of the starting bag it names (worn or in a bag slot; none when that slot holds no
-        /// piece): its repair, the repair of all it wears, the drill of its first hole (a new piece
-        /// has none), the drill stones for that hole, and the stones the bag holds with the odds of
-        /// the inlay ones. Nothing else is answered.
+        /// piece): its repair, the repair of all it wears, its holes as the settings' pieceHoles give
+        /// them (none by default) with their inlay and removal prices and the inlay stones that fit
+        /// each, the drill of its next hole, the drill stones for that hole, and the stones the bag
+        /// holds with the odds of the inlay ones. Nothing else is answered.
         /// </summary>
         private void Quote(Session session, BlacksmithIntentPacket intent)
         {
@@ -603,16 +604,23 @@ namespace Melbedor.Stubs.GameServer
             var enhance = _data.Enhance;
             var pieces = StartingBag(session.Character);
             var at = pieces.FindIndex(x => x.Slot == intent.Slot && x.Worn == intent.Equipped && x.Kind != ItemKind.Goods);
+            var holes = at >= 0 ? _settings.PieceHoles : new List<sbyte>();
+            var level = at >= 0 ? Table(pieces[at]).Level : 0;
+            List<ushort> StonesFor(StoneUse use, int hole) => _data.Goods.All()
+                .Where(x => enhance.TryGetStone(x.Key, out var s) && s.Use == use && s.Fits(hole)).Select(x => x.Id).ToList();
             var quote = new BlacksmithQuotePacket
             {
                 Slot = intent.Slot, Equipped = intent.Equipped, Found = at >= 0,
                 RepairCost = at >= 0 ? RepairCost(pieces[at]) : 0,
                 RepairAllWornCost = pieces.Where(x => x.Worn).Sum(RepairCost),
-                NextHole = 0,
-                DrillCost = at >= 0 ? enhance.DrillCost(0, Table(pieces[at]).Level) : 0,
-                DrillStoneIds = _data.Goods.All().Where(x => enhance.TryGetStone(x.Key, out var s) && s.Use == StoneUse.Drill && s.Fits(0))
-                    .Select(x => x.Id).ToList(),
-                Holes = new List<BlacksmithHoleQuote>(),
+                NextHole = (byte)holes.Count,
+                DrillCost = at >= 0 ? enhance.DrillCost(holes.Count, level) : 0,
+                DrillStoneIds = StonesFor(StoneUse.Drill, holes.Count),
+                Holes = holes.Select((gem, hole) => new BlacksmithHoleQuote
+                {
+                    Level = gem, InlayCost = enhance.InlayCost(hole, level), RemoveCost = enhance.RemoveCost(hole, level),
+                    GemStoneIds = StonesFor(StoneUse.Inlay, hole),
+                }).ToList(),
                 Stones = new List<BlacksmithStone>(),
                 Odds = new List<BlacksmithStoneOdds>(),
             };

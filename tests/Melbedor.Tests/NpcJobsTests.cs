@@ -31,8 +31,7 @@ public class NpcJobsTests
     /// <summary>
     /// Clicks the ground toward a spot eight steps short of the NPC (from the position shown under the
     /// minimap) until its label is well on screen and still, with the NPC five or more steps away; then
-    /// clicks the label, which walks the rest of the way and opens the dialog on arrival. (Clicked from
-    /// nearer, the dialog opens at once under the pointer, and the release lands on its buttons.)
+    /// clicks the label, which walks the rest of the way and opens the dialog on arrival.
     /// The label and greeting looked for are the NPC's own unless <paramref name="shownName"/> and
     /// <paramref name="shownHello"/> are given (as translated).
     /// </summary>
@@ -42,8 +41,8 @@ public class NpcJobsTests
         for (int step = 0; step < 60; step++)
         {
             var screen = player.Screen();
-            string[] at = screen.First(t => Regex.IsMatch(t.text, @"^\d+, \d+$")).text.Split(", ");
-            double dx = npc.X - int.Parse(at[0]), dy = npc.Y - int.Parse(at[1]), far = Math.Sqrt(dx * dx + dy * dy);
+            var (x0, y0) = Position(screen);
+            double dx = npc.X - x0, dy = npc.Y - y0, far = Math.Sqrt(dx * dx + dy * dy);
             var label = screen.FirstOrDefault(t => t.text == (shownName ?? npc.DisplayName) && t.kind == "ugui");
             if (far >= 5 && label.text != null && label.x is >= 240 and <= 960 && label.y is >= 60 and <= 540)
             {
@@ -64,6 +63,13 @@ public class NpcJobsTests
             player.Send("wait 1");
         }
         throw new TimeoutException(npc.DisplayName + " never came on screen");
+    }
+
+    /// <summary>The own position, as shown under the minimap.</summary>
+    internal static (int x, int y) Position(List<(string text, float x, float y, string kind)> screen)
+    {
+        string[] at = screen.First(t => Regex.IsMatch(t.text, @"^\d+, \d+$")).text.Split(", ");
+        return (int.Parse(at[0]), int.Parse(at[1]));
     }
 
     [Fact]

@@ -199,6 +199,13 @@ public class ScreenJobsTests
             player.WaitFor("kinh nghiệm");
             Assert.Contains(player.Screen(), t => t.text == name && t.kind == "ugui");
         }
+        // 中文 chosen on the login screen: the world entered again names its NPCs in Chinese.
+        player.Click(player.Screen().Where(t => t.text == name).MinBy(t => t.y));
+        player.Click("Đăng xuất");
+        player.Click("中文");
+        player.TypeInto(1, Password);
+        player.Click(player.Screen().Last(t => t.text == "登录"));
+        player.WaitFor("神医");                              // Thần Y's plate
     }
 
     /// <summary>A new account with a character on the first server: its account name and the character's.</summary>

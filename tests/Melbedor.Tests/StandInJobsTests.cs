@@ -203,10 +203,11 @@ public class StandInJobsTests
         Assert.True(Printed(name + ": ShopIntent ShopIntentPacket Action=Exchange Kind=Weapon ItemId=13 "));
     }
 
-    // The blacksmith's quote: the worn weapon, at half its durability, on his bench
+    // The blacksmith's quote: the worn weapon, at half its durability, on his bench; on the level-20
+    // stand-in its first hole is empty and its second holds a tier-1 gem
 
     [Fact]
-    public void TheWornWeaponIsQuotedThenRepairedAndDrilled()
+    public void TheWornWeaponIsQuotedRepairedDrilledAndAGemInlaidAndRemoved()
     {
         using var player = new PlayerSession(LevelledClient());
         string name = player.EnterNewCharacter();
@@ -225,9 +226,24 @@ public class StandInJobsTests
         var stone = player.WaitFor("Đá Đục Lỗ ×3");
         player.Click(stone);
         player.Click(stone);
-        player.WaitFor("Tốn: 100 vàng");
+        player.WaitFor("Đục lỗ 3");
+        player.WaitFor("Tốn: 400 vàng");
         player.Click(player.Screen().First(t => t.text == "Đục lỗ" && t.kind == "text"));
         Assert.True(PrintedByLevelled(name + ": Blacksmith BlacksmithIntentPacket Action=DrillHole Slot=0 Equipped=True Hole=0 StoneId=90"));
+
+        var gem = player.WaitFor("Ngọc Khảm ×3");          // on the bench, for the empty first hole
+        player.Click(gem);
+        player.Click(gem);
+        player.WaitFor("Phụ ma lỗ 1");
+        player.WaitFor("Tốn: 50 vàng");
+        player.Click(player.Screen().Last(t => t.text == "Phụ Ma"));
+        Assert.True(PrintedByLevelled(name + ": Blacksmith BlacksmithIntentPacket Action=InlayGem Slot=0 Equipped=True Hole=0 StoneId=91"));
+        var screen = player.Screen();
+        var second = screen.First(t => t.text == "2" && screen.Any(o => o.text == "1" && o.y == t.y && Math.Abs(t.x - o.x - 44) < 1));
+        player.Send(FormattableString.Invariant($"click {second.x} {second.y - 26}"));   // the cell over its number
+        player.WaitFor("Lỗ 2: ngọc mẻ");
+        player.Click(player.Screen().Last(t => t.text == "Tháo"));
+        Assert.True(PrintedByLevelled(name + ": Blacksmith BlacksmithIntentPacket Action=RemoveGem Slot=0 Equipped=True Hole=1 StoneId=0"));
     }
 
     [Fact]
@@ -360,7 +376,20 @@ public class StandInJobsTests
         using var player = new PlayerSession();
         string name = player.EnterNewCharacter();
         // The settings' collect event is held by the Thần Y of each town.
-        NpcJobsTests.TalkTo(player, NpcJobsTests.TownNpc(name, NpcFunction.Shop, n => n.Key.StartsWith("ThanY")));
+        var thanY = NpcJobsTests.TownNpc(name, NpcFunction.Shop, n => n.Key.StartsWith("ThanY"));
+        NpcJobsTests.TalkTo(player, thanY);
+        // Within his reach, a press on his name opens the dialog and picks no row lying under it:
+        // nothing is sent until a row is chosen.
+        player.Click("Tạm biệt");
+        var (x, y) = NpcJobsTests.Position(player.Screen());
+        double dx = thanY.X + 2.5 - x, dy = thanY.Y - 0.6 - y;       // beside him, his name over the dialog's rows
+        player.Send(FormattableString.Invariant($"click {640 + dx * 32} {339 - dy * 32}"));
+        player.Click(Still(player, t => t.text == thanY.DisplayName && t.kind == "ugui"));
+        player.WaitFor(thanY.Hello);
+        player.Send("wait 1");
+        Assert.DoesNotContain(player.Screen(), t => t.text.Contains("bạn đã chế"));
+        Assert.False(Printed(name + ": ShopIntent", 0));
+        Assert.DoesNotContain(player.Screen(), t => t.text.Contains("bạn đã chế"));
         player.Click("Sự kiện: Lá Phong Mùa Thu");
         player.WaitFor("bạn đã chế 0 hộp");
         Assert.Contains(player.Screen(), t => t.text == "Mua nguyên liệu");

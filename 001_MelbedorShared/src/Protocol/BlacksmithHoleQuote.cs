@@ -7,7 +7,7 @@ namespace Melbedor.Shared.Protocol;
 /// </summary>
 public struct BlacksmithHoleQuote
 {
-    /// <summary>The gem tier in the hole, -1 when it holds no gem (0xFF on the wire).</summary>
+    /// <summary>The gem tier in the hole: 0 an empty drilled hole, 1–3 a gem's tier, -1 (0xFF on the wire) no hole.</summary>
     public sbyte Level;
 
     public int InlayCost;

@@ -660,6 +660,9 @@ namespace Melbedor.Client.Core
             // not changed.
             _reloadCatalogs = true;
             yield return LoadCatalogs();
+            // NpcView.Rebuild keeps the NPCs built for the same map, so drop them: entering the
+            // world builds them anew from the reloaded catalog.
+            _npcs.Clear();
             _languageReloading = false;
         }
     }

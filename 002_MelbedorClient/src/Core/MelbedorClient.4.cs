@@ -651,7 +651,7 @@ namespace Melbedor.Client.Core
         }
 
         /// <summary>
-        /// Đi tới NPC: trong tầm thì mở hội thoại ngay, không thì đi tới rồi mở khi tới nơi.
+        /// Đi tới NPC: trong tầm thì mở hội thoại ở khung sau (cú bấm này không chọn hàng nào), không thì đi tới rồi mở khi tới nơi.
         /// </summary>
         private void ApproachNpc(NpcDefinition npc)
         {
@@ -665,7 +665,7 @@ namespace Melbedor.Client.Core
             if (WithinNpcRange(npc, range: 4d))
             {
                 CommandMove(null);
-                OpenNpcDialog(npc);
+                _pendingNpc = npc;
             }
             else
             {
