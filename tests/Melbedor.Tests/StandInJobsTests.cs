@@ -389,7 +389,6 @@ public class StandInJobsTests
         player.Send("wait 1");
         Assert.DoesNotContain(player.Screen(), t => t.text.Contains("bạn đã chế"));
         Assert.False(Printed(name + ": ShopIntent", 0));
-        Assert.DoesNotContain(player.Screen(), t => t.text.Contains("bạn đã chế"));
         player.Click("Sự kiện: Lá Phong Mùa Thu");
         player.WaitFor("bạn đã chế 0 hộp");
         Assert.Contains(player.Screen(), t => t.text == "Mua nguyên liệu");
