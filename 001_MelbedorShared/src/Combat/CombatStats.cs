@@ -459,7 +459,7 @@ namespace Melbedor.Shared.Combat
             int diff = targetLevel - attackerLevel;
             if (diff < 0) diff = 0;
             double level = attackerLevel + f.MagicCriticalLevelOffset;
-            double denominator = level * level - (f.MagicCriticalLevelDiffPenalty * diff);
+            double denominator = level * level + (f.MagicCriticalLevelDiffPenalty * diff);
             // A non-positive denominator returns 0 instead of flipping the sign of the chance.
             if (denominator <= 0) return 0;
             return Clamp(
