@@ -307,16 +307,13 @@ namespace Melbedor.Shared.Combat
             }
 
             JsonValue bloody = ConfigReader.RequireField(FileName, root, "bloody");
-            // The per-level rewards come from this separate top-level field, not from "bloody".
-            // Both fields are required.
-            JsonValue reward = ConfigReader.RequireField(FileName, root, "_placeholder_bloody_reward");
 
             catalog.Bloody = new BloodyEnhanceRules(
                 (int)ConfigReader.ReadInt(FileName, bloody, "maxLevel", "bloody", "maxLevel", 1, 100),
                 (int)ConfigReader.ReadInt(FileName, bloody, "pveBaseCount", "bloody", "pveBaseCount", 1, 1000000),
                 (int)ConfigReader.ReadInt(FileName, bloody, "pvpBaseCount", "bloody", "pvpBaseCount", 1, 1000000),
-                ConfigReader.ReadNumber(FileName, reward, "attackPercentPerLevel", "bloody", "attackPercentPerLevel", 0d, 1000d),
-                (int)ConfigReader.ReadInt(FileName, reward, "criticalLevelPerLevel", "bloody", "criticalLevelPerLevel", 0, 1000));
+                ConfigReader.ReadNumber(FileName, bloody, "attackPercentPerLevel", "bloody", "attackPercentPerLevel", 0d, 1000d),
+                (int)ConfigReader.ReadInt(FileName, bloody, "criticalLevelPerLevel", "bloody", "criticalLevelPerLevel", 0, 1000));
 
             return catalog;
         }
