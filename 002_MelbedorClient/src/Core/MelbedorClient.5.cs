@@ -623,9 +623,9 @@ namespace Melbedor.Client.Core
             // Auto-fight picks its own targets, so this whole pass is skipped while it runs.
             if (_autoFight.Active) return;
             EntityView current = _targetEntityId != 0 ? _world.Get(_targetEntityId) : null;
-            // A player target stays whether alive or not. Only a dead monster, or an id the world
-            // no longer holds, unpins the target and starts a new search.
-            if (current != null && (current.IsAlive || current.Kind == EntityKind.Player))
+            // A dead target, player or monster, or an id the world no longer holds, unpins the
+            // target and starts a new search.
+            if (current != null && current.IsAlive)
             {
                 // Hands off a pick the player made - or one a skill led the client
                 // to, which is still not the monster standing nearest (a hostile-
