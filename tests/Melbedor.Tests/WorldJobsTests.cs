@@ -32,6 +32,7 @@ public class WorldJobsTests
         using var player = new PlayerSession(size: "800x400");
         player.EnterNewCharacter();
         var start = WaitForPlace(player, _ => true);
+        player.WaitFor("Đang làm");                         // the quest tracker shows on it too
         UnityEngine.Screen.SetResolution(800, 400, false);
         var ring = HudLayout.JoystickRing(HudLayout.Safe).center * UiScale.Factor;
         player.Send(FormattableString.Invariant($"down {ring.x} {ring.y}"));

@@ -540,7 +540,7 @@ namespace Melbedor.Client.Core
                 : 0f);
             return new UnityEngine.Rect(x, y, TrackerWidth, height);
         }
-        private bool TrackerWanted { get { return !TouchMenu.Wanted; } }
+        private bool TrackerWanted { get { return true; } }
         private bool AnyQuestReady
         {
             get
