@@ -212,6 +212,11 @@ namespace Melbedor.Client.View.Framework
                 UnityEngine.Object.Destroy(sprite);
             }
             Sprites.Clear();
+            foreach (var icon in RoundIcons.Values)
+            {
+                if (icon != null) { UnityEngine.Object.Destroy(icon); }
+            }
+            RoundIcons.Clear();
             // Size tables are dropped along with the sprites, so the next load rereads Sizes.bytes
             // and a rescaled sprite gets its new scale.
             SizeTables.Clear();
