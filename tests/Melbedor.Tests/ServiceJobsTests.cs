@@ -58,6 +58,8 @@ public class ServiceJobsTests
         using var player = new PlayerSession();
         string name = player.EnterNewCharacter();
         player.Click(Shown(player, t => t.text == name && t.y < 40)[0]);  // the player plate
+        player.WaitFor("Nhập giftcode");
+        Assert.Single(player.Screen(), t => t.text == "Nhập giftcode");  // the menu is drawn once
         player.Click("Nhập giftcode");
         player.WaitFor("Kiểm tra");
         player.TypeInto(0, "tet-2024");

@@ -90,7 +90,8 @@ public sealed class PanelStack
       for (var i = 0; i < _panels.Count; i++)
          if (!_order.Contains(_panels[i])) Draw(_panels[i], null);
 
-      for (var i = 0; i < _order.Count; i++) Draw(_order[i], _order);
+      for (var i = 0; i < _order.Count; i++)
+         if (!_menus.Contains(_order[i])) Draw(_order[i], _order);
 
       // Menus are drawn last and raised every frame, so they stay above all panels.
       for (var i = 0; i < _menus.Count; i++)
