@@ -1112,7 +1112,7 @@ public sealed class ChatPanel : ISessionScoped
     /// Collapsed on desktop: 6 + 78 + 22 + 6 + 24 + 6 = 142px. With the body hidden: 6 + 22 + 6 + 6
     /// = 40px. Expanded is 40% of the safe height, never below 140; a 900px safe area gives 360.
     /// </summary>
-    private float Height => Expanded
+    private float Height => Expanded && !BodyHidden
         ? Mathf.Max(140f, HudLayout.Safe.height * ExpandedHeightFraction)
         : Pad + (BodyHidden ? 0f : 78f) + TabHeight + TabGap + (BodyHidden ? 0f : InputHeight) + Pad;
 
