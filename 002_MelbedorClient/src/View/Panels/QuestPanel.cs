@@ -255,7 +255,7 @@ namespace Melbedor.Client.View.Panels
             EnsureStyles();
             Rect box = Bounds;
             UiFrame.Paint(box);
-            if (UiFrame.Close(box)) Close();
+            if (UiFrame.Close(box)) { Close(); return; }
             if (_mode == Mode.Log) DrawLog(box);
             else DrawQuest(box);
         }
