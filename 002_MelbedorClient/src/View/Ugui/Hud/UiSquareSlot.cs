@@ -55,7 +55,7 @@ namespace Melbedor.Client.View.Ugui.Hud
             // no mask: its own rect is the covered band.
             _shade = UiControls.Panel(_root, "Cooldown", null, new Color(0f, 0f, 0f, 0.62f), false);
             _cooldown = UiText.Make(_root, "Seconds", 22f, Color.white, TextAlignmentOptions.Center, true);
-            _count = UiText.Make(_root, "Count", 13f, Color.white, TextAlignmentOptions.Center, true);
+            _count = UiText.Make(_root, "Count", 13f, Color.white, TextAlignmentOptions.BottomRight, true);
             _key = new UiKeyHint(_root);
         }
 
