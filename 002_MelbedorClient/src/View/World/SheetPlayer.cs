@@ -112,7 +112,7 @@ namespace Melbedor.Client.View.World
 			// A sheet with one animation or none always shows animation 0.
 			if (count <= 1) return 0;
 			if (!alive) return 0;
-			bool right = facing == Direction8.E || facing == Direction8.SE || facing == Direction8.NE || facing == Direction8.NW;
+			bool right = facing == Direction8.E || facing == Direction8.SE || facing == Direction8.NE;
 			// Action 1 facing E gives 3, facing W gives 4, each clamped to the last animation.
 			return Mathf.Min(action * 2 + (right ? 1 : 2), count - 1);
 		}
