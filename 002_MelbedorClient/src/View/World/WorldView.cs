@@ -300,9 +300,11 @@ namespace Melbedor.Client.View.World
         // chồng lên hình cũ.
         private static void DetachSprite(GameObject body)
         {
-            Transform child = body.transform.Find(SpriteChild);
-            if (child != null)
+            for (int i = body.transform.childCount - 1; i >= 0; i--)
             {
+                Transform child = body.transform.GetChild(i);
+                // Only the facing cube belongs to the body itself; sprite and avatar parts go.
+                if (child.name == "Huong") continue;
                 // Destroy is deferred to the end of the frame. Unparenting first means a body
                 // reused in the same frame cannot find the old child and gets no second sprite on
                 // top.
