@@ -57,7 +57,7 @@ namespace Melbedor.Client.View.Ugui.Hud
             // to the covered band, so the band keeps the round edge.
             _shade = UiControls.Panel(_shadeClip, "Shade", UiRoundButton.DiscSprite, Color.black, false);
             _cooldown = UiText.Make(face, "Cooldown", 22f, HudPaint.SkinText, TextAlignmentOptions.Center, true);
-            _count = UiText.Make(face, "Count", 13f, Color.white, TextAlignmentOptions.Center, true);
+            _count = UiText.Make(face, "Count", 13f, Color.white, TextAlignmentOptions.BottomRight, true);
             // The use-count always uses the outline material. Only the cooldown number switches
             // materials.
             _count.fontSharedMaterial = UiOutline.For(Outline);
