@@ -426,10 +426,10 @@ namespace Melbedor.Shared.Combat
         {
             int diff = targetLevel - attackerLevel;
             if (diff < 0) diff = 0;
-            double attakerLv = attackerLevel + f.CriticalLevelOffset;
+            double attackerLv = attackerLevel + f.CriticalLevelOffset;
             return Clamp(
                 (attacker.CriticalLevel * f.CriticalLevelWeight * (2 * attackerLevel + f.CriticalLevelBonus) /
-                    (attakerLv * attakerLv))
+                    (attackerLv * attackerLv))
                 - (f.CriticalLevelPenaltyPercent * diff),
                 0, f.CriticalMaxPercent);
         }
@@ -443,13 +443,13 @@ namespace Melbedor.Shared.Combat
             // only protects the division. For example, resist 50 at level 10 with divisor 5
             // subtracts 100 × 50 / 50 = 100.
             if (targetLevel < 1) targetLevel = 1;
-            double attakerLv = attackerLevel + f.HitLevelOffset;
+            double attackerLv = attackerLevel + f.HitLevelOffset;
             return Clamp(
                 f.MagicHitBasePercent +
                 (f.MagicHitResistPercent - (100.0 * targetResist / (f.MagicHitResistDivisor * targetLevel))) +
                 (f.HitLuckyPercent * attacker.Lucky / (attacker.Lucky + f.HitLuckyConstant)) -
                 (f.HitLevelPenaltyPercent * diff) +
-                (attacker.HitLevel * f.HitLevelFactor / (attakerLv * attakerLv)),
+                (attacker.HitLevel * f.HitLevelFactor / (attackerLv * attackerLv)),
                 f.HitMinPercent, f.HitMaxPercent);
         }
 

@@ -228,9 +228,9 @@ namespace Melbedor.Shared.Npcs
                     if (offered.Add((byte)sold[i].Kind << 16 | target))
                     {
                         int targetLevel = 0;
-                        WeaponDefinition toughW;
-                        if (sold[i].Kind == ItemKind.Weapon && weapons.TryGetById(target, out toughW)) targetLevel = toughW.NeedLevel;
-                        else { ItemDefinition toughI; if (sold[i].Kind == ItemKind.Armor && items.TryGetById(target, out toughI)) targetLevel = toughI.NeedLevel; }
+                        WeaponDefinition targetWeapon;
+                        if (sold[i].Kind == ItemKind.Weapon && weapons.TryGetById(target, out targetWeapon)) targetLevel = targetWeapon.NeedLevel;
+                        else { ItemDefinition targetItem; if (sold[i].Kind == ItemKind.Armor && items.TryGetById(target, out targetItem)) targetLevel = targetItem.NeedLevel; }
                         // A target whose level cannot be found counts as level 0. Offers with a
                         // MinLevel also need a family of at least two tiers.
                         if (targetLevel < offer.MinLevel || (offer.MinLevel > 0 && tiers.Count < 2)) continue;

@@ -237,18 +237,18 @@ namespace Melbedor.Shared.Skills
                 : (int)ConfigReader.ReadInt(FileName, root, "ownClassScale", Loc.T("gốc"), "scripture", 1, 10);
 
             string[] bookGoodsByTier = null;
-            JsonValue bgtv = root.Member("bookGoodsByTier");
-            if (bgtv != null)
+            JsonValue bookGoodsValue = root.Member("bookGoodsByTier");
+            if (bookGoodsValue != null)
             {
                 // The array must have exactly one entry per tier. If it is absent, every tier uses
                 // BookGoods.
-                if (bgtv.Kind != JsonKind.Array || bgtv.Count != tiers.Count)
+                if (bookGoodsValue.Kind != JsonKind.Array || bookGoodsValue.Count != tiers.Count)
                     throw new ConfigException(FileName,
                         "\"bookGoodsByTier\" phải là mảng " + tiers.Count + " key sách (mỗi cấp mạch một)",
-                        bgtv.Line);
+                        bookGoodsValue.Line);
                 bookGoodsByTier = new string[tiers.Count];
                 int i3 = 0;
-                foreach (JsonValue v in bgtv.Items())
+                foreach (JsonValue v in bookGoodsValue.Items())
                 {
                     if (v.Kind != JsonKind.String || string.IsNullOrEmpty(v.AsString()))
                         throw new ConfigException(FileName,

@@ -416,14 +416,14 @@ namespace Melbedor.Client.Core
             }
 
             Ray ray = WorldCamera.Ray(_camera, MelbedorInput.PointerPosition);
-            if (Physics.Raycast(ray, out RaycastHit hit3, 200f, ~0,
+            if (Physics.Raycast(ray, out RaycastHit rayHit, 200f, ~0,
                 QueryTriggerInteraction.Collide))
             {
-                NpcDefinition npc = _npcs.NpcFor(hit3.collider.gameObject);
+                NpcDefinition npc = _npcs.NpcFor(rayHit.collider.gameObject);
                 if (npc != null) { ApproachNpc(npc); return; }
                 foreach (EntityView body in _world.All)
                 {
-                    if (ReferenceEquals(body.GameObject, hit3.collider.gameObject) &&
+                    if (ReferenceEquals(body.GameObject, rayHit.collider.gameObject) &&
                         body.EntityId != _myEntityId)
                     {
                         SelectBody(body);

@@ -762,9 +762,9 @@ namespace Melbedor.Client.Core
             float now = Time.time;
             // Any two world clicks within the window count. A triple click fires twice, because
             // the time is always updated.
-            bool double2 = now - _lastWorldClickAt <= DoubleClickSeconds;
+            bool doubleClick = now - _lastWorldClickAt <= DoubleClickSeconds;
             _lastWorldClickAt = now;
-            if (double2)
+            if (doubleClick)
             {
                 StartAutoAttackOnTarget();
             }

@@ -587,7 +587,7 @@ namespace Melbedor.Client.Core
             }
             if (nextBest >= 0f)
             {
-                float fb = float.MaxValue;
+                float closestBeyond = float.MaxValue;
                 foreach (EntityView e in _world.All)
                 {
                     if (e.Kind != EntityKind.Player || e.EntityId == _myEntityId || e.EntityId == _targetEntityId) continue;
@@ -595,7 +595,7 @@ namespace Melbedor.Client.Core
                     // The comparison is strict, so a player at exactly the target's distance is
                     // skipped. Example: players at 3, 5 and 8 units with the target at 5 gives a
                     // floor of 25, and the pick is the one at 64 (8 units).
-                    if (d > nextBest && d < fb) { fb = d; next = e; }
+                    if (d > nextBest && d < closestBeyond) { closestBeyond = d; next = e; }
                 }
             }
             // When no player is farther than the target, next stays null and the nearest is

@@ -130,11 +130,11 @@ namespace Melbedor.Client.Core
             if (TrackerCollapseOnLeft) HudPaint.SlantRightDown(band, sign, TrackerCollapseFill, TrackerSlant);
             else HudPaint.Parallelogram(band, sign, TrackerCollapseFill, TrackerSlant, TouchMenu.Wanted);
             Vector2 center = new Vector2(Mathf.Round(sign.center.x), Mathf.Round(sign.center.y));
-            Color mark2 = new Color(1f, 0.95f, 0.84f);
+            Color markColor = new Color(1f, 0.95f, 0.84f);
             // The horizontal bar is always drawn; the vertical one only when collapsed, turning
             // minus into plus.
-            band.Fill(new Rect(center.x - 5f, center.y - 1f, 10f, 2f), mark2);
-            if (_trackerCollapsed) band.Fill(new Rect(center.x - 1f, center.y - 5f, 2f, 10f), mark2);
+            band.Fill(new Rect(center.x - 5f, center.y - 1f, 10f, 2f), markColor);
+            if (_trackerCollapsed) band.Fill(new Rect(center.x - 1f, center.y - 5f, 2f, 10f), markColor);
             _trackerHits.Add(collapse, 3);
         }
 

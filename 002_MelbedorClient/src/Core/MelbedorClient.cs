@@ -793,13 +793,13 @@ namespace Melbedor.Client.Core
             // The confirm button is greyed out and Enter is ignored until the pins pass the mode's
             // rules. Both also stay off while a request is waiting.
             bool ready = BagLockReady() && !_bagLockWaiting;
-            bool was2 = GUI.enabled;
+            bool wasEnabled = GUI.enabled;
             GUI.enabled = ready;
             bool confirm = GUI.Button(new Rect(left, row, half, 30f),
                 _bagLockWaiting ? Loc.T("Đang gửi…") : BagLockConfirmText()) || (enter && ready);
             // Restoring the enabled state keeps the cancel button usable while a request is in
             // flight.
-            GUI.enabled = was2;
+            GUI.enabled = wasEnabled;
 
             bool cancel = GUI.Button(new Rect(left + half + 6f, row, half, 30f), Loc.T("Huỷ")) || escape;
 

@@ -896,20 +896,20 @@ namespace Melbedor.Client.View.Panels
 				var bonuses = new System.Collections.Generic.List<string>();
 				for (int i = 0; i < rows.Count; i++)
 					if (rows[i].BonusPercent > 0) bonuses.Add("+" + rows[i].BonusPercent + "%");
-				string glen = bonuses.Count == 0 ? Loc.T("Chỉ số NGẪU NHIÊN, không ra bậc cao nhất.")
+				string tierNote = bonuses.Count == 0 ? Loc.T("Chỉ số NGẪU NHIÊN, không ra bậc cao nhất.")
 					: Loc.T("Chỉ số NGẪU NHIÊN: bằng bản đang xem, hoặc cao hơn ")
 					+ string.Join(", ", bonuses.ToArray()) + ".";
 				// Tiers past the random ones are named with the way to reach them.
 				if (MaterialExchange.TiersOf(entry.Kind, entry.ItemId, offer.QualityKey,
 						WeaponCatalog.Current, ItemCatalog.Current).Count > rows.Count)
-					glen += Loc.T(" Bậc cao nhất: ghép bậc kề cao nhất + Mảnh Thần Binh ở Thợ Rèn (tab Thần Binh).");
-				warning = warning == null ? glen : warning + " " + glen;
+					tierNote += Loc.T(" Bậc cao nhất: ghép bậc kề cao nhất + Mảnh Thần Binh ở Thợ Rèn (tab Thần Binh).");
+				warning = warning == null ? tierNote : warning + " " + tierNote;
 			}
 			// A claim with a level floor says what a claim buys
 			else if (gold != null && MaterialExchangeRules.TryOffer(gold.Key, out offer) && offer.MinLevel > 0)
 			{
-				string glen = Loc.T("Bậc chỉ số CAO NHẤT.");
-				warning = warning == null ? glen : warning + " " + glen;
+				string tierNote = Loc.T("Bậc chỉ số CAO NHẤT.");
+				warning = warning == null ? tierNote : warning + " " + tierNote;
 			}
 			ItemInfoPopup.ShowPinned(_pinAnchor, _openShop, shown, true, ItemInfoPopup.Pristine(shown), new[] { Loc.T("Đổi"), Loc.T("Đóng") }, delegate(int clicked)
 			{

@@ -147,16 +147,16 @@ namespace Melbedor.Client.View.Screens
             float height = 364f + (hasMessage ? SubmitRow : 0f) - 46f + 8f;
             float y = UiFrame.StackUnderLogo(area, height, out bool compact);
             var box = new Rect(area.x + (area.width - Width) * 0.5f, y, Width, height);
-            bool scale = UiScroll.Paint(box, compact ? null : "Long Tinh");
+            bool onPaper = UiScroll.Paint(box, compact ? null : "Long Tinh");
             // The error colour follows the backdrop: ink on the paper skin, light red on dark.
-            _errorStyle.normal.textColor = scale ? UiInk.Bad : ErrorOnDark;
+            _errorStyle.normal.textColor = onPaper ? UiInk.Bad : ErrorOnDark;
             var priorSkin = GUI.skin;
-            if (scale) GUI.skin = UiSkin.Paper();
+            if (onPaper) GUI.skin = UiSkin.Paper();
             // The skin is restored even if drawing the fields throws.
             try { DrawFields(box, message, hasMessage); }
             finally { GUI.skin = priorSkin; }
             // The action buttons sit outside the box (left "Forget password", right "Register").
-            float outsideY = box.yMax + (scale ? 16f : 0f) + OutsideGap;
+            float outsideY = box.yMax + (onPaper ? 16f : 0f) + OutsideGap;
             GUI.enabled = !Busy;
             if (UiButton.Plain(new Rect(box.x, outsideY, OutsideWidth, OutsideRow), Loc.T("Quên mật khẩu")))
                 _notice = ForgotNotice;

@@ -165,13 +165,13 @@ namespace Melbedor.Client.View.Screens
             bool panelUp;
             var stackY = UiFrame.StackUnderLogo(safe, boxHeight, out panelUp);
             var box = new Rect(safe.x + (safe.width - Width) * 0.5f, stackY, Width, boxHeight);
-            var iron = UiScroll.Paint(box, panelUp ? null : Loc.T("Tạo tài khoản"));
-            _errorStyle.normal.textColor = iron ? UiInk.Bad : ErrorOnDark;
-            _hintStyle.normal.textColor = iron ? UiInk.Dim : HintOnDark;
+            var onPaper = UiScroll.Paint(box, panelUp ? null : Loc.T("Tạo tài khoản"));
+            _errorStyle.normal.textColor = onPaper ? UiInk.Bad : ErrorOnDark;
+            _hintStyle.normal.textColor = onPaper ? UiInk.Dim : HintOnDark;
             var saved = GUI.skin;
             // The paper skin is swapped in only for the fields. The finally block puts the old
             // skin back even if drawing throws, so later GUI is not drawn with it.
-            if (iron) GUI.skin = UiSkin.Paper();
+            if (onPaper) GUI.skin = UiSkin.Paper();
 
             try
             {
@@ -182,7 +182,7 @@ namespace Melbedor.Client.View.Screens
                 GUI.skin = saved;
             }
 
-            var y = box.yMax + (iron ? 16f : 0f) + OutsideGap;
+            var y = box.yMax + (onPaper ? 16f : 0f) + OutsideGap;
             // GUI.enabled is global, so it is set back to true before anything else is drawn.
             GUI.enabled = !Busy;
             if (UiButton.Plain(new Rect(box.x, y, OutsideWidth, OutsideRow), Loc.T("Đăng nhập")))

@@ -164,9 +164,9 @@ namespace Melbedor.Client.View.Screens
             }
 
             var box = new Rect(safe.x + (safe.width - width) * 0.5f, stackY, width, height);
-            var iron = UiScroll.Paint(box, null);
-            _small.normal.textColor = iron ? UiInk.Text : SmallOnDark;
-            _link.normal.textColor = iron ? UiInk.Gold : LinkOnDark;
+            var onPaper = UiScroll.Paint(box, null);
+            _small.normal.textColor = onPaper ? UiInk.Text : SmallOnDark;
+            _link.normal.textColor = onPaper ? UiInk.Gold : LinkOnDark;
 
             var x = box.x + Pad;
             var w = box.width - 2 * Pad;
