@@ -3,8 +3,8 @@ using System;
 namespace Melbedor.Shared.Protocol
 {
     /// <summary>
-    /// The player's own derived combat numbers (<c>ServerOpcode.CharacterStats</c>) — SRD
-    /// §6.2. The server computes these from the character's level + stats, so a UI just
+    /// The player's own derived combat numbers (<c>ServerOpcode.CharacterStats</c>).
+    /// The server computes these from the character's level + stats, so a UI just
     /// displays them.
     /// </summary>
     public struct CharacterStatsPacket
@@ -37,7 +37,7 @@ namespace Melbedor.Shared.Protocol
         public const int Size = 105;  // tag + 25 ints + range + interval
 
         /// <summary>
-        /// <c>ServerOpcode.CharacterStats</c> (SRD §10.9, server→client). Range and interval
+        /// <c>ServerOpcode.CharacterStats</c> (server→client). Range and interval
         /// travel as ×100 fixed-point values.
         /// </summary>
         public void Write(ref PacketWriter w)

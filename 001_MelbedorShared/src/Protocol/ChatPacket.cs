@@ -3,7 +3,7 @@ using Melbedor.Shared.Localization;
 namespace Melbedor.Shared.Protocol
 {
     /// <summary>
-    /// Sends one chat message (<c>ClientOpcode.ChatMessage</c>, SRD §10.5a). <see cref="Target"/>
+    /// Sends one chat message (<c>ClientOpcode.ChatMessage</c>). <see cref="Target"/>
     /// is the addressee name for <see cref="ChatChannel.Private"/> and empty otherwise.
     /// </summary>
     public struct ChatMessagePacket
@@ -18,7 +18,7 @@ namespace Melbedor.Shared.Protocol
         public const int MaxTypedLength = 100;
         public const int MaxTargetLength = 32;
 
-        // optional item-link segment (§4.4a); the server builds the payload from the slot
+        // optional item-link segment; the server builds the payload from the slot
         public bool ShowItem;
         public byte ShowSlot;
         public bool ShowEquipped;
@@ -47,7 +47,7 @@ namespace Melbedor.Shared.Protocol
     }
 
     /// <summary>
-    /// One chat message to display (<c>ServerOpcode.Chat</c>, SRD §10.5a). For the ring
+    /// One chat message to display (<c>ServerOpcode.Chat</c>). For the ring
     /// <see cref="Sender"/> is the speaker's display name; for system notices it's empty and
     /// <see cref="Channel"/> is System.
     /// </summary>
@@ -62,7 +62,7 @@ namespace Melbedor.Shared.Protocol
         public bool Seen;
         public byte SenderVip;        // colour key: 0 normal, 1 VIP, 2 admin
 
-        // optional item-link segment (§4.4a)
+        // optional item-link segment
         public bool HasItem;
         public ItemDetailPacket Item;
 
@@ -102,7 +102,7 @@ namespace Melbedor.Shared.Protocol
     }
 
     /// <summary>
-    /// The server dropped a send (<c>ServerOpcode.ChatRejected</c>, SRD §10.5a) with a reason.
+    /// The server dropped a send (<c>ServerOpcode.ChatRejected</c>) with a reason.
     /// </summary>
     public struct ChatRejectedPacket
     {

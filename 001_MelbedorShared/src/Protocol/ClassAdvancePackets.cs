@@ -4,7 +4,7 @@ namespace Melbedor.Shared.Protocol
 {
     /// <summary>
     /// Client asks to advance to the role in <see cref="Role"/> via the class master
-    /// (<c>ClientOpcode.ClassAdvanceIntent</c>, SRD §7.1). The server re-validates and
+    /// (<c>ClientOpcode.ClassAdvanceIntent</c>). The server re-validates and
     /// answers with <see cref="ClassAdvanceRejectedPacket"/> on failure.
     /// </summary>
     public struct ClassAdvanceIntentPacket
@@ -25,8 +25,8 @@ namespace Melbedor.Shared.Protocol
     }
 
     /// <summary>
-    /// Server refused a class-advancement request (<c>ServerOpcode.ClassAdvanceRejected</c>,
-    /// SRD §7.1), with the reason.
+    /// Server refused a class-advancement request (<c>ServerOpcode.ClassAdvanceRejected</c>),
+    /// with the reason.
     /// </summary>
     public struct ClassAdvanceRejectedPacket
     {
@@ -47,7 +47,7 @@ namespace Melbedor.Shared.Protocol
 
     /// <summary>
     /// Asks the server for a player's full appearance/inspect profile
-    /// (<c>ClientOpcode.RequestPlayerInfo</c>, SRD §10.9). The target is given by entity id +
+    /// (<c>ClientOpcode.RequestPlayerInfo</c>). The target is given by entity id +
     /// name, answered by <see cref="PlayerInfoPacket"/> or <see cref="PlayerInfoMissingPacket"/>.
     /// </summary>
     public struct RequestPlayerInfoPacket
@@ -71,8 +71,8 @@ namespace Melbedor.Shared.Protocol
     }
 
     /// <summary>
-    /// Reply to a stale <see cref="RequestPlayerInfoPacket"/> (<c>ServerOpcode.PlayerInfoMissing</c>,
-    /// SRD §10.9): the requested name no longer matches any player known to the server. The
+    /// Reply to a stale <see cref="RequestPlayerInfoPacket"/> (<c>ServerOpcode.PlayerInfoMissing</c>):
+    /// the requested name no longer matches any player known to the server. The
     /// client tells the player instead of opening anything.
     /// </summary>
     public struct PlayerInfoMissingPacket
@@ -92,7 +92,7 @@ namespace Melbedor.Shared.Protocol
     }
 
     /// <summary>
-    /// A player's inspectable appearance profile (<c>ServerOpcode.PlayerInfo</c>, SRD §10.9):
+    /// A player's inspectable appearance profile (<c>ServerOpcode.PlayerInfo</c>):
     /// who they are (name, level, faction, base class + current role, sex), their combat bars
     /// and derived stats, and what they're wearing.
     ///
@@ -191,7 +191,7 @@ namespace Melbedor.Shared.Protocol
 
     /// <summary>
     /// Client asks to change to a master's offered role
-    /// (<c>ClientOpcode.ClassChangeIntent</c>, SRD §7.1/§9.9). Re-validated server-side;
+    /// (<c>ClientOpcode.ClassChangeIntent</c>). Re-validated server-side;
     /// failure answers with <see cref="ClassChangeResultPacket"/>.
     /// </summary>
     public struct ClassChangeIntentPacket
@@ -212,7 +212,7 @@ namespace Melbedor.Shared.Protocol
     }
 
     /// <summary>
-    /// Server's verdict on a class change (<c>ServerOpcode.ClassChangeResult</c>, SRD §7.1):
+    /// Server's verdict on a class change (<c>ServerOpcode.ClassChangeResult</c>):
     /// the result, the requested role, and for <see cref="ClassChangeResult.Missing"/> the name
     /// of the item the player lacks (localised on read).
     /// </summary>

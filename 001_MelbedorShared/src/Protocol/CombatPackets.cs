@@ -3,7 +3,7 @@ using Melbedor.Shared.Ids;
 namespace Melbedor.Shared.Protocol
 {
     /// <summary>
-    /// A single primary attack (<c>ClientOpcode.AttackIntent</c>, SRD §11.5/§11.6) on a target.
+    /// A single primary attack (<c>ClientOpcode.AttackIntent</c>) on a target.
     /// The server requires a valid target.
     /// </summary>
     public struct AttackIntentPacket
@@ -14,7 +14,7 @@ namespace Melbedor.Shared.Protocol
         /// uses only these low bits.
         /// </summary>
         public int TargetEntityId;    // low 32 bits of the target's EntityId
-        public byte ComboIndex;       // §8.2/§11.7: which step of the class's combo chain
+        public byte ComboIndex;       // which step of the class's combo chain
 
         public void Write(ref PacketWriter w)
         {
@@ -68,7 +68,7 @@ namespace Melbedor.Shared.Protocol
     }
 
     /// <summary>
-    /// An entity's level / HP / MP changed (<c>ServerOpcode.StatChanged</c>, SRD §10.8/§11.9) — the HP-bar
+    /// An entity's level / HP / MP changed (<c>ServerOpcode.StatChanged</c>) — the HP-bar
     /// overlay and (for players) the stats panel key on this. Server-authoritative; the client never derives it.
     /// </summary>
     public struct StatChangedPacket
@@ -144,7 +144,7 @@ namespace Melbedor.Shared.Protocol
     }
 
     /// <summary>
-    /// The server denied an attack intent (<c>ServerOpcode.AttackRejected</c>, SRD §11.5), with the reason.
+    /// The server denied an attack intent (<c>ServerOpcode.AttackRejected</c>), with the reason.
     /// </summary>
     public struct AttackRejectedPacket
     {

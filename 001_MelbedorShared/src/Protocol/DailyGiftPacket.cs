@@ -1,7 +1,7 @@
 namespace Melbedor.Shared.Protocol
 {
     /// <summary>
-    /// A daily reward intent (<c>ClientOpcode.DailyGiftIntent</c>; SRD §13.8): the player
+    /// A daily reward intent (<c>ClientOpcode.DailyGiftIntent</c>): the player
     /// claims the attendance or online reward.
     /// </summary>
     public struct DailyGiftIntentPacket
@@ -22,7 +22,7 @@ namespace Melbedor.Shared.Protocol
     }
 
     /// <summary>
-    /// Window state (<c>ServerOpcode.DailyGiftState</c>; SRD §13.8): per-slot READY flag —
+    /// Window state (<c>ServerOpcode.DailyGiftState</c>): per-slot READY flag —
     /// server-computed, so the client never derives elapsed days/minutes.
     /// </summary>
     public struct DailyGiftStatePacket

@@ -1,7 +1,7 @@
 namespace Melbedor.Shared.Protocol
 {
     /// <summary>
-    /// Client → server (<c>ClientOpcode.DuelIntent</c>; SRD §13.7): invite, accept, or
+    /// Client → server (<c>ClientOpcode.DuelIntent</c>): invite, accept, or
     /// decline. The peer is named.
     /// </summary>
     public struct DuelIntentPacket

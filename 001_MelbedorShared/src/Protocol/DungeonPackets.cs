@@ -1,7 +1,7 @@
 namespace Melbedor.Shared.Protocol
 {
     /// <summary>
-    /// Client → server (<c>ClientOpcode.DungeonIntent</c>; SRD §13.5/§13.6): the dungeon to
+    /// Client → server (<c>ClientOpcode.DungeonIntent</c>): the dungeon to
     /// enter and whether in hard mode.
     /// </summary>
     public struct DungeonIntentPacket

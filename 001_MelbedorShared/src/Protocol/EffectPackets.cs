@@ -70,7 +70,7 @@ namespace Melbedor.Shared.Protocol
     }
 
     /// <summary>
-    /// Asks to watch another entity's effect list — the StatsPanel target-info bubbles (SRD §13.2).
+    /// Asks to watch another entity's effect list — the StatsPanel target-info bubbles.
     /// </summary>
     public struct WatchEffectsIntentPacket
     {
@@ -89,7 +89,7 @@ namespace Melbedor.Shared.Protocol
     }
 
     /// <summary>
-    /// Another entity's effect list for its StatsPanel bubbles — absolute snapshot (SRD §13.2).
+    /// Another entity's effect list for its StatsPanel bubbles — absolute snapshot.
     /// </summary>
     public struct TargetEffectsPacket
     {
@@ -123,8 +123,8 @@ namespace Melbedor.Shared.Protocol
     }
 
     /// <summary>
-    /// Per-tick effect damage by a source on a target (<c>ServerOpcode.EffectDamage</c>,
-    /// SRD §11.6), with the target's HP afterwards.
+    /// Per-tick effect damage by a source on a target (<c>ServerOpcode.EffectDamage</c>),
+    /// with the target's HP afterwards.
     /// </summary>
     public struct EffectDamagePacket
     {

@@ -2,7 +2,7 @@ namespace Melbedor.Shared.Protocol
 {
     /// <summary>
     /// The server's answer to <see cref="RequestItemDetailPacket"/>
-    /// (<c>ServerOpcode.ItemDetail</c>, SRD §10.5): the item in that slot plus its per-item
+    /// (<c>ServerOpcode.ItemDetail</c>): the item in that slot plus its per-item
     /// drift — bloodiness counters, current holes, and the unlocked hole count. <c>Found</c>
     /// false means the slot was empty (the client clears its view). The body is
     /// <see cref="WriteBody"/>/<see cref="ReadBody"/> so the packet doubles as the chat-link
@@ -18,7 +18,7 @@ namespace Melbedor.Shared.Protocol
 
         public byte Slot;
         public bool Equipped;
-        public bool Inspect;                 // chat-link one-shot reply (§4.4a)
+        public bool Inspect;                 // chat-link one-shot reply
         public bool Found;
         public ItemKind Kind;
         public ushort ItemId;

@@ -2,7 +2,7 @@ namespace Melbedor.Shared.Protocol
 {
     /// <summary>
     /// Asks for the server's authoritative view of one of the player's own items
-    /// (<c>ClientOpcode.RequestItemDetail</c>, SRD §10.5) — bloodiness, holes, unlocked tier.
+    /// (<c>ClientOpcode.RequestItemDetail</c>) — bloodiness, holes, unlocked tier.
     /// <c>Slot</c> is a bag slot (<c>Equipped</c> false) or an equip slot (<c>Equipped</c> true).
     /// </summary>
     public struct RequestItemDetailPacket

@@ -2,7 +2,7 @@ namespace Melbedor.Shared.Protocol
 {
     /// <summary>
     /// Takes a quantity out of a stacked bag slot into a free slot
-    /// (<c>ClientOpcode.SplitBagIntent</c>, SRD §9/§10.5). The server validates the slot
+    /// (<c>ClientOpcode.SplitBagIntent</c>). The server validates the slot
     /// (occupied, stackable, room) and moves the count, leaving the remainder in the source.
     /// </summary>
     public struct SplitBagIntentPacket

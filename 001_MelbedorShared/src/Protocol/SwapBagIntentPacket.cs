@@ -1,7 +1,7 @@
 namespace Melbedor.Shared.Protocol
 {
     /// <summary>
-    /// Swaps a carried bag for the equipped one (<c>ClientOpcode.SwapBagIntent</c>, SRD §10.5).
+    /// Swaps a carried bag for the equipped one (<c>ClientOpcode.SwapBagIntent</c>).
     /// <c>From</c> is the carried entry's slot; <c>To</c> the bag slot to trade with. The server
     /// validates both and does the exchange.
     /// </summary>
