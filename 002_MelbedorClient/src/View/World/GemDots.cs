@@ -35,7 +35,7 @@ namespace Melbedor.Client.View.World {
         /// tô. Tâm rõ, mép mờ một điểm ảnh.</summary>
         static Texture2D _disc;
 
-        /// <summary>Cao của dải chấm ở đáy một bảng giữ chỗ (§9.4.d). Số hàng ×
+        /// <summary>Cao của dải chấm ở đáy một bảng giữ chỗ. Số hàng ×
         /// (Cell + Gap) + Gap.</summary>
         public static float Height(sbyte[] holes) {
             int drilled = Drilled(holes);

@@ -25,7 +25,7 @@ namespace Melbedor.Client.View.World {
         }
 
         /// <summary>Hệ số bù scale của body cho vật treo trên nó, tính theo
-        /// trục billboard (§9.5bn). <paramref name="worldY"/> là hệ số cao
+        /// trục billboard. <paramref name="worldY"/> là hệ số cao
         /// còn lại sau khi bù.</summary>
         public static Vector3 UndoBodyScale(Vector3 bodyScale, Quaternion billboard, out float worldY) {
             float wt = (billboard * Vector3.up).y;

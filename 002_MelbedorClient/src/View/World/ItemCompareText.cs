@@ -7,7 +7,7 @@ namespace Melbedor.Client.View.World {
 
     /// <summary>
     /// So chỉ số của món định mặc với món đang mặc cùng loại.
-    /// <see cref="Compare"/> nhận view đã giải xong của hai món (§9.6.f).
+    /// <see cref="Compare"/> nhận view đã giải xong của hai món.
     /// </summary>
     public static class ItemCompareText {
 
@@ -58,8 +58,8 @@ namespace Melbedor.Client.View.World {
             return "−" + (-delta);
         }
 
-        /// <summary>Các dòng chỉ số của một món theo thứ tự trang chi tiết
-        /// (§9.6.f); null nếu không phải giáp/vũ khí hoặc thiếu định nghĩa.</summary>
+        /// <summary>Các dòng chỉ số của một món theo thứ tự trang chi tiết;
+        /// null nếu không phải giáp/vũ khí hoặc thiếu định nghĩa.</summary>
         static List<KeyValuePair<string, int>> Stats(SlotView slot, bool has, ItemDetailPacket detail) {
             double modulus = Modulus(has, detail);
             var list = new List<KeyValuePair<string, int>>();
@@ -119,7 +119,7 @@ namespace Melbedor.Client.View.World {
         }
 
         /// <summary>Các thuộc tính chung của giáp và vũ khí, theo thứ tự
-        /// trang chi tiết (§9.6.f).</summary>
+        /// trang chi tiết.</summary>
         static void AddAttributes(List<KeyValuePair<string, int>> s, int strength, int agility, int stamina, int intellect, int spirit, int lucky, int physicalCritical, int magicCritical, double modulus) {
             Add(s, Loc.T("Sức mạnh"), strength, modulus);
             Add(s, Loc.T("Nhanh nhẹn"), agility, modulus);

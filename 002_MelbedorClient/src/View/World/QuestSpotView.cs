@@ -6,7 +6,7 @@ using UnityEngine;
 namespace Melbedor.Client.View.World
 {
 	/// <summary>
-	/// Draws quest-collectible objects (GDD 5.17) as small green markers in the world.
+	/// Draws quest-collectible objects as small green markers in the world.
 	/// </summary>
 	public sealed class QuestSpotView
 	{

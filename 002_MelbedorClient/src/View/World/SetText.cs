@@ -7,12 +7,12 @@ using Melbedor.Shared.Protocol;
 namespace Melbedor.Client.View.World
 {
 	/// <summary>
-	/// Set-item readout for the equipment tooltip (GDD 5.12.9) and the change messages. Pure over the
+	/// Set-item readout for the equipment tooltip and the change messages. Pure over the
 	/// catalogue handed in, so it runs in the off-device suite.
 	/// </summary>
 	public static class SetText
 	{
-		/// <summary>The mark the tooltip prints before the pieces the character wears (BR-INV-06).</summary>
+		/// <summary>The mark the tooltip prints before the pieces the character wears.</summary>
 		public const string Tick = "✓";
 
 		/// <summary>Set catalogue the pieces resolve against -- empty until the server sends one.</summary>
@@ -34,8 +34,8 @@ namespace Melbedor.Client.View.World
 		}
 
 		/// <summary>
-		/// The pieces and bonuses of <paramref name="set"/> as flat lines for the detail panel
-		/// (GDD 5.12.9): each piece by name, the wearer's with a tick, then every non-zero bonus.
+		/// The pieces and bonuses of <paramref name="set"/> as flat lines for the detail panel:
+		/// each piece by name, the wearer's with a tick, then every non-zero bonus.
 		/// Null <paramref name="worn"/> omits the status rows.
 		/// </summary>
 		public static SetLines Lines(SetCatalog sets, SetDefinition set, IEnumerable<WornPiece> worn)
@@ -128,8 +128,7 @@ namespace Melbedor.Client.View.World
 		/// <summary>
 		/// Whether putting <paramref name="candidate"/> in its slot completes <paramref name="completes"/>
 		/// or breaks <paramref name="breaks"/> against <paramref name="worn"/>. Both null leaves the
-		/// set as it is, which is the common case: swapping one weapon of a complete set for another
-		/// (BR-INV-05).
+		/// set as it is, which is the common case: swapping one weapon of a complete set for another.
 		/// </summary>
 		public static void Change(SetCatalog sets, IEnumerable<WornPiece> worn, WornPiece candidate, out SetDefinition completes, out SetDefinition breaks)
 		{
@@ -173,7 +172,7 @@ namespace Melbedor.Client.View.World
 
 		/// <summary>
 		/// The wearing as the set model reads it: every set item by its equipment slot, whether bound
-		/// or borrowed, and whether it is broken (BR-INV-05). Slots without set armour contribute
+		/// or borrowed, and whether it is broken. Slots without set armour contribute
 		/// nothing.
 		/// </summary>
 		public static List<WornPiece> WornPieces(SlotView[] ring, IReadOnlyList<EquipmentSlot> slots, System.Func<int, bool> brokenAt = null)

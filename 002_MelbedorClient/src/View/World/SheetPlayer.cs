@@ -6,8 +6,8 @@ using UnityEngine;
 namespace Melbedor.Client.View.World
 {
 	/// <summary>
-	/// Drives one body along one SpriteSheet animation, keeping the designer's per-frame timing
-	/// (BR-VIS-01): every frame holds for its authored delay in ticks.
+	/// Drives one body along one SpriteSheet animation, keeping the designer's per-frame timing:
+	/// every frame holds for its authored delay in ticks.
 	/// </summary>
 	public sealed class SheetPlayer
 	{
@@ -55,7 +55,7 @@ namespace Melbedor.Client.View.World
 
 		/// <summary>
 		/// Sheet frame being shown now, for consumers that animate between two poses
-		/// (GDD 5.8.5 interpolated attack swings).
+		/// (interpolated attack swings).
 		/// </summary>
 		public int CurrentFrame
 		{
@@ -119,7 +119,7 @@ namespace Melbedor.Client.View.World
 	}
 
 	/// <summary>
-	/// World art of skill casts and impacts (GDD 4.4.x, BR-SKL-03/07). Plays the SkillLevel's
+	/// World art of skill casts and impacts. Plays the SkillLevel's
 	/// sheet over its caster or marked target with the server's own frame delays.
 	/// </summary>
 	public sealed class SkillEffectView
@@ -155,7 +155,7 @@ namespace Melbedor.Client.View.World
 			if (level == null) return;
 			if (caster != null && caster.GameObject != null && level.CastSpriteId > 0)
 			{
-				// Directional sheets (GDD 7.10) hold four facings; others play their first animation.
+				// Directional sheets hold four facings; others play their first animation.
 				int animation = level.CastDirectional ? Dir4(caster.Direction) : 0;
 				// Cast layer 2 sorts at -1 and everything else at 50, so that art draws behind
 				// other world sprites.
@@ -248,7 +248,7 @@ namespace Melbedor.Client.View.World
 
 				effect.Renderer.sprite = effect.Source.Frame(sheet.FrameOf(effect.Animation, effect.Frame));
 				// Its own y, not a guess: a glow over a 4-tall hero has to stand in the middle of
-				// the cast or it floats beside the model (BR-VIS-12).
+				// the cast or it floats beside the model.
 				float top = effect.View != null ? effect.View.LabelHeight : 0f;
 				// The 0.02 lift keeps the art just above the ground plane under the unit.
 				effect.Body.transform.position = effect.Follow.position + rise * (top * effect.Height) + Vector3.up * 0.02f;

@@ -67,7 +67,7 @@ namespace Melbedor.Client.View.World
 
 		/// <summary>
 		/// The display spelling is authoritative where it has one: 110/11.sdb is declared at its true
-		/// 4/3 size (GDD 7.15.02), which a width heuristic would have named 1.5x.
+		/// 4/3 size, which a width heuristic would have named 1.5x.
 		/// </summary>
 		private static ArtScale ScaleFor(string folder, string spriteName, SpriteSheet sheet, Pixels image)
 		{

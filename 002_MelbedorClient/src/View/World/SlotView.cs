@@ -5,18 +5,18 @@ namespace Melbedor.Client.View.World {
     /// Một ô túi đồ đã giải xong, dùng chung cho mọi nơi vẽ ô.
     /// </summary>
     public struct SlotView {
-        /// <summary>Loại món (§9.6.d).</summary>
+        /// <summary>Loại món.</summary>
         public ItemKind Kind;
 
-        /// <summary>Id món; 0 là ô trống (§9.6.d).</summary>
+        /// <summary>Id món; 0 là ô trống.</summary>
         public ushort Id;
-        /// <summary>Số lượng (§9.6.d).</summary>
+        /// <summary>Số lượng.</summary>
         public ushort Quantity;
 
-        /// <summary>Độ bền (§9.6.d).</summary>
+        /// <summary>Độ bền.</summary>
         public ushort Durability;
 
-        /// <summary>Số hốc ngọc (§9.6.d).</summary>
+        /// <summary>Số hốc ngọc.</summary>
         public ushort Gems;
 
         /// <summary>
@@ -28,7 +28,7 @@ namespace Melbedor.Client.View.World {
         /// <summary>Giáp hoặc vũ khí.</summary>
         public bool IsEquipment { get { return Id != 0 && (Kind == ItemKind.Armor || Kind == ItemKind.Weapon); } }
 
-        /// <summary>Trang bị đã hết độ bền (§9.6.i).</summary>
+        /// <summary>Trang bị đã hết độ bền.</summary>
         public bool LooksBroken { get { return IsEquipment && Durability == 0; } }
     }
 }
