@@ -27,7 +27,7 @@ namespace Melbedor.Client.View.Panels
         {
             _events.Clear();
             if (packet.Events != null) _events.AddRange(packet.Events);
-            // Sự kiện đã hết / không còn trong danh sách thì bỏ chi tiết (PATCH-14 §8).
+            // Sự kiện đã hết / không còn trong danh sách thì bỏ chi tiết.
             var stale = new List<long>();
             foreach (var id in _details.Keys)
             {
@@ -75,7 +75,7 @@ namespace Melbedor.Client.View.Panels
             _details[detail.Id] = detail;
         }
 
-        /// <summary>Hạng và thưởng của mốc nạp còn kiếm được (PATCH-18).</summary>
+        /// <summary>Hạng và thưởng của mốc nạp còn kiếm được.</summary>
         public void Apply(TopUpGiftDetailPacket gift)
         {
             _gifts[gift.Id] = gift;
@@ -86,7 +86,7 @@ namespace Melbedor.Client.View.Panels
             return _gifts.TryGetValue(id, out gift);
         }
 
-        /// <summary>Mốc thưởng của chuỗi nạp (PATCH-19).</summary>
+        /// <summary>Mốc thưởng của chuỗi nạp.</summary>
         public void Apply(TopUpStreakDetailPacket streak)
         {
             _streaks[streak.Id] = streak;
@@ -104,7 +104,7 @@ namespace Melbedor.Client.View.Panels
             return Loc.T("Ngày ") + day + ": " + TierReward(tier, itemName);
         }
 
-        /// <summary>Thưởng một mốc nạp, theo thứ tự của ngôn ngữ (PATCH-18): "Nạp đủ N đ: ...".</summary>
+        /// <summary>Thưởng một mốc nạp, theo thứ tự của ngôn ngữ: "Nạp đủ N đ: ...".</summary>
         public static string GiftLine(TopUpGiftMilestone milestone,
             System.Func<ItemKind, ushort, string> itemName)
         {
@@ -118,7 +118,7 @@ namespace Melbedor.Client.View.Panels
                    TierReward(tier, itemName);
         }
 
-        /// <summary>Sau khi nhận thưởng (PATCH-15): chỉ cập nhật số hộp của mình.</summary>
+        /// <summary>Sau khi nhận thưởng: chỉ cập nhật số hộp của mình.</summary>
         public void Apply(EventResultPacket result)
         {
             EventDetailPacket detail;
@@ -191,7 +191,7 @@ namespace Melbedor.Client.View.Panels
             return string.Join(" · ", parts.ToArray());
         }
 
-        /// <summary>Một dòng mô tả bậc thưởng, theo thứ tự của ngôn ngữ (PATCH-14 §9).</summary>
+        /// <summary>Một dòng mô tả bậc thưởng, theo thứ tự của ngôn ngữ.</summary>
         public static string TierName(EventRankTier tier)
         {
             // To of 0 marks an open-ended tier, e.g. From 11 gives "rank 11 onwards". From 4 with
@@ -201,7 +201,7 @@ namespace Melbedor.Client.View.Panels
             return Loc.T("hạng ") + tier.From;
         }
 
-        /// <summary>Thưởng của một bậc, đủ cả y như thưởng thực tế (PATCH-17):
+        /// <summary>Thưởng của một bậc, đủ cả y như thưởng thực tế:
         /// vật phẩm + ngọc + vàng.</summary>
         public static string TierReward(EventRankTier tier, System.Func<ItemKind, ushort, string> itemName)
         {
@@ -223,7 +223,7 @@ namespace Melbedor.Client.View.Panels
             return string.Join(" + ", parts.ToArray());
         }
 
-        /// <summary>Một dòng đủ: hộp tối thiểu + thưởng cả y (PATCH-17).</summary>
+        /// <summary>Một dòng đủ: hộp tối thiểu + thưởng cả y.</summary>
         public static string TierLine(EventRankTier tier, System.Func<ItemKind, ushort, string> itemName)
         {
             string min = tier.MinBoxes > 0 ? (Loc.T(" (từ ") + tier.MinBoxes + Loc.T(" hộp)")) : "";
@@ -232,7 +232,7 @@ namespace Melbedor.Client.View.Panels
                    min + ": " + TierReward(tier, itemName);
         }
 
-        /// <summary>Ghép được bao nhiêu (PATCH-16): nguyên liệu ít nhất chia cho mẫu của công thức.</summary>
+        /// <summary>Ghép được bao nhiêu: nguyên liệu ít nhất chia cho mẫu của công thức.</summary>
         public static int Craftable(EventDetailPacket detail, System.Func<ushort, int> have)
         {
             if (detail.Cost == null || detail.Cost.Count == 0 || have == null) return 0;
@@ -250,7 +250,7 @@ namespace Melbedor.Client.View.Panels
             return limit == int.MaxValue ? 0 : limit;
         }
 
-        /// <summary>Giá một hộp ghép, tính bằng ngọc theo giá nguyên liệu trong cửa hàng (PATCH-16).</summary>
+        /// <summary>Giá một hộp ghép, tính bằng ngọc theo giá nguyên liệu trong cửa hàng.</summary>
         public static long BoxPrice(EventDetailPacket detail)
         {
             if (detail.Cost == null || detail.Shop == null) return 0;
