@@ -12,7 +12,7 @@ namespace Melbedor.Client.Net
     public sealed class LiteNetLibTransport:IGameTransport,IDisposable
     {
         /// <summary>
-        /// Must match the server's `appName`. Guards against pointing a client at the wrong port.
+        /// Must match the server's `ConnectionKey`. Guards against pointing a client at the wrong port.
         /// </summary>
         const string ConnectionKey="melbedor/1";
 
