@@ -486,7 +486,7 @@ namespace Melbedor.Client.Core
                     ShowNotice(Loc.T("Chưa về thành được — thử lại."));
                     return;
                 default:
-                    _reviveOpen = false;          // Revived / RespawnedAtHome: the sprite wakes up a moment later
+                    _reviveOpen = false;          // Revived, in place or in town: the sprite wakes up a moment later
                     return;
             }
         }

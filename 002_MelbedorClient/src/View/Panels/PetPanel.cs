@@ -11,7 +11,7 @@ namespace Melbedor.Client.View.Panels
    public sealed class PetPanel : IPanel
    {
 	 /// <summary>
-	 /// Arg carries the ability index for SpendAbility, the slot for Unequip, and the species for
+	 /// Arg carries the ability index for AddPoint, the slot for Unequip, and the species for
 	 /// Fuse. Fuse sends PetId 0 because no pet exists yet. Name is only filled for Rename.
 	 /// </summary>
 	 public struct Request

@@ -205,8 +205,8 @@ namespace Melbedor.Client.View.Social
 
         /// <summary>
         /// Hands out at most one command per call: the main slot first, the second slot only once
-        /// the main one is empty. After a Refresh in a guild, the first call gives ListMembers, the
-        /// second ListApplicants, and the third returns false.
+        /// the main one is empty. After a Refresh in a guild, the first call gives RequestRoster, the
+        /// second RequestApplications, and the third returns false.
         /// </summary>
         public bool TakeCommand(out SocialCommand command)
         {

@@ -420,7 +420,7 @@ namespace Melbedor.Client.View.Social
         public static string Describe(PartyRejection reason, PartyAction action, bool selfInParty)
         {
             // Only AlreadyInParty is worded by action, and every other reason goes to the
-            // single-argument overload. selfInParty matters only for AcceptApply, where it picks
+            // single-argument overload. selfInParty matters only for Accept, where it picks
             // between the message about oneself and the one about the other player.
             if (reason != PartyRejection.AlreadyInParty) return Describe(reason);
             switch (action)
