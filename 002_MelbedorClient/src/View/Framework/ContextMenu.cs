@@ -107,7 +107,7 @@ namespace Melbedor.Client.View.Framework
             }
         }
 
-        // ServiceHost's foreground claim: while the pointer is over the box the menu's buttons
+        // PanelStack's foreground claim: while the pointer is over the box the menu's buttons
         // answer, and the window behind it must not.
         public bool ContainsMouse(Vector2 mouse) => Visible && Bounds.Contains(mouse);
         public void BringToFront() { }   // no z-order among overlaps: one menu, opened deliberately

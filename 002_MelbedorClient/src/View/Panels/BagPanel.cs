@@ -81,13 +81,13 @@ namespace Melbedor.Client.View.Panels
         private int _splitSlot = -1;
         private int _splitCount;
         private string _splitText = "";
-        // What the panel was asked to split since SocialView last looked.
+        // What the panel was asked to split since CharacterSheet last looked.
         private int _splitWantedSlot = -1;
         private int _splitWantedCount;
         // Scrolled position of the grid only — the title bar and footer stay put.
         private UnityEngine.Vector2 _scroll;
         // A wish, not a request: the shell hands us no callback, so the flag waits here until
-        // SocialView next reads the panel.
+        // CharacterSheet next reads the panel.
         private bool _sortWanted;
         // Decides which items carry the sell mark; none when unset.
         public Func<Melbedor.Client.View.World.SlotView, bool> AutoSellMark;
@@ -97,7 +97,7 @@ namespace Melbedor.Client.View.Panels
         private int _vipWanted;
         public bool DepositMode;
         private int _depositWanted = -1;
-        // A wish, like sorting: _lockWanted waits here until SocialView reads TakeLockRequest.
+        // A wish, like sorting: _lockWanted waits here until CharacterSheet reads TakeLockRequest.
         private const float LockButtonWidth = 54f;
         private bool _lockWanted;
         public string LockLabel;
@@ -691,7 +691,7 @@ namespace Melbedor.Client.View.Panels
         }
 
         /// <summary>
-        /// The slot clicked in deposit mode since SocialView last looked. -1 = none.
+        /// The slot clicked in deposit mode since CharacterSheet last looked. -1 = none.
         /// </summary>
         public int TakeDeposit() { int slot = _depositWanted; _depositWanted = -1; return slot; }
 
@@ -721,10 +721,10 @@ namespace Melbedor.Client.View.Panels
 
         public bool TakeLockRequest() { bool wanted = _lockWanted; _lockWanted = false; return wanted; }
 
-        /// <summary>Whether a sort was asked since SocialView last looked — true once.</summary>
+        /// <summary>Whether a sort was asked since CharacterSheet last looked — true once.</summary>
         public bool TakeSortRequest() { bool wanted = _sortWanted; _sortWanted = false; return wanted; }
 
-        /// <summary>Whether a slot purchase was asked since SocialView last looked — true once.</summary>
+        /// <summary>Whether a slot purchase was asked since CharacterSheet last looked — true once.</summary>
         public bool TakeBuyRequest()
         {
             // Only the fact of a purchase is handed over, once; the cell index is not returned.

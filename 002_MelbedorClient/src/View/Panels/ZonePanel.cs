@@ -98,7 +98,7 @@ namespace Melbedor.Client.View.Panels
             return _onBarStyle;
         }
 
-        // ServiceHost's topmost-claim probe, answered from the one window this panel owns.
+        // PanelStack's topmost-claim probe, answered from the one window this panel owns.
         public bool ContainsMouse(Vector2 mouse) => _window.ContainsMouse(mouse);
         public void BringToFront() => _window.BringToFront();
 
