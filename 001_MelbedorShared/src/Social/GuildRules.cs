@@ -96,7 +96,7 @@ namespace Melbedor.Shared.Social
         }
 
         /// <summary>Thời gian khoá sự kiện sau khi chuyển bang.</summary>
-        public static readonly TimeSpan EventLockAfterHop = TimeSpan.FromHours(24);
+        public static readonly TimeSpan EventLockAfterHop = TimeSpan.FromHours(EventLockAfterHopHours);
 
         /// <summary>Còn bao lâu nữa sự kiện mới mở lại, tính từ lúc gia nhập — 0 nếu đã hết hạn
         /// hoặc chưa từng rời bang nào.</summary>
@@ -111,7 +111,7 @@ namespace Melbedor.Shared.Social
 
         /// <summary>Điểm cống hiến: mỗi 100 vàng một điểm, phần lẻ bỏ. Chỉ có một chỗ định
         /// nghĩa công thức.</summary>
-        public static long ContributionFor(long gold) => gold / 100;
+        public static long ContributionFor(long gold) => gold / GoldPerContribution;
 
         /// <summary>Thứ tự danh sách thành viên: cấp bậc cao hơn lên trước, rồi cống hiến cao
         /// hơn, bằng nhau mới so tên.</summary>
