@@ -72,7 +72,7 @@ namespace Melbedor.Shared.Protocol
             w.WriteString(TargetName ?? "");
             w.WriteLong(Gold);
             // At most 20 slots (MaxItems), since the count is one byte.
-            int count = Slots == null ? 0 : System.Math.Min(Slots.Count, 20);
+            int count = Slots == null ? 0 : System.Math.Min(Slots.Count, TradeRules.MaxItems);
             w.WriteByte((byte)count);
             for (int i = 0; i < count; i++) w.WriteByte(Slots[i]);
             // All slots first, then one quantity per slot.
@@ -161,7 +161,7 @@ namespace Melbedor.Shared.Protocol
         private static void WriteEntries(ref PacketWriter w, List<TradeEntry> entries, bool detail)
         {
             // At most 20 entries per side, since the count is one byte.
-            int count = entries == null ? 0 : System.Math.Min(entries.Count, 20);
+            int count = entries == null ? 0 : System.Math.Min(entries.Count, TradeRules.MaxItems);
             w.WriteByte((byte)count);
             for (int i = 0; i < count; i++)
             {
