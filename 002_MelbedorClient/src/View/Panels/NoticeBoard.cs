@@ -156,7 +156,7 @@ namespace Melbedor.Client.View.Panels
                 if (Event.current.type == EventType.Repaint)
                 {
                     GUI.DrawTexture(r, Face());
-                    var icon = ArtLibrary.Sprite("Icon/System", 19);
+                    var icon = ArtLibrary.Sprite("Icon/System", IconId);
                     if (icon != null) ItemView.DrawIcon(r, icon, size * 0.22f);
                 }
                 // Hover tips are skipped on touch, where there is no resting pointer.
