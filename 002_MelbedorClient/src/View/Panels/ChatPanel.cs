@@ -893,7 +893,7 @@ public sealed class ChatPanel : ISessionScoped
         float icon = Mathf.Round((EmoteCell - 2f) * 0.75f);
         for (int i = 0; i < _uEmoteCells.Count; i++)
         {
-            Rect cell = new Rect(4f + (i % 8) * EmoteCell, 4f + (i / 8) * EmoteCell,
+            Rect cell = new Rect(4f + (i % EmoteColumns) * EmoteCell, 4f + (i / EmoteColumns) * EmoteCell,
                                  EmoteCell - 2f, EmoteCell - 2f);
             UiPlace.At(_uEmoteCells[i], cell);
             var iconRt = (RectTransform)_uEmoteCells[i].Find("Icon");
@@ -1034,7 +1034,7 @@ public sealed class ChatPanel : ISessionScoped
     {
         int rows = 2;
         // Desktop: 8 × 26 + 8 = 216 wide, 2 × 26 + 8 = 60 high.
-        float width = EmoteCell * 8 + 8f;
+        float width = EmoteCell * EmoteColumns + 8f;
         float height = EmoteCell * rows + 8f;
         return new Rect(bounds.xMax - Pad - width, inputRowY - 2f - height, width, height);
     }
