@@ -48,7 +48,7 @@ namespace Melbedor.Client.View.Panels
         static GUIStyle _wrap;
         static GUIStyle _tintWrap;
 
-        private readonly UiWindow mWindow = new UiWindow(WindowId, Width, 516f);
+        private readonly UiWindow mWindow = new UiWindow(WindowId, Width, Height);
 
         private LootFilter           mSaved = LootFilter.Default;
         private LootFilter           mDraft = LootFilter.Default;

@@ -26,7 +26,7 @@ namespace Melbedor.Client.View.Panels
 
         const float PreviewScale = 1.54f;
 
-        readonly UiWindow _window = new UiWindow(WindowId, 710, 380);
+        readonly UiWindow _window = new UiWindow(WindowId, WindowWidth, 380);
 
         readonly List<ushort> _mounts = new List<ushort>();
 
@@ -192,7 +192,6 @@ namespace Melbedor.Client.View.Panels
             _gridHeight = rows * (Cell + CellGap);
             // The window keeps at least one row of cells and grows with the grid up to what the screen leaves;
             // past that the grid scrolls.
-            const float WindowWidth = 710;
             // What the screen leaves after 65 points of fixed margins.
             float available = UiScale.Height - 24f - 23f - 18f;
             // The height is at least FixedHeight plus one row (302 + 68 = 370), even on a screen

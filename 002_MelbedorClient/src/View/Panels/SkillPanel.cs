@@ -18,7 +18,7 @@ namespace Melbedor.Client.View.Panels
         /// The window starts at 600 by 480, and Draw resizes it every frame before anything is
         /// drawn.
         /// </summary>
-        UiWindow _window = new UiWindow(WindowId, 600, 480);
+        UiWindow _window = new UiWindow(WindowId, Width, 480);
         public UiWindow Window { get { return _window; } }
         public const int WindowId = 9104;
         public const float Width = 600f;
