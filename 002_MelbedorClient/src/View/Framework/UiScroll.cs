@@ -114,9 +114,9 @@ namespace Melbedor.Client.View.Framework
             const float end = 18f;
             // Three-slice rod: 9-pixel caps drawn 18 units wide and an untouched middle stretched
             // between them. The rect must be at least 36 wide.
-            RectInt left = new RectInt(piece.x, piece.y, 9, piece.height);
-            RectInt middle = new RectInt(piece.x + 9, piece.y, piece.width - 18, piece.height);
-            RectInt right = new RectInt(piece.xMax - 9, piece.y, 9, piece.height);
+            RectInt left = new RectInt(piece.x, piece.y, RodCap, piece.height);
+            RectInt middle = new RectInt(piece.x + RodCap, piece.y, piece.width - 2 * RodCap, piece.height);
+            RectInt right = new RectInt(piece.xMax - RodCap, piece.y, RodCap, piece.height);
             GUI.DrawTextureWithTexCoords(new Rect(rect.x, rect.y, end, rect.height), _parts, Coords(left, false));
             GUI.DrawTextureWithTexCoords(new Rect(rect.x + end, rect.y, rect.width - end * 2f, rect.height),
                 _parts, Coords(middle, false));
