@@ -86,12 +86,12 @@ namespace Melbedor.Client.View.World {
                     // alone. Higher states draw animation 1 as backing, then animation state + 1
                     // on top. State 3 plays animation 4 instead of a still frame.
                     int level = holes[i] + 1;
-                    if (level >= 2) DrawFrame(inlay, 1, 0, dot);
+                    if (level >= 2) DrawFrame(inlay, HoleBackground, 0, dot);
                     if (level == 4) {
-                        int len = inlay.Sheet.Animations[4].FrameCount;
+                        int len = inlay.Sheet.Animations[FlashAnimation].FrameCount;
                         // Unscaled time keeps the flash looping while timeScale is 0. Max(1, len)
                         // keeps an animation with no frames from dividing by zero.
-                        DrawFrame(inlay, 4, (int)(Time.unscaledTime / FlashSecondsPerFrame) % Mathf.Max(1, len), dot);
+                        DrawFrame(inlay, FlashAnimation, (int)(Time.unscaledTime / FlashSecondsPerFrame) % Mathf.Max(1, len), dot);
                     } else DrawFrame(inlay, level, 0, dot);
                 }
             }
@@ -113,10 +113,10 @@ namespace Melbedor.Client.View.World {
             } else {
                 GUI.color = Color.white;
                 int frame = level + 1;
-                if (frame >= 2) DrawFrame(inlay, 1, 0, cell);
+                if (frame >= 2) DrawFrame(inlay, HoleBackground, 0, cell);
                 if (frame == 4) {
-                    int len = inlay.Sheet.Animations[4].FrameCount;
-                    DrawFrame(inlay, 4, (int)(Time.unscaledTime / FlashSecondsPerFrame) % Mathf.Max(1, len), cell);
+                    int len = inlay.Sheet.Animations[FlashAnimation].FrameCount;
+                    DrawFrame(inlay, FlashAnimation, (int)(Time.unscaledTime / FlashSecondsPerFrame) % Mathf.Max(1, len), cell);
                 }
                 else DrawFrame(inlay, frame, 0, cell);
             }
