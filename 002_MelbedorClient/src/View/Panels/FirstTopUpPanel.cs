@@ -218,15 +218,15 @@ namespace Melbedor.Client.View.Panels
             for (int i = 0; i < _rows.Count; i++)
             {
                 FirstTopUpRow row = _rows[i];
-                Rect text = new Rect(area.x + 40f + 8f, y, width - 40f - 8f, 44f);
+                Rect text = new Rect(area.x + IconSize + 8f, y, width - IconSize - 8f, RewardRow);
                 if (row.Kind == FirstTopUpRowKind.Gold)
-                    UiMoney.Left(new Rect(area.x, y, width, 44f), true, "×" + Money.Format(row.Count), 40f);
+                    UiMoney.Left(new Rect(area.x, y, width, RewardRow), true, "×" + Money.Format(row.Count), IconSize);
                 else if (row.Kind == FirstTopUpRowKind.Gems)
-                    UiMoney.Left(new Rect(area.x, y, width, 44f), false, "×" + Money.Format(row.Count), 40f);
+                    UiMoney.Left(new Rect(area.x, y, width, RewardRow), false, "×" + Money.Format(row.Count), IconSize);
                 else
                 {
                     string name; Sprite icon; VipPanel.Resolve(row.Key, out name, out icon);
-                    Rect iconRect = new Rect(area.x, y + 2f, 40f, 40f);
+                    Rect iconRect = new Rect(area.x, y + 2f, IconSize, IconSize);
                     UiSkin.DrawSlot(iconRect);
                     ItemView.DrawIcon(iconRect, icon, 4f);
                     GUI.color = UiInk.Text;
@@ -274,9 +274,9 @@ namespace Melbedor.Client.View.Panels
 
         private static float RowHeight(FirstTopUpRow row)
         {
-            if (row.Kind != FirstTopUpRowKind.Item) return 44f;
+            if (row.Kind != FirstTopUpRowKind.Item) return RewardRow;
             string choices = ChoiceSummary(row.Key);
-            return choices.Length > 0 ? 44f + ChoiceHeight(choices) : 44f;
+            return choices.Length > 0 ? RewardRow + ChoiceHeight(choices) : RewardRow;
         }
 
         /// <summary>
@@ -290,7 +290,7 @@ namespace Melbedor.Client.View.Panels
         {
             GUIContent content = new GUIContent(Loc.T("Chọn 1: ") + choices);
             // Never less than 34 px, plus 4 px slack over the measured text.
-            return Mathf.Max(34f, Small(TextAnchor.UpperLeft).CalcHeight(content, ChoiceWidth) + 4f);
+            return Mathf.Max(ChoiceLine, Small(TextAnchor.UpperLeft).CalcHeight(content, ChoiceWidth) + 4f);
         }
 
         /// <summary>The choice list of a goods row. Goods absent from the catalog show nothing
