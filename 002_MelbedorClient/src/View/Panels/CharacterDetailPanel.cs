@@ -87,7 +87,7 @@ namespace Melbedor.Client.View.Panels {
             });
             // Drawn in the middle of the gap that the next line adds. The width is 344 less a 12
             // margin on each side.
-            UiRule.Horizontal(ValueMargin, y + GroupGap / 2f, Width - 2 * 12f);
+            UiRule.Horizontal(ValueMargin, y + GroupGap / 2f, Width - 2 * ValueMargin);
             y += GroupGap;
             y = Grid(y, new KeyValuePair<string, string>[] {
                 Cell(Melbedor.Shared.Localization.Loc.T("Sức mạnh"), stats.Strength.ToString()),
@@ -97,7 +97,7 @@ namespace Melbedor.Client.View.Panels {
                 Cell(Melbedor.Shared.Localization.Loc.T("Tinh thần"), stats.Spirit.ToString()),
                 Cell(Melbedor.Shared.Localization.Loc.T("May mắn"), stats.Lucky.ToString()),
             });
-            UiRule.Horizontal(ValueMargin, y + GroupGap / 2f, Width - 2 * 12f);
+            UiRule.Horizontal(ValueMargin, y + GroupGap / 2f, Width - 2 * ValueMargin);
             y += GroupGap;
             y = Grid(y, new KeyValuePair<string, string>[] {
                 Cell(Melbedor.Shared.Localization.Loc.T("Kháng Thánh"), stats.ResistSanctity.ToString()),
@@ -158,7 +158,7 @@ namespace Melbedor.Client.View.Panels {
 
             // The label width comes from the widest label in this group only, so the three groups
             // can differ in label width.
-            labelWidth = Mathf.Ceil(labelWidth) + 6f;
+            labelWidth = Mathf.Ceil(labelWidth) + LabelGap;
             for (int i = 0; i < cells.Length; i++) {
                 int col = i % 2;
                 float x = ValueMargin + col * (width + GroupGap);
