@@ -980,7 +980,7 @@ namespace Melbedor.Client.View.Panels
             // Rows are reserved for all 12 possible holes, not holeCount, so the cells below stay
             // put as holes get drilled. With 382 px of content, (382 + 8) / 44 gives 8 columns,
             // clamped to 6, so 2 rows × 52 px = 104 px.
-            var rows = Mathf.CeilToInt(12f / columns);
+            var rows = Mathf.CeilToInt((float)MaxHoles / columns);
             float rowsTop = y;
             if (holeCount > 0)
             {
