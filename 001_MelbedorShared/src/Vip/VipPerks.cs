@@ -86,7 +86,7 @@ namespace Melbedor.Shared.Vip
             // There is no separate top tier here: 11 and every level above it stay at 20.
             if (vipLevel >= 11) return 20;
             if (vipLevel >= 10) return 10;
-            if (vipLevel >= 6) return 5;
+            if (vipLevel >= ReviveInPlaceLevel) return 5;
             return 0;
         }
     }
