@@ -609,8 +609,7 @@ namespace Melbedor.Client.View.Panels
             // must match the set line's top in DrawActiveSet.
             float ringTop = SlotSize;
             float ringBottom = _height - FooterHeight - ButtonRow - SetRow;
-            float halfHeight = RingHalfHeight;
-            return Mathf.Max(ringTop + halfHeight, (ringTop + ringBottom) * 0.5f);
+            return Mathf.Max(ringTop + RingHalfHeight, (ringTop + ringBottom) * 0.5f);
         }
 
         /// <summary>

@@ -238,8 +238,7 @@ namespace Melbedor.Client.View.Panels
             if (!_visible) return;
             Rect window = Bounds;
 
-            var frame = window;
-            UiFrame.Paint(frame, Loc.T("Thư") + (Badge.Unclaimed > 0 ? " · " + Badge.Unclaimed + Loc.T(" thư có quà") : ""), FooterHeight);
+            UiFrame.Paint(window, Loc.T("Thư") + (Badge.Unclaimed > 0 ? " · " + Badge.Unclaimed + Loc.T(" thư có quà") : ""), FooterHeight);
             if (UiFrame.Close(window)) Close();
             Rect body = UiFrame.Body(window, FooterHeight);
 
