@@ -41,7 +41,7 @@ namespace Melbedor.Shared.Social
         public const int MaxApplications = 5;
 
         /// <summary>
-        /// ContributionFor divides by a literal 100, not by this constant, so keep them equal.
+        /// ContributionFor divides the gold by this and drops the remainder.
         /// Example: 250 gold gives 2 points.
         /// </summary>
         public const long GoldPerContribution = 100;
@@ -49,7 +49,7 @@ namespace Melbedor.Shared.Social
         public const long MinDonation = 100;
         public const int LogRows = 50;
         /// <summary>
-        /// EventLockAfterHop is a separate 24-hour TimeSpan; change both together.
+        /// The length of EventLockAfterHop, in hours.
         /// </summary>
         public const int EventLockAfterHopHours = 24;
 
