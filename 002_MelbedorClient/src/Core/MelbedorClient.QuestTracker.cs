@@ -27,7 +27,6 @@ namespace Melbedor.Client.Core
             _trackerRows.Clear();
             if (!hud || _myEntityId == 0 || !QuestCatalog.IsLoaded) return false;
             if (_worldMap.Visible) return false;
-            if (!TrackerWanted) return false;                                 // hidden in the preference
             // Uses the same TrackerRect as the drawing below, so the tracker yields to exactly the
             // area it would paint.
             if (_panels.Overlaps(TrackerRect(safe))) return false;     // a window sits on the tracker — step aside

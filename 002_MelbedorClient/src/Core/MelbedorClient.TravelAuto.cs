@@ -540,7 +540,6 @@ namespace Melbedor.Client.Core
                 : 0f);
             return new UnityEngine.Rect(x, y, TrackerWidth, height);
         }
-        private bool TrackerWanted { get { return true; } }
         private bool AnyQuestReady
         {
             get
@@ -614,7 +613,6 @@ namespace Melbedor.Client.Core
             {
                 if (_smith.Visible || _shop.Visible || _storage.Visible) return false;
             }
-            if (!TrackerWanted) return false;
             // Called only to refresh the hidden and squashed flags, which TrackerRect sets as a
             // side effect, before they are read.
             TrackerRect(safe);

@@ -161,7 +161,8 @@ namespace Melbedor.Client.View.Panels
                 return;
 
             // Every result other than a listing's own re-lists while the window is open, so flags
-            // like Read and Claimed refresh from the server. Nothing is re-fetched while the window is closed.
+            // like Read and Claimed refresh from the server. Nothing is re-fetched while the window
+            // is closed.
             Send(MailAction.List, 0);
             // A claimed mail's detail is fetched again so it shows as claimed.
             if (_selected != 0 && result.Action == MailAction.Claim && result.MailId == _selected)

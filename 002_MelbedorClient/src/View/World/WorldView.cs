@@ -131,6 +131,7 @@ namespace Melbedor.Client.View.World
 
         public const int BodyLayer = 0;                   // Default: camera sẽ nhìn thấy
         private const string SpriteChild = "Hình";        // tên vật thể con mang hình vẽ
+        private const string FacingChild = "Huong";       // the facing cube, the body's own child
         // Thân vẽ bằng khối chuẩn, tỉ lệ người.
         private static readonly Vector3 BodyScale = new Vector3(0.7f, 0.9f, 0.7f);
         // Độ cao nhãn khi chưa có hình.
@@ -304,7 +305,7 @@ namespace Melbedor.Client.View.World
             {
                 Transform child = body.transform.GetChild(i);
                 // Only the facing cube belongs to the body itself; sprite and avatar parts go.
-                if (child.name == "Huong") continue;
+                if (child.name == FacingChild) continue;
                 // Destroy is deferred to the end of the frame. Unparenting first means a body
                 // reused in the same frame cannot find the old child and gets no second sprite on
                 // top.
@@ -648,7 +649,7 @@ namespace Melbedor.Client.View.World
             EnsureMaterials(renderer.sharedMaterial);
 
             GameObject facing = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            facing.name = "Huong";
+            facing.name = FacingChild;
             facing.transform.SetParent(body.transform, false);
             facing.transform.localScale = new Vector3(0.25f, 0.25f, 0.9f);
             // The cube sits on local +z, the side a yaw of 0 points to.
